@@ -1,0 +1,98 @@
+using Autodesk.Revit.DB;
+using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna;
+using System.Windows.Forms;
+
+namespace PELRAREL.Structural.Integration;
+
+/// <summary>
+/// Temporary bridge:
+/// Revit UI'dagi mavjud BelmeZa ColumnRebarForm dan foydalanadi.
+/// </summary>
+public sealed class BelmeZaColumnFormTemplateProvider : IBelmeZaColumnTemplateProvider
+{
+    public bool ReuseSettingsForNextColumns { get; set; } = true;
+
+    private ColumnRebarSettings? _cached;
+
+    /// <summary>
+    /// After the first accepted dialog, later columns reuse the cached settings without showing the
+    /// form, as long as ReuseSettingsForNextColumns is true.
+    /// </summary>
+    public BelmeZaColumnTemplate? GetTemplate(Document doc, FamilyInstance column)
+    {
+        if (ReuseSettingsForNextColumns && _cached is not null)
+        {
+            return new BelmeZaColumnTemplate
+            {
+                Settings = Clone(_cached)
+            };
+        }
+
+        using var form = new ColumnRebarForm(doc, column);
+
+        // Returns null when the user cancels or the form gives no settings. The bridge then
+        // throws, which stops generation for this column.
+        var result = form.ShowDialog();
+        if (result != DialogResult.OK)
+            return null;
+
+        var settings = form.Settings;
+        if (settings is null)
+            return null;
+
+        // A copy is cached and another copy is returned, so callers that mutate the returned
+        // settings never change the cache.
+        _cached = Clone(settings);
+
+        return new BelmeZaColumnTemplate
+        {
+            Settings = Clone(_cached)
+        };
+    }
+
+    /// <summary>
+    /// Unlike the V25 mapper's copy, this copy also keeps ConnectionType but does not keep
+    /// BottomTieStartOffset or TopTieEndOffset.
+    /// </summary>
+    private static ColumnRebarSettings Clone(ColumnRebarSettings s)
+    {
+        if (s is null) return null!;
+
+        return new ColumnRebarSettings
+        {
+            CreateAu = s.CreateAu,
+            AuBarTypeId = s.AuBarTypeId,
+            CreateAs = s.CreateAs,
+            AsBarTypeId = s.AsBarTypeId,
+            AsCountX = s.AsCountX,
+            AsCountY = s.AsCountY,
+
+            BottomOffset = s.BottomOffset,
+            LapLength = s.LapLength,
+            BottomCover = s.BottomCover,
+            TopCover = s.TopCover,
+            SideCover = s.SideCover,
+
+            TopTerminationType = s.TopTerminationType,
+            TopExtensionLength = s.TopExtensionLength,
+
+            CreateTies = s.CreateTies,
+            TieBarTypeId = s.TieBarTypeId,
+            TieShapeId = s.TieShapeId,
+            TieSpacing = s.TieSpacing,
+            TopZoneLength = s.TopZoneLength,
+            TopZoneSpacing = s.TopZoneSpacing,
+            BottomZoneLength = s.BottomZoneLength,
+            BottomZoneSpacing = s.BottomZoneSpacing,
+
+            CreateAdditionalTies = s.CreateAdditionalTies,
+            AdditionalTieBarTypeId = s.AdditionalTieBarTypeId,
+            AdditionalTieShapeId = s.AdditionalTieShapeId,
+            AdditionalTieSpacing = s.AdditionalTieSpacing,
+            AdditionalTieStartOffset = s.AdditionalTieStartOffset,
+            AdditionalTieEndOffset = s.AdditionalTieEndOffset,
+
+            ConnectionType = s.ConnectionType
+        };
+    }
+}

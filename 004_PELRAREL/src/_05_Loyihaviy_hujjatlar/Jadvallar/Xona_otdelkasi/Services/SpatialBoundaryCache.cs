@@ -1,0 +1,9 @@
+namespace PelraRel._05_Loyihaviy_hujjatlar.Jadvallar.Xona_otdelkasi.Services
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal class SpatialBoundaryCache
+    {
+    }
+}

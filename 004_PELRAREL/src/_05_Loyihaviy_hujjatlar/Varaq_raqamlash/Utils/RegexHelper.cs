@@ -1,0 +1,9 @@
+namespace PelraRel._05_Loyihaviy_hujjatlar.Varaq_raqamlash.Utils
+{
+    /// <summary>
+    /// Empty placeholder class.
+    /// </summary>
+    internal class RegexHelper
+    {
+    }
+}
