@@ -26,8 +26,10 @@ namespace PelraRel.Knowledge
             for (int i = 0; i < s.Length; i++)
             {
                 char c = s[i];
-                if (char.IsLetterOrDigit(c)) sb.Append(c);
-                else if (Apostrophes.IndexOf(c) >= 0 && i > 0 && i + 1 < s.Length && char.IsLetter(s[i - 1]) && char.IsLetter(s[i + 1])) sb.Append('\'');
+                // ʻ and ʼ are Unicode letters themselves, so they are told apart before the letter test.
+                bool apostrophe = Apostrophes.IndexOf(c) >= 0;
+                if (apostrophe && i > 0 && i + 1 < s.Length && char.IsLetter(s[i - 1]) && char.IsLetter(s[i + 1])) sb.Append('\'');
+                else if (!apostrophe && char.IsLetterOrDigit(c)) sb.Append(c);
                 else if (sb.Length > 0 && sb[sb.Length - 1] != ' ') sb.Append(' ');
             }
             return sb.ToString().TrimEnd();
