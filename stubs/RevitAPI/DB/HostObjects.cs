@@ -1,0 +1,123 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.HostObject, Wall, WallType, Floor, FloorType): Revit is a host program and
+// is not rebuilt here. Walls and floors keep their curves, types and levels; inserts are the family instances they host.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
+
+    public class HostObject : Element
+    {
+        public HostObject() { }
+
+        public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
+            Document.Elements.OfType<FamilyInstance>().Where(f => f.Host == this).Select(f => f.Id).ToList();
+    }
+
+    public class HostObjAttributes : ElementType
+    {
+        public HostObjAttributes() { }
+        public double Width { get; set; }
+    }
+
+    public class WallType : HostObjAttributes
+    {
+        public WallType() { }
+        public WallKind Kind { get; set; } = WallKind.Basic;
+    }
+
+    public class FloorType : HostObjAttributes
+    {
+        public FloorType() { }
+        public bool IsFoundationSlab { get; set; }
+    }
+
+    public class Wall : HostObject
+    {
+        public Wall() { }
+
+        public WallType WallType
+        {
+            get => Document?.GetElement(GetTypeId()) as WallType;
+            set => ChangeTypeId(value?.Id);
+        }
+
+        public double Width => WallType?.Width ?? 0.0;
+        public bool Flipped { get; private set; }
+        public XYZ Orientation
+        {
+            get
+            {
+                if (Location is LocationCurve lc && lc.Curve is Line l)
+                {
+                    XYZ o = l.Direction.CrossProduct(XYZ.BasisZ);
+                    return Flipped ? o.Negate() : o;
+                }
+                return XYZ.BasisY;
+            }
+        }
+        public bool StructuralUsage { get; set; }
+        public void Flip() { Flipped = !Flipped; Touch(true); }
+
+        public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural)
+        {
+            ElementId typeId = document.Elements.OfType<WallType>().FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+            return Create(document, curve, typeId, levelId, 10.0, 0.0, false, structural);
+        }
+
+        public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
+        {
+            var wall = new Wall { LevelId = levelId, StructuralUsage = structural, Location = new LocationCurve(curve) };
+            wall.InitTypeId(wallTypeId);
+            wall.Flipped = flip;
+            document.AddElement(wall);
+            wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Init(height);
+            wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Init(offset);
+            wall.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).Init(levelId);
+            return wall;
+        }
+
+        public static Wall Create(Document document, IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural)
+        {
+            Curve bottom = profile.OrderBy(c => System.Math.Min(c.GetEndPoint(0).Z, c.GetEndPoint(1).Z)).First();
+            return Create(document, bottom, wallTypeId, levelId, 10.0, 0.0, false, structural);
+        }
+    }
+
+    public class Floor : HostObject
+    {
+        private readonly List<CurveLoop> _profile = new List<CurveLoop>();
+        public Floor() { }
+
+        public FloorType FloorType
+        {
+            get => Document?.GetElement(GetTypeId()) as FloorType;
+            set => ChangeTypeId(value?.Id);
+        }
+
+        /// <summary>Stand-in: the boundary the floor was made from.</summary>
+        public IList<CurveLoop> Profile => _profile;
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) =>
+            Create(document, profile, floorTypeId, levelId, false, null, 0.0);
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId,
+            bool isStructural, Line slopeArrow, double slope)
+        {
+            var floor = new Floor { LevelId = levelId };
+            floor._profile.AddRange(profile);
+            floor.InitTypeId(floorTypeId);
+            List<XYZ> pts = profile.SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
+            if (pts.Count > 0)
+                floor.BoundingBox = new BoundingBoxXYZ
+                {
+                    Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)),
+                    Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z))
+                };
+            document.AddElement(floor);
+            floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Init(isStructural ? 1 : 0);
+            return floor;
+        }
+    }
+}

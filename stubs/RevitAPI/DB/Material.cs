@@ -1,0 +1,41 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.Material, FillPatternElement): Revit is a host program and is not rebuilt here.
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class Material : Element
+    {
+        public Material() { }
+        public Color Color { get; set; } = new Color(127, 127, 127);
+        public int Transparency { get; set; }
+        public int Shininess { get; set; }
+        public int Smoothness { get; set; }
+        public string MaterialClass { get; set; } = "";
+        public string MaterialCategory { get; set; } = "";
+        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
+
+        public static ElementId Create(Document document, string name)
+        {
+            if (document.Elements.OfType<Material>().Any(m => m.Name == name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
+            return document.AddElement(new Material { Name = name }).Id;
+        }
+
+        public Material Duplicate(string name) =>
+            Document.AddElement(new Material { Name = name, Color = Color, Transparency = Transparency, MaterialClass = MaterialClass });
+    }
+
+    public class FillPatternElement : Element
+    {
+        public FillPatternElement() { }
+        public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget target, string name) =>
+            doc.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name);
+    }
+
+    public enum FillPatternTarget { Drafting = 0, Model = 1 }
+}

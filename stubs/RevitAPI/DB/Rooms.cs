@@ -1,0 +1,29 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.SpatialElement, Autodesk.Revit.DB.Architecture.Room): Revit is a host
+// program and is not rebuilt here.
+namespace Autodesk.Revit.DB
+{
+    public class SpatialElement : Element
+    {
+        public SpatialElement() { }
+        public string Number { get; set; } = "";
+        public double Area { get; set; }
+        public double Perimeter { get; set; }
+        public Level Level => Document?.GetElement(LevelId) as Level;
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public class Room : SpatialElement
+    {
+        public Room() { }
+        public double Volume { get; set; }
+        public double UnboundedHeight { get; set; }
+        public bool IsPointInRoom(XYZ point)
+        {
+            BoundingBoxXYZ bb = get_BoundingBox(null);
+            return bb != null && new Outline(bb.Min, bb.Max).Contains(point, 1e-9);
+        }
+    }
+}
+

@@ -1,0 +1,326 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB views: View, ViewPlan, ViewSection, View3D, ViewDrafting, ViewSheet,
+// ViewSchedule, ViewFamilyType, Viewport): Revit is a host program and is not rebuilt here. Views are elements that
+// keep their type, level, scale, crop box and hidden elements; sheets hold viewports.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3, Section = 117,
+        Detail = 118, ThreeD = 4, Schedule = 5, DraftingView = 10, DrawingSheet = 6, Legend = 11, Report = 8,
+        ProjectBrowser = 7, SystemBrowser = 12, CostReport = 13, LoadsReport = 14, PresureLossReport = 15,
+        PanelSchedule = 16, ColumnSchedule = 17, Walkthrough = 125, Rendering = 9, SystemsAnalysisReport = 18, Internal = 214
+    }
+
+    public enum ViewFamily
+    {
+        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 105, CostReport = 106,
+        LoadsReport = 107, PressureLossReport = 108, Legend = 109, PanelSchedule = 110, GraphicalColumnSchedule = 111,
+        StructuralPlan = 112, Elevation = 113, Section = 114, Detail = 115, FloorPlan = 116, CeilingPlan = 117,
+        AreaPlan = 118, Drafting = 119, Sheet = 120, SystemsAnalysisReport = 121
+    }
+
+    public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8 }
+
+    public class ViewFamilyType : ElementType
+    {
+        public ViewFamilyType() { }
+        public ViewFamily ViewFamily { get; set; }
+        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public class View : Element
+    {
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+        internal readonly HashSet<ElementId> HiddenCategories = new HashSet<ElementId>();
+
+        public View() { }
+
+        public ViewType ViewType { get; set; } = ViewType.Undefined;
+        public bool IsTemplate { get; set; }
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public int Scale { get; set; } = 100;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+        public Level GenLevel => Document?.GetElement(LevelId) as Level;
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ { Min = new XYZ(-50, -50, -50), Max = new XYZ(50, 50, 50) };
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; }
+        public SketchPlane SketchPlane { get; set; }
+        public BoundingBoxUV Outline => new BoundingBoxUV(CropBox.Min.X / Scale, CropBox.Min.Y / Scale, CropBox.Max.X / Scale, CropBox.Max.Y / Scale);
+        public bool CanBePrinted => !IsTemplate;
+        public bool IsAssemblyView => false;
+        public string Title => Name;
+
+        public bool CanUseTemporaryVisibilityModes() => true;
+        public bool IsTemporaryHideIsolateActive() => false;
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { }
+
+        public void HideElements(ICollection<ElementId> elementIds) { foreach (ElementId id in elementIds) _hidden.Add(id); Touch(false); }
+        public void UnhideElements(ICollection<ElementId> elementIds) { foreach (ElementId id in elementIds) _hidden.Remove(id); Touch(false); }
+        public void HideElementsTemporary(ICollection<ElementId> elementIds) { }
+        public void IsolateElementsTemporary(ICollection<ElementId> elementIds) { }
+        public bool IsElementHidden(ElementId id) => _hidden.Contains(id);
+        public bool CanCategoryBeHidden(ElementId categoryId) => true;
+        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(false); }
+
+        public ICollection<ElementId> GetFilters() => new List<ElementId>();
+        public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
+
+        /// <summary>Copies the view as a new element under a free name.</summary>
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            var copy = (View)Activator.CreateInstance(GetType());
+            copy.ViewType = ViewType; copy.Scale = Scale; copy.LevelId = LevelId; copy.InitTypeId(GetTypeId());
+            copy.Origin = Origin; copy.RightDirection = RightDirection; copy.UpDirection = UpDirection; copy.ViewDirection = ViewDirection;
+            copy.CropBox = CropBox; copy.CropBoxActive = CropBoxActive; copy.DetailLevel = DetailLevel; copy.ViewTemplateId = ViewTemplateId;
+            copy.Name = Views.FreeName(Document, Name + " Copy 1");
+            Document.AddElement(copy);
+            return copy.Id;
+        }
+
+        public static bool IsValidViewTemplate(ElementId templateId, View view) => true;
+    }
+
+    public enum TemporaryViewMode { TemporaryHideIsolate = 1, RevealHiddenElements = 2, RevealConstraints = 3, WorksharingDisplay = 4 }
+
+    internal static class Views
+    {
+        internal static string FreeName(Document doc, string wanted)
+        {
+            var names = new HashSet<string>(doc.Elements.OfType<View>().Select(v => v.Name));
+            if (!names.Contains(wanted)) return wanted;
+            for (int i = 1; ; i++)
+                if (!names.Contains(wanted + " " + i)) return wanted + " " + i;
+        }
+
+        internal static T Add<T>(Document doc, T view, ElementId typeId, string baseName) where T : View
+        {
+            view.InitTypeId(typeId);
+            view.Name = FreeName(doc, baseName);
+            return doc.AddElement(view);
+        }
+    }
+
+    public class ViewPlan : View
+    {
+        public ViewPlan() { ViewType = ViewType.FloorPlan; }
+
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            var vft = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
+            var level = document.GetElement(levelId) as Level
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
+            var plan = new ViewPlan { LevelId = levelId, ViewType = TypeOf(vft?.ViewFamily ?? ViewFamily.FloorPlan) };
+            plan.Origin = new XYZ(0, 0, level.Elevation);
+            return Views.Add(document, plan, viewFamilyTypeId, level.Name);
+        }
+
+        private static ViewType TypeOf(ViewFamily f) =>
+            f == ViewFamily.CeilingPlan ? ViewType.CeilingPlan : f == ViewFamily.StructuralPlan ? ViewType.EngineeringPlan
+            : f == ViewFamily.AreaPlan ? ViewType.AreaPlan : ViewType.FloorPlan;
+
+        public PlanViewRange GetViewRange() => new PlanViewRange();
+        public void SetViewRange(PlanViewRange range) { }
+    }
+
+    public enum PlanViewPlane { TopClipPlane = 0, CutPlane = 1, BottomClipPlane = 2, UnderlayBottom = 3, ViewDepthPlane = 4 }
+
+    public class PlanViewRange
+    {
+        private readonly Dictionary<PlanViewPlane, double> _offsets = new Dictionary<PlanViewPlane, double>();
+        private readonly Dictionary<PlanViewPlane, ElementId> _levels = new Dictionary<PlanViewPlane, ElementId>();
+        public double GetOffset(PlanViewPlane plane) => _offsets.TryGetValue(plane, out double d) ? d : 0.0;
+        public void SetOffset(PlanViewPlane plane, double offset) => _offsets[plane] = offset;
+        public ElementId GetLevelId(PlanViewPlane plane) => _levels.TryGetValue(plane, out ElementId id) ? id : ElementId.InvalidElementId;
+        public void SetLevelId(PlanViewPlane plane, ElementId id) => _levels[plane] = id;
+    }
+
+    public class ViewSection : View
+    {
+        public ViewSection() { ViewType = ViewType.Section; }
+
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) =>
+            Create(document, viewFamilyTypeId, sectionBox, ViewType.Section, "Section");
+
+        public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) =>
+            Create(document, viewFamilyTypeId, sectionBox, ViewType.Detail, "Detail");
+
+        public static ViewSection CreateCallout(Document document, ElementId parentViewId, ElementId viewFamilyTypeId, XYZ point1, XYZ point2)
+        {
+            var box = new BoundingBoxXYZ
+            {
+                Min = new XYZ(Math.Min(point1.X, point2.X), Math.Min(point1.Y, point2.Y), Math.Min(point1.Z, point2.Z)),
+                Max = new XYZ(Math.Max(point1.X, point2.X), Math.Max(point1.Y, point2.Y), Math.Max(point1.Z, point2.Z))
+            };
+            return Create(document, viewFamilyTypeId, box, ViewType.Detail, "Callout");
+        }
+
+        private static ViewSection Create(Document document, ElementId typeId, BoundingBoxXYZ box, ViewType type, string name)
+        {
+            Transform t = box.Transform ?? Transform.Identity;
+            var v = new ViewSection
+            {
+                ViewType = type, CropBox = box, CropBoxActive = true,
+                Origin = t.Origin, RightDirection = t.BasisX, UpDirection = t.BasisY, ViewDirection = t.BasisZ
+            };
+            return Views.Add(document, v, typeId, name + " 1");
+        }
+    }
+
+    public class View3D : View
+    {
+        public View3D() { ViewType = ViewType.ThreeD; }
+        public bool IsPerspective { get; private set; }
+        public bool IsSectionBoxActive { get; set; }
+        private BoundingBoxXYZ _sectionBox;
+        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ box) { _sectionBox = box; IsSectionBoxActive = box != null; }
+        public bool IsLocked => false;
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) =>
+            Views.Add(document, new View3D { ViewDirection = new XYZ(-1, 1, -1).Normalize() }, viewFamilyTypeId, "{3D}");
+
+        public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId) =>
+            Views.Add(document, new View3D { IsPerspective = true }, viewFamilyTypeId, "3D View 1");
+    }
+
+    public class ViewDrafting : View
+    {
+        public ViewDrafting() { ViewType = ViewType.DraftingView; }
+        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId) =>
+            Views.Add(document, new ViewDrafting(), viewFamilyTypeId, "Drafting 1");
+    }
+
+    public class ViewSheet : View
+    {
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+
+        public string SheetNumber
+        {
+            get => get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(value);
+        }
+
+        public bool IsPlaceholder { get; set; }
+
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        {
+            var sheet = new ViewSheet();
+            int n = document.Elements.OfType<ViewSheet>().Count() + 1;
+            sheet.Name = "Unnamed";
+            document.AddElement(sheet);
+            sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER).Init(FreeNumber(document, n));
+            if (titleBlockTypeId != null && titleBlockTypeId != ElementId.InvalidElementId)
+            {
+                var tb = new FamilyInstance { OwnerViewId = sheet.Id, Location = new LocationPoint(XYZ.Zero) };
+                tb.InitTypeId(titleBlockTypeId);
+                tb.Category = document.GetElement(titleBlockTypeId)?.Category;
+                document.AddElement(tb);
+            }
+            return sheet;
+        }
+
+        public static ViewSheet CreatePlaceholder(Document document) { ViewSheet s = Create(document, ElementId.InvalidElementId); s.IsPlaceholder = true; return s; }
+
+        private static string FreeNumber(Document doc, int n)
+        {
+            var used = new HashSet<string>(doc.Elements.OfType<ViewSheet>().Select(s => s.get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString()));
+            while (used.Contains("A" + n)) n++;
+            return "A" + n;
+        }
+
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Viewports().Select(v => v.ViewId));
+        public ICollection<ElementId> GetAllViewports() => Viewports().Select(v => v.Id).ToList();
+        private IEnumerable<Viewport> Viewports() => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id);
+    }
+
+    public class Viewport : Element
+    {
+        private XYZ _center = XYZ.Zero;
+        public Viewport() { }
+
+        public ElementId SheetId { get; private set; } = ElementId.InvalidElementId;
+        public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
+        public double Rotation { get; set; }
+
+        public XYZ GetBoxCenter() => _center;
+        public void SetBoxCenter(XYZ center) { XYZ old = _center; Document?.RecordUndo(() => _center = old); _center = center; Touch(true); }
+
+        public Outline GetBoxOutline()
+        {
+            View v = Document.GetElement(ViewId) as View;
+            double w = 0.5, h = 0.5;
+            if (v != null && v.CropBox != null)
+            {
+                w = (v.CropBox.Max.X - v.CropBox.Min.X) / Math.Max(1, v.Scale) / 2;
+                h = (v.CropBox.Max.Y - v.CropBox.Min.Y) / Math.Max(1, v.Scale) / 2;
+            }
+            return new Outline(new XYZ(_center.X - w, _center.Y - h, 0), new XYZ(_center.X + w, _center.Y + h, 0));
+        }
+
+        public Outline GetLabelOutline() => GetBoxOutline();
+        public ElementId GetTypeIdOrDefault() => GetTypeId();
+
+        /// <summary>As Revit: a view goes on one sheet only (schedules and legends aside), and not on a sheet itself.</summary>
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
+        {
+            if (!(document.GetElement(viewSheetId) is ViewSheet) || !(document.GetElement(viewId) is View v) || v is ViewSheet || v.IsTemplate)
+                return false;
+            if (v.ViewType == ViewType.Legend || v is ViewSchedule) return true;
+            return !document.Elements.OfType<Viewport>().Any(p => p.ViewId == viewId);
+        }
+
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            if (!CanAddViewToSheet(document, viewSheetId, viewId))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to the sheet.");
+            var vp = new Viewport { SheetId = viewSheetId, ViewId = viewId, OwnerViewId = viewSheetId, _center = point };
+            return document.AddElement(vp);
+        }
+    }
+
+    public class ViewSchedule : View
+    {
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public bool IsTitleblockRevisionSchedule { get; set; }
+        public bool IsInternalKeynoteSchedule => false;
+        public ElementId CategoryId { get; private set; } = ElementId.InvalidElementId;
+
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId, ElementId.InvalidElementId);
+
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId, ElementId areaSchemeId)
+        {
+            var cat = Category.GetCategory(document, categoryId);
+            return Views.Add(document, new ViewSchedule { CategoryId = categoryId }, ElementId.InvalidElementId,
+                (cat?.Name ?? "Multi-Category") + " Schedule");
+        }
+
+        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId);
+        public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
+        public static bool IsValidCategoryForSchedule(ElementId categoryId) => categoryId != null;
+        public static bool IsValidCategoryForKeySchedule(ElementId categoryId) => categoryId != null;
+    }
+
+    public class SketchPlane : Element
+    {
+        public SketchPlane() { }
+        private Plane _plane;
+        public Plane GetPlane() => _plane;
+        public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane { _plane = plane });
+        public static SketchPlane Create(Document document, ElementId levelId)
+        {
+            var level = document.GetElement(levelId) as Level;
+            return document.AddElement(new SketchPlane { _plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level?.Elevation ?? 0)), LevelId = levelId });
+        }
+    }
+}
