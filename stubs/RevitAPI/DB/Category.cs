@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
 {
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
 
-    public class Category
+    public class Category : APIObject
     {
         private readonly Dictionary<string, Category> _subs = new Dictionary<string, Category>();
 
@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Categories : IEnumerable<Category>
+    public class Categories : APIObject, IEnumerable<Category>
     {
         private readonly Dictionary<long, Category> _byId = new Dictionary<long, Category>();
         private readonly Document _doc;
@@ -147,7 +147,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A set of categories, as Revit's CategorySet.</summary>
-    public class CategorySet : IEnumerable<Category>
+    public class CategorySet : APIObject, IEnumerable<Category>
     {
         private readonly List<Category> _items = new List<Category>();
         public int Size => _items.Count;
@@ -177,7 +177,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A set of elements, as Revit's ElementSet (the command's "elements" argument).</summary>
-    public class ElementSet : IEnumerable<Element>
+    public class ElementSet : APIObject, IEnumerable<Element>
     {
         private readonly List<Element> _items = new List<Element>();
         public int Size => _items.Count;

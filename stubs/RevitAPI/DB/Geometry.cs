@@ -113,7 +113,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>An affine transform: point' = Origin + x·BasisX + y·BasisY + z·BasisZ.</summary>
-    public class Transform
+    public class Transform : APIObject
     {
         public Transform(Transform source)
         {
@@ -235,7 +235,7 @@ namespace Autodesk.Revit.DB
         public XYZ ProjectOnto(XYZ p) => p - Normal * SignedDistanceTo(p);
     }
 
-    public class BoundingBoxXYZ
+    public class BoundingBoxXYZ : APIObject
     {
         public BoundingBoxXYZ() { }
         public XYZ Min { get; set; } = XYZ.Zero;

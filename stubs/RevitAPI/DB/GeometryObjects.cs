@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
 
-    public class Options
+    public class Options : APIObject
     {
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
     }
 
-    public abstract class GeometryObject
+    public abstract class GeometryObject : APIObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public bool IsElementGeometry => true;
@@ -180,7 +180,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A reference to an element (or a part of it), as selection and dimensioning hand them on.</summary>
-    public class Reference
+    public class Reference : APIObject
     {
         public Reference(Element element) { ElementId = element?.Id ?? ElementId.InvalidElementId; }
         internal Reference(ElementId id) { ElementId = id; }

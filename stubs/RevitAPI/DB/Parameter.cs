@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
-    public abstract class Definition
+    public abstract class Definition : APIObject
     {
         public string Name { get; protected set; }
         public ForgeTypeId DataType { get; set; } = new ForgeTypeId("");
@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
         public bool UserModifiable { get; set; } = true;
     }
 
-    public class Parameter
+    public class Parameter : APIObject
     {
         private static long _nextId = 900000000;
         private object _value;

@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB units: ForgeTypeId, UnitTypeId, SpecTypeId, GroupTypeId, UnitUtils):
-// Revit is a host program and is not rebuilt here. Conversions use Revit's internal units (feet, radians, kg, seconds).
+// Revit is a host program and is not rebuilt here.
 using System;
 using System.Collections.Generic;
 
@@ -103,51 +103,52 @@ namespace Autodesk.Revit.DB
 
     public static class UnitUtils
     {
-        private const double FtPerM = 1.0 / 0.3048;
-        private static readonly Dictionary<string, double> PerUnit = new Dictionary<string, double>
+        // How many of each unit make one internal unit (feet, radians, kg, seconds; force, power and potential in
+        // kg·ft/s², kg·ft²/s³ and kg·ft²/(s³·A), as Revit keeps them). Dividing by exact lengths keeps 304.8 mm = 1 ft exact.
+        private const double M = 0.3048, M2 = M * M, M3 = M * M * M;
+        private static readonly Dictionary<string, double> PerInternal = new Dictionary<string, double>
         {
             { UnitTypeId.Feet.TypeId, 1.0 },
-            { UnitTypeId.Inches.TypeId, 1.0 / 12.0 },
-            { UnitTypeId.Millimeters.TypeId, FtPerM / 1000.0 },
-            { UnitTypeId.Centimeters.TypeId, FtPerM / 100.0 },
-            { UnitTypeId.Meters.TypeId, FtPerM },
+            { UnitTypeId.Inches.TypeId, 12.0 },
+            { UnitTypeId.Millimeters.TypeId, 304.8 },
+            { UnitTypeId.Centimeters.TypeId, 30.48 },
+            { UnitTypeId.Meters.TypeId, M },
             { UnitTypeId.SquareFeet.TypeId, 1.0 },
-            { UnitTypeId.SquareMeters.TypeId, FtPerM * FtPerM },
-            { UnitTypeId.SquareMillimeters.TypeId, FtPerM * FtPerM / 1e6 },
+            { UnitTypeId.SquareMeters.TypeId, M2 },
+            { UnitTypeId.SquareMillimeters.TypeId, 304.8 * 304.8 },
             { UnitTypeId.CubicFeet.TypeId, 1.0 },
-            { UnitTypeId.CubicMeters.TypeId, FtPerM * FtPerM * FtPerM },
-            { UnitTypeId.Liters.TypeId, FtPerM * FtPerM * FtPerM / 1000.0 },
-            { UnitTypeId.Degrees.TypeId, Math.PI / 180.0 },
+            { UnitTypeId.CubicMeters.TypeId, M3 },
+            { UnitTypeId.Liters.TypeId, M3 * 1000.0 },
+            { UnitTypeId.Degrees.TypeId, 180.0 / Math.PI },
             { UnitTypeId.Radians.TypeId, 1.0 },
-            // Force, power and potential are kept in kg·ft/s², kg·ft²/s³ and kg·ft²/(s³·A), as Revit does.
-            { UnitTypeId.Watts.TypeId, FtPerM * FtPerM },
-            { UnitTypeId.Kilowatts.TypeId, 1000.0 * FtPerM * FtPerM },
-            { UnitTypeId.KilovoltAmperes.TypeId, 1000.0 * FtPerM * FtPerM },
-            { UnitTypeId.Volts.TypeId, FtPerM * FtPerM },
+            { UnitTypeId.Watts.TypeId, M2 },
+            { UnitTypeId.Kilowatts.TypeId, M2 / 1000.0 },
+            { UnitTypeId.KilovoltAmperes.TypeId, M2 / 1000.0 },
+            { UnitTypeId.Volts.TypeId, M2 },
             { UnitTypeId.Amperes.TypeId, 1.0 },
-            { UnitTypeId.Kilonewtons.TypeId, 1000.0 * FtPerM },
-            { UnitTypeId.KilonewtonsPerMeter.TypeId, 1000.0 },
-            { UnitTypeId.KilonewtonMeters.TypeId, 1000.0 * FtPerM * FtPerM },
-            { UnitTypeId.Pascals.TypeId, 1.0 / FtPerM },
+            { UnitTypeId.Kilonewtons.TypeId, M / 1000.0 },
+            { UnitTypeId.KilonewtonsPerMeter.TypeId, 1.0 / 1000.0 },
+            { UnitTypeId.KilonewtonMeters.TypeId, M2 / 1000.0 },
+            { UnitTypeId.Pascals.TypeId, 1.0 / M },
             { UnitTypeId.Kilograms.TypeId, 1.0 },
-            { UnitTypeId.KilogramsPerMeter.TypeId, 1.0 / FtPerM },
-            { UnitTypeId.CubicMetersPerHour.TypeId, FtPerM * FtPerM * FtPerM / 3600.0 },
-            { UnitTypeId.LitersPerSecond.TypeId, FtPerM * FtPerM * FtPerM / 1000.0 },
+            { UnitTypeId.KilogramsPerMeter.TypeId, 1.0 / M },
+            { UnitTypeId.CubicMetersPerHour.TypeId, M3 * 3600.0 },
+            { UnitTypeId.LitersPerSecond.TypeId, M3 * 1000.0 },
             { UnitTypeId.Percentage.TypeId, 1.0 },
             { UnitTypeId.General.TypeId, 1.0 },
         };
 
         private static double Factor(ForgeTypeId unit)
         {
-            if (unit == null || !PerUnit.TryGetValue(unit.TypeId, out double f))
+            if (unit == null || !PerInternal.TryGetValue(unit.TypeId, out double f))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The unit is not a measurable unit.");
             return f;
         }
 
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
-        public static double Convert(double value, ForgeTypeId from, ForgeTypeId to) => value * Factor(from) / Factor(to);
-        public static bool IsValidUnit(ForgeTypeId unitTypeId) => unitTypeId != null && PerUnit.ContainsKey(unitTypeId.TypeId);
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
+        public static double Convert(double value, ForgeTypeId from, ForgeTypeId to) => value / Factor(from) * Factor(to);
+        public static bool IsValidUnit(ForgeTypeId unitTypeId) => unitTypeId != null && PerInternal.ContainsKey(unitTypeId.TypeId);
         public static bool IsMeasurableSpec(ForgeTypeId specTypeId) =>
             specTypeId != null && specTypeId.TypeId.StartsWith("autodesk.spec.aec", StringComparison.Ordinal);
     }
