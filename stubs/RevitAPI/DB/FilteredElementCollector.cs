@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
             if (!(document.GetElement(viewId) is View))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             _query = _query.Where(e => e.OwnerViewId == viewId
-                || (e.OwnerViewId == ElementId.InvalidElementId && !(e is ElementType) && !(e is View) && e.Category != null));
+                || (e.OwnerViewId == ElementId.InvalidElementId && !(e is ElementType) && !(e is View) && !(e is ProjectInfo) && e.Category != null));
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)
