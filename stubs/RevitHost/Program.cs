@@ -45,7 +45,7 @@ namespace RevitHost
 
             var apps = LoadApplications(addin);
             if (apps.Count == 0) return 1;
-            var uiApp = new UIControlledApplication(Host.Application.ControlledApplication);
+            var uiApp = new UIControlledApplication(new ControlledApplication(Host.Application));
             int failures = 0;
             foreach (var (name, app, id) in apps)
             {
@@ -61,7 +61,7 @@ namespace RevitHost
             if (model != null)
             {
                 Host.Open(model);
-                Console.WriteLine("Model: " + model + " (" + Host.ActiveDocument.ElementCount + " elements)");
+                Console.WriteLine("Model: " + model + " (" + Host.ActiveDocument.Elements.Count + " elements)");
             }
             Host.Idle();
 

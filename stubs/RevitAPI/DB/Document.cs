@@ -90,6 +90,21 @@ namespace Autodesk.Revit.DB
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
         /// <summary>Deletes the element and what only lives with it (elements it owns in a view, elements it hosts).</summary>
+        /// <summary>
+        /// Revit reads the .rfa file; the stand-in cannot, so it adds a family named after the file
+        /// with one type of the same name. False when the file is missing or the family is loaded.
+        /// </summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            if (!System.IO.File.Exists(filename)) return false;
+            string name = System.IO.Path.GetFileNameWithoutExtension(filename);
+            if (Elements.OfType<Family>().Any(f => f.Name == name)) return false;
+            family = AddElement(new Family { Name = name });
+            AddElement(new FamilySymbol { Name = name, Family = family });
+            return true;
+        }
+
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             Element e = GetElement(elementId);

@@ -110,7 +110,7 @@ namespace Autodesk.Revit.UI
         public override RibbonItemType ItemType => RibbonItemType.PulldownButton;
         public PushButton AddPushButton(PushButtonData data)
         {
-            var b = Panel.MakeButton(data);
+            var b = RibbonPanel.MakeButton(data);
             _items.Add(b);
             return b;
         }

@@ -17,6 +17,8 @@ namespace Autodesk.Windows
         public string Id { get; set; }
         public string Text { get; set; }
         public object ToolTip { get; set; }
+        public string Cookie { get; set; }
+        public string AutomationName { get; set; }
     }
 
     public class RibbonControl { }
