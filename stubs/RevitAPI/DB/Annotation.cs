@@ -163,7 +163,16 @@ namespace Autodesk.Revit.DB
             var tag = new IndependentTag { OwnerViewId = ownerDBViewId, _head = pnt, HasLeader = addLeader, TagOrientation = tagOrientation };
             tag._refs.Add(referenceToTag);
             tag.InitTypeId(tagTypeId);
+            tag.Category = Category.GetCategory(document, TagCategoryOf(document.GetElement(referenceToTag.ElementId)));
             return document.AddElement(tag);
+        }
+
+        /// <summary>The tag category of the tagged element's category (OST_Rebar → OST_RebarTags), else the multi-category tags.</summary>
+        private static BuiltInCategory TagCategoryOf(Element tagged)
+        {
+            string name = tagged?.Category?.BuiltInCategory.ToString() ?? string.Empty;
+            if (name.EndsWith("s")) name = name.Substring(0, name.Length - 1);
+            return Enum.TryParse(name + "Tags", out BuiltInCategory bic) ? bic : BuiltInCategory.OST_MultiCategoryTags;
         }
 
         internal override BoundingBoxXYZ ComputeBox(View view)
