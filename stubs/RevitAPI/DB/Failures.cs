@@ -38,6 +38,17 @@ namespace Autodesk.Revit.DB
         public Guid Guid { get; }
         public override bool Equals(object obj) => obj is FailureDefinitionId o && o.Guid == Guid;
         public override int GetHashCode() => Guid.GetHashCode();
+        public static bool operator ==(FailureDefinitionId a, FailureDefinitionId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(FailureDefinitionId a, FailureDefinitionId b) => !(a == b);
+    }
+
+    /// <summary>The failure definitions of Revit the code compares with; the stand-in raises them where it checks the same thing.</summary>
+    public static class BuiltInFailures
+    {
+        public static class GeneralFailures
+        {
+            public static readonly FailureDefinitionId DuplicateValue = new FailureDefinitionId(new Guid("b4176cef-6086-45a8-a066-c3fd424c9412"));
+        }
     }
 
     public class FailureMessage
