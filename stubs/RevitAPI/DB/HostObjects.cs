@@ -75,6 +75,7 @@ namespace Autodesk.Revit.DB
             wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Init(height);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Init(offset);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).Init(levelId);
+            wall.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT).Init(structural ? 1 : 0);
             return wall;
         }
 
