@@ -19,6 +19,15 @@ namespace Autodesk.Revit.DB
     {
         public HostObjAttributes() { }
         public double Width { get; set; }
+
+        private CompoundStructure _structure;
+        public CompoundStructure GetCompoundStructure() => _structure;
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            _structure = structure;
+            if (structure != null) Width = structure.GetWidth();
+            Touch(true);
+        }
     }
 
     public class WallType : HostObjAttributes
@@ -57,7 +66,8 @@ namespace Autodesk.Revit.DB
                 return XYZ.BasisY;
             }
         }
-        public bool StructuralUsage { get; set; }
+        public Autodesk.Revit.DB.Structure.StructuralWallUsage StructuralUsage { get; set; }
+        internal readonly HashSet<int> DisallowedJoinEnds = new HashSet<int>();
         public void Flip() { Flipped = !Flipped; Touch(true); }
 
         public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural)
@@ -68,7 +78,7 @@ namespace Autodesk.Revit.DB
 
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
-            var wall = new Wall { LevelId = levelId, StructuralUsage = structural, Location = new LocationCurve(curve) };
+            var wall = new Wall { LevelId = levelId, StructuralUsage = structural ? Autodesk.Revit.DB.Structure.StructuralWallUsage.Bearing : Autodesk.Revit.DB.Structure.StructuralWallUsage.NonBearing, Location = new LocationCurve(curve) };
             wall.InitTypeId(wallTypeId);
             wall.Flipped = flip;
             document.AddElement(wall);

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using PelraRel.Core.Localization;
 using PelraRel.Core.UI;
+using Color = System.Drawing.Color;
 
 namespace PelraRel._07_ModelTekshiruvi.ArKrLink
 {
