@@ -32,6 +32,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string CurrentUserAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);
         public bool IsValidObject => true;
 
+        /// <summary>Raised when the host has opened a document (StandIn.Host.Open).</summary>
+        public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => StandIn.Host.DocumentOpened += value; remove => StandIn.Host.DocumentOpened -= value; }
+
         /// <summary>Raised when a transaction's failures are processed.</summary>
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
 

@@ -77,6 +77,25 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
     }
 
+    /// <summary>A triangulated face: here the corner points of its boundary loops.</summary>
+    public class Mesh : GeometryObject
+    {
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
+        /// <summary>The corner points taken as one fan: n points give n - 2 triangles.</summary>
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(Vertices, 0, index + 1, index + 2);
+    }
+
+    public class MeshTriangle
+    {
+        private readonly IList<XYZ> _vertices;
+        private readonly int[] _index;
+        internal MeshTriangle(IList<XYZ> vertices, int a, int b, int c) { _vertices = vertices; _index = new[] { a, b, c }; }
+        public XYZ get_Vertex(int index) => _vertices[_index[index]];
+        public uint get_Index(int index) => (uint)_index[index];
+    }
+
     public abstract class Face : GeometryObject
     {
         private readonly List<CurveLoop> _loops = new List<CurveLoop>();
@@ -109,6 +128,7 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public bool IsInside(UV point) => true;
+        public Mesh Triangulate() => new Mesh(_loops.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList());
     }
 
     public class PlanarFace : Face

@@ -1,11 +1,103 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.RevitLinkInstance, RevitLinkType): Revit is a host program and is not
-// rebuilt here. A link instance carries the linked model (a Document) and where it is placed.
+// Stand-in for Revit's API (Autodesk.Revit.DB.RevitLinkInstance, RevitLinkType, model paths): Revit is a host program and is not
+// rebuilt here. A link instance carries the linked model (a Document) and where it is placed; a link type keeps the file it
+// loads, and loading reads that file as a stand-in model (Document.Load).
+using System.IO;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
+    public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1, LinkNotLoaded = 2, LinkOpenedInOtherSession = 3, SameModelAsHost = 4, LinkCannotBeLoaded = 5 }
+
+    public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3, ByBasePoint = 4 }
+
+    public class ModelPath
+    {
+        internal ModelPath(string path) { Path = path ?? ""; }
+        internal string Path { get; }
+        public bool ServerPath { get; internal set; }
+        public bool CloudPath { get; internal set; }
+        public bool Empty => Path.Length == 0;
+    }
+
+    public class FilePath : ModelPath
+    {
+        public FilePath(string path) : base(path) { }
+    }
+
+    public static class ModelPathUtils
+    {
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+        public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new FilePath(path);
+    }
+
+    public class ExternalFileReference
+    {
+        private readonly ModelPath _path;
+        internal ExternalFileReference(ModelPath path) { _path = path; }
+        public ModelPath GetAbsolutePath() => _path;
+        public ModelPath GetPath() => _path;
+    }
+
+    public static class ExternalFileUtils
+    {
+        public static ExternalFileReference GetExternalFileReference(Document document, ElementId elementId) =>
+            document.GetElement(elementId) is RevitLinkType t && t.LinkPath != null ? new ExternalFileReference(t.LinkPath) : null;
+    }
+
+    public class WorksetConfiguration { }
+
+    public class RevitLinkOptions
+    {
+        public RevitLinkOptions(bool relative) { IsRelative = relative; }
+        public bool IsRelative { get; }
+    }
+
+    public class LinkLoadResult
+    {
+        internal LinkLoadResult(LinkLoadResultType result, ElementId id) { LoadResult = result; ElementId = id; }
+        public LinkLoadResultType LoadResult { get; }
+        public ElementId ElementId { get; }
+    }
+
     public class RevitLinkType : ElementType
     {
         public RevitLinkType() { }
         public bool IsNestedLink => false;
+
+        /// <summary>Stand-in: the file the link loads, and the model read from it (null when not loaded).</summary>
+        public ModelPath LinkPath { get; set; }
+        public Document LinkDocument { get; set; }
+
+        public static bool IsLoaded(Document document, ElementId typeId) => (document.GetElement(typeId) as RevitLinkType)?.LinkDocument != null;
+
+        public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
+        {
+            var t = new RevitLinkType { Name = System.IO.Path.GetFileName(ModelPathUtils.ConvertModelPathToUserVisiblePath(path)), LinkPath = path };
+            document.AddElement(t);
+            return new LinkLoadResult(t.Load(), t.Id);
+        }
+
+        public LinkLoadResult Reload() => new LinkLoadResult(Load(), Id);
+
+        public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config)
+        {
+            LinkPath = path;
+            Touch(false);
+            return new LinkLoadResult(Load(), Id);
+        }
+
+        /// <summary>Reads the file as a stand-in model and hands it to every instance of this type.</summary>
+        private LinkLoadResultType Load()
+        {
+            string file = ModelPathUtils.ConvertModelPathToUserVisiblePath(LinkPath);
+            if (!File.Exists(file)) { LinkDocument = null; return LinkLoadResultType.LinkNotFound; }
+            try { LinkDocument = Document.Load(file); }
+            catch { LinkDocument = null; return LinkLoadResultType.LinkCannotBeLoaded; }
+            LinkDocument.IsLinked = true;
+            foreach (RevitLinkInstance i in Document.Elements.OfType<RevitLinkInstance>().Where(i => i.GetTypeId() == Id))
+                i.LinkDocument = LinkDocument;
+            return LinkLoadResultType.LinkLoaded;
+        }
     }
 
     public class RevitLinkInstance : Element
@@ -19,5 +111,21 @@ namespace Autodesk.Revit.DB
         public Document GetLinkDocument() => LinkDocument;
         public Transform GetTotalTransform() => Transform;
         public Transform GetTransform() => Transform;
+
+        public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId, ImportPlacement placement)
+        {
+            var type = document.GetElement(revitLinkTypeId) as RevitLinkType;
+            var i = new RevitLinkInstance { Name = type?.Name ?? "", LinkDocument = type?.LinkDocument };
+            i.InitTypeId(revitLinkTypeId);
+            return document.AddElement(i);
+        }
+    }
+
+    public partial class Document
+    {
+        /// <summary>Stand-in: the central model of a workshared document, as a file path ("" when none).</summary>
+        public string CentralModelPath { get; set; } = "";
+        public ModelPath GetWorksharingCentralModelPath() =>
+            IsWorkshared && !string.IsNullOrEmpty(CentralModelPath) ? new FilePath(CentralModelPath) : null;
     }
 }

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.StandIn
         public static List<string> Logged { get; } = new List<string>();
 
         internal static event EventHandler<IdlingEventArgs> Idling;
+        internal static event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
         internal static event EventHandler<ViewActivatedEventArgs> ViewActivated;
 
         /// <summary>Starts over: a new ribbon, no events, panes, picks or answers.</summary>
@@ -42,6 +43,7 @@ namespace Autodesk.Revit.StandIn
             Logged.Clear();
             Idling = null;
             ViewActivated = null;
+            DocumentOpened = null;
             ActiveDocument = null;
         }
 
@@ -54,6 +56,7 @@ namespace Autodesk.Revit.StandIn
         public static Document Open(string path)
         {
             ActiveDocument = Document.Load(path);
+            DocumentOpened?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentOpenedEventArgs(ActiveDocument));
             return ActiveDocument;
         }
 

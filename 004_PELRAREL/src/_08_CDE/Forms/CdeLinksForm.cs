@@ -4,6 +4,7 @@ using PelraRel._08_CDE.Services;
 using PelraRel.Core.Feedback;
 using PelraRel.Core.Localization;
 using PelraRel.Core.UI;
+using System.IO;
 using System.Windows.Forms;
 
 namespace PelraRel._08_CDE.Forms;
@@ -116,7 +117,7 @@ public sealed class CdeLinksForm : PelrarelForm
         _list = new ListView
         {
             Dock = DockStyle.Fill,
-            View = View.Details,
+            View = System.Windows.Forms.View.Details,
             CheckBoxes = true,
             FullRowSelect = true,
             GridLines = true,

@@ -9,6 +9,7 @@ using PelraRel._08_CDE.Models;
 using PelraRel._08_CDE.Services;
 using PelraRel.Core.UI;
 using PelraRel.Core.Localization;
+using Color = System.Drawing.Color;
 
 namespace PelraRel._08_CDE.Forms
 {
