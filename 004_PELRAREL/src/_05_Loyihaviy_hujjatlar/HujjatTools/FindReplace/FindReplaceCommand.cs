@@ -10,6 +10,7 @@ using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.Common;
 using PelraRel.Core.Feedback;
 using PelraRel.Core.Localization;
 using PelraRel.Core.Licensing;
+using View = Autodesk.Revit.DB.View;
 
 namespace PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.FindReplace
 {

@@ -145,7 +145,7 @@ public sealed class ShtampForm : PelrarelForm
         var sel = _sheets.Selected;
         // Only project-scope rows may be applied with no sheet selected; any other scope needs at
         // least one sheet.
-        if (all.Any(r => r.Scope != ParamScope.Project) && sel.Count == 0)
+        if (all.Any(r => r.Scope != StampScope.Project) && sel.Count == 0)
         {
             LMessageBox.Show("Камида битта листни белгиланг.", "PelraRel", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;

@@ -3,7 +3,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelraRel.Core.Localization;
-using PelraRel.Core.Logging;
 
 namespace PelraRel._05_Loyihaviy_hujjatlar.Jadvallar.VRS
 {
