@@ -75,6 +75,16 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetFilters() => new List<ElementId>();
         public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
+        public ElementId AssociatedAssemblyInstanceId => ElementId.InvalidElementId;
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate;
+
+        /// <summary>Model to the view's own plane: coordinates along RightDirection, UpDirection and ViewDirection from Origin.</summary>
+        public IList<TransformWithBoundary> GetModelToProjectionTransforms()
+        {
+            var basis = Transform.Identity;
+            basis.Origin = Origin; basis.BasisX = RightDirection; basis.BasisY = UpDirection; basis.BasisZ = ViewDirection;
+            return new List<TransformWithBoundary> { new TransformWithBoundary(basis.Inverse) };
+        }
 
         /// <summary>Copies the view as a new element under a free name.</summary>
         public ElementId Duplicate(ViewDuplicateOption option)
@@ -275,6 +285,17 @@ namespace Autodesk.Revit.DB
         }
 
         public Outline GetLabelOutline() => GetBoxOutline();
+
+        /// <summary>The view's plane to the sheet: scaled by 1/Scale, the crop box centre on the box centre.</summary>
+        public Transform GetProjectionToSheetTransform()
+        {
+            View v = Document.GetElement(ViewId) as View;
+            double s = 1.0 / Math.Max(1, v?.Scale ?? 1);
+            XYZ c = v?.CropBox != null ? (v.CropBox.Min + v.CropBox.Max) * 0.5 : XYZ.Zero;
+            Transform t = Transform.Identity.ScaleBasis(s);
+            t.Origin = new XYZ(_center.X - c.X * s, _center.Y - c.Y * s, 0);
+            return t;
+        }
         public ElementId GetTypeIdOrDefault() => GetTypeId();
 
         /// <summary>As Revit: a view goes on one sheet only (schedules and legends aside), and not on a sheet itself.</summary>
@@ -387,5 +408,13 @@ namespace Autodesk.Revit.DB
             var level = document.GetElement(levelId) as Level;
             return document.AddElement(new SketchPlane { _plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level?.Elevation ?? 0)), LevelId = levelId });
         }
+    }
+
+    public class TransformWithBoundary
+    {
+        private readonly Transform _transform;
+        internal TransformWithBoundary(Transform transform) { _transform = transform; }
+        public Transform GetModelToProjectionTransform() => _transform;
+        public CurveLoop GetBoundary() => null;
     }
 }

@@ -152,6 +152,53 @@ namespace PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VedomostOtdelki
             }
         }
 
+        /// <summary>Ҳар бир жойлаштирилган хона учун шип ва пол майдони (хона майдони), девор майдони
+        /// (периметр × баландлик, керак бўлса эшик ва деразалар айирилади) ва плинтус узунлиги
+        /// (периметр − эшиклар эни) PelraRel параметрларига ёзилади. Ҳисобланган хоналар сони қайтади.</summary>
+        public int Calculate(VedOtdelkiSettings s)
+        {
+            // Эшик ва деразалар хоналарга: ҳар бир фазада From/To Room бўйича.
+            var openings = new Dictionary<ElementId, List<FamilyInstance>>();
+            foreach (FamilyInstance fi in new FilteredElementCollector(_doc).OfClass(typeof(FamilyInstance))
+                         .WhereElementIsNotElementType().Cast<FamilyInstance>())
+            {
+                long cat = fi.Category?.Id.Value ?? 0;
+                if (cat != (long)BuiltInCategory.OST_Doors && cat != (long)BuiltInCategory.OST_Windows) continue;
+                foreach (Phase ph in PhasesOf(fi))
+                {
+                    AddOpening(openings, SafeRoom(() => fi.get_FromRoom(ph)), fi);
+                    AddOpening(openings, SafeRoom(() => fi.get_ToRoom(ph)), fi);
+                }
+            }
+
+            int done = 0;
+            foreach (Room room in new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Rooms)
+                         .WhereElementIsNotElementType().OfType<Room>())
+            {
+                if (room.Area <= 1e-6) continue;
+                double height = s.WallHeightMm > 0
+                    ? UnitUtils.ConvertToInternalUnits(s.WallHeightMm, UnitTypeId.Millimeters)
+                    : room.UnboundedHeight;
+                double walls = room.Perimeter * height;
+                double plinth = room.Perimeter;
+                if (openings.TryGetValue(room.Id, out List<FamilyInstance> list))
+                    foreach (FamilyInstance fi in list)
+                    {
+                        double w = Dbl(fi, BuiltInParameter.DOOR_WIDTH, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM);
+                        double h = Dbl(fi, BuiltInParameter.DOOR_HEIGHT, BuiltInParameter.WINDOW_HEIGHT, BuiltInParameter.FAMILY_HEIGHT_PARAM);
+                        if (s.SubtractOpenings) walls -= w * Math.Min(h, height);
+                        // Эшик ўрнида плинтус йўқ.
+                        if (fi.Category.Id.Value == (long)BuiltInCategory.OST_Doors) plinth -= w;
+                    }
+                Set(room, CeilingName, room.Area);
+                Set(room, FloorName, room.Area);
+                Set(room, WallsName, Math.Max(0, walls));
+                Set(room, BaseName, Math.Max(0, plinth));
+                done++;
+            }
+            return done;
+        }
+
         private IEnumerable<Phase> PhasesOf(FamilyInstance fi)
         {
             var ph = new List<Phase>();
