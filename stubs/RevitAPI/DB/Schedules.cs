@@ -255,6 +255,11 @@ namespace Autodesk.Revit.DB
                 long id = f.ParameterId.Value;
                 if (id == (long)BuiltInParameter.SHEET_NAME || id == (long)BuiltInParameter.ROOM_NAME) return holder?.Name ?? "";
                 if (id == (long)BuiltInParameter.ROOM_NUMBER && holder is SpatialElement se) return se.Number;
+                ElementType type = e.Document.GetElement(e.GetTypeId()) as ElementType;
+                if (id == (long)BuiltInParameter.ELEM_TYPE_PARAM || id == (long)BuiltInParameter.SYMBOL_NAME_PARAM) return type?.Name ?? "";
+                if (id == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM && type != null) return type.FamilyName + ": " + type.Name;
+                if (id == (long)BuiltInParameter.REBAR_ELEM_HOST_MARK && holder is Autodesk.Revit.DB.Structure.Rebar bar)
+                    return e.Document.GetElement(bar.GetHostId())?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString() ?? "";
             }
             if (p == null) return "";
             return p.StorageType == StorageType.String ? p.AsString() ?? "" : p.AsValueString() ?? "";
