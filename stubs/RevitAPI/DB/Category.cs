@@ -85,6 +85,8 @@ namespace Autodesk.Revit.DB
                 case TextNote _: bic = BuiltInCategory.OST_TextNotes; break;
                 case Dimension _: bic = BuiltInCategory.OST_Dimensions; break;
                 case ProjectInfo _: bic = BuiltInCategory.OST_ProjectInformation; break;
+                case Autodesk.Revit.DB.Architecture.Room _: bic = BuiltInCategory.OST_Rooms; break;
+                case Autodesk.Revit.DB.Structure.Rebar _: bic = BuiltInCategory.OST_Rebar; break;
                 default: return null;
             }
             return doc.Settings.Categories.get_Item(bic);

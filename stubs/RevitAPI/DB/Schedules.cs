@@ -297,6 +297,10 @@ namespace Autodesk.Revit.DB
                 {
                     if (f.FieldType == ScheduleFieldType.Count) return members.Count.ToString(CultureInfo.CurrentCulture);
                     var texts = members.Select(e => CellText(e, f)).Distinct().ToList();
+                    // A totals field shows the group's sum.
+                    if (f.DisplayType == ScheduleFieldDisplayType.Totals && texts.Count > 1)
+                        return members.Sum(e => double.TryParse(CellText(e, f), NumberStyles.Float, CultureInfo.CurrentCulture, out double v) ? v : 0)
+                                      .ToString("0.###", CultureInfo.CurrentCulture);
                     return texts.Count == 1 ? texts[0] : "";
                 }).ToList());
             }
