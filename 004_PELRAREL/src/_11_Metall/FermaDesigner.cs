@@ -55,7 +55,9 @@ namespace PelraRel._11_Metall
     {
         WarrenPosts,
         Warren,
-        Pratt
+        Pratt,
+        /// <summary>Сериядаги (Молодечно) ферманинг учбурчак панжараси — ўртада стойкасиз.</summary>
+        KingPost = Warren
     }
 
     public sealed class FermaInput

@@ -71,13 +71,13 @@ namespace PelraRel._11_Metall
             double ph = c.S.AutoPlateSize ? sec.H + 2 * margin : Mm.ToFt(c.S.PlateHeightMm);
             var holes = HoleGrid(c, sec, pw, ph, faceP, w);
             var plate = SteelSolids.Plate(SteelSolids.Rect(faceP, w, XYZ.BasisZ, pw, ph), horiz, t, holes, c.HoleDia, c.Notes);
-            c.W.Add(SteelPartKind.Plate, new GeometryObject[] { plate }, c.PlateText(t, pw, ph), connection: true, SteelKmInfo.Plate(c.S.PlateThicknessMm, Mm.FromFt(Math.Max(pw, ph)), c.S.SteelGrade));
+            c.W.Add(SteelPartKind.Plate, new GeometryObject[] { plate }, c.PlateText(t, pw, ph), markProduct: true, SteelKmInfo.Plate(c.S.PlateThicknessMm, Mm.FromFt(Math.Max(pw, ph)), c.S.SteelGrade));
             foreach (XYZ bp in holes)
             {
                 double bl;
                 var bolt = SteelSolids.Bolt(bp, horiz, c.D, t, face.Thickness, out bl);
                 c.W.Add(SteelPartKind.Bolt, bolt, "Болт M" + Mm.F(c.S.BoltDiameterMm) + "×" + Mm.F(bl) + " кл. " + c.S.BoltClass,
-                    connection: true, SteelKmInfo.Bolt(c.S.BoltDiameterMm, bl, c.S.BoltClass));
+                    markProduct: true, SteelKmInfo.Bolt(c.S.BoltDiameterMm, bl, c.S.BoltClass));
             }
             if (c.S.CreateWelds) SteelWelds.BeamToPlate(c, faceP + horiz * t, horiz, w, sec);
             // The nearer end determines which end parameter is set; it is only increased to the
@@ -169,7 +169,7 @@ namespace PelraRel._11_Metall
                     };
                     var prism = SteelSolids.Prism(pts, XYZ.BasisZ, t);
                     c.W.Add(SteelPartKind.Stiffener, new GeometryObject[] { prism }, "Қовурға " + Mm.F(c.S.StiffenerThicknessMm) + "×" + Mm.F(Mm.FromFt(usable - vert)) + "×" + Mm.F(Mm.FromFt(xRight - xLeft)) + c.Grade,
-                        connection: true, SteelKmInfo.Plate(c.S.StiffenerThicknessMm, Mm.FromFt(Math.Max(usable - vert, xRight - xLeft)), c.S.SteelGrade));
+                        markProduct: true, SteelKmInfo.Plate(c.S.StiffenerThicknessMm, Mm.FromFt(Math.Max(usable - vert, xRight - xLeft)), c.S.SteelGrade));
                 }
             }
         }
@@ -215,13 +215,13 @@ namespace PelraRel._11_Metall
                 for (int i = 0; i < cols; i++)
                     holes.Add(wc + n * (dx + edge + i * g) + zAxis * yoff);
             var solid = SteelSolids.Plate(tabPts, s, t, holes, c.HoleDia, c.Notes);
-            c.W.Add(SteelPartKind.Plate, new GeometryObject[] { solid }, c.PlateText(t, pWidth, pHeight), connection: true, SteelKmInfo.Plate(c.S.PlateThicknessMm, Mm.FromFt(Math.Max(pWidth, pHeight)), c.S.SteelGrade));
+            c.W.Add(SteelPartKind.Plate, new GeometryObject[] { solid }, c.PlateText(t, pWidth, pHeight), markProduct: true, SteelKmInfo.Plate(c.S.PlateThicknessMm, Mm.FromFt(Math.Max(pWidth, pHeight)), c.S.SteelGrade));
             foreach (XYZ bp in holes)
             {
                 double bl;
                 var bolt = SteelSolids.Bolt(bp, s, d, t, sec.Tw, out bl);
                 c.W.Add(SteelPartKind.Bolt, bolt, "Болт M" + Mm.F(c.S.BoltDiameterMm) + "×" + Mm.F(bl) + " кл. " + c.S.BoltClass,
-                    connection: true, SteelKmInfo.Bolt(c.S.BoltDiameterMm, bl, c.S.BoltClass));
+                    markProduct: true, SteelKmInfo.Bolt(c.S.BoltDiameterMm, bl, c.S.BoltClass));
             }
             if (c.S.CreateWelds)
             {

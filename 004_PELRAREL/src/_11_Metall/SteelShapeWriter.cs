@@ -61,7 +61,7 @@ namespace PelraRel._11_Metall
         public static string Kg(double kg) => kg.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',') + " кг";
 
         public ElementId Add(SteelPartKind kind, IList<GeometryObject> geom, string description,
-                             bool massInComment = true, SteelKmInfo km = null)
+                             bool markProduct = true, SteelKmInfo km = null)
         {
             // Null geometry is dropped, and an empty list creates nothing and returns
             // InvalidElementId.
@@ -84,7 +84,7 @@ namespace PelraRel._11_Metall
                 return ElementId.InvalidElementId;
             }
 
-            string comments = massInComment ? description + ", " + Kg(mass) : description;
+            string comments = markProduct ? description + ", " + Kg(mass) : description;
             // Setting the name may throw for some elements. A failure here is ignored, because the
             // Comments parameter still gets the description.
             try { ds.Name = description; } catch { }

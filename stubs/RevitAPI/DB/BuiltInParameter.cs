@@ -184,5 +184,8 @@ namespace Autodesk.Revit.DB
         WINDOW_WIDTH = -1000177,
         Y_JUSTIFICATION = -1000178,
         Z_JUSTIFICATION = -1000179,
+        // steel framing (issue 14)
+        START_JOIN_CUTBACK = -1014001,
+        END_JOIN_CUTBACK = -1014002,
     }
 }

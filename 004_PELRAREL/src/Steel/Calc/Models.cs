@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace PelraRel.Steel.Calc;
 
 /// <summary>Kolonna kesimi.</summary>

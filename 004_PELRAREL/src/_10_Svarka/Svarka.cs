@@ -1,0 +1,2 @@
+namespace PelraRel._10_Svarka { }
+namespace PelraRel._10_Svarka.WeldPlanning { }

@@ -1,0 +1,30 @@
+namespace PelraRel._11_Metall
+{
+    /// <summary>Ферма шакли; Flat — параллел белбоғли ферманинг иккинчи номи.</summary>
+    public enum FermaShape
+    {
+        Parallel,
+        Triangle,
+        Trapezoid,
+        SingleSlope,
+        Flat = Parallel
+    }
+
+    /// <summary>Ферма элементи: ВП, НП, Р, С.</summary>
+    public enum FermaRole
+    {
+        TopChord,
+        BottomChord,
+        Diagonal,
+        Post
+    }
+
+    /// <summary>Ферма пластиналари: прогон пластинаси, таянч фланеци, накладка, прокладка.</summary>
+    public enum FermaPlateKind
+    {
+        Pad,
+        Flange,
+        Cover,
+        Spacer
+    }
+}
