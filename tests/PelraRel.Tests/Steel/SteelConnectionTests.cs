@@ -8,6 +8,7 @@ using Xunit;
 namespace PelraRel.Tests.Steel
 {
     /// <summary>The connection buttons' jobs, run through SteelConnectionEngine with the settings the form returns.</summary>
+    [Collection("steel")]
     public class SteelConnectionTests
     {
         private static double Ft(double mm) => mm / 304.8;
