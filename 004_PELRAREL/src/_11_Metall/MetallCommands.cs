@@ -2,6 +2,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.Exceptions;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using PelraRel.Core.Feedback;

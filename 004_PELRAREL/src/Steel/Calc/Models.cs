@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 namespace PelraRel.Steel.Calc;
 
 /// <summary>Kolonna kesimi.</summary>
