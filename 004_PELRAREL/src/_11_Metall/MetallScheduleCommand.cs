@@ -141,7 +141,7 @@ namespace PelraRel._11_Metall
                 def.AddSortGroupField(new ScheduleSortGroupField(f2.FieldId));
                 // The filter keeps only rows whose comment matches this text, so other elements of
                 // the same category stay out of the schedule.
-                def.AddFilter(new ScheduleFilter(f2.FieldId, ScheduleFilterType.BeginsWith, " кг"));
+                def.AddFilter(new ScheduleFilter(f2.FieldId, ScheduleFilterType.EndsWith, " кг"));
             }
             if (f3 != null) f3.ColumnHeading = PelraRel.Core.Localization.Lang.Pick("Сони", "Кол.");
             def.IsItemized = false;

@@ -95,7 +95,7 @@ internal sealed class ProyomKarkasService
         var s = Fam(families, r.FamilyName, r.LibraryFile);
         if (s == null) return;
         // Middle posts use the same post rule as the edge posts, with middlePost set.
-        var type = ProyomKarkasRules.PostType(_doc, s, r, thickness, _r.Notes, middlePost: true);
+        var type = ProyomKarkasRules.PostType(_doc, s, r, thickness, _r.Notes, middle: true);
         if (!type.IsActive) { type.Activate(); _doc.Regenerate(); }
         var hand = dir.Negate();
 

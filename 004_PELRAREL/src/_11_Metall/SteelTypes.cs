@@ -130,3 +130,13 @@ namespace PelraRel._11_Metall
         public const BuiltInParameter STEEL_ELEM_LENGTH__ANALYTICAL = BuiltInParameter.END_JOIN_CUTBACK;
     }
 }
+
+namespace PelraRel._11_Metall
+{
+    /// <summary>Проём каркаси оилаларининг тур параметрлари.</summary>
+    internal static class DomesticKarkasParametrization
+    {
+        /// <summary>Тур қайси девор қалинлиги учун ясалган (мм).</summary>
+        public const string ParamWallThickness = "Толщина стены";
+    }
+}
