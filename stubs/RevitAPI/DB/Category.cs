@@ -85,6 +85,16 @@ namespace Autodesk.Revit.DB
                 case TextNote _: bic = BuiltInCategory.OST_TextNotes; break;
                 case Dimension _: bic = BuiltInCategory.OST_Dimensions; break;
                 case ProjectInfo _: bic = BuiltInCategory.OST_ProjectInformation; break;
+                case Plumbing.Pipe _: bic = BuiltInCategory.OST_PipeCurves; break;
+                case Plumbing.FlexPipe _: bic = BuiltInCategory.OST_FlexPipeCurves; break;
+                case Plumbing.PipeInsulation _: bic = BuiltInCategory.OST_PipeInsulations; break;
+                case Mechanical.Duct _: bic = BuiltInCategory.OST_DuctCurves; break;
+                case Mechanical.FlexDuct _: bic = BuiltInCategory.OST_FlexDuctCurves; break;
+                case Mechanical.DuctInsulation _: bic = BuiltInCategory.OST_DuctInsulations; break;
+                case Mechanical.Space _: bic = BuiltInCategory.OST_MEPSpaces; break;
+                case Electrical.CableTray _: bic = BuiltInCategory.OST_CableTray; break;
+                case Electrical.Conduit _: bic = BuiltInCategory.OST_Conduit; break;
+                case Electrical.ElectricalSystem _: bic = BuiltInCategory.OST_ElectricalCircuit; break;
                 default: return null;
             }
             return doc.Settings.Categories.get_Item(bic);

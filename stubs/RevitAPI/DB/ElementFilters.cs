@@ -185,4 +185,71 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorageFilter(Guid schemaGuid) : base(false) { _schemaGuid = schemaGuid; }
         protected override bool Test(Element e) => e.HasEntity(_schemaGuid);
     }
+    /// <summary>A rule on one parameter of an element.</summary>
+    public abstract class FilterRule : IDisposable
+    {
+        internal abstract bool Test(Element e);
+        public void Dispose() { }
+    }
+
+    public class FilterElementIdRule : FilterRule
+    {
+        private readonly ElementId _parameter;
+        private readonly ElementId _value;
+        private readonly bool _equal;
+        internal FilterElementIdRule(ElementId parameter, ElementId value, bool equal) { _parameter = parameter; _value = value; _equal = equal; }
+        internal override bool Test(Element e)
+        {
+            Parameter p = e.get_Parameter((BuiltInParameter)_parameter.Value);
+            if (p == null || !p.HasValue) return false;
+            return (p.AsElementId() == _value) == _equal;
+        }
+    }
+
+    public static class ParameterFilterRuleFactory
+    {
+        public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, true);
+        public static FilterRule CreateNotEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, false);
+    }
+
+    public class ElementParameterFilter : ElementSlowFilter
+    {
+        private readonly List<FilterRule> _rules;
+        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }, false) { }
+        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted) { }
+        public ElementParameterFilter(IList<FilterRule> rules) : this(rules, false) { }
+        public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted) { _rules = rules.ToList(); }
+        public IList<FilterRule> GetRules() => _rules.ToList();
+        protected override bool Test(Element e) => _rules.All(r => r.Test(e));
+    }
+
+    public class FilterElement : Element { public FilterElement() { } }
+
+    /// <summary>A view filter: categories and an element filter; views apply it with their overrides.</summary>
+    public class ParameterFilterElement : FilterElement
+    {
+        private List<ElementId> _categories = new List<ElementId>();
+        private ElementFilter _filter;
+
+        public ParameterFilterElement() { }
+
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
+        {
+            if (document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
+            var f = new ParameterFilterElement { Name = name, _categories = categories.ToList(), _filter = elementFilter };
+            return document.AddElement(f);
+        }
+
+        public static bool ElementFilterIsAcceptableForParameterFilterElement(Document document, ISet<ElementId> categories, ElementFilter elementFilter) =>
+            categories != null && categories.Count > 0 && elementFilter != null;
+
+        public ICollection<ElementId> GetCategories() => _categories.ToList();
+        public void SetCategories(ICollection<ElementId> categories) { _categories = categories.ToList(); Touch(false); }
+        public ElementFilter GetElementFilter() => _filter;
+        public bool SetElementFilter(ElementFilter elementFilter) { _filter = elementFilter; Touch(false); return true; }
+
+        /// <summary>Stand-in: whether the element is one this filter selects (its category and its filter).</summary>
+        public bool Selects(Element e) => e?.Category != null && _categories.Contains(e.Category.Id) && (_filter == null || _filter.PassesFilter(e));
+    }
 }

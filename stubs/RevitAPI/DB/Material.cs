@@ -33,6 +33,9 @@ namespace Autodesk.Revit.DB
     public class FillPatternElement : Element
     {
         public FillPatternElement() { }
+        /// <summary>Stand-in: the pattern as the model gives it; "&lt;Solid fill&gt;" is the solid one.</summary>
+        public FillPattern Pattern { get; set; }
+        public FillPattern GetFillPattern() => Pattern ?? new FillPattern(Name, FillPatternTarget.Drafting, Name == "<Solid fill>");
         public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget target, string name) =>
             doc.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name);
     }

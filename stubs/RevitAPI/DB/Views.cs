@@ -73,7 +73,44 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(false); }
 
-        public ICollection<ElementId> GetFilters() => new List<ElementId>();
+        private readonly List<ElementId> _filters = new List<ElementId>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly Dictionary<ElementId, bool> _filterVisible = new Dictionary<ElementId, bool>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _elementOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+
+        public ICollection<ElementId> GetFilters() => _filters.ToList();
+        public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); Touch(false); }
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _filterOverrides.Remove(filterElementId); _filterVisible.Remove(filterElementId); Touch(false); }
+        public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
+        public bool AreGraphicsOverridesAllowed() => !(this is ViewSchedule) && !(this is ViewSheet);
+
+        public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings)
+        {
+            if (!_filters.Contains(filterElementId)) AddFilter(filterElementId);
+            _filterOverrides[filterElementId] = new OverrideGraphicSettings(settings);
+            Touch(false);
+        }
+
+        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) =>
+            _filterOverrides.TryGetValue(filterElementId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
+        public void SetFilterVisibility(ElementId filterElementId, bool visibility)
+        {
+            if (!_filters.Contains(filterElementId)) AddFilter(filterElementId);
+            _filterVisible[filterElementId] = visibility;
+        }
+
+        public bool GetFilterVisibility(ElementId filterElementId) => !_filterVisible.TryGetValue(filterElementId, out bool v) || v;
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            _elementOverrides[elementId] = new OverrideGraphicSettings(overrideGraphicSettings);
+            Touch(false);
+        }
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
+            _elementOverrides.TryGetValue(elementId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
         public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
 
         /// <summary>Copies the view as a new element under a free name.</summary>
