@@ -27,6 +27,11 @@ namespace Autodesk.Revit.ApplicationServices
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public ProductType Product => ProductType.Revit;
         public string SharedParametersFilename { get; set; } = "";
+
+        /// <summary>The file SharedParametersFilename names, or null when there is none.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            !string.IsNullOrEmpty(SharedParametersFilename) && System.IO.File.Exists(SharedParametersFilename)
+                ? new DefinitionFile(SharedParametersFilename) : null;
         public string CurrentUsersDataFolderPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", VersionName);
         public string AllUsersAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);
         public string CurrentUserAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);

@@ -7,7 +7,14 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation
 {
-    public class Document
+    /// <summary>The factory part Revit's document creation shares with family documents.</summary>
+    public abstract class ItemFactoryBase
+    {
+        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => ((Document)this).NewFamilyInstance(origin, symbol, specView);
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => ((Document)this).NewDetailCurve(view, geometryCurve);
+    }
+
+    public class Document : ItemFactoryBase
     {
         private readonly Autodesk.Revit.DB.Document _doc;
 

@@ -38,6 +38,13 @@ namespace Autodesk.Revit.DB
             p == null ? null : new BoundingBoxXYZ { Min = p - new XYZ(half, half, 0), Max = p + new XYZ(half, half, 0) };
     }
 
+    /// <summary>The text elements' shared limits: a text note is at least a character wide and at most 1 m on paper.</summary>
+    public abstract class TextElement : AnnotationElement
+    {
+        public static double GetMinimumAllowedWidth(Document document, ElementId textTypeId) => 1.0 / 304.8;
+        public static double GetMaximumAllowedWidth(Document document, ElementId textTypeId) => 1000.0 / 304.8;
+    }
+
     public class TextNoteType : ElementType
     {
         public TextNoteType() { }

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_MARK = -1000005,
         ALL_MODEL_TYPE_COMMENTS = -1000006,
         ALL_MODEL_TYPE_MARK = -1000007,
+        ANALYTICAL_HEAT_TRANSFER_COEFFICIENT = -1013010,
         ALL_MODEL_TYPE_NAME = -1000008,
         CEILING_HEIGHTABOVELEVEL_PARAM = -1000009,
         CLEAR_COVER_BOTTOM = -1000010,
@@ -186,5 +187,8 @@ namespace Autodesk.Revit.DB
         WINDOW_WIDTH = -1000177,
         Y_JUSTIFICATION = -1000178,
         Z_JUSTIFICATION = -1000179,
+        // steel framing (issue 14)
+        START_JOIN_CUTBACK = -1014001,
+        END_JOIN_CUTBACK = -1014002,
     }
 }

@@ -47,6 +47,8 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.Creation.Document Create { get; }
         public ProjectInfo ProjectInformation { get; }
         public Family OwnerFamily { get; set; }
+        /// <summary>Stand-in: the shared coordinates' placement; identity unless the model gives one.</summary>
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
         /// <summary>Stand-in: every element the document holds, in the order they came.</summary>
         public IReadOnlyList<Element> Elements => _elements;
@@ -175,6 +177,12 @@ namespace Autodesk.Revit.DB
 
         public PhaseArray Phases => new PhaseArray(_elements.OfType<Phase>());
 
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point) =>
+            _elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.Area > 0 && r.IsPointInRoom(point));
+
+        public Autodesk.Revit.DB.Mechanical.Space GetSpaceAtPoint(XYZ point) =>
+            _elements.OfType<Autodesk.Revit.DB.Mechanical.Space>().FirstOrDefault(s => s.Area > 0 && s.IsPointInSpace(point));
+
         public void Dispose() { }
 
         // ---- change records (undo log and updater triggers) ----
@@ -239,4 +247,11 @@ namespace Autodesk.Revit.DB
 
     public class SaveOptions { public bool Compact { get; set; } }
     public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } }
+
+    public class ProjectLocation : Element
+    {
+        public ProjectLocation() { }
+        public Transform TotalTransform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => TotalTransform;
+    }
 }

@@ -185,20 +185,13 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorageFilter(Guid schemaGuid) : base(false) { _schemaGuid = schemaGuid; }
         protected override bool Test(Element e) => e.HasEntity(_schemaGuid);
     }
-    /// <summary>A rule on one parameter of an element.</summary>
-    public abstract class FilterRule : IDisposable
-    {
-        internal abstract bool Test(Element e);
-        public void Dispose() { }
-    }
-
     public class FilterElementIdRule : FilterRule
     {
         private readonly ElementId _parameter;
         private readonly ElementId _value;
         private readonly bool _equal;
         internal FilterElementIdRule(ElementId parameter, ElementId value, bool equal) { _parameter = parameter; _value = value; _equal = equal; }
-        internal override bool Test(Element e)
+        internal override bool Passes(Element e)
         {
             Parameter p = e.get_Parameter((BuiltInParameter)_parameter.Value);
             if (p == null || !p.HasValue) return false;
@@ -210,17 +203,6 @@ namespace Autodesk.Revit.DB
     {
         public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, true);
         public static FilterRule CreateNotEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, false);
-    }
-
-    public class ElementParameterFilter : ElementSlowFilter
-    {
-        private readonly List<FilterRule> _rules;
-        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }, false) { }
-        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted) { }
-        public ElementParameterFilter(IList<FilterRule> rules) : this(rules, false) { }
-        public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted) { _rules = rules.ToList(); }
-        public IList<FilterRule> GetRules() => _rules.ToList();
-        protected override bool Test(Element e) => _rules.All(r => r.Test(e));
     }
 
     public class FilterElement : Element { public FilterElement() { } }

@@ -75,6 +75,9 @@ namespace Autodesk.Revit.DB
         public XYZ Centroid { get; set; } = XYZ.Zero;
         public XYZ ComputeCentroid() => Centroid;
         public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
+        internal List<SolidPrism> Prisms { get; } = new List<SolidPrism>();
+        internal List<SolidPrism> Cuts { get; } = new List<SolidPrism>();
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
     public abstract class Face : GeometryObject

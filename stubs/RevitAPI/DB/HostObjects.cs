@@ -120,4 +120,11 @@ namespace Autodesk.Revit.DB
             return floor;
         }
     }
+
+    /// <summary>A wall foundation (continuous footing) under a wall.</summary>
+    public class WallFoundation : Element
+    {
+        public WallFoundation() { }
+        public ElementId WallId { get; set; } = ElementId.InvalidElementId;
+    }
 }

@@ -55,6 +55,8 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public Phase get_Item(int index) => _items[index];
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public Phase this[int index] => _items[index];
         public IEnumerator<Phase> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

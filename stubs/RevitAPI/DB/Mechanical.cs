@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB.Mechanical
         public FlexDuct() { }
         internal override Domain ConnectorDomain => Domain.DomainHvac;
         public FlexDuctType FlexDuctType => Document?.GetElement(GetTypeId()) as FlexDuctType;
+        public System.Collections.Generic.IList<XYZ> Points { get; set; } = new System.Collections.Generic.List<XYZ>();
     }
 
     public class FlexDuctType : MEPCurveType { public FlexDuctType() { } }

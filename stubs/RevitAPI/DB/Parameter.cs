@@ -27,6 +27,8 @@ namespace Autodesk.Revit.DB
         }
 
         public BuiltInParameter BuiltInParameter { get; }
+        public bool VariesAcrossGroups { get; private set; }
+        public void SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups) { VariesAcrossGroups = allowVaryBetweenGroups; }
         public ElementId Id => new ElementId(BuiltInParameter);
         public bool Visible { get; set; } = true;
     }

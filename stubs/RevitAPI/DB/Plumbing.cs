@@ -33,6 +33,7 @@ namespace Autodesk.Revit.DB.Plumbing
     public class FlexPipe : MEPCurve
     {
         public FlexPipe() { }
+        public System.Collections.Generic.IList<XYZ> Points { get; set; } = new System.Collections.Generic.List<XYZ>();
         internal override Domain ConnectorDomain => Domain.DomainPiping;
         internal override BuiltInParameter DiameterParameter => BuiltInParameter.RBS_PIPE_DIAMETER_PARAM;
     }

@@ -1,5 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.SpatialElement, Autodesk.Revit.DB.Architecture.Room): Revit is a host
 // program and is not rebuilt here.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
     public class SpatialElement : Element
@@ -9,6 +12,10 @@ namespace Autodesk.Revit.DB
         public double Area { get; set; }
         public double Perimeter { get; set; }
         public Level Level => Document?.GetElement(LevelId) as Level;
+
+        /// <summary>Stand-in: the boundary loops the model gives the room.</summary>
+        public List<IList<BoundarySegment>> BoundaryLoops { get; } = new List<IList<BoundarySegment>>();
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => BoundaryLoops.ToList();
     }
 }
 

@@ -148,6 +148,8 @@ namespace Autodesk.Revit.DB
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
         public static double Convert(double value, ForgeTypeId from, ForgeTypeId to) => value / Factor(from) * Factor(to);
+        /// <summary>A unit fits a spec when the stand-in knows the unit and the spec measures something.</summary>
+        public static bool IsValidUnit(ForgeTypeId specTypeId, ForgeTypeId unitTypeId) => IsMeasurableSpec(specTypeId) && IsValidUnit(unitTypeId);
         public static bool IsValidUnit(ForgeTypeId unitTypeId) => unitTypeId != null && PerInternal.ContainsKey(unitTypeId.TypeId);
         public static bool IsMeasurableSpec(ForgeTypeId specTypeId) =>
             specTypeId != null && specTypeId.TypeId.StartsWith("autodesk.spec.aec", StringComparison.Ordinal);

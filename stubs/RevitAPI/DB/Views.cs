@@ -112,6 +112,21 @@ namespace Autodesk.Revit.DB
             _elementOverrides.TryGetValue(elementId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+
+        /// <summary>Stand-in: the parameters a template leaves to its views (none unless the model gives some).</summary>
+        public IList<ElementId> NonControlledTemplateParameterIds { get; } = new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds.ToList();
+        public ElementId AssociatedAssemblyInstanceId => ElementId.InvalidElementId;
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate;
+
+        /// <summary>Model to the view's own plane: coordinates along RightDirection, UpDirection and ViewDirection from Origin.</summary>
+        public IList<TransformWithBoundary> GetModelToProjectionTransforms()
+        {
+            var basis = Transform.Identity;
+            basis.Origin = Origin; basis.BasisX = RightDirection; basis.BasisY = UpDirection; basis.BasisZ = ViewDirection;
+            return new List<TransformWithBoundary> { new TransformWithBoundary(basis.Inverse) };
+        }
 
         /// <summary>Copies the view as a new element under a free name.</summary>
         public ElementId Duplicate(ViewDuplicateOption option)
@@ -120,13 +135,19 @@ namespace Autodesk.Revit.DB
             copy.ViewType = ViewType; copy.Scale = Scale; copy.LevelId = LevelId; copy.InitTypeId(GetTypeId());
             copy.Origin = Origin; copy.RightDirection = RightDirection; copy.UpDirection = UpDirection; copy.ViewDirection = ViewDirection;
             copy.CropBox = CropBox; copy.CropBoxActive = CropBoxActive; copy.DetailLevel = DetailLevel; copy.ViewTemplateId = ViewTemplateId;
+            copy.CopyDetails(this);
             copy.Name = Views.FreeName(Document, Name + " Copy 1");
             Document.AddElement(copy);
             return copy.Id;
         }
 
         public static bool IsValidViewTemplate(ElementId templateId, View view) => true;
+
+        /// <summary>What a duplicate takes over besides the common view settings.</summary>
+        internal virtual void CopyDetails(View source) { }
     }
+
+    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
 
     public enum TemporaryViewMode { TemporaryHideIsolate = 1, RevealHiddenElements = 2, RevealConstraints = 3, WorksharingDisplay = 4 }
 
@@ -281,6 +302,8 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Viewport> Viewports() => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id);
     }
 
+    public enum ViewportRotation { None = 0, Clockwise = 1, Counterclockwise = 2 }
+
     public class Viewport : Element
     {
         private XYZ _center = XYZ.Zero;
@@ -288,7 +311,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId SheetId { get; private set; } = ElementId.InvalidElementId;
         public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
-        public double Rotation { get; set; }
+        public ViewportRotation Rotation { get; set; }
 
         public XYZ GetBoxCenter() => _center;
         public void SetBoxCenter(XYZ center) { XYZ old = _center; Document?.RecordUndo(() => _center = old); _center = center; Touch(true); }
@@ -306,6 +329,17 @@ namespace Autodesk.Revit.DB
         }
 
         public Outline GetLabelOutline() => GetBoxOutline();
+
+        /// <summary>The view's plane to the sheet: scaled by 1/Scale, the crop box centre on the box centre.</summary>
+        public Transform GetProjectionToSheetTransform()
+        {
+            View v = Document.GetElement(ViewId) as View;
+            double s = 1.0 / Math.Max(1, v?.Scale ?? 1);
+            XYZ c = v?.CropBox != null ? (v.CropBox.Min + v.CropBox.Max) * 0.5 : XYZ.Zero;
+            Transform t = Transform.Identity.ScaleBasis(s);
+            t.Origin = new XYZ(_center.X - c.X * s, _center.Y - c.Y * s, 0);
+            return t;
+        }
         public ElementId GetTypeIdOrDefault() => GetTypeId();
 
         /// <summary>As Revit: a view goes on one sheet only (schedules and legends aside), and not on a sheet itself.</summary>
@@ -328,10 +362,70 @@ namespace Autodesk.Revit.DB
 
     public class ViewSchedule : View
     {
-        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        private readonly List<double> _segments = new List<double>();
+        internal readonly Dictionary<Tuple<SectionType, int, int>, string> CellOverrides = new Dictionary<Tuple<SectionType, int, int>, string>();
+
+        public ViewSchedule() { ViewType = ViewType.Schedule; Definition = new ScheduleDefinition { Owner = this }; }
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule => false;
         public ElementId CategoryId { get; private set; } = ElementId.InvalidElementId;
+        public ScheduleDefinition Definition { get; }
+
+        public TableData GetTableData() => new TableData(this);
+        public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
+
+        /// <summary>The elements the schedule lists: instances of its category (sheets for a sheet list; any category when none is set).</summary>
+        internal IEnumerable<Element> RowElements()
+        {
+            if (Document == null) return Enumerable.Empty<Element>();
+            if (CategoryId == new ElementId(BuiltInCategory.OST_Sheets)) return Document.Elements.OfType<ViewSheet>().Where(s => !s.IsTemplate);
+            return Document.Elements.Where(e => !(e is ElementType) && !(e is View) && e.Category != null
+                && (CategoryId == ElementId.InvalidElementId || e.Category.Id == CategoryId));
+        }
+
+        /// <summary>Header: the title (when shown); body: the column headings (when shown) and the rows.</summary>
+        internal List<List<string>> Cells(SectionType type)
+        {
+            var visible = Definition.GetFieldOrder().Select(Definition.GetField).Where(f => !f.IsHidden).ToList();
+            var cells = new List<List<string>>();
+            if (type == SectionType.Header && Definition.ShowTitle) cells.Add(new List<string> { Name });
+            if (type == SectionType.Body)
+            {
+                if (Definition.ShowHeaders) cells.Add(visible.Select(f => f.ColumnHeading ?? "").ToList());
+                cells.AddRange(Definition.Rows());
+            }
+            foreach (var o in CellOverrides.Where(o => o.Key.Item1 == type && o.Key.Item2 < cells.Count))
+            {
+                while (cells[o.Key.Item2].Count <= o.Key.Item3) cells[o.Key.Item2].Add("");
+                cells[o.Key.Item2][o.Key.Item3] = o.Value;
+            }
+            return cells;
+        }
+
+        /// <summary>Writes the table as delimited text (UTF-16, as Revit writes it).</summary>
+        public bool Export(string folder, string name, ViewScheduleExportOptions options)
+        {
+            string q = options.TextQualifier == ExportTextQualifier.DoubleQuote ? "\"" : options.TextQualifier == ExportTextQualifier.Quote ? "'" : "";
+            var rows = new List<List<string>>();
+            if (options.Title) rows.AddRange(Cells(SectionType.Header));
+            var body = Cells(SectionType.Body);
+            if (options.ColumnHeaders == ExportColumnHeaders.None && Definition.ShowHeaders && body.Count > 0) body.RemoveAt(0);
+            rows.AddRange(body);
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(folder, name),
+                rows.Select(r => string.Join(options.FieldDelimiter, r.Select(c => q + c + q))), System.Text.Encoding.Unicode);
+            return true;
+        }
+
+        public void Split(IList<double> segmentHeights) { _segments.Clear(); _segments.AddRange(segmentHeights); }
+        public void Split(int numberOfSegments) => Split(Enumerable.Repeat(1.0 / System.Math.Max(1, numberOfSegments), System.Math.Max(1, numberOfSegments) - 1).ToList());
+        public bool IsSplit() => _segments.Count > 0;
+        public int GetSegmentCount() => _segments.Count + 1;
+
+        internal override void CopyDetails(View source)
+        {
+            if (source is ViewSchedule s) { CategoryId = s.CategoryId; s.Definition.CopyTo(Definition); }
+        }
 
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId, ElementId.InvalidElementId);
 
@@ -359,5 +453,13 @@ namespace Autodesk.Revit.DB
             var level = document.GetElement(levelId) as Level;
             return document.AddElement(new SketchPlane { _plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level?.Elevation ?? 0)), LevelId = levelId });
         }
+    }
+
+    public class TransformWithBoundary
+    {
+        private readonly Transform _transform;
+        internal TransformWithBoundary(Transform transform) { _transform = transform; }
+        public Transform GetModelToProjectionTransform() => _transform;
+        public CurveLoop GetBoundary() => null;
     }
 }

@@ -142,7 +142,7 @@ namespace PelraRel._10_MEP.AvtoMarka
                                     if (tagType != ElementId.InvalidElementId)
                                         IndependentTag.Create(doc, tagType, view.Id, refr, false, orient, pt);
                                     else
-                                        IndependentTag.Create(doc, view.Id, refr, false, TagMode.TagByCategory, orient, pt);
+                                        IndependentTag.Create(doc, view.Id, refr, false, TagMode.TM_ADDBY_CATEGORY, orient, pt);
                                     made++;
                                 }
                                 catch { fail++; }

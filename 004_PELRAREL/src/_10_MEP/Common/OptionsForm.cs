@@ -20,7 +20,7 @@ public sealed class OptionsForm : PelrarelForm
     /// <summary>OK босилганда текширув: null — тўғри, акс ҳолда кўрсатиладиган хабар.</summary>
     public Func<string?>? Validator { get; set; }
 
-    public OptionsForm(string title, string header, int width)
+    public OptionsForm(string title, string header, int width = 600)
     {
         _width = Math.Max(360, width);
         Text = "PelraRel — " + title;

@@ -25,7 +25,7 @@ public sealed class TableForm : PelrarelForm
     public List<object> SelectedTags { get; private set; }
 
     public TableForm(string title, string info,
-        IList<string> headers, IList<string[]> rows, IList<object>? rowTags, params string[] actions)
+        IList<string> headers, IList<string[]> rows, IList<object>? rowTags = null, params string[] actions)
     {
         _headers = headers;
         _rows = rows ?? new List<string[]>();

@@ -95,7 +95,7 @@ public sealed class EomTrassaCommand : IExternalCommand
                 Lang.Pick("Олдин, м", "Было, м"), Lang.Pick("Энди, м", "Стало, м"), Lang.Pick("Лотоклар / тўлдирилиш", "Лотки / заполнение"), Lang.Pick("Изоҳ", "Примечание"), @"ID"];
             var form = new TableForm(Lang.Pick("Кабель трассаси", "Трассировка кабелей"), resultMessage, headers, result.Rows, result.Tags,
                 Lang.Pick("Танлаш ва кўрсатиш", "Выделить и показать"));
-            if (form.ShowDialog() == DialogResult.OK)
+            if (form.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 List<ElementId> picked = form.SelectedTags.OfType<ElementId>().ToList();
                 if (picked.Count > 0)

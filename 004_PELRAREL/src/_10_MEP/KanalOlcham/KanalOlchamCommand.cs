@@ -444,7 +444,7 @@ namespace PelraRel._10_MEP.KanalOlcham
                         // so logical links do not mark a duct as connected to a terminal.
                         if (o == null || o.Owner == null || o.Owner.Id == d.Id) continue;
                         if ((o.ConnectorType & ConnectorType.Physical) == 0) continue;
-                        long cat = MepUtil.CategoryOf(o.Owner);
+                        long cat = (long)MepUtil.CategoryOf(o.Owner);
                         if (cat == (long)BuiltInCategory.OST_DuctTerminal) return true;
                     }
                 }
