@@ -107,6 +107,24 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        /// <summary>
+        /// As LoadFamily(filename, out family); a family of that name already loaded is reloaded when the options say
+        /// to overwrite it (the stand-in keeps its types), and returned.
+        /// </summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
+        {
+            family = null;
+            if (!System.IO.File.Exists(filename)) return false;
+            string name = System.IO.Path.GetFileNameWithoutExtension(filename);
+            Family loaded = Elements.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (loaded == null) return LoadFamily(filename, out family);
+            bool inUse = Elements.OfType<FamilyInstance>().Any(i => i.Symbol?.Family == loaded);
+            if (familyLoadOptions == null || !familyLoadOptions.OnFamilyFound(inUse, out _)) return false;
+            family = loaded;
+            loaded.Touch(false);
+            return true;
+        }
+
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             Element e = GetElement(elementId);

@@ -222,5 +222,7 @@ namespace Autodesk.Revit.DB
         public bool Equals(WorksetId other) => other != null && other.IntegerValue == IntegerValue;
         public override bool Equals(object obj) => Equals(obj as WorksetId);
         public override int GetHashCode() => IntegerValue;
+        public static bool operator ==(WorksetId a, WorksetId b) => ReferenceEquals(a, b) || (a is object && a.Equals(b));
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
     }
 }

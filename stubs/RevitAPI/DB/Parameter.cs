@@ -146,6 +146,8 @@ namespace Autodesk.Revit.DB
             else if (StorageType != type) return false;
             Record();
             _value = value;
+            // The partition parameter is the element's workset, as in Revit.
+            if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM && Element != null && value is int ws) Element.WorksetId = new WorksetId(ws);
             return true;
         }
 
