@@ -98,6 +98,21 @@ namespace Autodesk.Revit.DB
         public bool HeadersFootersBlanks { get; set; } = true;
     }
 
+    public enum NavisworksExportScope { Model = 0, View = 1, SelectedElements = 2 }
+
+    public class NavisworksExportOptions
+    {
+        public NavisworksExportScope ExportScope { get; set; } = NavisworksExportScope.Model;
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ExportLinks { get; set; }
+        public bool ConvertElementProperties { get; set; }
+    }
+
+    public static class OptionalFunctionalityUtils
+    {
+        public static bool IsNavisworksExporterAvailable() => true;
+    }
+
     public class ViewSet : IEnumerable
     {
         private readonly List<View> _views = new List<View>();
@@ -122,6 +137,10 @@ namespace Autodesk.Revit.DB
                 return WriteExport(Path.Combine(folder, (string.IsNullOrEmpty(options.FileName) ? Title : options.FileName) + ".pdf"), "PDF", viewIds);
             return viewIds.All(id => WriteExport(Path.Combine(folder, ExportName(id) + ".pdf"), "PDF", new[] { id }));
         }
+
+        /// <summary>Navisworks: writes folder\name.nwc.</summary>
+        public void Export(string folder, string name, NavisworksExportOptions options) =>
+            WriteExport(Path.Combine(folder, name + ".nwc"), "NWC", options.ExportScope == NavisworksExportScope.View ? new[] { options.ViewId } : Elements.OfType<View>().Select(v => v.Id).ToArray());
 
         public bool Export(string folder, string name, ViewSet views, DWFExportOptions options) =>
             WriteExport(Path.Combine(folder, name + (options is DWFXExportOptions ? ".dwfx" : ".dwf")), "DWF", views.Cast<View>().Select(v => v.Id).ToList());

@@ -3,7 +3,7 @@ using Autodesk.Revit.UI;
 namespace PelraRel.Core.Localization;
 
 /// <summary>Revit TaskDialog whose texts go through Lang.T when it is shown.</summary>
-public sealed class LTaskDialog
+public sealed class LTaskDialog : IDisposable
 {
 	private readonly TaskDialog _dialog;
 
@@ -49,6 +49,8 @@ public sealed class LTaskDialog
 		_dialog.VerificationText = Lang.T(VerificationText);
 		return _dialog.Show();
 	}
+
+	public void Dispose() => (_dialog as IDisposable)?.Dispose();
 
 	public static TaskDialogResult Show(string title, string mainInstruction) => new LTaskDialog(title) { MainInstruction = mainInstruction }.Show();
 
