@@ -1,0 +1,95 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using PelraRel._07_ModelTekshiruvi.EirCheck;
+using PelraRel._07_ModelTekshiruvi.JoinOrder;
+using PelraRel._07_ModelTekshiruvi.ModelChecker;
+using Xunit;
+
+namespace PelraRel.Tests.ChecksCde
+{
+    public class ModelCheckJobTests
+    {
+        private static Element Box(Document doc, BuiltInCategory bic, XYZ min, XYZ max) =>
+            doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, bic), BoundingBox = new BoundingBoxXYZ { Min = min, Max = max } });
+
+        private static Wall WallAt(Document doc, bool structural, XYZ a, XYZ b)
+        {
+            var w = Wall.Create(doc, Line.CreateBound(a, b), ElementId.InvalidElementId, ElementId.InvalidElementId, 10, 0, false, structural);
+            w.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(a.X, a.Y - 0.5, 0), Max = new XYZ(b.X, b.Y + 0.5, 10) };
+            return w;
+        }
+
+        // JoinGeometryService compares Revit's raw category ids (-2000011 walls, -2001330 columns...); the stand-in's
+        // BuiltInCategory numbers differ, so these tests start from joined pairs and check the order that JoinOrderCommand sets.
+        [Fact]
+        public void JoinOrder_TheColumnCutsTheWallItIsJoinedTo()
+        {
+            var doc = new Document("join");
+            Wall wall = WallAt(doc, true, new XYZ(0, 0, 0), new XYZ(10, 0, 0));
+            Element column = Box(doc, BuiltInCategory.OST_StructuralColumns, new XYZ(4, -1, 0), new XYZ(6, 1, 10));
+            JoinOrderResult order;
+            using (var t = new Transaction(doc, "join"))
+            {
+                t.Start();
+                JoinGeometryUtils.JoinGeometry(doc, wall, column);
+                order = new JoinOrderService().Process(doc);
+                t.Commit();
+            }
+            Assert.Equal(1, order.Corrected);
+            Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(doc, column, wall));
+            Assert.Equal(0, new JoinOrderService().Process(doc).Corrected);
+        }
+
+        [Fact]
+        public void JoinOrder_StructuralWallCutsInfillWallAndEqualWallsStayAsTheyAre()
+        {
+            var doc = new Document("walls");
+            Wall concrete = WallAt(doc, true, new XYZ(0, 0, 0), new XYZ(10, 0, 0));
+            Wall brick = WallAt(doc, false, new XYZ(10, 0, 0), new XYZ(20, 0, 0));
+            Wall brick2 = WallAt(doc, false, new XYZ(20, 0, 0), new XYZ(30, 0, 0));
+            JoinGeometryUtils.JoinGeometry(doc, brick, concrete);
+            JoinGeometryUtils.JoinGeometry(doc, brick2, brick);
+            var order = new JoinOrderService().Process(doc);
+            Assert.Equal(new[] { 200, 100 }, new[] { JoinOrderRule.GetPriority(concrete), JoinOrderRule.GetPriority(brick) });
+            Assert.Equal(1, order.Corrected);
+            Assert.Equal(1, order.Unchanged);
+            Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(doc, concrete, brick));
+            Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(doc, brick2, brick));
+        }
+
+        [Fact]
+        public void ModelChecker_ReportsAColumnShiftedOnTheOneBelow()
+        {
+            var doc = new Document("axes");
+            Box(doc, BuiltInCategory.OST_StructuralColumns, new XYZ(0, 0, 0), new XYZ(1.31, 1.31, 10));
+            double shift = 20 / 304.8;
+            Box(doc, BuiltInCategory.OST_StructuralColumns, new XYZ(shift, 0, 10), new XYZ(1.31 + shift, 1.31, 20));
+            var service = new ModelCheckerService(doc);
+            var issue = Assert.Single(service.Run());
+            Assert.Equal(ModelCheckerService.CheckAxis, issue.Check);
+            Assert.Equal(2, issue.Elements.Count);
+            Assert.Empty(service.Skipped);
+        }
+
+        [Fact]
+        public void EirCheck_ParametersAreAddedOnceAndEmptyValuesReported()
+        {
+            var doc = new Document("eir");
+            doc.AddElement(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls) });
+            var first = PelrarelEirParams.EnsureParameters(doc);
+            var again = PelrarelEirParams.EnsureParameters(doc);
+            Assert.Equal(PelrarelEirParams.All, first.Added);
+            Assert.Equal(PelrarelEirParams.All, again.AlreadyThere);
+            var issues = new EirCheckService(doc).Run();
+            Assert.Contains(issues, i => i.Check == EirCheckService.CheckIshBolagi && i.Level == IssueLevel.Error && i.Elements.Count == 1);
+            Assert.DoesNotContain(issues, i => i.Check == EirCheckService.CheckMissingParam);
+        }
+
+        [Fact]
+        public void ModelCheckerForm_CsvQuotesCellsThatHoldTheSeparator()
+        {
+            string csv = ModelCheckerForm.ToCsv(new[] { new ModelIssue { Level = IssueLevel.Warning, Check = "a;b", Text = "t", Elements = { new ElementId(7L), new ElementId(9L) } } });
+            Assert.Contains("\"a;b\";t;7,9", csv);
+        }
+    }
+}
