@@ -122,5 +122,7 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000115,
         OST_Dimensions = -2000117,
         OST_ProjectInformation = -2000118,
+        OST_Cameras = -2000119,
+        OST_SectionBox = -2000120,
     }
 }
