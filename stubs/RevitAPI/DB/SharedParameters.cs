@@ -74,8 +74,11 @@ namespace Autodesk.Revit.DB
         public int Size => _file.GroupRows.Count;
         public bool IsEmpty => Size == 0;
 
+        // Revit's Item is also reached as get_Item(name); the indexer keeps another metadata name so both compile.
+        [System.Runtime.CompilerServices.IndexerName("GroupByName")]
         public DefinitionGroup this[string name] =>
             _file.GroupRows.Where(g => g.Item2 == name).Select(g => new DefinitionGroup(_file, g.Item1, g.Item2)).FirstOrDefault();
+        public DefinitionGroup get_Item(string name) => this[name];
 
         public DefinitionGroup Create(string name)
         {
@@ -108,7 +111,9 @@ namespace Autodesk.Revit.DB
         private IEnumerable<ExternalDefinition> Mine => _file.ParamRows.Where(p => p.Item2 == _group).Select(p => p.Item1);
         public int Size => Mine.Count();
         public bool IsEmpty => Size == 0;
+        [System.Runtime.CompilerServices.IndexerName("DefinitionByName")]
         public Definition this[string name] => Mine.FirstOrDefault(d => d.Name == name);
+        public Definition get_Item(string name) => this[name];
         public bool Contains(Definition definition) => Mine.Any(d => d.Name == definition?.Name);
 
         /// <summary>As Revit: a name or GUID already in the file cannot be created again.</summary>

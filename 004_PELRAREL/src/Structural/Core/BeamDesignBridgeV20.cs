@@ -40,7 +40,7 @@ public sealed class BeamSignedDesignServiceV20
         {
             // The first map matching the member id wins. If maps is null, every member is skipped.
             var map=maps?.FirstOrDefault(x=>x.FemMemberId==env.MemberId);
-            if(map==null || map.Kind!=MemberRoleKind.Beam) continue;
+            if(map==null || map.Kind!=RevitFrameMemberKind.Beam) continue;
 
             // Every beam uses the same width, height and cover from settings, not its own Revit
             // section.

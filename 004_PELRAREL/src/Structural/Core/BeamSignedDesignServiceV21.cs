@@ -27,7 +27,7 @@ public sealed class BeamSignedDesignServiceV21
             // With a null maps list, or no matching member, nothing is designed. Only the first
             // match is used.
             var map=maps?.FirstOrDefault(x=>x.FemMemberId==env.MemberId);
-            if(map==null || map.Kind!=MemberRoleKind.Beam) continue;
+            if(map==null || map.Kind!=RevitFrameMemberKind.Beam) continue;
 
             double mPos=System.Math.Max(0.0,env.MMaxKNm);
             double mNeg=System.Math.Max(0.0,-env.MMinKNm);

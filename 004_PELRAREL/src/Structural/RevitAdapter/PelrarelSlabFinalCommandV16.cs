@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelraRel.Core.DevMode;
 using PelraRel.Core.Feedback;
 using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;

@@ -1,9 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelraRel.Core.DevMode;
 using PelraRel.Core.Feedback;
-using PelraRel.Core.ImportExport;
 using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;
 using PELRAREL.Structural.Beam;
@@ -59,7 +57,7 @@ public sealed class PelrarelStructuralFinalCommand : IExternalCommand
             IReadOnlyList<ReinforcementUpdateRow> rows =
                 ReinforcementUpdatePlanner.Build(calculationResult.RcResults, snapshot);
 
-            UnifiedPreviewReport report = UnifiedPreviewBuilder.Build(calculationResult.RcResults, rows);
+            UnifiedPreviewModel report = UnifiedPreviewBuilder.Build(calculationResult.RcResults, rows);
             using (var preview = new UnifiedStructuralPreviewForm(report))
             {
                 // Both checks are needed: closing the form with OK but without confirming still

@@ -1,9 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelraRel.Core.DevMode;
 using PelraRel.Core.Feedback;
-using PelraRel.Core.ImportExport;
 using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;
 using PELRAREL.Structural.Beam;
@@ -60,7 +58,7 @@ public sealed class PelrarelStructuralFinalCommandV13 : IExternalCommand
             IReadOnlyList<ReinforcementUpdateRow> rows =
                 ReinforcementUpdatePlanner.Build(calculationResult.RcResults, snapshot);
 
-            UnifiedPreviewReport report =
+            UnifiedPreviewModel report =
                 UnifiedPreviewBuilder.Build(calculationResult.RcResults, rows);
 
             // Cancelling the preview returns before any rebar is created; the parameter bindings

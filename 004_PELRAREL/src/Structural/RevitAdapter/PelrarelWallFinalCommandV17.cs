@@ -1,9 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelraRel.Core.DevMode;
 using PelraRel.Core.Feedback;
-using PelraRel.Core.ImportExport;
 using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;
 using PELRAREL.Structural.Workflow;
@@ -61,7 +59,7 @@ public sealed class PelrarelWallFinalCommandV17 : IExternalCommand
                 settings = form.Settings;
             }
 
-            WallPreviewReport report =
+            WallPreviewModel report =
                 WallPreviewBuilder.Build(demands, settings);
 
             // The user must both press OK and confirm; otherwise no rebar is created.

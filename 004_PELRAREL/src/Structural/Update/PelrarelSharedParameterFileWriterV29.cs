@@ -1,5 +1,6 @@
 namespace PELRAREL.Structural.Update;
 
+using System.IO;
 using System.Text;
 
 public static class PelrarelSharedParameterFileWriterV29

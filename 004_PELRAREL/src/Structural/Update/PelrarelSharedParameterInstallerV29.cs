@@ -1,5 +1,6 @@
 namespace PELRAREL.Structural.Update;
 
+using System.IO;
 using Autodesk.Revit.DB;
 
 public sealed class PelrarelSharedParameterInstallResultV29
