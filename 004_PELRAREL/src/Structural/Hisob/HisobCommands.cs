@@ -11,6 +11,9 @@ using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace PELRAREL.Structural.Hisob
 {
+    // PELRAREL.Structural.Wall (the namespace) would hide Revit's Wall here.
+    using Wall = Autodesk.Revit.DB.Wall;
+
     /// <summary>
     /// Умумий ҳисоб коммандаси: ҳар бир конструкция учун бутунлай алоҳида,
     /// ўзининг параметрлари ва натижаларига эга команда.

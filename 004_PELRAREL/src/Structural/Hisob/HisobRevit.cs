@@ -9,6 +9,9 @@ using PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit;
 
 namespace PELRAREL.Structural.Hisob
 {
+    // PELRAREL.Structural.Wall (the namespace) would hide Revit's Wall here.
+    using Wall = Autodesk.Revit.DB.Wall;
+
     public sealed class HisobRevit
     {
         const double Ft = 304.8;                     // футдан мм
