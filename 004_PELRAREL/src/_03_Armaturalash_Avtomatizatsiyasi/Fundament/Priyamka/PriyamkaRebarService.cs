@@ -20,7 +20,7 @@ public class PriyamkaRebarService
     private double _diag;
     private PriyamkaCouplers? _couplers;
 
-    private bool UseCouplers => _s.CouplerFamily && _s.Splice == PriyamkaSplice.Mufta;
+    private bool UseCouplers => _s.CouplerFamily && _s.Splice == PriyamkaSplice.Coupler;
 
     public PriyamkaRebarService(Document doc, PriyamkaSettings settings)
     {
@@ -387,7 +387,7 @@ public class PriyamkaRebarService
     private bool AddPieces(Bar bar, List<XYZ> pts, int parity, double d, RebarBarType bt, string comment, PriyamkaResult result)
     {
         double lap = 0;
-        if (_s.Splice == PriyamkaSplice.Nahlest)
+        if (_s.Splice == PriyamkaSplice.Lap)
             lap = _s.LapMm > 0 ? Ft(_s.LapMm) : RebarNormsRevit.LapLengthFt(bt, _concrete);
         var pieces = Split(pts, Math.Abs(parity) % 2, Ft(_s.StockLengthMm), lap, Ft(_s.StaggerMm), d, comment, result);
         bar.Pieces.AddRange(pieces);
