@@ -73,8 +73,50 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(false); }
 
-        public ICollection<ElementId> GetFilters() => new List<ElementId>();
+        private readonly List<ElementId> _filters = new List<ElementId>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly Dictionary<ElementId, bool> _filterVisible = new Dictionary<ElementId, bool>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _elementOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+
+        public ICollection<ElementId> GetFilters() => _filters.ToList();
+        public void AddFilter(ElementId filterElementId) { if (!_filters.Contains(filterElementId)) _filters.Add(filterElementId); Touch(false); }
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); _filterOverrides.Remove(filterElementId); _filterVisible.Remove(filterElementId); Touch(false); }
+        public bool IsFilterApplied(ElementId filterElementId) => _filters.Contains(filterElementId);
+        public bool AreGraphicsOverridesAllowed() => !(this is ViewSchedule) && !(this is ViewSheet);
+
+        public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings)
+        {
+            if (!_filters.Contains(filterElementId)) AddFilter(filterElementId);
+            _filterOverrides[filterElementId] = new OverrideGraphicSettings(settings);
+            Touch(false);
+        }
+
+        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) =>
+            _filterOverrides.TryGetValue(filterElementId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
+        public void SetFilterVisibility(ElementId filterElementId, bool visibility)
+        {
+            if (!_filters.Contains(filterElementId)) AddFilter(filterElementId);
+            _filterVisible[filterElementId] = visibility;
+        }
+
+        public bool GetFilterVisibility(ElementId filterElementId) => !_filterVisible.TryGetValue(filterElementId, out bool v) || v;
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            _elementOverrides[elementId] = new OverrideGraphicSettings(overrideGraphicSettings);
+            Touch(false);
+        }
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
+            _elementOverrides.TryGetValue(elementId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
         public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+
+        /// <summary>Stand-in: the parameters a template leaves to its views (none unless the model gives some).</summary>
+        public IList<ElementId> NonControlledTemplateParameterIds { get; } = new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds.ToList();
         public ElementId AssociatedAssemblyInstanceId => ElementId.InvalidElementId;
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate;
 
@@ -104,6 +146,8 @@ namespace Autodesk.Revit.DB
         /// <summary>What a duplicate takes over besides the common view settings.</summary>
         internal virtual void CopyDetails(View source) { }
     }
+
+    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
 
     public enum TemporaryViewMode { TemporaryHideIsolate = 1, RevealHiddenElements = 2, RevealConstraints = 3, WorksharingDisplay = 4 }
 
@@ -374,6 +418,7 @@ namespace Autodesk.Revit.DB
         }
 
         public void Split(IList<double> segmentHeights) { _segments.Clear(); _segments.AddRange(segmentHeights); }
+        public void Split(int numberOfSegments) => Split(Enumerable.Repeat(1.0 / System.Math.Max(1, numberOfSegments), System.Math.Max(1, numberOfSegments) - 1).ToList());
         public bool IsSplit() => _segments.Count > 0;
         public int GetSegmentCount() => _segments.Count + 1;
 
