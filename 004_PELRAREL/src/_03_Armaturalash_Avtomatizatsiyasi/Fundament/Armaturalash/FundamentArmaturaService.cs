@@ -213,7 +213,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Armaturalash
                 UV dir = (b - a) / len;
                 UV inward = new UV(-dir.V * sign, dir.U * sign);
                 int n = (int)Math.Floor((len - 2 * side) / step) + 1;
-                UV p = a + dir * (side + (len - 2 * side - (n - 1) * step) / 2) + inward * (side - d);
+                UV p = a + dir * (side + (len - 2 * side - (n - 1) * step) / 2) + inward * (side + d / 2);
                 UV q = p + inward * leg;
                 var pts = new List<XYZ>
                 {
