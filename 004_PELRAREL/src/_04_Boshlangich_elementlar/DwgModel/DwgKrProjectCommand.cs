@@ -1,4 +1,5 @@
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelraRel.Core;
 using PelraRel.Core.Licensing;

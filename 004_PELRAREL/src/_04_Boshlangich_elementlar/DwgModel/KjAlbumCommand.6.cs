@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelraRel.Core.DwgModel;
 using PelraRel.Core.Localization;
 
 namespace PelraRel._04_Boshlangich_elementlar.DwgModel;
