@@ -51,7 +51,7 @@ namespace PelraRel._10_MEP.Eom
                     foreach (SharedStringItem si in wb.SharedStringTablePart.SharedStringTable.Elements<SharedStringItem>())
                         shared.Add(si.InnerText ?? "");
 
-                SheetData data = wsPart.Worksheet.GetFirstChild<SheetData>();
+                DocumentFormat.OpenXml.Spreadsheet.SheetData data = wsPart.Worksheet.GetFirstChild<DocumentFormat.OpenXml.Spreadsheet.SheetData>();
                 if (data == null)
                     return result;
 
