@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB geometry objects: Options, GeometryElement, GeometryInstance, Solid, Face,
+// Stand-in for Revit's API (Autodesk.Revit.DB geometry objects: Options, GeometryElement, GeometryInstance, PolyLine, Solid, Face,
 // Edge): Revit is a host program and is not rebuilt here. These are plain containers of what the model gives.
 using System;
 using System.Collections;
@@ -36,9 +36,21 @@ namespace Autodesk.Revit.DB
         public void Add(GeometryObject item) => _items.Add(item);
         public BoundingBoxXYZ GetBoundingBox() => null;
         public GeometryElement GetTransformed(Transform transform) =>
-            new GeometryElement(_items.Select(o => o is Curve c ? c.CreateTransformed(transform) : o));
+            new GeometryElement(_items.Select(o => o is Curve c ? Styled(c.CreateTransformed(transform), c) : o is PolyLine pl ? pl.GetTransformed(transform) : o));
+        private static GeometryObject Styled(GeometryObject made, GeometryObject from) { made.GraphicsStyleId = from.GraphicsStyleId; return made; }
         public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class PolyLine : GeometryObject
+    {
+        private readonly List<XYZ> _pts;
+        private PolyLine(IEnumerable<XYZ> pts) { _pts = pts.ToList(); }
+        public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
+        public int NumberOfCoordinates => _pts.Count;
+        public IList<XYZ> GetCoordinates() => _pts.ToList();
+        public XYZ GetCoordinate(int index) => _pts[index];
+        public PolyLine GetTransformed(Transform transform) => new PolyLine(_pts.Select(transform.OfPoint)) { GraphicsStyleId = GraphicsStyleId };
     }
 
     public class GeometryInstance : GeometryObject

@@ -103,7 +103,7 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
                 if (!File.Exists(MemoryFile)) return null;
                 // Lines are read newest first, so the most recently chosen path wins when several
                 // share one file name, and a path whose file no longer exists is skipped.
-                foreach (var l in File.ReadAllLines(MemoryFile, Encoding.UTF8).Reverse())
+                foreach (var l in Enumerable.Reverse(File.ReadAllLines(MemoryFile, Encoding.UTF8)))
                     if (string.Equals(Path.GetFileName(l), fileName, StringComparison.OrdinalIgnoreCase)
                         && File.Exists(l)) return l;
             }

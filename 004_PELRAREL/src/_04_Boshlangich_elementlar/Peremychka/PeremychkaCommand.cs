@@ -455,6 +455,22 @@ namespace PelraRel._04_Boshlangich_elementlar.Peremychka
             return nf;
         }
 
+        /// <summary>Проём кенглиги (фут): нусха ёки тур параметридан, бўлмаса габаритнинг девор бўйлаб ўлчами.
+        /// 0 — аниқланмади.</summary>
+        internal static double OpeningWidth(FamilyInstance fi, BoundingBoxXYZ? bb, XYZ dir)
+        {
+            foreach (var bip in new[] { BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.DOOR_WIDTH })
+            {
+                double v = fi.get_Parameter(bip)?.AsDouble() ?? 0;
+                if (v <= 0) v = fi.Symbol?.get_Parameter(bip)?.AsDouble() ?? 0;
+                if (v > 0) return v;
+            }
+            if (bb is null || dir.GetLength() < 1e-9) return 0;
+            double a = bb.Min.DotProduct(dir), b = new XYZ(bb.Max.X, bb.Min.Y, 0).DotProduct(dir),
+                   c = new XYZ(bb.Min.X, bb.Max.Y, 0).DotProduct(dir), d = new XYZ(bb.Max.X, bb.Max.Y, bb.Min.Z).DotProduct(dir);
+            return Math.Max(Math.Max(a, b), Math.Max(c, d)) - Math.Min(Math.Min(a, b), Math.Min(c, d));
+        }
+
         /// <summary>Проём тепаси белгиси: сатҳ + тепа баландлиги, бўлмаса габарит тепаси.
         /// NaN — аниқланмади.</summary>
         internal static double HeadElevation(Document doc, FamilyInstance fi, BoundingBoxXYZ? bb)

@@ -140,7 +140,7 @@ namespace PelraRel._04_Boshlangich_elementlar.Zinapoya
             var fit = new Fit { Model = zm };
             // When the Stairs element itself can host rebar it hosts every flight and landing;
             // otherwise each part falls back to its own run or landing, or null.
-            var flightHost = ValidHost(stairs) ? stairs : null;
+            Element flightHost = ValidHost(stairs) ? stairs : null;
             for (int q = 0; q < fits.Count; q++)
             {
                 var ff = fits[q].Item2;
