@@ -94,6 +94,14 @@ namespace Autodesk.Revit.Creation
             return d;
         }
 
+        /// <summary>An opening cut through a floor, roof or ceiling by a closed profile.</summary>
+        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
+        {
+            if (hostElement == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("hostElement");
+            return _doc.AddElement(new Opening { Host = hostElement, BoundaryCurves = profile, LevelId = hostElement.LevelId,
+                Category = Category.GetCategory(_doc, BuiltInCategory.OST_FloorOpening) });
+        }
+
         public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) =>
             _doc.AddElement(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, CutVector = cutVec });
     }

@@ -19,6 +19,16 @@ namespace Autodesk.Revit.DB
     {
         public HostObjAttributes() { }
         public double Width { get; set; }
+
+        private CompoundStructure _structure;
+        /// <summary>Null for a type without layers (curtain, stacked).</summary>
+        public CompoundStructure GetCompoundStructure() => _structure?.Copy();
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            _structure = structure?.Copy();
+            if (_structure != null) Width = _structure.GetWidth();
+            Touch(true);
+        }
     }
 
     public class WallType : HostObjAttributes
@@ -126,5 +136,16 @@ namespace Autodesk.Revit.DB
     {
         public WallFoundation() { }
         public ElementId WallId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    /// <summary>An opening cut in a wall (rectangular: two corner points).</summary>
+    public class Opening : Element
+    {
+        public Opening() { }
+        public Element Host { get; internal set; }
+        public bool IsRectBoundary { get; internal set; }
+        public IList<XYZ> BoundaryRect { get; internal set; }
+        /// <summary>Stand-in: the sketch of an opening cut by a profile (a floor or roof opening).</summary>
+        public CurveArray BoundaryCurves { get; internal set; }
     }
 }

@@ -216,8 +216,8 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
                     // барча қаватлар шу БИР файл ичида, масштаб 1:1
                     done = DwgModelCommand.RunForAgent(uidoc, dwgName, 1, f.View, levels[i], levels[i + 1],
                         (levels[i + 1].Elevation - levels[i].Elevation) * Ft, i == 0, columns, walls,
-                        preview: true, bayOverrideMm: 0, chain: false, onLines: null, created: created,
-                        sharedBlock: i == 0 ? null : shared, out r);
+                        wallsStructural: true, slabThicknessMm: 0, foundation: false, placeSlab: null, created: created,
+                        alignView: i == 0 ? null : shared, out r);
                 }
                 catch (Exception ex) { done = false; r = ex.Message; }
                 // The result counts as success if at least one floor was built; a failure on one
