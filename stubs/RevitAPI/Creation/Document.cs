@@ -94,6 +94,14 @@ namespace Autodesk.Revit.Creation
             return d;
         }
 
+        /// <summary>A rectangular opening in the wall between two corner points.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            if (wall == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("wall");
+            return _doc.AddElement(new Opening { Host = wall, BoundaryRect = new List<XYZ> { pntStart, pntEnd }, IsRectBoundary = true,
+                Category = Category.GetCategory(_doc, BuiltInCategory.OST_SWallRectOpening) });
+        }
+
         /// <summary>An opening cut through a floor, roof or ceiling by a closed profile.</summary>
         public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
         {

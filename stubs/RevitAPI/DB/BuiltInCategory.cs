@@ -122,5 +122,6 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000115,
         OST_Dimensions = -2000117,
         OST_ProjectInformation = -2000118,
+        OST_SWallRectOpening = -2000119,
     }
 }

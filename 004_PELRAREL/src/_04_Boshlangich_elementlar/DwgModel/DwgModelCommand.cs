@@ -302,6 +302,18 @@ public class DwgModelCommand : IExternalCommand
         return true;
     }
 
+    /// <summary>DWG'даги <paramref name="near"/> нуқтасига энг яқин режанинг ўқлари бўйича моделдаги ўқларга силжиш (мм).</summary>
+    internal static bool AlignToModel(Document doc, DxfDocument dxf, P2 near, out P2 shift)
+    {
+        var layers = Layers(dxf);
+        var roles = Roles(DwgModelSettings.Load(), layers.Keys);
+        var o = new DwgRecognizeOptions();
+        var plans = DwgRecognizer.FindPlans(layers, roles, o);
+        if (plans.Count > 0)
+            SetRegion(o, plans.OrderBy(c => P2.Dist(near, new P2((c.Min.X + c.Max.X) / 2, (c.Min.Y + c.Max.Y) / 2))).First());
+        return Align(doc, DwgRecognizer.Recognize(layers, roles, o).Grids, out shift);
+    }
+
     /// <summary>Моделдаги ўқларга тўғрилаш: бир хил номли рақамли ва ҳарфли ўқлар кесишмаси бўйича силжиш (мм).</summary>
     private static bool Align(Document doc, List<RecognizedGrid> grids, out P2 shift)
     {
