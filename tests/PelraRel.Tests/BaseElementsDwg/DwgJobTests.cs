@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using PelraRel._04_Boshlangich_elementlar.DwgModel;
+using PelraRel._04_Boshlangich_elementlar.Zinapoya;
+using Xunit;
+
+namespace PelraRel.Tests.BaseElementsDwg
+{
+    /// <summary>One test a DWG/base-elements button (what its command runs after the licence check), then the rules under them.</summary>
+    public class DwgJobTests
+    {
+        private const double Ft = 304.8;
+
+        // ---- a small DXF writer: group code and value lines ----
+        private static string N(double v) => v.ToString(CultureInfo.InvariantCulture);
+        private static string Ln(string layer, double x1, double y1, double x2, double y2) =>
+            $"0\nLINE\n8\n{layer}\n10\n{N(x1)}\n20\n{N(y1)}\n11\n{N(x2)}\n21\n{N(y2)}\n";
+        private static string Box(string layer, double x0, double y0, double x1, double y1) =>
+            $"0\nLWPOLYLINE\n8\n{layer}\n70\n1\n10\n{N(x0)}\n20\n{N(y0)}\n10\n{N(x1)}\n20\n{N(y0)}\n10\n{N(x1)}\n20\n{N(y1)}\n10\n{N(x0)}\n20\n{N(y1)}\n";
+        private static string Txt(string layer, double x, double y, string text) =>
+            $"0\nTEXT\n8\n{layer}\n10\n{N(x)}\n20\n{N(y)}\n40\n350\n1\n{text}\n";
+        private static string Dxf(string entities, string blocks = "") =>
+            "0\nSECTION\n2\nHEADER\n9\n$ACADVER\n1\nAC1021\n0\nENDSEC\n"
+            + (blocks.Length > 0 ? "0\nSECTION\n2\nBLOCKS\n" + blocks + "0\nENDSEC\n" : "")
+            + "0\nSECTION\n2\nENTITIES\n" + entities + "0\nENDSEC\n0\nEOF\n";
+
+        /// <summary>A document with the DXF imported (linked) under the given name.</summary>
+        private static UIDocument Imported(string dxf, string name, out Document doc)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pelrarel-dwg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name + ".dxf");
+            File.WriteAllText(path, dxf, new UTF8Encoding(false));
+            doc = new Document("t");
+            var type = doc.AddElement(new CADLinkType { Name = name + ".dxf", LinkPath = path });
+            doc.AddElement(new ImportInstance()).InitTypeId(type.Id);
+            return new UIDocument(doc);
+        }
+
+        /// <summary>Plan of 3×3 axes (6 m bays) with 400×400 columns at the crossings and a 200 mm wall, at (dx, 0).</summary>
+        private static string Plan(double dx, string title)
+        {
+            var sb = new StringBuilder();
+            foreach (double c in new[] { 0.0, 6000, 12000 })
+            {
+                sb.Append(Ln("Оси", dx + c, -1500, dx + c, 13500)).Append(Ln("Оси", dx - 1500, c, dx + 13500, c));
+                foreach (double r in new[] { 0.0, 6000, 12000 }) sb.Append(Box("Колонны", dx + c - 200, r - 200, dx + c + 200, r + 200));
+            }
+            sb.Append(Ln("Стены", dx + 400, 2900, dx + 5600, 2900)).Append(Ln("Стены", dx + 400, 3100, dx + 5600, 3100));
+            return sb.Append(Txt("Надписи", dx + 6000, 14500, title)).ToString();
+        }
+
+        private static Level Level(Document doc, double mm) => Autodesk.Revit.DB.Level.Create(doc, mm / Ft);
+
+        [Fact]
+        public void DwgModel_BuildsGridsColumnsWalls_AndAlignsTheNextFloorToTheModelGrids()
+        {
+            var uidoc = Imported(Dxf(Plan(0, "Схема расположения колонн на отм. 0.000")
+                                     + Plan(50000, "Схема расположения колонн на отм. +3.000")), "kj", out var doc);
+            Level l0 = Level(doc, 0), l1 = Level(doc, 3000), l2 = Level(doc, 6000);
+            var cat = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns);
+            var sym = doc.AddElement(new FamilySymbol { Name = "300×300", Category = cat });
+            sym.AddParameter("b", StorageType.Double).Init(300 / Ft);
+            sym.AddParameter("h", StorageType.Double).Init(300 / Ft);
+            doc.AddElement(new WallType { Name = "Бетон 250", Width = 250 / Ft });
+            var created = new List<ElementId>();
+
+            Assert.True(DwgModelCommand.RunForAgent(uidoc, "kj", 1, "Схема расположения колонн на отм. 0.000", l0, l1, 3000,
+                true, true, true, true, 0, false, null, created, null, out string r1), r1);
+            var grids = doc.Elements.OfType<Grid>().ToList();
+            Assert.Equal(new[] { "1", "2", "3", "А", "Б", "В" }, grids.Select(g => g.Name).OrderBy(n => n));
+            Assert.Equal(6000, grids.Single(g => g.Name == "2").Curve.GetEndPoint(0).X * Ft, 3);   // numbers left to right
+            var cols = doc.Elements.OfType<FamilyInstance>().ToList();
+            Assert.Equal(9, cols.Count);
+            Assert.All(cols, c => Assert.Equal("400×400", doc.GetElement(c.GetTypeId()).Name));   // a type of the drawn size
+            var wall = Assert.Single(doc.Elements.OfType<Wall>());
+            Assert.Equal(200, wall.Width * Ft, 3);
+            Assert.Equal(3000, ((LocationCurve)wall.Location).Curve.GetEndPoint(0).Y * Ft, 3);
+
+            // The second floor sits 50 m aside in the drawing; its columns land on the first floor's grid.
+            Assert.True(DwgModelCommand.RunForAgent(uidoc, "kj", 1, "Схема расположения колонн на отм. +3.000", l1, l2, 3000,
+                false, true, false, true, 0, false, null, created, null, out string r2), r2);
+            Assert.Contains("моделдаги ўқларга тўғриланди", r2);
+            var upper = doc.Elements.OfType<FamilyInstance>().Skip(9).Select(c => ((LocationPoint)c.Location).Point).ToList();
+            Assert.Equal(9, upper.Count);
+            Assert.All(upper, p => Assert.InRange(p.X * Ft, -1, 12001));
+        }
+
+        [Fact]
+        public void DwgOpenings_CutsTheDevelopmentsOpeningInTheWallOnItsAxis()
+        {
+            string e = Txt("Текст", 3000, 10000, "Развертка стен по оси 1")
+                + Txt("Оси", 0, 0, "А") + Txt("Оси", 6000, 0, "Б")
+                + Ln("Оси", 0, 300, 0, 9000) + Ln("Оси", 6000, 300, 6000, 9000)
+                + Ln("Контур", -500, 1000, 6500, 1000) + Ln("Контур", -500, 4000, 6500, 4000)
+                + Ln("Контур", 2000, 1900, 3000, 1900) + Ln("Контур", 2000, 3400, 3000, 3400)
+                + Ln("Контур", 2000, 1900, 2000, 3400) + Ln("Контур", 3000, 1900, 3000, 3400)
+                + Ln("Контур", 2000, 1900, 3000, 3400);
+            var uidoc = Imported(Dxf(e), "dev", out var doc);
+            Level l0 = Level(doc, 0);
+            foreach (var (name, a, b) in new[] { ("1", new XYZ(0, -1, 0), new XYZ(0, 25, 0)), ("А", new XYZ(-1, 0, 0), new XYZ(25, 0, 0)),
+                                                 ("Б", new XYZ(-1, 6000 / Ft, 0), new XYZ(25, 6000 / Ft, 0)) })
+                Grid.Create(doc, Line.CreateBound(a, b)).Name = name;
+            var wt = doc.AddElement(new WallType { Width = 200 / Ft });
+            var wall = Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(0, 6000 / Ft, 0)), wt.Id, l0.Id, 3000 / Ft, 0, false, true);
+
+            var created = new List<ElementId>();
+            Assert.True(DwgOpeningsCommand.RunForAgent(uidoc, "dev", null, false, false, created, out string r), r);
+            var op = Assert.Single(doc.Elements.OfType<Opening>());
+            Assert.Same(wall, op.Host);
+            // 1000 wide, centred 2.5 m from axis А along the wall; sill 900 above the floor line, 1500 high.
+            Assert.Equal(new double[] { 0, 2000, 900 }, new[] { op.BoundaryRect[0].X, op.BoundaryRect[0].Y, op.BoundaryRect[0].Z }.Select(v => Math.Round(v * Ft)));
+            Assert.Equal(new double[] { 0, 3000, 2400 }, new[] { op.BoundaryRect[1].X, op.BoundaryRect[1].Y, op.BoundaryRect[1].Z }.Select(v => Math.Round(v * Ft)));
+        }
+
+        [Fact]
+        public void DwgRebar_PlacesTheZoneBarsInTheFoundationSlab_AndComparesWithTheSchedule()
+        {
+            string table = "0\nBLOCK\n8\n0\n2\n*T1\n10\n0\n20\n0\n"
+                + Txt("0", 0, 2000, "Поз.") + Txt("0", 2000, 2000, "Наименование")
+                + Txt("0", 0, 1000, "5") + Txt("0", 2000, 1000, "Ø12 А500С") + Txt("0", 4000, 1000, "2000") + Txt("0", 6000, 1000, "12")
+                + "0\nENDBLK\n";
+            string e = Txt("Текст", 1000, 3000, "Схема дополнительного нижнего армирования")
+                + Box("Армирование", 0, 0, 2000, 1000) + Txt("Текст", 1000, 500, "5") + Txt("Текст", 1000, 300, "шаг 200")
+                + "0\nACAD_TABLE\n8\n0\n2\n*T1\n10\n5000\n20\n0\n";
+            var uidoc = Imported(Dxf(e, table), "dop", out var doc);
+            Level l0 = Level(doc, 0);
+            var ft = doc.AddElement(new FloorType { Width = 500 / Ft });
+            var loop = CurveLoop.Create(new List<Curve> { Line.CreateBound(new XYZ(-1, -1, 0), new XYZ(10, -1, 0)),
+                Line.CreateBound(new XYZ(10, -1, 0), new XYZ(10, 10, 0)), Line.CreateBound(new XYZ(10, 10, 0), new XYZ(-1, 10, 0)),
+                Line.CreateBound(new XYZ(-1, 10, 0), new XYZ(-1, -1, 0)) });
+            var slab = Floor.Create(doc, new List<CurveLoop> { loop }, ft.Id, l0.Id);
+            doc.AddElement(new RebarBarType { Name = "Ø12 А500С", BarNominalDiameter = 12 / Ft });
+
+            var created = new List<ElementId>();
+            Assert.True(DwgRebarCommand.RunForAgent(uidoc, "dop", null, null, false, created, out string r), r);
+            var bars = doc.Elements.OfType<Rebar>().ToList();
+            Assert.Equal(6, bars.Count);                                     // 1000 mm across at 200 mm: 6 bars
+            Assert.All(bars, b => Assert.Equal(slab.Id, b.GetHostId()));
+            var c = bars[0].GetCenterlineCurves(false, false, false)[0];
+            Assert.Equal(2000, c.Length * Ft, 3);                            // along the zone's 2000 mm side, as scheduled
+            Assert.Equal(-444, c.GetEndPoint(0).Z * Ft, 3);                  // bottom: 500 slab, 50 cover, Ø12/2
+            Assert.Contains("поз.5 Ø12 L=2000: 6 та (DWG: 12)", r);
+        }
+
+        [Fact]
+        public void Zinapoya_BuildsTheStairModelAsOneStoredShape()
+        {
+            var doc = new Document("t");
+            Level l0 = Level(doc, 0);
+            var s = new ZinapoyaSettings();
+            var model = ZinapoyaGeometry.Build(0, 3000 / Ft, XYZ.Zero, XYZ.BasisX, s);
+            Assert.Equal(new[] { 10, 10 }, model.Flights.Select(f => f.RiserCount));   // 20 risers of 150 split evenly
+            Assert.Equal(2, model.Landings.Count);                                         // mid landing and the top floor landing
+
+            ZinapoyaElements built;
+            using (var t = new Transaction(doc, "z")) { t.Start(); built = new ZinapoyaModelService(doc, s, l0).Create(model, "ЛМ-1"); t.Commit(); }
+            var shape = Assert.IsType<DirectShape>(Assert.Single(built.AllIds.Select(doc.GetElement)));
+            Assert.True(ZinapoyaStore.IsZinapoya(shape));
+            Assert.Equal(2, ZinapoyaStore.Load(shape).Flights.Count);
+        }
+
+        // ---- rules the jobs rest on ----
+
+        [Theory]
+        [InlineData("ОСИ", DwgLayerRole.Axes)]
+        [InlineData("OSNOVA", DwgLayerRole.Ignore)]          // «ос» inside a word is not an axis layer
+        [InlineData("КР_Колонны", DwgLayerRole.Columns)]
+        [InlineData("Стены_монолит", DwgLayerRole.Walls)]
+        [InlineData("Текст стен", DwgLayerRole.Ignore)]       // annotation layers lose over structure words
+        [InlineData("Фундаментная плита", DwgLayerRole.Slab)]
+        public void LayerRoles_FollowTheLayerName(string layer, DwgLayerRole role) => Assert.Equal(role, DwgRecognizer.GuessRole(layer));
+
+        [Fact]
+        public void Floors_FillTitleRangesWithTheTypicalStoreyHeight()
+        {
+            var d = new DxfDocument();
+            d.Texts.Add(new DxfText { Text = "Схема расположения колонн на отм. +3.000, +6.000 ... +15.000", Layer = "0" });
+            var floors = DwgFrameCommand.Floors(d, null, out double step, out _);
+            Assert.Equal(3000, step);
+            Assert.Equal(new double[] { 3000, 6000, 9000, 12000, 15000 }, floors.Select(f => f.ElevationMm));
+        }
+
+        [Fact]
+        public void DxfReader_PlacesBlockContentByInsertScaleAndRotation()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "pelrarel-blk-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(path, Dxf("0\nINSERT\n8\nСтены\n2\nB\n10\n1000\n20\n1000\n41\n2\n42\n2\n50\n90\n",
+                "0\nBLOCK\n8\n0\n2\nB\n10\n0\n20\n0\n" + Ln("0", 0, 0, 100, 0) + "0\nENDBLK\n"), new UTF8Encoding(false));
+            var p = Assert.Single(DxfReader.Read(path).Polys);
+            Assert.Equal("Стены", p.Layer);                                  // layer 0 content takes the insert's layer
+            Assert.Equal(1000, p.Pts[1].X, 6);
+            Assert.Equal(1200, p.Pts[1].Y, 6);
+        }
+    }
+}
