@@ -172,5 +172,7 @@ namespace Autodesk.Revit.DB
         public Element Host { get; internal set; }
         public bool IsRectBoundary { get; internal set; }
         public IList<XYZ> BoundaryRect { get; internal set; }
+        /// <summary>Stand-in: the sketch of an opening cut by a profile (a floor or roof opening).</summary>
+        public CurveArray BoundaryCurves { get; internal set; }
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.RevitLinkInstance, RevitLinkType, model paths): Revit is a host program and is not
-// rebuilt here. A link instance carries the linked model (a Document) and where it is placed; a link type keeps the file it
-// loads, and loading reads that file as a stand-in model (Document.Load).
+// Stand-in for Revit's API (Autodesk.Revit.DB.RevitLinkInstance, RevitLinkType, ImportInstance, CADLinkType, ExternalFileUtils,
+// model paths): Revit is a host program and is not rebuilt here. A link instance carries the linked model (a Document) and where
+// it is placed; a link type keeps the file it loads, and loading reads that file as a stand-in model (Document.Load); an
+// imported CAD drawing carries the curves Revit would give as its geometry.
 using System.IO;
 using System.Linq;
 
@@ -9,6 +10,21 @@ namespace Autodesk.Revit.DB
     public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1, LinkNotLoaded = 2, LinkOpenedInOtherSession = 3, SameModelAsHost = 4, LinkCannotBeLoaded = 5 }
 
     public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3, ByBasePoint = 4 }
+
+    public class CADLinkType : ElementType
+    {
+        public CADLinkType() { }
+        /// <summary>Stand-in: the file the drawing was linked from, or null when it was imported.</summary>
+        public string LinkPath { get; set; }
+    }
+
+    public class ImportInstance : Element
+    {
+        public ImportInstance() { }
+        public bool IsLinked => (Document?.GetElement(GetTypeId()) as CADLinkType)?.LinkPath != null;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => Transform;
+    }
 
     public class ModelPath
     {
@@ -40,8 +56,14 @@ namespace Autodesk.Revit.DB
 
     public static class ExternalFileUtils
     {
+        public static bool IsExternalFileReference(Document document, ElementId elementId) =>
+            (document.GetElement(elementId) as CADLinkType)?.LinkPath != null
+            || (document.GetElement(elementId) as RevitLinkType)?.LinkPath != null;
+
         public static ExternalFileReference GetExternalFileReference(Document document, ElementId elementId) =>
-            document.GetElement(elementId) is RevitLinkType t && t.LinkPath != null ? new ExternalFileReference(t.LinkPath) : null;
+            document.GetElement(elementId) is RevitLinkType t && t.LinkPath != null ? new ExternalFileReference(t.LinkPath)
+            : (document.GetElement(elementId) as CADLinkType)?.LinkPath is string p ? new ExternalFileReference(new FilePath(p))
+            : throw new Autodesk.Revit.Exceptions.ArgumentException("elementId is not an external file reference.");
     }
 
     public class WorksetConfiguration { }
