@@ -40,6 +40,12 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentOutOfRangeException(string message) : base(message) { }
     }
 
+    public class FileNotFoundException : ApplicationException
+    {
+        public FileNotFoundException() { }
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
     public class InvalidObjectException : InvalidOperationException
     {
         public InvalidObjectException() { }

@@ -63,6 +63,14 @@ namespace Autodesk.Revit.ApplicationServices
         public string FamilyTemplatePath { get; set; } = "";
         public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>();
 
+        /// <summary>A new, empty family document from a family template file.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!System.IO.File.Exists(templateFileName))
+                throw new Autodesk.Revit.Exceptions.FileNotFoundException("The family template does not exist: " + templateFileName);
+            return new Document(System.IO.Path.GetFileNameWithoutExtension(templateFileName)) { IsFamilyDocument = true, Application = this };
+        }
+
         /// <summary>Opens a model file of the stand-in (see Document.Load).</summary>
         public Document OpenDocumentFile(string fileName)
         {

@@ -20,6 +20,39 @@ namespace Autodesk.Revit.Creation
 
         internal Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
 
+        /// <summary>A room in the circuit: at its centre, bounded by the circuit's walls, of its area.</summary>
+        public Autodesk.Revit.DB.Architecture.Room NewRoom(Phase phase, PlanCircuit circuit)
+        {
+            var pts = circuit.Polygon;
+            double z = circuit.Level.Elevation;
+            var centre = new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), z);
+            var room = new Autodesk.Revit.DB.Architecture.Room
+            {
+                LevelId = circuit.Level.Id, Area = circuit.Area, Location = new LocationPoint(centre),
+                Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_Rooms),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), z), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), z + 10) },
+            };
+            var loop = new List<Autodesk.Revit.DB.BoundarySegment>();
+            for (int i = 0; i < pts.Count; i++)
+                loop.Add(new Autodesk.Revit.DB.BoundarySegment(Line.CreateBound(pts[i] + XYZ.BasisZ * z, pts[(i + 1) % pts.Count] + XYZ.BasisZ * z), circuit.Walls[i].Id));
+            room.BoundaryLoops.Add(loop);
+            _doc.AddElement(room);
+            if (phase != null) room.CreatedPhaseId = phase.Id;
+            return room;
+        }
+
+        /// <summary>A room tag in the view at the point, of the project's first room tag type.</summary>
+        public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            var tag = new Autodesk.Revit.DB.Architecture.RoomTag
+            {
+                OwnerViewId = viewId, TaggedLocalRoomId = roomId.HostElementId, TagHeadPosition = new XYZ(point.U, point.V, 0),
+                Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_RoomTags),
+            };
+            tag.InitTypeId(_doc.Elements.OfType<Autodesk.Revit.DB.Architecture.RoomTagType>().FirstOrDefault()?.Id);
+            return _doc.AddElement(tag);
+        }
+
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
             Place(symbol, new LocationPoint(location), null, null, structuralType, ElementId.InvalidElementId);
 
@@ -110,6 +143,12 @@ namespace Autodesk.Revit.Creation
         public ReferenceArray NewReferenceArray() => new ReferenceArray();
         public InstanceBinding NewInstanceBinding(CategorySet categories) => new InstanceBinding(categories);
         public TypeBinding NewTypeBinding(CategorySet categories) => new TypeBinding(categories);
+    }
+
+    /// <summary>Creation in a family document.</summary>
+    public class FamilyItemFactory : Document
+    {
+        internal FamilyItemFactory(Autodesk.Revit.DB.Document doc) : base(doc) { }
     }
 }
 

@@ -190,5 +190,7 @@ namespace Autodesk.Revit.DB
         // steel framing (issue 14)
         START_JOIN_CUTBACK = -1014001,
         END_JOIN_CUTBACK = -1014002,
+        // architecture: rooms, finishes, doors and windows, stairs (issue 11)
+        VIEW_PHASE = -1011001,
     }
 }

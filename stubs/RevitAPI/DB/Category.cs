@@ -38,13 +38,23 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, ElementId categoryId) =>
             categoryId == null ? null : document?.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
 
+        internal Document Doc;
+
+        /// <summary>The category's line style of that kind (made the first time it is asked for).</summary>
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
+        {
+            if (Doc == null) return null;
+            return Doc.Elements.OfType<GraphicsStyle>().FirstOrDefault(g => g.GraphicsStyleCategory == this && g.GraphicsStyleType == graphicsStyleType)
+                ?? Doc.AddElement(new GraphicsStyle { Name = Name, GraphicsStyleCategory = this, GraphicsStyleType = graphicsStyleType });
+        }
+
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public void set_Visible(View view, bool visible) => view?.SetCategoryHidden(Id, !visible);
 
         internal Category AddSub(string name, long id)
         {
             if (!_subs.TryGetValue(name, out Category c))
-                _subs[name] = c = new Category(new ElementId(id), name, BuiltInCategory.INVALID, CategoryType, this);
+                _subs[name] = c = new Category(new ElementId(id), name, BuiltInCategory.INVALID, CategoryType, this) { Doc = Doc };
             return c;
         }
 
@@ -119,7 +129,7 @@ namespace Autodesk.Revit.DB
             if (categoryId == BuiltInCategory.INVALID || !Enum.IsDefined(typeof(BuiltInCategory), categoryId)) return null;
             if (!_byId.TryGetValue((long)categoryId, out Category c))
                 _byId[(long)categoryId] = c = new Category(new ElementId(categoryId), Category.NameOf(categoryId), categoryId,
-                    Category.TypeOf(categoryId), null);
+                    Category.TypeOf(categoryId), null) { Doc = _doc };
             return c;
         }
 

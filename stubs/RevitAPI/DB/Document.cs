@@ -45,6 +45,15 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = Autodesk.Revit.ApplicationServices.Application.Default;
         public Settings Settings { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => IsFamilyDocument ? new Autodesk.Revit.Creation.FamilyItemFactory(this) : null;
+
+        /// <summary>Opens a loaded family for editing: a family document the family owns.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (loadedFamily == null || !loadedFamily.IsEditable)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
+            return new Document(loadedFamily.Name) { IsFamilyDocument = true, OwnerFamily = loadedFamily, Application = Application };
+        }
         public ProjectInfo ProjectInformation { get; }
         public Family OwnerFamily { get; set; }
         /// <summary>Stand-in: the shared coordinates' placement; identity unless the model gives one.</summary>
@@ -71,6 +80,7 @@ namespace Autodesk.Revit.DB
             if (element.Category == null) element.Category = Category.Default(this, element);
             _elements.Add(element);
             _byId[value] = element;
+            _bindings?.Apply(element);
             RecordUndo(() => Remove(element));
             AddedIds.Add(element.Id);
             IsModified = true;

@@ -49,6 +49,12 @@ namespace Autodesk.Revit.DB
         {
             public static readonly FailureDefinitionId DuplicateValue = new FailureDefinitionId(new Guid("b4176cef-6086-45a8-a066-c3fd424c9412"));
         }
+
+        public static class OverlapFailures
+        {
+            public static readonly FailureDefinitionId FloorsOverlap = new FailureDefinitionId(new Guid("2b2ff2c4-6e0e-4b2f-8a8a-3f2f6d1a1a01"));
+            public static readonly FailureDefinitionId WallsOverlap = new FailureDefinitionId(new Guid("2b2ff2c4-6e0e-4b2f-8a8a-3f2f6d1a1a02"));
+        }
     }
 
     public class FailureMessage

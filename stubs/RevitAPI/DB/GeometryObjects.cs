@@ -80,6 +80,14 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
+    /// <summary>A triangulated surface (as imported geometry gives it).</summary>
+    public class Mesh : GeometryObject
+    {
+        public Mesh() { }
+        public List<XYZ> Vertices { get; } = new List<XYZ>();
+        public int NumTriangles { get; set; }
+    }
+
     public abstract class Face : GeometryObject
     {
         private readonly List<CurveLoop> _loops = new List<CurveLoop>();

@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
             IsSurfaceForegroundPatternVisible = other.IsSurfaceForegroundPatternVisible;
             CutForegroundPatternId = other.CutForegroundPatternId; CutForegroundPatternColor = other.CutForegroundPatternColor;
             IsCutForegroundPatternVisible = other.IsCutForegroundPatternVisible; Halftone = other.Halftone;
+            ProjectionLineWeight = other.ProjectionLineWeight;
         }
 
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
@@ -24,6 +25,8 @@ namespace Autodesk.Revit.DB
         public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public bool IsCutForegroundPatternVisible { get; private set; } = true;
         public bool Halftone { get; private set; }
+        public int ProjectionLineWeight { get; private set; } = -1;
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }

@@ -19,12 +19,25 @@ namespace Autodesk.Revit.DB
     {
         public HostObjAttributes() { }
         public double Width { get; set; }
+
+        private CompoundStructure _structure;
+        /// <summary>Null for a type without layers (curtain, stacked).</summary>
+        public CompoundStructure GetCompoundStructure() => _structure?.Copy();
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            _structure = structure?.Copy();
+            if (_structure != null) Width = _structure.GetWidth();
+            Touch(true);
+        }
     }
+
+    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5 }
 
     public class WallType : HostObjAttributes
     {
         public WallType() { }
         public WallKind Kind { get; set; } = WallKind.Basic;
+        public WallFunction Function { get; set; } = WallFunction.Interior;
     }
 
     public class FloorType : HostObjAttributes
@@ -58,6 +71,10 @@ namespace Autodesk.Revit.DB
             }
         }
         public bool StructuralUsage { get; set; }
+        internal readonly bool[] JoinDisallowed = new bool[2];
+
+        /// <summary>A curtain wall's grid (lines and panels the model gives it); null for other walls.</summary>
+        public CurtainGrid CurtainGrid { get; set; }
         public void Flip() { Flipped = !Flipped; Touch(true); }
 
         public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural)
@@ -126,5 +143,68 @@ namespace Autodesk.Revit.DB
     {
         public WallFoundation() { }
         public ElementId WallId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public class CurtainGrid : APIObject
+    {
+        public CurtainGrid() { }
+        public List<ElementId> UGridLineIds { get; } = new List<ElementId>();
+        public List<ElementId> VGridLineIds { get; } = new List<ElementId>();
+        public List<ElementId> PanelIds { get; } = new List<ElementId>();
+        public ICollection<ElementId> GetUGridLineIds() => UGridLineIds.ToList();
+        public ICollection<ElementId> GetVGridLineIds() => VGridLineIds.ToList();
+        public ICollection<ElementId> GetPanelIds() => PanelIds.ToList();
+    }
+
+    public class CurtainGridLine : Element
+    {
+        public CurtainGridLine() { }
+        public Curve FullCurve { get; set; }
+        public bool IsUGridLine { get; set; }
+    }
+
+    /// <summary>A curtain panel: a family instance of the curtain wall.</summary>
+    public class Panel : FamilyInstance
+    {
+        public Panel() { }
+    }
+
+    public static class HostObjectUtils
+    {
+        /// <summary>The upward-facing planar faces of the element's geometry.</summary>
+        public static IList<Reference> GetTopFaces(HostObject hostObject) => Faces(hostObject, 1);
+        public static IList<Reference> GetBottomFaces(HostObject hostObject) => Faces(hostObject, -1);
+
+        /// <summary>The vertical faces on the wall's exterior (or interior) side.</summary>
+        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side)
+        {
+            var refs = new List<Reference>();
+            XYZ o = (hostObject as Wall)?.Orientation ?? XYZ.BasisY;
+            double sign = side == ShellLayerType.Exterior ? 1 : -1;
+            foreach (GeometryObject g in hostObject.get_Geometry(new Options()))
+                if (g is Solid s)
+                    foreach (Face f in s.Faces)
+                        if (f is PlanarFace pf && System.Math.Abs(pf.FaceNormal.Z) < 1e-6 && pf.FaceNormal.DotProduct(o) * sign > 0.999)
+                            refs.Add(f.Reference ?? (f.Reference = new Reference(hostObject)));
+            return refs;
+        }
+
+        private static IList<Reference> Faces(HostObject host, int sign)
+        {
+            var refs = new List<Reference>();
+            foreach (GeometryObject g in host.get_Geometry(new Options()))
+                if (g is Solid s)
+                    foreach (Face f in s.Faces)
+                        if (f is PlanarFace pf && pf.FaceNormal.Z * sign > 0.999)
+                            refs.Add(f.Reference ?? (f.Reference = new Reference(host)));
+            return refs;
+        }
+    }
+
+    public static class WallUtils
+    {
+        public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.JoinDisallowed[end];
+        public static void DisallowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = true;
+        public static void AllowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = false;
     }
 }

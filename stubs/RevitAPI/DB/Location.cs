@@ -80,6 +80,11 @@ namespace Autodesk.Revit.DB
         public Element get_Item(int index) => this[index];
     }
 
+    public class CopyPasteOptions
+    {
+        public CopyPasteOptions() { }
+    }
+
     public static class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementId, XYZ translation) =>
@@ -126,6 +131,16 @@ namespace Autodesk.Revit.DB
                 }
                 ids.Add(document.AddElement(copy).Id);
             }
+            return ids;
+        }
+
+        /// <summary>Copies view-specific elements from one view into another (the transform moves them).</summary>
+        public static ICollection<ElementId> CopyElements(View sourceView, ICollection<ElementId> elementIds, View destinationView,
+            Transform additionalTransform, CopyPasteOptions options)
+        {
+            XYZ shift = additionalTransform?.Origin ?? XYZ.Zero;
+            var ids = CopyElements(sourceView.Document, elementIds, shift);
+            foreach (ElementId id in ids) destinationView.Document.GetElement(id).OwnerViewId = destinationView.Id;
             return ids;
         }
 

@@ -67,6 +67,47 @@ namespace Autodesk.Revit.DB
         public double TextSize { get; set; }
         public string FontName { get; set; } = "";
         public HorizontalAlignmentStyle FontHorizontalAlignment { get; set; }
+        public VerticalAlignmentStyle FontVerticalAlignment { get; set; }
+        public ElementId BorderLeftLineStyle { get; set; } = ElementId.InvalidElementId;
+        public ElementId BorderRightLineStyle { get; set; } = ElementId.InvalidElementId;
+        public ElementId BorderTopLineStyle { get; set; } = ElementId.InvalidElementId;
+        public ElementId BorderBottomLineStyle { get; set; } = ElementId.InvalidElementId;
+
+        private TableCellStyleOverrideOptions _overrides = new TableCellStyleOverrideOptions();
+        public TableCellStyleOverrideOptions GetCellStyleOverrideOptions() => _overrides.Copy();
+        public void SetCellStyleOverrideOptions(TableCellStyleOverrideOptions options) { _overrides = options?.Copy() ?? new TableCellStyleOverrideOptions(); }
+        public void ResetOverride() { _overrides = new TableCellStyleOverrideOptions(); }
+        internal TableCellStyle Copy() { var c = (TableCellStyle)MemberwiseClone(); c._overrides = _overrides.Copy(); return c; }
+    }
+
+    /// <summary>Which parts of a cell style override the schedule's defaults.</summary>
+    public class TableCellStyleOverrideOptions
+    {
+        public bool FontSize { get; set; }
+        public bool Bold { get; set; }
+        public bool Italics { get; set; }
+        public bool HorizontalAlignment { get; set; }
+        public bool VerticalAlignment { get; set; }
+        public bool BorderLeftLineStyle { get; set; }
+        public bool BorderRightLineStyle { get; set; }
+        public bool BorderTopLineStyle { get; set; }
+        public bool BorderBottomLineStyle { get; set; }
+        internal TableCellStyleOverrideOptions Copy() => (TableCellStyleOverrideOptions)MemberwiseClone();
+    }
+
+    public enum VerticalAlignmentStyle { Top = 16, Middle = 32, Bottom = 64 }
+
+    /// <summary>A block of table cells (row and column numbers, both ends included).</summary>
+    public class TableMergedCell
+    {
+        public TableMergedCell() { }
+        public TableMergedCell(int top, int left, int bottom, int right) { Top = top; Left = left; Bottom = bottom; Right = right; }
+        public int Top { get; set; }
+        public int Left { get; set; }
+        public int Bottom { get; set; }
+        public int Right { get; set; }
+        internal bool Holds(int row, int column) => row >= Top && row <= Bottom && column >= Left && column <= Right;
+        internal bool Overlaps(TableMergedCell o) => o.Left <= Right && o.Right >= Left && o.Top <= Bottom && o.Bottom >= Top;
     }
 
     public enum HorizontalAlignmentStyle { Left = 1, Center = 2, Right = 4 }
@@ -148,6 +189,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId CategoryId => Owner?.CategoryId ?? ElementId.InvalidElementId;
         public bool IsItemized { get; set; } = true;
+        public bool IsKeySchedule { get; internal set; }
         public bool ShowGrandTotal { get; set; }
         public bool ShowGrandTotalTitle { get; set; }
         public bool ShowGrandTotalCount { get; set; }
@@ -189,6 +231,8 @@ namespace Autodesk.Revit.DB
             _fields.Add(f);
             return f;
         }
+
+        public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(fieldType, ElementId.InvalidElementId);
 
         public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) =>
             AddField(GetSchedulableFields().FirstOrDefault(s => s.FieldType == fieldType && s.ParameterId == parameterId)
@@ -359,6 +403,55 @@ namespace Autodesk.Revit.DB
         public void SetColumnWidth(int column, double width) { }
         public double GetRowHeight(int row) => 1.0 / 48;
         public void SetRowHeight(int row, double height) { }
+
+        // Rows: the header takes added rows below its title; a key schedule's body row is a new key element.
+        public bool CanInsertRow(int index) => index >= 0 && index <= _cells.Count && (_type == SectionType.Header || _schedule.Definition.IsKeySchedule);
+        public void InsertRow(int index)
+        {
+            if (!CanInsertRow(index)) throw new Autodesk.Revit.Exceptions.ArgumentException("A row cannot be inserted here.");
+            if (_type == SectionType.Body) { _schedule.AddKeyElement(); return; }
+            _schedule.ShiftRows(_type, index, 1);
+            _schedule.ExtraHeaderRows++;
+            _cells.Insert(index, new List<string>());
+        }
+        public bool CanRemoveRow(int row) => _type == SectionType.Header && row >= 0 && row < _cells.Count && _schedule.ExtraHeaderRows > 0;
+        public void RemoveRow(int row)
+        {
+            if (!CanRemoveRow(row)) throw new Autodesk.Revit.Exceptions.ArgumentException("The row cannot be removed.");
+            _schedule.ShiftRows(_type, row, -1);
+            _schedule.ExtraHeaderRows--;
+            _cells.RemoveAt(row);
+        }
+
+        // Columns follow the schedule's fields.
+        public bool CanInsertColumn(int index) => false;
+        public void InsertColumn(int index) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("Columns follow the schedule's fields.");
+        public bool CanRemoveColumn(int column) => false;
+        public void RemoveColumn(int column) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("Columns follow the schedule's fields.");
+
+        public TableMergedCell GetMergedCell(int row, int column) =>
+            _schedule.Merges.FirstOrDefault(m => m.Item1 == _type && m.Item2.Holds(row, column))?.Item2 is TableMergedCell m
+                ? new TableMergedCell(m.Top, m.Left, m.Bottom, m.Right) : new TableMergedCell(row, column, row, column);
+        public void SetMergedCell(int row, int column, TableMergedCell mergedCell)
+        {
+            _schedule.Merges.RemoveAll(m => m.Item1 == _type && m.Item2.Holds(row, column));
+            MergeCells(mergedCell);
+        }
+        public void MergeCells(TableMergedCell mergedCell)
+        {
+            _schedule.Merges.RemoveAll(m => m.Item1 == _type && m.Item2.Overlaps(mergedCell));
+            if (mergedCell.Bottom > mergedCell.Top || mergedCell.Right > mergedCell.Left)
+                _schedule.Merges.Add(Tuple.Create(_type, new TableMergedCell(mergedCell.Top, mergedCell.Left, mergedCell.Bottom, mergedCell.Right)));
+        }
+
+        public bool AllowOverrideCellStyle(int row, int column) => row >= 0 && row < _cells.Count;
+        public TableCellStyle GetTableCellStyle(int row, int column) =>
+            _schedule.CellStyles.TryGetValue(Tuple.Create(_type, row, column), out TableCellStyle st) ? st.Copy() : new TableCellStyle();
+        public void SetCellStyle(int row, int column, TableCellStyle style) => _schedule.CellStyles[Tuple.Create(_type, row, column)] = style.Copy();
+        public void SetCellStyle(TableCellStyle style)
+        {
+            for (int r = 0; r < _cells.Count; r++) for (int c = 0; c < NumberOfColumns; c++) SetCellStyle(r, c, style);
+        }
     }
 
     /// <summary>A schedule (or a segment of a split one) placed on a sheet.</summary>

@@ -177,7 +177,13 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The document's parameter bindings (Document.ParameterBindings).</summary>
-    public class BindingMap : IEnumerable
+    public abstract class DefinitionBindingMap : IEnumerable
+    {
+        public abstract DefinitionBindingMapIterator ForwardIterator();
+        public abstract IEnumerator GetEnumerator();
+    }
+
+    public class BindingMap : DefinitionBindingMap
     {
         private readonly Document _doc;
         internal readonly List<KeyValuePair<Definition, Binding>> Items = new List<KeyValuePair<Definition, Binding>>();
@@ -205,19 +211,30 @@ namespace Autodesk.Revit.DB
             int i = IndexOf(key);
             var entry = new KeyValuePair<Definition, Binding>(i >= 0 ? Items[i].Key : key, item);
             if (i >= 0) Items[i] = entry; else Items.Add(entry);
-            StorageType st = SharedParameterTypes.StorageOf(key.DataType ?? ext?.DataType);
-            foreach (Element e in _doc.Elements)
-            {
-                bool wanted = item is TypeBinding ? e is ElementType : !(e is ElementType);
-                if (!wanted || e.Category == null || !item.Categories.Contains(e.Category)) continue;
-                if (ext != null) e.AddParameter(ext, st); else e.AddParameter(key.Name, st);
-            }
+            foreach (Element e in _doc.Elements) Apply(e, entry);
             return true;
         }
 
+        /// <summary>Gives an element the bound parameters of its category (a new element gets them as it is made).</summary>
+        internal void Apply(Element e)
+        {
+            foreach (var entry in Items.ToList()) Apply(e, entry);
+        }
+
+        private void Apply(Element e, KeyValuePair<Definition, Binding> entry)
+        {
+            Binding item = entry.Value;
+            ExternalDefinition ext = entry.Key as ExternalDefinition
+                ?? _doc.Elements.OfType<SharedParameterElement>().FirstOrDefault(x => x.Definition.Name == entry.Key.Name)?.Definition;
+            bool wanted = item is TypeBinding ? e is ElementType : !(e is ElementType);
+            if (!wanted || e.Category == null || !item.Categories.Contains(e.Category)) return;
+            StorageType st = SharedParameterTypes.StorageOf(entry.Key.DataType ?? ext?.DataType);
+            if (ext != null) e.AddParameter(ext, st); else e.AddParameter(entry.Key.Name, st);
+        }
+
         public bool Remove(Definition key) { int i = IndexOf(key); if (i < 0) return false; Items.RemoveAt(i); return true; }
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
-        public IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
+        public override DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
+        public override IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
 
         private int IndexOf(Definition key) => key == null ? -1 : Items.FindIndex(p => p.Key.Name == key.Name);
     }

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
 {
     public static class SolidUtils
     {
+        public static Solid Clone(Solid solid) => CreateTransformed(solid, Transform.Identity);
+
         public static Solid CreateTransformed(Solid solid, Transform transform)
         {
             var s = new Solid();

@@ -366,6 +366,40 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<Tuple<SectionType, int, int>, string> CellOverrides = new Dictionary<Tuple<SectionType, int, int>, string>();
 
         public ViewSchedule() { ViewType = ViewType.Schedule; Definition = new ScheduleDefinition { Owner = this }; }
+        internal int ExtraHeaderRows;
+        internal readonly List<Tuple<SectionType, TableMergedCell>> Merges = new List<Tuple<SectionType, TableMergedCell>>();
+        internal readonly Dictionary<Tuple<SectionType, int, int>, TableCellStyle> CellStyles = new Dictionary<Tuple<SectionType, int, int>, TableCellStyle>();
+        public ElementId TitleTextTypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId HeaderTextTypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId BodyTextTypeId { get; set; } = ElementId.InvalidElementId;
+        public string KeyScheduleParameterName { get; set; } = "Key Name";
+
+        /// <summary>Grouped column headings of the body are its merged blocks.</summary>
+        public bool CanUngroupHeaders(int top, int left, int bottom, int right) =>
+            Merges.Any(m => m.Item1 == SectionType.Body && m.Item2.Top == top && m.Item2.Left == left && m.Item2.Bottom == bottom && m.Item2.Right == right);
+        public void UngroupHeaders(int top, int left, int bottom, int right) =>
+            Merges.RemoveAll(m => m.Item1 == SectionType.Body && m.Item2.Top == top && m.Item2.Left == left && m.Item2.Bottom == bottom && m.Item2.Right == right);
+
+        /// <summary>Moves the cell texts, styles and merges of rows at or below <paramref name="row"/> by <paramref name="by"/>.</summary>
+        internal void ShiftRows(SectionType type, int row, int by)
+        {
+            Tuple<SectionType, int, int> Moved(Tuple<SectionType, int, int> k) => k.Item1 == type && k.Item2 >= row ? Tuple.Create(k.Item1, k.Item2 + by, k.Item3) : k;
+            var texts = CellOverrides.Where(o => !(by < 0 && o.Key.Item1 == type && o.Key.Item2 == row)).ToList();
+            CellOverrides.Clear();
+            foreach (var o in texts) CellOverrides[Moved(o.Key)] = o.Value;
+            var styles = CellStyles.Where(o => !(by < 0 && o.Key.Item1 == type && o.Key.Item2 == row)).ToList();
+            CellStyles.Clear();
+            foreach (var o in styles) CellStyles[Moved(o.Key)] = o.Value;
+            Merges.RemoveAll(m => m.Item1 == type && m.Item2.Bottom >= row);
+        }
+
+        /// <summary>A key schedule's row: a key element of the schedule's category, owned by the schedule.</summary>
+        internal Element AddKeyElement()
+        {
+            var e = new Element { OwnerViewId = Id, Category = Category.GetCategory(Document, CategoryId) };
+            e.Name = (Document.Elements.Count(x => x.OwnerViewId == Id) + 1).ToString();
+            return Document.AddElement(e);
+        }
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule => false;
         public ElementId CategoryId { get; private set; } = ElementId.InvalidElementId;
@@ -378,6 +412,7 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> RowElements()
         {
             if (Document == null) return Enumerable.Empty<Element>();
+            if (Definition.IsKeySchedule) return Document.Elements.Where(e => e.OwnerViewId == Id);
             if (CategoryId == new ElementId(BuiltInCategory.OST_Sheets)) return Document.Elements.OfType<ViewSheet>().Where(s => !s.IsTemplate);
             return Document.Elements.Where(e => !(e is ElementType) && !(e is View) && e.Category != null
                 && (CategoryId == ElementId.InvalidElementId || e.Category.Id == CategoryId));
@@ -389,6 +424,7 @@ namespace Autodesk.Revit.DB
             var visible = Definition.GetFieldOrder().Select(Definition.GetField).Where(f => !f.IsHidden).ToList();
             var cells = new List<List<string>>();
             if (type == SectionType.Header && Definition.ShowTitle) cells.Add(new List<string> { Name });
+            if (type == SectionType.Header) for (int i = 0; i < ExtraHeaderRows; i++) cells.Add(new List<string>());
             if (type == SectionType.Body)
             {
                 if (Definition.ShowHeaders) cells.Add(visible.Select(f => f.ColumnHeading ?? "").ToList());
@@ -436,7 +472,12 @@ namespace Autodesk.Revit.DB
                 (cat?.Name ?? "Multi-Category") + " Schedule");
         }
 
-        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId);
+        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId)
+        {
+            ViewSchedule vs = CreateSchedule(document, categoryId);
+            vs.Definition.IsKeySchedule = true;
+            return vs;
+        }
         public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
         public static bool IsValidCategoryForSchedule(ElementId categoryId) => categoryId != null;
         public static bool IsValidCategoryForKeySchedule(ElementId categoryId) => categoryId != null;

@@ -11,12 +11,15 @@ namespace PelraRel.Core.UI
         {
             Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
+            FormBorderStyle = PelrarelResizable ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
-            MaximizeBox = false;
+            MaximizeBox = PelrarelResizable;
             MinimizeBox = false;
             ShowIcon = false;
         }
+
+        /// <summary>A form with a grid that the user may stretch says true here.</summary>
+        protected virtual bool PelrarelResizable => false;
 
         /// <summary>Gives a button the add-in's look and returns it.</summary>
         public static Button StyleButton(Button button)

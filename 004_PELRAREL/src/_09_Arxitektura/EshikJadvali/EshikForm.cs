@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using PelraRel.Core;
 using PelraRel.Core.Localization;
 using PelraRel.Core.UI;

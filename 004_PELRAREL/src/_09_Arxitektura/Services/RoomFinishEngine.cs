@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.Exceptions;
 using PelraRel._09_Arxitektura.Models;
 
 namespace PelraRel._09_Arxitektura.Services
