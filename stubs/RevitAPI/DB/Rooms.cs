@@ -8,7 +8,12 @@ namespace Autodesk.Revit.DB
     public class SpatialElement : Element
     {
         public SpatialElement() { }
-        public string Number { get; set; } = "";
+        /// <summary>The room's «Number» parameter, as in Revit.</summary>
+        public string Number
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NUMBER).AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.ROOM_NUMBER).Init(value ?? "");
+        }
         public double Area { get; set; }
         public double Perimeter { get; set; }
         public Level Level => Document?.GetElement(LevelId) as Level;
