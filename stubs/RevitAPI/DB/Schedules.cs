@@ -269,6 +269,7 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField GetSortGroupField(int index) => _sorts[index];
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sorts.ToList();
         public void ClearSortGroupFields() => _sorts.Clear();
+        public void RemoveSortGroupField(int index) => _sorts.RemoveAt(index);
 
         private void Check(ScheduleFieldId id)
         {

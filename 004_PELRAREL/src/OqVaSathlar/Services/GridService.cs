@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using PelraRel.OqVaSathlar.Models;
 
 namespace PelraRel.OqVaSathlar.Services

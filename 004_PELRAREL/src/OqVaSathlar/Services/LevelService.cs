@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Autodesk.Revit.DB;
 using PelraRel.OqVaSathlar.Models;
 
 namespace PelraRel.OqVaSathlar.Services

@@ -1,3 +1,5 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 
 namespace PelraRel.OqVaSathlar.Services

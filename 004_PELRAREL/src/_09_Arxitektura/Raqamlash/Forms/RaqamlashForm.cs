@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using PelraRel._09_Arxitektura.Raqamlash.Models;
+using Color = System.Drawing.Color;
 using PelraRel.Core.Localization;
 using PelraRel.Core.UI;
 

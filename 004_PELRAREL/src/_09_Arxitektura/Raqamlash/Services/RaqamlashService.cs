@@ -10,6 +10,9 @@ namespace PelraRel._09_Arxitektura.Raqamlash.Services
 {
     public static class RaqamlashService
     {
+        /// <summary>Write натижаси; Done — ёзилди (Ok билан бир).</summary>
+        public enum WriteResult { Ok, Failed, NoParam, ReadOnly, Done = Ok }
+
         private static readonly string[] Priority =
             { "Mark", "Марка", "Метка", "Number", "Номер", "Comments", "Комментарии" };
 

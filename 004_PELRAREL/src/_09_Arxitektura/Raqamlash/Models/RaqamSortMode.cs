@@ -1,0 +1,12 @@
+namespace PelraRel._09_Arxitektura.Raqamlash.Models
+{
+    /// <summary>Элементлар рақамланадиган тартиб.</summary>
+    public enum RaqamSortMode
+    {
+        Rows,
+        Columns,
+        LeftToRight,
+        TopToBottom,
+        ByLevel
+    }
+}
