@@ -80,12 +80,23 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
-    /// <summary>A triangulated surface (as imported geometry gives it).</summary>
+    /// <summary>A triangulated face: here the corner points of its boundary loops.</summary>
     public class Mesh : GeometryObject
     {
-        public Mesh() { }
-        public List<XYZ> Vertices { get; } = new List<XYZ>();
-        public int NumTriangles { get; set; }
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
+        /// <summary>The corner points taken as one fan: n points give n - 2 triangles.</summary>
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(Vertices, 0, index + 1, index + 2);
+    }
+
+    public class MeshTriangle
+    {
+        private readonly IList<XYZ> _vertices;
+        private readonly int[] _index;
+        internal MeshTriangle(IList<XYZ> vertices, int a, int b, int c) { _vertices = vertices; _index = new[] { a, b, c }; }
+        public XYZ get_Vertex(int index) => _vertices[_index[index]];
+        public uint get_Index(int index) => (uint)_index[index];
     }
 
     public abstract class Face : GeometryObject
@@ -120,6 +131,7 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public bool IsInside(UV point) => true;
+        public Mesh Triangulate() => new Mesh(_loops.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList());
     }
 
     public class PlanarFace : Face

@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         public Wall() { }
+        internal readonly bool[] JoinDisallowed = new bool[2];
 
         public WallType WallType
         {
@@ -70,8 +71,7 @@ namespace Autodesk.Revit.DB
                 return XYZ.BasisY;
             }
         }
-        public bool StructuralUsage { get; set; }
-        internal readonly bool[] JoinDisallowed = new bool[2];
+        public Autodesk.Revit.DB.Structure.StructuralWallUsage StructuralUsage { get; set; }
 
         /// <summary>A curtain wall's grid (lines and panels the model gives it); null for other walls.</summary>
         public CurtainGrid CurtainGrid { get; set; }
@@ -85,13 +85,14 @@ namespace Autodesk.Revit.DB
 
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
-            var wall = new Wall { LevelId = levelId, StructuralUsage = structural, Location = new LocationCurve(curve) };
+            var wall = new Wall { LevelId = levelId, StructuralUsage = structural ? Autodesk.Revit.DB.Structure.StructuralWallUsage.Bearing : Autodesk.Revit.DB.Structure.StructuralWallUsage.NonBearing, Location = new LocationCurve(curve) };
             wall.InitTypeId(wallTypeId);
             wall.Flipped = flip;
             document.AddElement(wall);
             wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Init(height);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Init(offset);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).Init(levelId);
+            wall.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT).Init(structural ? 1 : 0);
             return wall;
         }
 
@@ -206,5 +207,14 @@ namespace Autodesk.Revit.DB
         public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.JoinDisallowed[end];
         public static void DisallowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = true;
         public static void AllowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = false;
+    }
+
+    /// <summary>An opening cut in a wall (rectangular: two corner points).</summary>
+    public class Opening : Element
+    {
+        public Opening() { }
+        public Element Host { get; internal set; }
+        public bool IsRectBoundary { get; internal set; }
+        public IList<XYZ> BoundaryRect { get; internal set; }
     }
 }
