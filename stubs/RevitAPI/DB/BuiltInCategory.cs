@@ -125,5 +125,6 @@ namespace Autodesk.Revit.DB
         OST_Cameras = -2000119,
         OST_SectionBox = -2000120,
         OST_SWallRectOpening = -2000130,
+        OST_DetailComponents = -2000121,
     }
 }

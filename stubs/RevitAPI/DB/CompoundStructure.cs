@@ -37,6 +37,8 @@ namespace Autodesk.Revit.DB
             _layers = layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
             _shell[0] = _shell[1] = 0;
         }
+        public int GetFirstCoreLayerIndex() => _layers.Count == 0 ? -1 : _shell[0];
+        public ElementId GetMaterialId(int layerIdx) => _layers[layerIdx].MaterialId;
         public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => _shell[(int)shellLayerType];
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers) => _shell[(int)shellLayerType] = numLayers;
 

@@ -7,10 +7,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1, LinkNotLoaded = 2, LinkOpenedInOtherSession = 3, SameModelAsHost = 4, LinkCannotBeLoaded = 5 }
-
-    public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3, ByBasePoint = 4 }
-
     public class CADLinkType : ElementType
     {
         public CADLinkType() { }
@@ -25,6 +21,10 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTotalTransform() => Transform;
     }
+
+    public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1, LinkNotLoaded = 2, LinkOpenedInOtherSession = 3, SameModelAsHost = 4, LinkCannotBeLoaded = 5 }
+
+    public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3, ByBasePoint = 4 }
 
     public class ModelPath
     {
