@@ -87,6 +87,23 @@ namespace Autodesk.Revit.Creation
             return d;
         }
 
+        /// <summary>A rectangular opening in the wall between two corner points.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            if (wall == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("wall");
+            return _doc.AddElement(new Opening { Host = wall, BoundaryRect = new List<XYZ> { pntStart, pntEnd }, IsRectBoundary = true,
+                Category = Category.GetCategory(_doc, BuiltInCategory.OST_SWallRectOpening) });
+        }
+
+        public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
+        {
+            if (reference == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("reference");
+            var spot = new SpotDimension { OwnerViewId = view.Id, Origin = refPt, LeaderEndPosition = end, HasLeader = hasLeader,
+                Category = Category.GetCategory(_doc, BuiltInCategory.OST_SpotElevations) };
+            spot.References.Append(reference);
+            return _doc.AddElement(spot);
+        }
+
         public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) =>
             _doc.AddElement(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, CutVector = cutVec });
     }

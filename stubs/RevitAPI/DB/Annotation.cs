@@ -269,6 +269,9 @@ namespace Autodesk.Revit.DB
     public class SpotDimension : Dimension
     {
         public SpotDimension() { }
+        public new XYZ Origin { get; internal set; }
+        public XYZ LeaderEndPosition { get; set; }
+        public bool HasLeader { get; set; }
     }
 
     public class SpotDimensionType : DimensionType
@@ -299,4 +302,41 @@ namespace Autodesk.Revit.DB
     }
 
     public enum GraphicsStyleType { Projection = 1, Cut = 2 }
+
+    public class FilledRegionType : ElementType
+    {
+        public FilledRegionType() { }
+        public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
+        public bool IsMasking { get; set; }
+        public int LineWeight { get; set; } = 1;
+    }
+
+    /// <summary>A filled region drawn in a view: its boundary loops and type.</summary>
+    public class FilledRegion : Element
+    {
+        public FilledRegion() { }
+        private List<CurveLoop> _loops = new List<CurveLoop>();
+        public IList<CurveLoop> GetBoundaries() => _loops.Select(CurveLoop.CreateViaCopy).ToList();
+        public bool IsMasking => (Document?.GetElement(GetTypeId()) as FilledRegionType)?.IsMasking ?? false;
+        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
+        public void SetLineStyleId(ElementId lineStyleId) { LineStyleId = lineStyleId; Touch(false); }
+
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+        {
+            if (!(document.GetElement(typeId) is FilledRegionType)) throw new Autodesk.Revit.Exceptions.ArgumentException("typeId is not a filled region type.");
+            if (boundaries == null || boundaries.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No boundaries.");
+            var r = new FilledRegion { OwnerViewId = viewId, _loops = boundaries.Select(CurveLoop.CreateViaCopy).ToList(),
+                Category = Category.GetCategory(document, BuiltInCategory.OST_DetailComponents) };
+            document.AddElement(r);
+            r.InitTypeId(typeId);
+            return r;
+        }
+
+        /// <summary>The line styles a region's boundary may use: the document's line styles.</summary>
+        public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
+            document.Elements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
+    }
 }

@@ -122,5 +122,8 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000115,
         OST_Dimensions = -2000117,
         OST_ProjectInformation = -2000118,
+        OST_SWallRectOpening = -2000119,
+        OST_SpotElevations = -2000120,
+        OST_DetailComponents = -2000121,
     }
 }

@@ -47,6 +47,8 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.Creation.Document Create { get; }
         public ProjectInfo ProjectInformation { get; }
         public Family OwnerFamily { get; set; }
+        /// <summary>Stand-in: the shared coordinates' placement; identity unless the model gives one.</summary>
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
         /// <summary>Stand-in: every element the document holds, in the order they came.</summary>
         public IReadOnlyList<Element> Elements => _elements;
@@ -239,4 +241,11 @@ namespace Autodesk.Revit.DB
 
     public class SaveOptions { public bool Compact { get; set; } }
     public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } }
+
+    public class ProjectLocation : Element
+    {
+        public ProjectLocation() { }
+        public Transform TotalTransform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => TotalTransform;
+    }
 }

@@ -54,6 +54,16 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
         public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
+        /// <summary>The face or edge of this element's geometry that the reference names.</summary>
+        public GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            foreach (GeometryObject g in get_Geometry(new Options()))
+                if (g is Solid s)
+                    foreach (Face f in s.Faces)
+                        if (ReferenceEquals(f.Reference, reference)) return f;
+            return null;
+        }
+
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
         /// <summary>A built-in parameter is there on every element, empty until set.</summary>

@@ -185,4 +185,76 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorageFilter(Guid schemaGuid) : base(false) { _schemaGuid = schemaGuid; }
         protected override bool Test(Element e) => e.HasEntity(_schemaGuid);
     }
+
+    /// <summary>A test of one parameter's value.</summary>
+    public abstract class FilterRule
+    {
+        protected FilterRule(ElementId parameterId) { ParameterId = parameterId; }
+        public ElementId ParameterId { get; }
+        public ElementId GetRuleParameter() => ParameterId;
+        internal abstract bool Passes(Element e);
+
+        protected string TextOf(Element e)
+        {
+            Parameter p = e.GetOrderedParameters().FirstOrDefault(x => x.Id == ParameterId)
+                          ?? (ParameterId.Value < 0 ? e.get_Parameter((BuiltInParameter)ParameterId.Value) : null);
+            return p == null || !p.HasValue ? null : p.StorageType == StorageType.String ? p.AsString() : p.AsValueString();
+        }
+    }
+
+    public class FilterStringRule : FilterRule
+    {
+        private readonly Func<string, bool> _test;
+        internal FilterStringRule(ElementId parameterId, string ruleString, Func<string, bool> test) : base(parameterId) { RuleString = ruleString; _test = test; }
+        public string RuleString { get; }
+        internal override bool Passes(Element e) => _test(TextOf(e) ?? "");
+    }
+
+    public class FilterInverseRule : FilterRule
+    {
+        internal FilterInverseRule(FilterRule inner) : base(inner.ParameterId) { InnerRule = inner; }
+        public FilterRule InnerRule { get; }
+        internal override bool Passes(Element e) => !InnerRule.Passes(e);
+    }
+
+    public static class ParameterFilterRuleFactory
+    {
+        public static FilterRule CreateEqualsRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => string.Equals(s, value, StringComparison.OrdinalIgnoreCase));
+        public static FilterRule CreateContainsRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => s.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
+        public static FilterRule CreateNotContainsRule(ElementId parameter, string value) => new FilterInverseRule(CreateContainsRule(parameter, value));
+        public static FilterRule CreateBeginsWithRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => s.StartsWith(value, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Passes elements whose parameters meet every rule.</summary>
+    public class ElementParameterFilter : ElementSlowFilter
+    {
+        private readonly List<FilterRule> _rules;
+        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }) { }
+        public ElementParameterFilter(IList<FilterRule> rules) : base(false) { _rules = rules.ToList(); }
+        public IList<FilterRule> GetRules() => _rules.ToList();
+        protected override bool Test(Element e) => _rules.All(r => r.Passes(e));
+    }
+
+    /// <summary>A view filter: categories and an element filter; views add it and set its visibility.</summary>
+    public class ParameterFilterElement : Element
+    {
+        public ParameterFilterElement() { }
+        private List<ElementId> _categories = new List<ElementId>();
+        private ElementFilter _filter;
+
+        public ICollection<ElementId> GetCategories() => _categories.ToList();
+        public void SetCategories(ICollection<ElementId> categories) { _categories = categories.ToList(); Touch(false); }
+        public ElementFilter GetElementFilter() => _filter;
+        public bool SetElementFilter(ElementFilter elementFilter) { _filter = elementFilter; Touch(false); return true; }
+
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
+        {
+            if (document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
+            return document.AddElement(new ParameterFilterElement { Name = name, _categories = categories.ToList(), _filter = elementFilter });
+        }
+    }
 }

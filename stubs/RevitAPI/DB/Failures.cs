@@ -95,6 +95,7 @@ namespace Autodesk.Revit.DB
             _messages.Where(m => m.Severity == severity).Select(m => new FailureMessageAccessor(m)).ToList();
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
         public void DeleteWarning(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
+        public ICollection<ElementId> DeleteElements(IList<ElementId> idsToDelete) => _doc.Delete(idsToDelete.ToList());
         public void DeleteAllWarnings() => _messages.RemoveAll(m => m.Severity == FailureSeverity.Warning);
         public void ResolveFailure(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
         public void ResolveFailures(IList<FailureMessageAccessor> failures) { foreach (var f in failures) ResolveFailure(f); }
@@ -117,5 +118,14 @@ namespace Autodesk.Revit.DB.Events
         public FailuresAccessor GetFailuresAccessor() => _accessor;
         public FailureProcessingResult GetProcessingResult() => _result;
         public void SetProcessingResult(FailureProcessingResult result) => _result = result;
+    }
+
+    /// <summary>The ids of Revit's own failures that the code tells apart.</summary>
+    public static class BuiltInFailures
+    {
+        public static class GeneralFailures
+        {
+            public static FailureDefinitionId DuplicateValue { get; } = new FailureDefinitionId(new Guid("0b8ffd8e-1e7d-4d4c-8d0e-b5f0ce0f5a11"));
+        }
     }
 }

@@ -75,6 +75,55 @@ namespace Autodesk.Revit.DB
         public XYZ Centroid { get; set; } = XYZ.Zero;
         public XYZ ComputeCentroid() => Centroid;
         public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
+
+        /// <summary>The part of the curve's chord inside the solid's box (from BoundingBox, else from its faces' edges).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            var result = new SolidCurveIntersection();
+            XYZ a = curve.GetEndPoint(0), b = curve.GetEndPoint(1);
+            XYZ min = BoundingBox?.Min, max = BoundingBox?.Max;
+            if (min == null)
+            {
+                var pts = Faces.SelectMany(f => f.GetEdgesAsCurveLoops()).SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList();
+                if (pts.Count == 0) return result;
+                min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z));
+                max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z));
+            }
+            double t0 = 0, t1 = 1;
+            double[] s = { a.X, a.Y, a.Z }, d = { b.X - a.X, b.Y - a.Y, b.Z - a.Z }, lo = { min.X, min.Y, min.Z }, hi = { max.X, max.Y, max.Z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-12) { if (s[i] < lo[i] - 1e-9 || s[i] > hi[i] + 1e-9) return result; continue; }
+                double u = (lo[i] - s[i]) / d[i], v = (hi[i] - s[i]) / d[i];
+                t0 = Math.Max(t0, Math.Min(u, v)); t1 = Math.Min(t1, Math.Max(u, v));
+            }
+            if (t1 - t0 > 1e-9) result.Add(Line.CreateBound(a + (b - a) * t0, a + (b - a) * t1));
+            return result;
+        }
+    }
+
+    public class SolidCurveIntersectionOptions
+    {
+        public SolidCurveIntersectionMode ResultType { get; set; } = SolidCurveIntersectionMode.CurveSegmentsInside;
+    }
+
+    public enum SolidCurveIntersectionMode { CurveSegmentsInside = 0, CurveSegmentsOutside = 1 }
+
+    public class SolidCurveIntersection : IEnumerable<Curve>
+    {
+        private readonly List<Curve> _segments = new List<Curve>();
+        internal void Add(Curve c) => _segments.Add(c);
+        public int SegmentCount => _segments.Count;
+        public Curve GetCurveSegment(int index) => _segments[index];
+        public IEnumerator<Curve> GetEnumerator() => _segments.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A triangulated face: here the corner points of its boundary loops.</summary>
+    public class Mesh : GeometryObject
+    {
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
     }
 
     public abstract class Face : GeometryObject
@@ -109,6 +158,7 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public bool IsInside(UV point) => true;
+        public Mesh Triangulate() => new Mesh(_loops.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList());
     }
 
     public class PlanarFace : Face

@@ -19,6 +19,16 @@ namespace Autodesk.Revit.DB
     {
         public HostObjAttributes() { }
         public double Width { get; set; }
+
+        private CompoundStructure _structure;
+        /// <summary>Null for a type without layers (curtain, stacked).</summary>
+        public CompoundStructure GetCompoundStructure() => _structure?.Copy();
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            _structure = structure?.Copy();
+            if (_structure != null) Width = _structure.GetWidth();
+            Touch(true);
+        }
     }
 
     public class WallType : HostObjAttributes
@@ -36,6 +46,7 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         public Wall() { }
+        internal readonly bool[] JoinDisallowed = new bool[2];
 
         public WallType WallType
         {
@@ -119,5 +130,39 @@ namespace Autodesk.Revit.DB
             floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Init(isStructural ? 1 : 0);
             return floor;
         }
+    }
+
+    public static class HostObjectUtils
+    {
+        /// <summary>The upward-facing planar faces of the element's geometry.</summary>
+        public static IList<Reference> GetTopFaces(HostObject hostObject) => Faces(hostObject, 1);
+        public static IList<Reference> GetBottomFaces(HostObject hostObject) => Faces(hostObject, -1);
+
+        private static IList<Reference> Faces(HostObject host, int sign)
+        {
+            var refs = new List<Reference>();
+            foreach (GeometryObject g in host.get_Geometry(new Options()))
+                if (g is Solid s)
+                    foreach (Face f in s.Faces)
+                        if (f is PlanarFace pf && pf.FaceNormal.Z * sign > 0.999)
+                            refs.Add(f.Reference ?? (f.Reference = new Reference(host)));
+            return refs;
+        }
+    }
+
+    public static class WallUtils
+    {
+        public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.JoinDisallowed[end];
+        public static void DisallowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = true;
+        public static void AllowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = false;
+    }
+
+    /// <summary>An opening cut in a wall (rectangular: two corner points).</summary>
+    public class Opening : Element
+    {
+        public Opening() { }
+        public Element Host { get; internal set; }
+        public bool IsRectBoundary { get; internal set; }
+        public IList<XYZ> BoundaryRect { get; internal set; }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.Material, FillPatternElement): Revit is a host program and is not rebuilt here.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
@@ -33,9 +34,46 @@ namespace Autodesk.Revit.DB
     public class FillPatternElement : Element
     {
         public FillPatternElement() { }
+        private FillPattern _pattern;
+        public FillPattern GetFillPattern() => _pattern;
+        public void SetFillPattern(FillPattern fillPattern) { _pattern = fillPattern; Touch(false); }
+        public static FillPatternElement Create(Document document, FillPattern fillPattern)
+        {
+            if (document.Elements.OfType<FillPatternElement>().Any(f => f.Name == fillPattern.Name && f._pattern?.Target == fillPattern.Target))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
+            return document.AddElement(new FillPatternElement { Name = fillPattern.Name, _pattern = fillPattern });
+        }
         public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget target, string name) =>
             doc.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name);
     }
 
     public enum FillPatternTarget { Drafting = 0, Model = 1 }
+
+    public enum FillPatternHostOrientation { ToView = 0, ToHost = 1, AsText = 2 }
+
+    public class FillGrid
+    {
+        public double Angle { get; set; }
+        public UV Origin { get; set; } = UV.Zero;
+        public double Shift { get; set; }
+        public double Offset { get; set; }
+    }
+
+    /// <summary>A pattern of parallel line grids; one with no grids is the solid fill.</summary>
+    public class FillPattern
+    {
+        private List<FillGrid> _grids = new List<FillGrid>();
+        public FillPattern() { }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation)
+        {
+            Name = name; Target = target; HostOrientation = hostOrientation;
+        }
+        public string Name { get; set; } = "";
+        public FillPatternTarget Target { get; set; }
+        public FillPatternHostOrientation HostOrientation { get; set; }
+        public bool IsSolidFill => _grids.Count == 0;
+        public int GridCount => _grids.Count;
+        public IList<FillGrid> GetFillGrids() => _grids.ToList();
+        public void SetFillGrids(IList<FillGrid> fillGrids) => _grids = fillGrids.ToList();
+    }
 }

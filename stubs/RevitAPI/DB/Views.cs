@@ -73,7 +73,17 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(false); }
 
-        public ICollection<ElementId> GetFilters() => new List<ElementId>();
+        private readonly Dictionary<ElementId, bool> _filters = new Dictionary<ElementId, bool>();
+        public ICollection<ElementId> GetFilters() => _filters.Keys.ToList();
+        public void AddFilter(ElementId filterElementId) { if (!_filters.ContainsKey(filterElementId)) _filters[filterElementId] = true; Touch(false); }
+        public void RemoveFilter(ElementId filterElementId) { _filters.Remove(filterElementId); Touch(false); }
+        public bool GetFilterVisibility(ElementId filterElementId) =>
+            _filters.TryGetValue(filterElementId, out bool v) ? v : throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+        public void SetFilterVisibility(ElementId filterElementId, bool visibility)
+        {
+            if (!_filters.ContainsKey(filterElementId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
+            _filters[filterElementId] = visibility; Touch(false);
+        }
         public ICollection<ElementId> GetDependentViewIds() => new List<ElementId>();
 
         /// <summary>Copies the view as a new element under a free name.</summary>
@@ -291,7 +301,13 @@ namespace Autodesk.Revit.DB
 
     public class ViewSchedule : View
     {
-        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public ViewSchedule() { ViewType = ViewType.Schedule; Definition = new ScheduleDefinition(this); }
+        public ScheduleDefinition Definition { get; }
+        public string KeyScheduleParameterName { get; set; } = "";
+        public TableData GetTableData() => new TableData(this);
+        /// <summary>The elements the schedule lists: its category's instances (all categories for a multi-category schedule).</summary>
+        internal IEnumerable<Element> Rows() => Document == null ? Enumerable.Empty<Element>() : Document.Elements.Where(e => !(e is ElementType) && e.Category != null
+            && (CategoryId == ElementId.InvalidElementId || e.Category.Id == CategoryId));
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule => false;
         public ElementId CategoryId { get; private set; } = ElementId.InvalidElementId;
@@ -305,7 +321,12 @@ namespace Autodesk.Revit.DB
                 (cat?.Name ?? "Multi-Category") + " Schedule");
         }
 
-        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId);
+        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId)
+        {
+            ViewSchedule s = CreateSchedule(document, categoryId);
+            s.Definition.IsKeySchedule = true;
+            return s;
+        }
         public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
         public static bool IsValidCategoryForSchedule(ElementId categoryId) => categoryId != null;
         public static bool IsValidCategoryForKeySchedule(ElementId categoryId) => categoryId != null;
