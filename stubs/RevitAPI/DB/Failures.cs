@@ -105,6 +105,14 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBackPendingTransaction() => TransactionStatus.RolledBack;
         public bool IsValidObject => true;
     }
+    /// <summary>The ids of Revit's own failures that the code tells apart.</summary>
+    public static class BuiltInFailures
+    {
+        public static class GeneralFailures
+        {
+            public static FailureDefinitionId DuplicateValue { get; } = new FailureDefinitionId(new Guid("0b8ffd8e-1e7d-4d4c-8d0e-b5f0ce0f5a11"));
+        }
+    }
 }
 
 namespace Autodesk.Revit.DB.Events
@@ -120,12 +128,4 @@ namespace Autodesk.Revit.DB.Events
         public void SetProcessingResult(FailureProcessingResult result) => _result = result;
     }
 
-    /// <summary>The ids of Revit's own failures that the code tells apart.</summary>
-    public static class BuiltInFailures
-    {
-        public static class GeneralFailures
-        {
-            public static FailureDefinitionId DuplicateValue { get; } = new FailureDefinitionId(new Guid("0b8ffd8e-1e7d-4d4c-8d0e-b5f0ce0f5a11"));
-        }
-    }
 }

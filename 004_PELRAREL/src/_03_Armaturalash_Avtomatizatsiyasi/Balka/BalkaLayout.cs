@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PelraRel.Core;
+using Localization = PelraRel.Core.Localization;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Balka;
 

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using PelraRel.Core.Ai;
 using PelraRel.Core.UI;
-using PelraRel.Core.Revit;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna;
 

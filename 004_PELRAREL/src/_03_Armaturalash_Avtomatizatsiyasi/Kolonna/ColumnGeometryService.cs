@@ -185,7 +185,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
                             // A face's UV bounding box is used here, so mid is a UV point in the
                             // middle of the face's parameter range.
                             var bb = f.GetBoundingBox();
-                            XYZ mid = (bb.Min + bb.Max) / 2;
+                            UV mid = (bb.Min + bb.Max) / 2;
                             normal = f.ComputeNormal(mid);
                         }
                         catch { continue; }

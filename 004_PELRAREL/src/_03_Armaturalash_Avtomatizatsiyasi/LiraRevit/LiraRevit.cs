@@ -12,7 +12,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using DBApp = Autodesk.Revit.DB.Application;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit
 {

@@ -124,19 +124,19 @@ public sealed class LiraZoneForm : PelrarelForm
 
     private static ZoneParams? _lastParams;
 
-    public LiraZoneForm(List<List<double[]>> loops, List<ZonePoint> pts, Func<double, double> anchorage,
-        double areaM2, double volumeM3, double defaultStep)
+    public LiraZoneForm(string title, List<List<double[]>> loops, List<ZonePoint> pts, LayerBackground[] background, string backgroundNote,
+        double areaM2, double volumeM3, Func<double, double> anchorage)
     {
         _loops = loops; _pts = pts; _anchorage = anchorage; _areaM2 = areaM2; _volumeM3 = volumeM3;
         Params = _lastParams ?? new ZoneParams();
 
         Background = new LayerBackground[4];
         for (var i = 0; i < 4; i++)
-            Background[i] = new LayerBackground { Dia = SlabLayers.DefaultDia(SlabLayers.All[i]), Step = defaultStep };
+            Background[i] = background?[i] ?? new LayerBackground { Dia = SlabLayers.DefaultDia(SlabLayers.All[i]), Step = 200 };
 
-        Text = Lang.Pick("PelraRel — Плита зоналаш (ЛИРА)", "PelraRel — Зонирование плиты (ЛИРА)");
+        Text = title ?? Lang.Pick("PelraRel — Плита зоналаш (ЛИРА)", "PelraRel — Зонирование плиты (ЛИРА)");
         _info = new TextBox { Left = 14, Top = 8, Width = 1130, Height = 100, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-            Text = loops.Count + " контур, " + pts.Count + " " + Lang.Pick("нуқта", "точек") };
+            Text = loops.Count + " контур, " + pts.Count + " " + Lang.Pick("нуқта", "точек") + Environment.NewLine + backgroundNote };
         Size = new Size(1180, 1015);
         StartPosition = FormStartPosition.CenterScreen;
         Font = PelrarelTheme.PelrarelFont(9f);

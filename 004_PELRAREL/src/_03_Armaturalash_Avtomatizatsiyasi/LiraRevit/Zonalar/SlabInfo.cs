@@ -64,5 +64,6 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit.Zonalar
         /// parameter l must be between 0 and 3.
         /// </summary>
         public bool Found(int l) => !double.IsNaN(Z[l]) && Positions[l].Count > 1;
+        public bool Found(SlabLayer l) => Found((int)l);
     }
 }

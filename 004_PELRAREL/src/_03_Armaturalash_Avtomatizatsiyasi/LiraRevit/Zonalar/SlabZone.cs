@@ -12,6 +12,8 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit.Zonalar
         public static bool AlongX(SlabLayer l) => l == SlabLayer.XD || l == SlabLayer.XU;
         public static bool Top(SlabLayer l) => l == SlabLayer.XU || l == SlabLayer.YU;
         public static string Name(SlabLayer l) => l.ToString();
+        /// <summary>Фон арматураси Ø (мм) бошланғич қиймати: пастки қатламлар 12, юқори 10.</summary>
+        public static double DefaultDia(SlabLayer l) => Top(l) ? 10 : 12;
     }
 
     /// <summary>Плита контури нуқтаси.</summary>
