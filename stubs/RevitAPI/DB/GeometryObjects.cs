@@ -80,6 +80,13 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
+    /// <summary>A triangulated face: here the corner points of its boundary loops.</summary>
+    public class Mesh : GeometryObject
+    {
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
+    }
+
     public abstract class Face : GeometryObject
     {
         private readonly List<CurveLoop> _loops = new List<CurveLoop>();
@@ -112,6 +119,7 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public bool IsInside(UV point) => true;
+        public Mesh Triangulate() => new Mesh(_loops.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList());
     }
 
     public class PlanarFace : Face

@@ -1,5 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.OverrideGraphicSettings, FillPattern): Revit is a host program and is not
 // rebuilt here. Overrides keep what is set on them; views keep the overrides given to elements and filters.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
     public class OverrideGraphicSettings
@@ -43,5 +46,14 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; } = "";
         public FillPatternTarget Target { get; set; }
         public bool IsSolidFill { get; set; }
+        private List<FillGrid> _grids = new List<FillGrid>();
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation)
+        {
+            Name = name; Target = target; HostOrientation = hostOrientation; IsSolidFill = true;
+        }
+        public FillPatternHostOrientation HostOrientation { get; set; }
+        public int GridCount => _grids.Count;
+        public IList<FillGrid> GetFillGrids() => _grids.ToList();
+        public void SetFillGrids(IList<FillGrid> fillGrids) { _grids = fillGrids.ToList(); IsSolidFill = _grids.Count == 0; }
     }
 }

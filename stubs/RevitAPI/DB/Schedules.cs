@@ -147,6 +147,7 @@ namespace Autodesk.Revit.DB
         internal ViewSchedule Owner;
 
         public ElementId CategoryId => Owner?.CategoryId ?? ElementId.InvalidElementId;
+        public bool IsKeySchedule { get; internal set; }
         public bool IsItemized { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
         public bool ShowGrandTotalTitle { get; set; }

@@ -277,9 +277,12 @@ namespace Autodesk.Revit.DB
 
     public class ElementParameterFilter : ElementSlowFilter
     {
-        private readonly FilterRule _rule;
-        public ElementParameterFilter(FilterRule rule) : base(false) { _rule = rule; }
-        public ElementParameterFilter(FilterRule rule, bool inverted) : base(inverted) { _rule = rule; }
-        protected override bool Test(Element element) => _rule.Passes(element);
+        private readonly List<FilterRule> _rules;
+        public ElementParameterFilter(FilterRule rule) : base(false) { _rules = new List<FilterRule> { rule }; }
+        public ElementParameterFilter(FilterRule rule, bool inverted) : base(inverted) { _rules = new List<FilterRule> { rule }; }
+        public ElementParameterFilter(IList<FilterRule> rules) : base(false) { _rules = rules.ToList(); }
+        public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted) { _rules = rules.ToList(); }
+        public IList<FilterRule> GetRules() => _rules.ToList();
+        protected override bool Test(Element element) => _rules.All(r => r.Passes(element));
     }
 }

@@ -370,6 +370,7 @@ namespace Autodesk.Revit.DB
         public bool IsInternalKeynoteSchedule => false;
         public ElementId CategoryId { get; private set; } = ElementId.InvalidElementId;
         public ScheduleDefinition Definition { get; }
+        public string KeyScheduleParameterName { get; set; } = "";
 
         public TableData GetTableData() => new TableData(this);
         public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
@@ -436,7 +437,12 @@ namespace Autodesk.Revit.DB
                 (cat?.Name ?? "Multi-Category") + " Schedule");
         }
 
-        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId) => CreateSchedule(document, categoryId);
+        public static ViewSchedule CreateKeySchedule(Document document, ElementId categoryId)
+        {
+            ViewSchedule s = CreateSchedule(document, categoryId);
+            s.Definition.IsKeySchedule = true;
+            return s;
+        }
         public static ViewSchedule CreateSheetList(Document document) => CreateSchedule(document, new ElementId(BuiltInCategory.OST_Sheets));
         public static bool IsValidCategoryForSchedule(ElementId categoryId) => categoryId != null;
         public static bool IsValidCategoryForKeySchedule(ElementId categoryId) => categoryId != null;
