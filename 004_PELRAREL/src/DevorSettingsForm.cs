@@ -8,6 +8,7 @@ using Autodesk.Revit.DB.Structure;
 using PelraRel.Core;
 using PelraRel.Core.UI;
 using PelraRel.Core.Localization;
+using Color = System.Drawing.Color;
 using PelraRel; namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Devor.UI { /// <summary> Девор арматуралаш — настройки. </summary>
  /// <summary>
  /// The dialog reads and writes one DevorSettings instance. It is also kept as the last-used state

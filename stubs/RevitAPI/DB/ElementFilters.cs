@@ -178,6 +178,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
     /// <summary>Passes elements that carry an entity of the schema.</summary>
     public class ExtensibleStorageFilter : ElementQuickFilter
     {

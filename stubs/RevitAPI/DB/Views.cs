@@ -57,6 +57,7 @@ namespace Autodesk.Revit.DB
         public SketchPlane SketchPlane { get; set; }
         public BoundingBoxUV Outline => new BoundingBoxUV(CropBox.Min.X / Scale, CropBox.Min.Y / Scale, CropBox.Max.X / Scale, CropBox.Max.Y / Scale);
         public bool CanBePrinted => !IsTemplate;
+        public bool CanModifyDetailLevel() => ViewTemplateId == ElementId.InvalidElementId;
         public bool IsAssemblyView => false;
         public string Title => Name;
 

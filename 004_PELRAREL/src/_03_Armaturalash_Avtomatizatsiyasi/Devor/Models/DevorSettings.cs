@@ -94,6 +94,9 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Devor.Models
         /// </summary>
         public string GeometryStamp { get; set; } = "";
 
+        /// <summary>A copy for one wall, so per-wall changes (LIRA) leave the others alone.</summary>
+        public DevorSettings Clone() => (DevorSettings)MemberwiseClone();
+
         /// <summary>
         /// Derived value: 200 mm converts to about 0.656 ft.
         /// </summary>

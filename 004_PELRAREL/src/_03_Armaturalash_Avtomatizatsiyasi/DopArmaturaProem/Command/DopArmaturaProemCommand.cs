@@ -12,6 +12,7 @@ using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;
 using PelraRel.Core.Storage;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Engine;
+using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Models;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.UI;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Command

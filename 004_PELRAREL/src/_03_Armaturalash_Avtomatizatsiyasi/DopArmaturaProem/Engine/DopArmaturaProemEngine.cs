@@ -378,7 +378,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Engine
                         sessionAdd = RebarJobStore.NewRebarUniqueIds(_document, baseline);
                         RebarReedit.Record(_document, new[] { proemEl }, JobTool,
                             ProemJob.From(settings, GeometryStamp(_document, proemEl)),
-                            baseline, jobs, choice);
+                            baseline, jobs, choice, null);
                     }
 
                     // The session record is updated only after the commit, so a rolled-back

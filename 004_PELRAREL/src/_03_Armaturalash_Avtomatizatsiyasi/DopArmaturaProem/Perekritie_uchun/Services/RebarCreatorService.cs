@@ -155,7 +155,7 @@ if (proemElement != null)
                         }
                         // Receives the snapshot and the old job so it can work out which bars are
                         // new and save them according to the chosen mode.
-                        RebarReedit.Record(_document, new[] { proemElement }, PerekritieProemJob.Tool, job, rebarsBefore, old, choice);
+                        RebarReedit.Record(_document, new[] { proemElement }, PerekritieProemJob.Tool, job, rebarsBefore, old, choice, null);
                     }
                 }
 
