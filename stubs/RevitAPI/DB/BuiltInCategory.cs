@@ -1,5 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInCategory): Revit is a host program and is not rebuilt here.
 // Every BuiltInCategory name the add-in uses, each with its own negative id as Revit's are.
+// Doors and windows carry Revit's own ids (-2000023, -2000014): the add-in compares those raw values.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
@@ -18,16 +19,16 @@ namespace Autodesk.Revit.DB
         OST_Columns = -2000011,
         OST_Conduit = -2000012,
         OST_ConduitFitting = -2000013,
-        OST_ConduitTags = -2000014,
+        OST_ConduitTags = -2000017,
         OST_Coupler = -2000015,
         OST_CurtainWallPanels = -2000016,
-        OST_Doors = -2000017,
+        OST_Doors = -2000023,
         OST_DuctAccessory = -2000018,
         OST_DuctCurves = -2000019,
         OST_DuctFitting = -2000020,
         OST_DuctInsulations = -2000021,
         OST_DuctLinings = -2000022,
-        OST_DuctSegments = -2000023,
+        OST_DuctSegments = -2000113,
         OST_DuctTags = -2000024,
         OST_DuctTerminal = -2000025,
         OST_ElectricalCircuit = -2000026,
@@ -116,7 +117,7 @@ namespace Autodesk.Revit.DB
         OST_Viewports = -2000110,
         OST_Views = -2000111,
         OST_Walls = -2000112,
-        OST_Windows = -2000113,
+        OST_Windows = -2000014,
         // The categories the stand-in gives its own element classes.
         OST_Schedules = -2000114,
         OST_TextNotes = -2000115,
