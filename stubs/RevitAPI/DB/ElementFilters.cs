@@ -178,6 +178,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
     /// <summary>Passes elements that carry an entity of the schema.</summary>
     public class ExtensibleStorageFilter : ElementQuickFilter
     {
@@ -185,6 +189,10 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorageFilter(Guid schemaGuid) : base(false) { _schemaGuid = schemaGuid; }
         protected override bool Test(Element e) => e.HasEntity(_schemaGuid);
     }
+}
+
+namespace Autodesk.Revit.DB
+{
     public class FilterElementIdRule : FilterRule
     {
         private readonly ElementId _parameter;
