@@ -285,6 +285,9 @@ namespace Autodesk.Revit.DB
     public class SpotDimension : Dimension
     {
         public SpotDimension() { }
+        public new XYZ Origin { get; internal set; }
+        public XYZ LeaderEndPosition { get; set; }
+        public bool HasLeader { get; set; }
     }
 
     public class SpotDimensionType : DimensionType

@@ -39,6 +39,9 @@ namespace Autodesk.Revit.DB
             categoryId == null ? null : document?.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
 
         internal Document Doc;
+        private readonly Dictionary<GraphicsStyleType, int> _lineWeights = new Dictionary<GraphicsStyleType, int>();
+        public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => _lineWeights.TryGetValue(graphicsStyleType, out int w) ? w : (int?)null;
+        public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) => _lineWeights[graphicsStyleType] = lineWeight;
 
         /// <summary>The category's line style of that kind (made the first time it is asked for).</summary>
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)

@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             _messages.Where(m => m.Severity == severity).Select(m => new FailureMessageAccessor(m)).ToList();
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
         public void DeleteWarning(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
+        public ICollection<ElementId> DeleteElements(IList<ElementId> idsToDelete) => _doc.Delete(idsToDelete.ToList());
         public void DeleteAllWarnings() => _messages.RemoveAll(m => m.Severity == FailureSeverity.Warning);
         public void ResolveFailure(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
         public void ResolveFailures(IList<FailureMessageAccessor> failures) { foreach (var f in failures) ResolveFailure(f); }
@@ -135,4 +136,5 @@ namespace Autodesk.Revit.DB.Events
         public FailureProcessingResult GetProcessingResult() => _result;
         public void SetProcessingResult(FailureProcessingResult result) => _result = result;
     }
+
 }
