@@ -56,6 +56,29 @@ namespace Autodesk.Revit.DB.Electrical
             CircuitPathMode = ElectricalCircuitPathMode.Custom;
             Touch(false);
         }
+
+        /// <summary>A new circuit of the given elements; it has no panel until SelectPanel.</summary>
+        public static ElectricalSystem Create(Document document, IList<ElementId> electricalComponents, ElectricalSystemType electricalSystemType)
+        {
+            var es = document.AddElement(new ElectricalSystem { SystemType = electricalSystemType });
+            foreach (ElementId id in electricalComponents) es.AddMember(document.GetElement(id));
+            return es;
+        }
+
+        /// <summary>Puts the circuit on the panel; it takes the panel's next free circuit number.</summary>
+        public void SelectPanel(FamilyInstance panel)
+        {
+            BaseEquipment = panel;
+            int n = Document.Elements.OfType<ElectricalSystem>().Count(s => s != this && s.BaseEquipment == panel) + 1;
+            CircuitNumber = n.ToString();
+            Touch(false);
+        }
+
+        public bool AddToCircuit(ElementSet components)
+        {
+            foreach (Element e in components) AddMember(e);
+            return true;
+        }
     }
 
     public abstract class CableTrayConduitBase : MEPCurve
