@@ -69,6 +69,33 @@ namespace Autodesk.Revit.Creation
             return _doc.AddElement(fi);
         }
 
+        /// <summary>A rectangular wall opening between two corners in the wall's plane.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            var o = new Opening { Host = wall, IsRectBoundary = true, BoundaryRect = new List<XYZ> { pntStart, pntEnd } };
+            o.Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_SWallRectOpening);
+            o.BoundingBox = Box(new[] { pntStart, pntEnd });
+            return _doc.AddElement(o);
+        }
+
+        /// <summary>An opening of the profile in a floor (or roof, ceiling), through its thickness.</summary>
+        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
+        {
+            var o = new Opening { Host = hostElement, BoundaryCurves = profile };
+            o.Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_FloorOpening);
+            BoundingBoxXYZ hb = hostElement?.get_BoundingBox(null);
+            var pts = profile.SelectMany(c => c.Tessellate()).ToList();
+            if (hb != null) pts = pts.SelectMany(p => new[] { new XYZ(p.X, p.Y, hb.Min.Z), new XYZ(p.X, p.Y, hb.Max.Z) }).ToList();
+            o.BoundingBox = Box(pts);
+            return _doc.AddElement(o);
+        }
+
+        private static BoundingBoxXYZ Box(IList<XYZ> pts) => pts.Count == 0 ? null : new BoundingBoxXYZ
+        {
+            Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)),
+            Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z))
+        };
+
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {
             DetailCurve dc = geometryCurve is Arc ? new DetailArc() : (DetailCurve)new DetailLine();

@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB
         OST_FlexDuctCurves = -2000038,
         OST_FlexPipeCurves = -2000039,
         OST_FloorOpening = -2000040,
+        OST_SWallRectOpening = -2000999,
         OST_FloorTags = -2000041,
         OST_Floors = -2000042,
         OST_Furniture = -2000043,

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.HostObject, Wall, WallType, Floor, FloorType): Revit is a host program and
+// Stand-in for Revit's API (Autodesk.Revit.DB.HostObject, Wall, WallType, Floor, FloorType, Opening): Revit is a host program and
 // is not rebuilt here. Walls and floors keep their curves, types and levels; inserts are the family instances they host.
 using System.Collections.Generic;
 using System.Linq;
@@ -119,6 +119,16 @@ namespace Autodesk.Revit.DB
             floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Init(isStructural ? 1 : 0);
             return floor;
         }
+    }
+
+    /// <summary>An opening cut in a wall (a rectangle of two corners) or a floor (a profile).</summary>
+    public class Opening : Element
+    {
+        public Opening() { }
+        public Element Host { get; internal set; }
+        public bool IsRectBoundary { get; internal set; }
+        public IList<XYZ> BoundaryRect { get; internal set; } = new List<XYZ>();
+        public CurveArray BoundaryCurves { get; internal set; } = new CurveArray();
     }
 
     /// <summary>A wall foundation (continuous footing) under a wall.</summary>
