@@ -154,22 +154,6 @@ namespace Autodesk.Revit.Creation
             return d;
         }
 
-        /// <summary>A rectangular opening in the wall between two corner points.</summary>
-        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
-        {
-            if (wall == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("wall");
-            return _doc.AddElement(new Opening { Host = wall, BoundaryRect = new List<XYZ> { pntStart, pntEnd }, IsRectBoundary = true,
-                Category = Category.GetCategory(_doc, BuiltInCategory.OST_SWallRectOpening) });
-        }
-
-        /// <summary>An opening cut through a floor, roof or ceiling by a closed profile.</summary>
-        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
-        {
-            if (hostElement == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("hostElement");
-            return _doc.AddElement(new Opening { Host = hostElement, BoundaryCurves = profile, LevelId = hostElement.LevelId,
-                Category = Category.GetCategory(_doc, BuiltInCategory.OST_FloorOpening) });
-        }
-
         public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
         {
             if (reference == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("reference");

@@ -126,7 +126,6 @@ namespace Autodesk.Revit.DB
         OST_ProjectInformation = -2000118,
         OST_Cameras = -2000119,
         OST_SectionBox = -2000120,
-        OST_SWallRectOpening = -2000130,
         OST_SpotElevations = -2000131,
         OST_DetailComponents = -2000121,
     }

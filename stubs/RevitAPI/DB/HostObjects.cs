@@ -219,14 +219,4 @@ namespace Autodesk.Revit.DB
         public static void AllowWallJoinAtEnd(Wall wall, int end) => wall.JoinDisallowed[end] = false;
     }
 
-    /// <summary>An opening cut in a wall (rectangular: two corner points).</summary>
-    public class Opening : Element
-    {
-        public Opening() { }
-        public Element Host { get; internal set; }
-        public bool IsRectBoundary { get; internal set; }
-        public IList<XYZ> BoundaryRect { get; internal set; }
-        /// <summary>Stand-in: the sketch of an opening cut by a profile (a floor or roof opening).</summary>
-        public CurveArray BoundaryCurves { get; internal set; }
-    }
 }
