@@ -1,6 +1,7 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInCategory): Revit is a host program and is not rebuilt here.
 // Every BuiltInCategory name the add-in uses, each with its own negative id as Revit's are.
-// Doors and windows carry Revit's own ids (-2000023, -2000014): the add-in compares those raw values.
+// Doors, windows, floors, structural foundations and the electrical and lighting categories carry Revit's own ids:
+// the add-in compares those raw values.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
@@ -32,12 +33,12 @@ namespace Autodesk.Revit.DB
         OST_DuctTags = -2000024,
         OST_DuctTerminal = -2000025,
         OST_ElectricalCircuit = -2000026,
-        OST_ElectricalEquipment = -2000027,
-        OST_ElectricalFixtures = -2000028,
+        OST_ElectricalEquipment = -2001040,
+        OST_ElectricalFixtures = -2001060,
         OST_Elev = -2000029,
         OST_ElevationMarks = -2000030,
         OST_FabricAreas = -2000031,
-        OST_FabricReinforcement = -2000032,
+        OST_FabricReinforcement = -2000042,
         OST_FabricationContainment = -2000033,
         OST_FabricationDuctwork = -2000034,
         OST_FabricationHangers = -2000035,
@@ -48,7 +49,7 @@ namespace Autodesk.Revit.DB
         OST_FloorOpening = -2000040,
         OST_SWallRectOpening = -2000999,
         OST_FloorTags = -2000041,
-        OST_Floors = -2000042,
+        OST_Floors = -2000032,
         OST_Furniture = -2000043,
         OST_GenericAnnotation = -2000044,
         OST_GenericModel = -2000045,
@@ -57,8 +58,8 @@ namespace Autodesk.Revit.DB
         OST_InvisibleLines = -2000048,
         OST_LegendComponents = -2000049,
         OST_Levels = -2000050,
-        OST_LightingDevices = -2000051,
-        OST_LightingFixtures = -2000052,
+        OST_LightingDevices = -2008087,
+        OST_LightingFixtures = -2001120,
         OST_Lines = -2000053,
         OST_LoadCasesDead = -2000054,
         OST_LoadCasesLive = -2000055,
@@ -108,7 +109,7 @@ namespace Autodesk.Revit.DB
         OST_StructConnections = -2000099,
         OST_StructuralColumnTags = -2000100,
         OST_StructuralColumns = -2000101,
-        OST_StructuralFoundation = -2000102,
+        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2000103,
         OST_StructuralFramingTags = -2000104,
         OST_StructuralTruss = -2000105,
