@@ -123,8 +123,10 @@ namespace Autodesk.Revit.DB
         OST_TextNotes = -2000115,
         OST_Dimensions = -2000117,
         OST_ProjectInformation = -2000118,
-        OST_SWallRectOpening = -2000119,
-        OST_SpotElevations = -2000120,
-        OST_DetailComponents = -2000121,
+        OST_Cameras = -2000119,
+        OST_SectionBox = -2000120,
+        OST_SWallRectOpening = -2000121,
+        OST_SpotElevations = -2000122,
+        OST_DetailComponents = -2000123,
     }
 }

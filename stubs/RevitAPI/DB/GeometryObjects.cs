@@ -85,6 +85,18 @@ namespace Autodesk.Revit.DB
     {
         internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
         public IList<XYZ> Vertices { get; }
+        /// <summary>The corner points taken as one fan: n points give n - 2 triangles.</summary>
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(Vertices, 0, index + 1, index + 2);
+    }
+
+    public class MeshTriangle
+    {
+        private readonly IList<XYZ> _vertices;
+        private readonly int[] _index;
+        internal MeshTriangle(IList<XYZ> vertices, int a, int b, int c) { _vertices = vertices; _index = new[] { a, b, c }; }
+        public XYZ get_Vertex(int index) => _vertices[_index[index]];
+        public uint get_Index(int index) => (uint)_index[index];
     }
 
     public abstract class Face : GeometryObject

@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
                 return XYZ.BasisY;
             }
         }
-        public bool StructuralUsage { get; set; }
+        public Autodesk.Revit.DB.Structure.StructuralWallUsage StructuralUsage { get; set; }
         public void Flip() { Flipped = !Flipped; Touch(true); }
 
         public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural)
@@ -79,13 +79,14 @@ namespace Autodesk.Revit.DB
 
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
-            var wall = new Wall { LevelId = levelId, StructuralUsage = structural, Location = new LocationCurve(curve) };
+            var wall = new Wall { LevelId = levelId, StructuralUsage = structural ? Autodesk.Revit.DB.Structure.StructuralWallUsage.Bearing : Autodesk.Revit.DB.Structure.StructuralWallUsage.NonBearing, Location = new LocationCurve(curve) };
             wall.InitTypeId(wallTypeId);
             wall.Flipped = flip;
             document.AddElement(wall);
             wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Init(height);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Init(offset);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).Init(levelId);
+            wall.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT).Init(structural ? 1 : 0);
             return wall;
         }
 
