@@ -552,6 +552,15 @@ public sealed partial class LiraModelBuilder
         }
     }
 
+    // ҳимоя қатлами: девор ва плита — 20 мм, колонна, балка ва фундамент — 25 мм
+    private void SetCover(Element e)
+    {
+        var id = e is Wall || e is Floor ? CoverType(20, ref _cover20) : CoverType(25, ref _cover25);
+        foreach (var bip in new[] { BuiltInParameter.CLEAR_COVER_TOP, BuiltInParameter.CLEAR_COVER_BOTTOM, BuiltInParameter.CLEAR_COVER_OTHER,
+                                    BuiltInParameter.CLEAR_COVER_EXTERIOR, BuiltInParameter.CLEAR_COVER_INTERIOR })
+            SetId(e, bip, id);
+    }
+
     private ElementId CoverType(double mm, ref ElementId cache)
     {
         // The cached id is checked for existence because an undone transaction can delete the

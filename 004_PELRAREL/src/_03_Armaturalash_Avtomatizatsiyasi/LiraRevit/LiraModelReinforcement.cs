@@ -44,6 +44,16 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit
             return list;
         }
 
+        /// <summary>Модельдаги ЛИРА элементлари: «Комментарии» «LIRA: » билан бошланган колонна, балка, девор, плита ва фундаментлар.</summary>
+        public static List<ElementId> ExistingLiraElements(Document doc)
+        {
+            var cats = new[] { BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_Walls,
+                               BuiltInCategory.OST_Floors, BuiltInCategory.OST_StructuralFoundation };
+            return new FilteredElementCollector(doc).WhereElementIsNotElementType()
+                .WherePasses(new ElementMulticategoryFilter(cats))
+                .Where(e => LiraName(e) != null).Select(e => e.Id).ToList();
+        }
+
         /// <summary>
         /// The name is taken only from a comment starting with the exact prefix "LIRA: "; the rest
         /// after those 6 characters is returned.
