@@ -45,6 +45,7 @@ namespace PelraRel.Tests.RebarOpeningsWalls
         };
     }
 
+    [Collection("rebar jobs")]
     public class WallOpeningRebarTests
     {
         [Fact]
@@ -114,6 +115,7 @@ namespace PelraRel.Tests.RebarOpeningsWalls
         }
     }
 
+    [Collection("rebar jobs")]
     public class RebarAsSolidTests
     {
         private static Rebar Bar(WallModel m, double x) =>
