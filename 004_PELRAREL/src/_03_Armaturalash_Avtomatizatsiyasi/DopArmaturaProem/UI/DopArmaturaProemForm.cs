@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using Panel = System.Windows.Forms.Panel;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Engine;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Models;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.DopArmaturaProem.Services;
