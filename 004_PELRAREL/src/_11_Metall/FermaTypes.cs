@@ -7,6 +7,7 @@ namespace PelraRel._11_Metall
         Triangle,
         Trapezoid,
         SingleSlope,
+        Pratt,
         Flat = Parallel
     }
 
@@ -19,9 +20,10 @@ namespace PelraRel._11_Metall
         Post
     }
 
-    /// <summary>Ферма пластиналари: прогон пластинаси, таянч фланеци, накладка, прокладка.</summary>
+    /// <summary>Ферма пластиналари: фасонка, прогон пластинаси, таянч фланеци, накладка, прокладка.</summary>
     public enum FermaPlateKind
     {
+        Gusset,
         Pad,
         Flange,
         Cover,

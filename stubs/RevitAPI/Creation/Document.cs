@@ -94,6 +94,14 @@ namespace Autodesk.Revit.Creation
             return d;
         }
 
+        public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
+        {
+            if (reference == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("reference");
+            var spot = new SpotDimension { OwnerViewId = view.Id, Origin = refPt, LeaderEndPosition = end, HasLeader = hasLeader };
+            spot.References.Append(reference);
+            return _doc.AddElement(spot);
+        }
+
         public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) =>
             _doc.AddElement(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd, CutVector = cutVec });
     }

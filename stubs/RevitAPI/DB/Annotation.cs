@@ -87,6 +87,16 @@ namespace Autodesk.Revit.DB
         public FormattedText GetFormattedText() => new FormattedText(_text);
         public void SetFormattedText(FormattedText text) => Text = text?.GetPlainText() ?? "";
 
+        private readonly List<Leader> _leaders = new List<Leader>();
+        public Leader AddLeader(TextNoteLeaderTypes leaderType)
+        {
+            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
+            _leaders.Add(l);
+            return l;
+        }
+        public IList<Leader> GetLeaders() => _leaders.ToList();
+        public int LeaderCount => _leaders.Count;
+
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
             Create(document, viewId, position, 0, text, new TextNoteOptions(typeId));
 
@@ -118,6 +128,15 @@ namespace Autodesk.Revit.DB
             XYZ p = Coord;
             return p == null ? null : new BoundingBoxXYZ { Min = new XYZ(p.X, p.Y - h, p.Z), Max = new XYZ(p.X + w, p.Y, p.Z) };
         }
+    }
+
+    public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L = 0, TNLT_STRAIGHT_R = 1, TNLT_ARC_L = 2, TNLT_ARC_R = 3 }
+
+    public class Leader : APIObject
+    {
+        public XYZ Anchor { get; internal set; }
+        public XYZ Elbow { get; set; }
+        public XYZ End { get; set; }
     }
 
     public class FormattedText
@@ -285,6 +304,9 @@ namespace Autodesk.Revit.DB
     public class SpotDimension : Dimension
     {
         public SpotDimension() { }
+        public new XYZ Origin { get; internal set; }
+        public XYZ LeaderEndPosition { get; set; }
+        public bool HasLeader { get; set; }
     }
 
     public class SpotDimensionType : DimensionType

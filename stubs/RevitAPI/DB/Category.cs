@@ -38,6 +38,18 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, ElementId categoryId) =>
             categoryId == null ? null : document?.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
 
+        private readonly Dictionary<GraphicsStyleType, int> _lineWeights = new Dictionary<GraphicsStyleType, int>();
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
+        public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => _lineWeights.TryGetValue(graphicsStyleType, out int w) ? w : (int?)null;
+        public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) => _lineWeights[graphicsStyleType] = lineWeight;
+        /// <summary>The category's style (one per kind, made on first use; not an element of the document here).</summary>
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
+        {
+            if (!_styles.TryGetValue(graphicsStyleType, out GraphicsStyle g))
+                _styles[graphicsStyleType] = g = new GraphicsStyle { Name = Name, GraphicsStyleCategory = this, GraphicsStyleType = graphicsStyleType };
+            return g;
+        }
+
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public void set_Visible(View view, bool visible) => view?.SetCategoryHidden(Id, !visible);
 
@@ -122,6 +134,9 @@ namespace Autodesk.Revit.DB
                     Category.TypeOf(categoryId), null);
             return c;
         }
+
+        [System.Runtime.CompilerServices.IndexerName("ItemOf")]
+        public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
 
         public Category get_Item(string name)
         {

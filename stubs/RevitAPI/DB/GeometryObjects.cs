@@ -80,6 +80,22 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
+    /// <summary>A triangulated face: here the corner points of its boundary loops, fanned from the first point.</summary>
+    public class Mesh : GeometryObject
+    {
+        internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
+        public IList<XYZ> Vertices { get; }
+        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
+        public MeshTriangle get_Triangle(int idx) => new MeshTriangle(Vertices[0], Vertices[idx + 1], Vertices[idx + 2]);
+    }
+
+    public class MeshTriangle : APIObject
+    {
+        private readonly XYZ[] _v;
+        internal MeshTriangle(XYZ a, XYZ b, XYZ c) { _v = new[] { a, b, c }; }
+        public XYZ get_Vertex(int idx) => _v[idx];
+    }
+
     public abstract class Face : GeometryObject
     {
         private readonly List<CurveLoop> _loops = new List<CurveLoop>();
@@ -112,6 +128,7 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public bool IsInside(UV point) => true;
+        public Mesh Triangulate() => new Mesh(_loops.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList());
     }
 
     public class PlanarFace : Face

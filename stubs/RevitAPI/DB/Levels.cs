@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
         }
 
         public double ProjectElevation => _elevation;
+        public Reference GetPlaneReference() => new Reference(this);
 
         public static Level Create(Document document, double elevation)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.Location, LocationPoint, LocationCurve, ElementTransformUtils):
+// Stand-in for Revit's API (Autodesk.Revit.DB.Location, LocationPoint, LocationCurve, ElementTransformUtils, CopyPasteOptions):
 // Revit is a host program and is not rebuilt here. Moving an element changes its location and is recorded as geometry.
 using System;
 using System.Collections.Generic;
@@ -102,8 +102,15 @@ namespace Autodesk.Revit.DB
             CopyElements(document, new List<ElementId> { elementId }, translation);
 
         /// <summary>Copies each element with its parameters and location, moved by <paramref name="translation"/>.</summary>
-        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
+        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementIds, XYZ translation) =>
+            CopyElements(document, elementIds, document, Transform.CreateTranslation(translation), null);
+
+        /// <summary>Copies elements from one document into another (or the same), placed by <paramref name="transform"/>.</summary>
+        public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementIds,
+            Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
+            Document document = sourceDocument;
+            XYZ translation = (transform ?? Transform.Identity).Origin;
             var ids = new List<ElementId>();
             foreach (ElementId id in elementIds)
             {
@@ -124,12 +131,30 @@ namespace Autodesk.Revit.DB
                     q.Init(ElementType.ValueOf(p));
                     q.IsReadOnly = p.IsReadOnly;
                 }
-                ids.Add(document.AddElement(copy).Id);
+                ids.Add(destinationDocument.AddElement(copy).Id);
             }
             return ids;
         }
 
         public static void MirrorElement(Document document, ElementId elementId, Plane plane) { }
         public static void MirrorElements(Document document, ICollection<ElementId> elementIds, Plane plane, bool mirrorCopies) { }
+    }
+
+    public enum DuplicateTypeAction { Abort, UseDestinationTypes }
+
+    public class DuplicateTypeNamesHandlerArgs
+    {
+        public Document Document { get; internal set; }
+    }
+
+    public interface IDuplicateTypeNamesHandler
+    {
+        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+    }
+
+    public class CopyPasteOptions
+    {
+        internal IDuplicateTypeNamesHandler Handler { get; private set; }
+        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
     }
 }

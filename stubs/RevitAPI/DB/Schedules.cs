@@ -53,6 +53,9 @@ namespace Autodesk.Revit.DB
         public double GridColumnWidth { get; set; } = 1.0 / 12;
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
         public string GetName() => Source.Name ?? Source.GetName(null);
+        internal IList<TableCellCombinedParameterData> Combined;
+        public bool IsCombinedParameterField => Combined != null;
+        public IList<TableCellCombinedParameterData> GetCombinedParameters() => Combined?.ToList() ?? new List<TableCellCombinedParameterData>();
         public SchedulableField GetSchedulableField() => Source;
         public FormatOptions GetFormatOptions() => _format;
         public void SetFormatOptions(FormatOptions options) { _format = options; }
@@ -138,6 +141,16 @@ namespace Autodesk.Revit.DB
         public bool ShowBlankLine { get; set; }
     }
 
+    public class TableCellCombinedParameterData
+    {
+        private TableCellCombinedParameterData() { }
+        public static TableCellCombinedParameterData Create() => new TableCellCombinedParameterData();
+        public ElementId ParamId { get; set; } = ElementId.InvalidElementId;
+        public string Prefix { get; set; } = "";
+        public string Suffix { get; set; } = "";
+        public string Separator { get; set; } = "";
+    }
+
     public class ScheduleDefinition
     {
         private readonly List<ScheduleField> _fields = new List<ScheduleField>();
@@ -199,6 +212,15 @@ namespace Autodesk.Revit.DB
             ScheduleField f = AddField(schedulableField);
             _fields.Remove(f);
             _fields.Insert(index, f);
+            return f;
+        }
+
+        /// <summary>One column made of several parameters, each with its prefix, suffix and separator.</summary>
+        public ScheduleField InsertCombinedParameterField(IList<TableCellCombinedParameterData> data, string name, int index)
+        {
+            if (data == null || data.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No parameters to combine.");
+            ScheduleField f = InsertField(new SchedulableField(ScheduleFieldType.Instance, ElementId.InvalidElementId) { Name = name }, index);
+            f.Combined = data.ToList();
             return f;
         }
 

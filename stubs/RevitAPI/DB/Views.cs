@@ -329,6 +329,12 @@ namespace Autodesk.Revit.DB
         }
 
         public Outline GetLabelOutline() => GetBoxOutline();
+        public XYZ LabelOffset { get; set; } = XYZ.Zero;
+        public double LabelLineLength { get; set; }
+
+        /// <summary>The viewport types of the document (element types of the viewport category).</summary>
+        public ICollection<ElementId> GetValidTypes() =>
+            Document.Elements.OfType<ElementType>().Where(t => t.Category?.Id.Value == (long)BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
 
         /// <summary>The view's plane to the sheet: scaled by 1/Scale, the crop box centre on the box centre.</summary>
         public Transform GetProjectionToSheetTransform()
@@ -372,6 +378,9 @@ namespace Autodesk.Revit.DB
         public ScheduleDefinition Definition { get; }
 
         public TableData GetTableData() => new TableData(this);
+        /// <summary>Stand-in: merged header cells are a drawing matter; the caption is kept per span.</summary>
+        public void GroupHeaders(int top, int left, int bottom, int right, string caption) => HeaderGroups[Tuple.Create(top, left, bottom, right)] = caption;
+        internal readonly Dictionary<Tuple<int, int, int, int>, string> HeaderGroups = new Dictionary<Tuple<int, int, int, int>, string>();
         public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
 
         /// <summary>The elements the schedule lists: instances of its category (sheets for a sheet list; any category when none is set).</summary>

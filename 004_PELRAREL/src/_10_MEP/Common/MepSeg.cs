@@ -437,7 +437,18 @@ namespace PelraRel._10_MEP.Common
             Guid = new Guid(guid);
             Spec = spec;
         }
+
+        /// <summary>A parameter named with a caption: its GUID follows from the name, so every model gets the same one.</summary>
+        public ParamSpec(string name, string caption, ParamSpecKind kind)
+        {
+            Name = name;
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                Guid = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)));
+            Spec = kind == ParamSpecKind.Area ? SpecTypeId.Area : SpecTypeId.Mass;
+        }
     }
+
+    public enum ParamSpecKind { Area, Mass }
 
     /// <summary>Havo/quvur segmentlariga umumiy parametrlar (instans)
     /// qo'shib berish: PelraRel guruhi ostida yaratish (mavjud bo'lsa -
