@@ -299,7 +299,11 @@ namespace PelraRel._11_Metall
 		public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
 		{
 			if (!LicenseGuard.Demand(GetType())) return Result.Cancelled;
-			var uidoc = data.Application.ActiveUIDocument;
+			return Run(data.Application.ActiveUIDocument, ref message);
+		}
+
+		internal static Result Run(UIDocument uidoc, ref string message)
+		{
 			var doc = uidoc.Document;
 			try
 			{

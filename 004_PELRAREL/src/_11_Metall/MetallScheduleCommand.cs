@@ -18,7 +18,11 @@ namespace PelraRel._11_Metall
         public Autodesk.Revit.UI.Result Execute(Autodesk.Revit.UI.ExternalCommandData data, ref string message, Autodesk.Revit.DB.ElementSet elements)
         {
             if (!PelraRel.Core.Licensing.LicenseGuard.Demand(GetType())) return Autodesk.Revit.UI.Result.Cancelled;
-            var uiDoc = data.Application.ActiveUIDocument;
+            return Run(data.Application.ActiveUIDocument, ref message);
+        }
+
+        internal static Autodesk.Revit.UI.Result Run(Autodesk.Revit.UI.UIDocument uiDoc, ref string message)
+        {
             var doc = uiDoc.Document;
             try
             {

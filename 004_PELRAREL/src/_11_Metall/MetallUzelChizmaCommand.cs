@@ -29,7 +29,11 @@ namespace PelraRel._11_Metall
             {
                 return Result.Cancelled;
             }
-            UIDocument uiDoc = data.Application.ActiveUIDocument;
+            return Run(data.Application.ActiveUIDocument);
+        }
+
+        internal static Result Run(UIDocument uiDoc)
+        {
             Document doc = uiDoc?.Document;
             if (doc == null || doc.IsFamilyDocument)
             {

@@ -173,7 +173,12 @@ namespace PelraRel._11_Metall
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             if (!PelraRel.Core.Licensing.LicenseGuard.Demand(GetType())) return Result.Cancelled;
-            var uiDoc = data.Application.ActiveUIDocument; var doc = uiDoc?.Document;
+            return Run(data.Application.ActiveUIDocument);
+        }
+
+        internal static Result Run(UIDocument uiDoc)
+        {
+            var doc = uiDoc?.Document;
             if (doc == null || doc.IsFamilyDocument)
             { LTaskDialog.Show(S2440.Title, PelraRel.Core.Localization.Lang.Pick("Лойиҳа файлини очинг.", "Откройте файл проекта.")); return Result.Cancelled; }
             try

@@ -52,8 +52,14 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(Face face, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
             Place(symbol, new LocationPoint(location), null, null, StructuralType.NonStructural, ElementId.InvalidElementId);
 
-        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
-            Place(symbol, new LocationPoint(location), null, _doc.GetElement(reference), StructuralType.NonStructural, ElementId.InvalidElementId);
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+        {
+            // The instance's x axis takes the reference direction (turned about Z).
+            double angle = XYZ.BasisX.AngleOnPlaneTo(referenceDirection, XYZ.BasisZ);
+            FamilyInstance fi = Place(symbol, new LocationPoint(location, angle), null, _doc.GetElement(reference), StructuralType.NonStructural, ElementId.InvalidElementId);
+            fi.HandOrientation = referenceDirection.Normalize();
+            return fi;
+        }
 
         private FamilyInstance Place(FamilySymbol symbol, Location location, Level level, Element host, StructuralType type, ElementId ownerViewId)
         {

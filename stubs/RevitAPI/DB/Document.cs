@@ -69,6 +69,7 @@ namespace Autodesk.Revit.DB
                 element.UniqueId = Guid.NewGuid().ToString() + "-" + value.ToString("x8");
             element.Document = this;
             if (element.Category == null) element.Category = Category.Default(this, element);
+            _bindings?.Apply(element);
             _elements.Add(element);
             _byId[value] = element;
             RecordUndo(() => Remove(element));

@@ -215,6 +215,19 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        /// <summary>An element added later gets the parameters bound to its category, as in Revit.</summary>
+        internal void Apply(Element e)
+        {
+            foreach (var entry in Items)
+            {
+                bool wanted = entry.Value is TypeBinding ? e is ElementType : !(e is ElementType);
+                if (!wanted || e.Category == null || !(entry.Value is ElementBinding b && b.Categories.Contains(e.Category)) || e.LookupParameter(entry.Key.Name) != null) continue;
+                ExternalDefinition ext = entry.Key as ExternalDefinition;
+                StorageType st = SharedParameterTypes.StorageOf(entry.Key.DataType ?? ext?.DataType);
+                if (ext != null) e.AddParameter(ext, st); else e.AddParameter(entry.Key.Name, st);
+            }
+        }
+
         public bool Remove(Definition key) { int i = IndexOf(key); if (i < 0) return false; Items.RemoveAt(i); return true; }
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
         public IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
