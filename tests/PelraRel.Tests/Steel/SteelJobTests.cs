@@ -198,5 +198,57 @@ namespace PelraRel.Tests.Steel
             }).ToList();
             Assert.Contains(rows, x => x.StartsWith("Қовурға") && x.EndsWith("|4"));
         }
+
+        /// <summary>A box solid with its six outward faces (areas and boundary loops), corners in mm.</summary>
+        internal static Solid BoxSolid(double x0, double y0, double z0, double x1, double y1, double z1)
+        {
+            XYZ P(double x, double y, double z) => new XYZ(Ft(x), Ft(y), Ft(z));
+            var faces = new List<Face>();
+            void Face(XYZ o, XYZ a, XYZ b)
+            {
+                var f = new PlanarFace(o, a, b) { Area = a.GetLength() * b.GetLength() };
+                var pts = new[] { o, o + a, o + a + b, o + b };
+                var loop = new CurveLoop();
+                for (int k = 0; k < 4; k++) loop.Append(Line.CreateBound(pts[k], pts[(k + 1) % 4]));
+                f.AddLoop(loop);
+                faces.Add(f);
+            }
+            XYZ dx = new XYZ(Ft(x1 - x0), 0, 0), dy = new XYZ(0, Ft(y1 - y0), 0), dz = new XYZ(0, 0, Ft(z1 - z0));
+            XYZ lo = P(x0, y0, z0), hi = P(x1, y1, z1);
+            Face(lo, dy, dx); Face(hi, dx.Negate(), dy.Negate());        // bottom, top
+            Face(lo, dx, dz); Face(hi, dz.Negate(), dx.Negate());        // y0 side, y1 side
+            Face(lo, dz, dy); Face(hi, dy.Negate(), dz.Negate());        // x0 end, x1 end
+            return new Solid(faces, dx.GetLength() * dy.GetLength() * dz.GetLength());
+        }
+
+        [Fact]
+        public void Qoplama_WritesSteelPaintAreaAndMass_AndConcreteAreaBelowTheLevel()
+        {
+            var doc = new Document("t");
+            var level = Level.Create(doc, 0);
+            var steel = doc.AddElement(new Material { Name = "Сталь С255" });
+            var concrete = doc.AddElement(new Material { Name = "Бетон B25" });
+            var beam = SteelConnectionTests.Framing(doc, new XYZ(0, 0, Ft(3000)), new XYZ(Ft(2000), 0, Ft(3000)));
+            beam.Geometry = new GeometryElement(new GeometryObject[] { BoxSolid(0, -50, 2900, 2000, 50, 3100) });
+            beam.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM).Set(steel.Id);
+            var wall = Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(Ft(2000), 0, 0)), level.Id, true);
+            wall.Geometry = new GeometryElement(new GeometryObject[] { BoxSolid(0, -100, -1000, 2000, 100, 2000) });
+            wall.BoundingBox = Box(0, -100, -1000, 2000, 100, 2000);
+            wall.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM).Set(concrete.Id);
+            var s = new QoplamaSettings { WholeModel = true, LevelName = level.Name, IncludePlates = false };
+
+            string report = MetallQoplamaCommand.Run(doc, s, null);
+
+            double M2(Element e, string name) => UnitUtils.ConvertFromInternalUnits(e.LookupParameter(name).AsDouble(), UnitTypeId.SquareMeters);
+            // 2 × (2·0.1 + 2·0.2 + 0.1·0.2) m²; primer 1×100 g + enamel 2×120 g a m²
+            Assert.Equal(1.24, M2(beam, QoplamaService.PaintAreaParam), 3);
+            Assert.Equal(1.24 * 0.34, UnitUtils.ConvertFromInternalUnits(beam.LookupParameter(QoplamaService.PaintMassParam).AsDouble(), UnitTypeId.Kilograms), 3);
+            // below z = 0: the outer long side 2×1, two ends 0.2×1, the bottom 2×0.2; not the inner side, not the top
+            Assert.Equal(2.8, M2(wall, QoplamaService.WaterAreaParam), 3);
+            Assert.False(beam.LookupParameter(QoplamaService.WaterAreaParam).HasValue);   // steel: no waterproofing
+            Assert.Contains(doc.Elements.OfType<ViewSchedule>(), v => v.Name == QoplamaService.SteelScheduleName);
+            Assert.Contains(doc.Elements.OfType<ViewSchedule>(), v => v.Name == QoplamaService.WaterScheduleName);
+            Assert.Contains("1.24", report);
+        }
     }
 }
