@@ -109,7 +109,7 @@ internal static class FermaNodes
             });
         }
 
-        if (n.SupportFlanges) plates.AddRange(SupportFlanges(input, n));
+        if (n.SupportFlanges) plates.AddRange(SupportFlanges(input, n, plates).ToList());
         plates.AddRange(Pads(members, n));
 
         // Прокладка: paired angles are tied by spacers at no more than 40·i, with i ≈ 0.3·b the
@@ -199,7 +199,7 @@ internal static class FermaNodes
                     AreaMm2 = len * wid, Node = "Стык " + FermaMember.Code(m.Role),
                 });
         }
-        if (n.SupportFlanges) plates.AddRange(SupportFlanges(input, n));
+        if (n.SupportFlanges) plates.AddRange(SupportFlanges(input, n, plates).ToList());
         plates.AddRange(Pads(members, n));
         return plates;
     }
@@ -210,14 +210,28 @@ internal static class FermaNodes
                          && Enumerable.Range(0, 2).Any(s => Math.Abs(X(o, s) - X(m, side)) < Tol && Math.Abs(Z(o, s) - Z(m, side)) < Tol));
 
     /// <summary>
-    /// Таянч фланеци: at each support a plate across the truss, from FlangeBelow under the bottom
-    /// chord axis up to the top of the top chord.
+    /// Таянч фланеци: at each support a plate across the truss. A truss resting on its bottom chord
+    /// gets it from FlangeBelow under the chord axis up to the top of the support gusset; one
+    /// hanging from its top chord gets it over the chord's depth and FlangeBelow below it.
     /// </summary>
-    private static IEnumerable<FermaPlate> SupportFlanges(FermaInput input, FermaNodeInput n)
+    private static IEnumerable<FermaPlate> SupportFlanges(FermaInput input, FermaNodeInput n, IList<FermaPlate> gussets)
     {
         foreach (double x in new[] { 0.0, input.SpanMm })
         {
-            double z0 = -n.FlangeBelow, z1 = Math.Max(0, FermaGeometry.HeightAt(input, x)) + n.H(FermaRole.TopChord) / 2;
+            double z0, z1;
+            if (input.SupportAtBottom)
+            {
+                FermaPlate g = gussets.FirstOrDefault(q => q.Kind == FermaPlateKind.Gusset && x >= q.X0 - Tol && x <= q.X0 + q.Length + Tol
+                                                           && Math.Abs(q.Z0) <= q.Width / 2);
+                z0 = -n.FlangeBelow;
+                z1 = g != null ? g.Z0 + g.Width / 2 : n.H(FermaRole.BottomChord) / 2 + n.Gap;
+            }
+            else
+            {
+                double h = Math.Max(0, FermaGeometry.HeightAt(input, x));
+                z0 = h - n.H(FermaRole.TopChord) / 2 - n.FlangeBelow;
+                z1 = h + n.H(FermaRole.TopChord) / 2;
+            }
             double wid = Math.Ceiling((z1 - z0) / 10) * 10;
             yield return new FermaPlate
             {

@@ -34,6 +34,29 @@ namespace PelraRel.Tests.Steel
         }
 
         [Fact]
+        public void Build_AGussetAtEveryWebNode_TheSupportFlangeFromBelowTheChordToTheSupportGussetTop()
+        {
+            var n = new FermaNodeInput { Spacers = false };
+            var members = new List<FermaMember>
+            {
+                M(FermaRole.TopChord, 0, 1500, 3000, 1500),
+                M(FermaRole.BottomChord, 0, 0, 3000, 0),
+                M(FermaRole.Post, 0, 0, 0, 1500),
+                M(FermaRole.Post, 3000, 0, 3000, 1500),
+                M(FermaRole.Diagonal, 0, 1500, 3000, 0),
+            };
+            var plates = FermaNodes.Build(new FermaInput { SpanMm = 3000 }, members, n);
+            var gussets = plates.Where(p => p.Kind == FermaPlateKind.Gusset).ToList();
+            Assert.Equal(4, gussets.Count);
+            Assert.All(gussets, g => Assert.Equal(g.Length * g.Width * 10 * 7.85e-6, g.MassKg, 9));
+            var g0 = gussets.Single(g => g.X0 == 0 && g.Z0 < 750);
+            var f0 = plates.Single(p => p.Kind == FermaPlateKind.Flange && p.X0 == 0);
+            Assert.InRange(f0.Z0 + f0.Width / 2 - (g0.Z0 + g0.Width / 2), -10, 10);    // sizes are whole 10 mm
+            Assert.InRange(f0.Z0 - f0.Width / 2, -160, -150);
+            Assert.Equal(2, plates.Count(p => p.Kind == FermaPlateKind.Pad));     // the two top nodes
+        }
+
+        [Fact]
         public void HollowMembers_WebTubesMeetTheChordFace_ChordsStopAtTheSpliceFlanges()
         {
             var n = new FermaNodeInput { TopFlangeT = 20, BottomFlangeT = 25 };
