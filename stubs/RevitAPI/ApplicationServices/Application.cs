@@ -37,6 +37,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string CurrentUserAddinsLocation => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Addins", VersionNumber);
         public bool IsValidObject => true;
 
+        /// <summary>Raised when the host has opened a document (StandIn.Host.Open).</summary>
+        public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => StandIn.Host.DocumentOpened += value; remove => StandIn.Host.DocumentOpened -= value; }
+
         /// <summary>Raised when a transaction's failures are processed.</summary>
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
 
@@ -62,6 +65,14 @@ namespace Autodesk.Revit.ApplicationServices
         public double AngleTolerance => 0.00174532925199433;
         public string FamilyTemplatePath { get; set; } = "";
         public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>();
+
+        /// <summary>A new, empty family document from a family template file.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!System.IO.File.Exists(templateFileName))
+                throw new Autodesk.Revit.Exceptions.FileNotFoundException("The family template does not exist: " + templateFileName);
+            return new Document(System.IO.Path.GetFileNameWithoutExtension(templateFileName)) { IsFamilyDocument = true, Application = this };
+        }
 
         /// <summary>Opens a model file of the stand-in (see Document.Load).</summary>
         public Document OpenDocumentFile(string fileName)

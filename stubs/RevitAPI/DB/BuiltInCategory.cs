@@ -1,5 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInCategory): Revit is a host program and is not rebuilt here.
 // Every BuiltInCategory name the add-in uses, each with its own negative id as Revit's are.
+// Doors and windows carry Revit's own ids (-2000023, -2000014): the add-in compares those raw values.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
@@ -18,16 +19,16 @@ namespace Autodesk.Revit.DB
         OST_Columns = -2000011,
         OST_Conduit = -2000012,
         OST_ConduitFitting = -2000013,
-        OST_ConduitTags = -2000014,
+        OST_ConduitTags = -2000017,
         OST_Coupler = -2000015,
         OST_CurtainWallPanels = -2000016,
-        OST_Doors = -2000017,
+        OST_Doors = -2000023,
         OST_DuctAccessory = -2000018,
         OST_DuctCurves = -2000019,
         OST_DuctFitting = -2000020,
         OST_DuctInsulations = -2000021,
         OST_DuctLinings = -2000022,
-        OST_DuctSegments = -2000023,
+        OST_DuctSegments = -2000113,
         OST_DuctTags = -2000024,
         OST_DuctTerminal = -2000025,
         OST_ElectricalCircuit = -2000026,
@@ -45,6 +46,7 @@ namespace Autodesk.Revit.DB
         OST_FlexDuctCurves = -2000038,
         OST_FlexPipeCurves = -2000039,
         OST_FloorOpening = -2000040,
+        OST_SWallRectOpening = -2000999,
         OST_FloorTags = -2000041,
         OST_Floors = -2000042,
         OST_Furniture = -2000043,
@@ -116,7 +118,7 @@ namespace Autodesk.Revit.DB
         OST_Viewports = -2000110,
         OST_Views = -2000111,
         OST_Walls = -2000112,
-        OST_Windows = -2000113,
+        OST_Windows = -2000014,
         // The categories the stand-in gives its own element classes.
         OST_Schedules = -2000114,
         OST_TextNotes = -2000115,
@@ -124,5 +126,7 @@ namespace Autodesk.Revit.DB
         OST_ProjectInformation = -2000118,
         OST_Cameras = -2000119,
         OST_SectionBox = -2000120,
+        OST_SpotElevations = -2000131,
+        OST_DetailComponents = -2000121,
     }
 }

@@ -38,16 +38,17 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, ElementId categoryId) =>
             categoryId == null ? null : document?.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
 
+        internal Document Doc;
         private readonly Dictionary<GraphicsStyleType, int> _lineWeights = new Dictionary<GraphicsStyleType, int>();
-        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
         public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => _lineWeights.TryGetValue(graphicsStyleType, out int w) ? w : (int?)null;
         public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) => _lineWeights[graphicsStyleType] = lineWeight;
-        /// <summary>The category's style (one per kind, made on first use; not an element of the document here).</summary>
+
+        /// <summary>The category's line style of that kind (made the first time it is asked for).</summary>
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
         {
-            if (!_styles.TryGetValue(graphicsStyleType, out GraphicsStyle g))
-                _styles[graphicsStyleType] = g = new GraphicsStyle { Name = Name, GraphicsStyleCategory = this, GraphicsStyleType = graphicsStyleType };
-            return g;
+            if (Doc == null) return null;
+            return Doc.Elements.OfType<GraphicsStyle>().FirstOrDefault(g => g.GraphicsStyleCategory == this && g.GraphicsStyleType == graphicsStyleType)
+                ?? Doc.AddElement(new GraphicsStyle { Name = Name, GraphicsStyleCategory = this, GraphicsStyleType = graphicsStyleType });
         }
 
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
@@ -56,7 +57,7 @@ namespace Autodesk.Revit.DB
         internal Category AddSub(string name, long id)
         {
             if (!_subs.TryGetValue(name, out Category c))
-                _subs[name] = c = new Category(new ElementId(id), name, BuiltInCategory.INVALID, CategoryType, this);
+                _subs[name] = c = new Category(new ElementId(id), name, BuiltInCategory.INVALID, CategoryType, this) { Doc = Doc };
             return c;
         }
 
@@ -131,7 +132,7 @@ namespace Autodesk.Revit.DB
             if (categoryId == BuiltInCategory.INVALID || !Enum.IsDefined(typeof(BuiltInCategory), categoryId)) return null;
             if (!_byId.TryGetValue((long)categoryId, out Category c))
                 _byId[(long)categoryId] = c = new Category(new ElementId(categoryId), Category.NameOf(categoryId), categoryId,
-                    Category.TypeOf(categoryId), null);
+                    Category.TypeOf(categoryId), null) { Doc = _doc };
             return c;
         }
 

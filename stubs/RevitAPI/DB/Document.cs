@@ -45,6 +45,15 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = Autodesk.Revit.ApplicationServices.Application.Default;
         public Settings Settings { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => IsFamilyDocument ? new Autodesk.Revit.Creation.FamilyItemFactory(this) : null;
+
+        /// <summary>Opens a loaded family for editing: a family document the family owns.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (loadedFamily == null || !loadedFamily.IsEditable)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
+            return new Document(loadedFamily.Name) { IsFamilyDocument = true, OwnerFamily = loadedFamily, Application = Application };
+        }
         public ProjectInfo ProjectInformation { get; }
         public Family OwnerFamily { get; set; }
         /// <summary>Stand-in: the shared coordinates' placement; identity unless the model gives one.</summary>
@@ -69,9 +78,9 @@ namespace Autodesk.Revit.DB
                 element.UniqueId = Guid.NewGuid().ToString() + "-" + value.ToString("x8");
             element.Document = this;
             if (element.Category == null) element.Category = Category.Default(this, element);
-            _bindings?.Apply(element);
             _elements.Add(element);
             _byId[value] = element;
+            _bindings?.Apply(element);
             RecordUndo(() => Remove(element));
             AddedIds.Add(element.Id);
             IsModified = true;
@@ -105,6 +114,24 @@ namespace Autodesk.Revit.DB
             if (Elements.OfType<Family>().Any(f => f.Name == name)) return false;
             family = AddElement(new Family { Name = name });
             AddElement(new FamilySymbol { Name = name, Family = family });
+            return true;
+        }
+
+        /// <summary>
+        /// As LoadFamily(filename, out family); a family of that name already loaded is reloaded when the options say
+        /// to overwrite it (the stand-in keeps its types), and returned.
+        /// </summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
+        {
+            family = null;
+            if (!System.IO.File.Exists(filename)) return false;
+            string name = System.IO.Path.GetFileNameWithoutExtension(filename);
+            Family loaded = Elements.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (loaded == null) return LoadFamily(filename, out family);
+            bool inUse = Elements.OfType<FamilyInstance>().Any(i => i.Symbol?.Family == loaded);
+            if (familyLoadOptions == null || !familyLoadOptions.OnFamilyFound(inUse, out _)) return false;
+            family = loaded;
+            loaded.Touch(false);
             return true;
         }
 

@@ -178,6 +178,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
     /// <summary>Passes elements that carry an entity of the schema.</summary>
     public class ExtensibleStorageFilter : ElementQuickFilter
     {
@@ -185,6 +189,10 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorageFilter(Guid schemaGuid) : base(false) { _schemaGuid = schemaGuid; }
         protected override bool Test(Element e) => e.HasEntity(_schemaGuid);
     }
+}
+
+namespace Autodesk.Revit.DB
+{
     public class FilterElementIdRule : FilterRule
     {
         private readonly ElementId _parameter;
@@ -199,10 +207,40 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public class FilterStringRule : FilterRule
+    {
+        private readonly ElementId _parameter;
+        private readonly Func<string, bool> _test;
+        internal FilterStringRule(ElementId parameterId, string ruleString, Func<string, bool> test) { _parameter = parameterId; RuleString = ruleString; _test = test; }
+        public string RuleString { get; }
+        public ElementId GetRuleParameter() => _parameter;
+        internal override bool Passes(Element e)
+        {
+            Parameter p = e.GetOrderedParameters().FirstOrDefault(x => x.Id == _parameter)
+                          ?? (_parameter.Value < 0 ? e.get_Parameter((BuiltInParameter)_parameter.Value) : null);
+            return _test(p == null || !p.HasValue ? "" : (p.StorageType == StorageType.String ? p.AsString() : p.AsValueString()) ?? "");
+        }
+    }
+
+    public class FilterInverseRule : FilterRule
+    {
+        public FilterInverseRule(FilterRule inner) { InnerRule = inner; }
+        public FilterRule InnerRule { get; }
+        public FilterRule GetInnerRule() => InnerRule;
+        internal override bool Passes(Element e) => !InnerRule.Passes(e);
+    }
+
     public static class ParameterFilterRuleFactory
     {
         public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, true);
         public static FilterRule CreateNotEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, false);
+        public static FilterRule CreateEqualsRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => string.Equals(s, value, StringComparison.OrdinalIgnoreCase));
+        public static FilterRule CreateContainsRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => s.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
+        public static FilterRule CreateNotContainsRule(ElementId parameter, string value) => new FilterInverseRule(CreateContainsRule(parameter, value));
+        public static FilterRule CreateBeginsWithRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value, s => s.StartsWith(value, StringComparison.OrdinalIgnoreCase));
     }
 
     public class FilterElement : Element { public FilterElement() { } }

@@ -49,6 +49,12 @@ namespace Autodesk.Revit.DB
         {
             public static readonly FailureDefinitionId DuplicateValue = new FailureDefinitionId(new Guid("b4176cef-6086-45a8-a066-c3fd424c9412"));
         }
+
+        public static class OverlapFailures
+        {
+            public static readonly FailureDefinitionId FloorsOverlap = new FailureDefinitionId(new Guid("2b2ff2c4-6e0e-4b2f-8a8a-3f2f6d1a1a01"));
+            public static readonly FailureDefinitionId WallsOverlap = new FailureDefinitionId(new Guid("2b2ff2c4-6e0e-4b2f-8a8a-3f2f6d1a1a02"));
+        }
     }
 
     public class FailureMessage
@@ -106,6 +112,7 @@ namespace Autodesk.Revit.DB
             _messages.Where(m => m.Severity == severity).Select(m => new FailureMessageAccessor(m)).ToList();
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
         public void DeleteWarning(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
+        public ICollection<ElementId> DeleteElements(IList<ElementId> idsToDelete) => _doc.Delete(idsToDelete.ToList());
         public void DeleteAllWarnings() => _messages.RemoveAll(m => m.Severity == FailureSeverity.Warning);
         public void ResolveFailure(FailureMessageAccessor failure) { if (failure != null) _messages.Remove(failure.Message); }
         public void ResolveFailures(IList<FailureMessageAccessor> failures) { foreach (var f in failures) ResolveFailure(f); }
@@ -129,4 +136,5 @@ namespace Autodesk.Revit.DB.Events
         public FailureProcessingResult GetProcessingResult() => _result;
         public void SetProcessingResult(FailureProcessingResult result) => _result = result;
     }
+
 }

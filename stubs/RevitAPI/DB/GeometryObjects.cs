@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB geometry objects: Options, GeometryElement, GeometryInstance, Solid, Face,
+// Stand-in for Revit's API (Autodesk.Revit.DB geometry objects: Options, GeometryElement, GeometryInstance, PolyLine, Solid, Face,
 // Edge): Revit is a host program and is not rebuilt here. These are plain containers of what the model gives.
 using System;
 using System.Collections;
@@ -36,9 +36,21 @@ namespace Autodesk.Revit.DB
         public void Add(GeometryObject item) => _items.Add(item);
         public BoundingBoxXYZ GetBoundingBox() => null;
         public GeometryElement GetTransformed(Transform transform) =>
-            new GeometryElement(_items.Select(o => o is Curve c ? c.CreateTransformed(transform) : o));
+            new GeometryElement(_items.Select(o => o is Curve c ? Styled(c.CreateTransformed(transform), c) : o is PolyLine pl ? pl.GetTransformed(transform) : o));
+        private static GeometryObject Styled(GeometryObject made, GeometryObject from) { made.GraphicsStyleId = from.GraphicsStyleId; return made; }
         public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class PolyLine : GeometryObject
+    {
+        private readonly List<XYZ> _pts;
+        private PolyLine(IEnumerable<XYZ> pts) { _pts = pts.ToList(); }
+        public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
+        public int NumberOfCoordinates => _pts.Count;
+        public IList<XYZ> GetCoordinates() => _pts.ToList();
+        public XYZ GetCoordinate(int index) => _pts[index];
+        public PolyLine GetTransformed(Transform transform) => new PolyLine(_pts.Select(transform.OfPoint)) { GraphicsStyleId = GraphicsStyleId };
     }
 
     public class GeometryInstance : GeometryObject
@@ -80,20 +92,23 @@ namespace Autodesk.Revit.DB
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) => SolidPrism.Intersect(this, curve, options);
     }
 
-    /// <summary>A triangulated face: here the corner points of its boundary loops, fanned from the first point.</summary>
+    /// <summary>A triangulated face: here the corner points of its boundary loops.</summary>
     public class Mesh : GeometryObject
     {
         internal Mesh(IList<XYZ> vertices) { Vertices = vertices; }
         public IList<XYZ> Vertices { get; }
+        /// <summary>The corner points taken as one fan: n points give n - 2 triangles.</summary>
         public int NumTriangles => Math.Max(0, Vertices.Count - 2);
-        public MeshTriangle get_Triangle(int idx) => new MeshTriangle(Vertices[0], Vertices[idx + 1], Vertices[idx + 2]);
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(Vertices, 0, index + 1, index + 2);
     }
 
-    public class MeshTriangle : APIObject
+    public class MeshTriangle
     {
-        private readonly XYZ[] _v;
-        internal MeshTriangle(XYZ a, XYZ b, XYZ c) { _v = new[] { a, b, c }; }
-        public XYZ get_Vertex(int idx) => _v[idx];
+        private readonly IList<XYZ> _vertices;
+        private readonly int[] _index;
+        internal MeshTriangle(IList<XYZ> vertices, int a, int b, int c) { _vertices = vertices; _index = new[] { a, b, c }; }
+        public XYZ get_Vertex(int index) => _vertices[_index[index]];
+        public uint get_Index(int index) => (uint)_index[index];
     }
 
     public abstract class Face : GeometryObject

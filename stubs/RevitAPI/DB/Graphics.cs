@@ -1,5 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.OverrideGraphicSettings, FillPattern): Revit is a host program and is not
 // rebuilt here. Overrides keep what is set on them; views keep the overrides given to elements and filters.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
     public class OverrideGraphicSettings
@@ -13,6 +16,7 @@ namespace Autodesk.Revit.DB
             IsSurfaceForegroundPatternVisible = other.IsSurfaceForegroundPatternVisible;
             CutForegroundPatternId = other.CutForegroundPatternId; CutForegroundPatternColor = other.CutForegroundPatternColor;
             IsCutForegroundPatternVisible = other.IsCutForegroundPatternVisible; Halftone = other.Halftone;
+            ProjectionLineWeight = other.ProjectionLineWeight;
         }
 
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
@@ -24,6 +28,8 @@ namespace Autodesk.Revit.DB
         public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public bool IsCutForegroundPatternVisible { get; private set; } = true;
         public bool Halftone { get; private set; }
+        public int ProjectionLineWeight { get; private set; } = -1;
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
@@ -43,5 +49,14 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; } = "";
         public FillPatternTarget Target { get; set; }
         public bool IsSolidFill { get; set; }
+        private List<FillGrid> _grids = new List<FillGrid>();
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation)
+        {
+            Name = name; Target = target; HostOrientation = hostOrientation; IsSolidFill = true;
+        }
+        public FillPatternHostOrientation HostOrientation { get; set; }
+        public int GridCount => _grids.Count;
+        public IList<FillGrid> GetFillGrids() => _grids.ToList();
+        public void SetFillGrids(IList<FillGrid> fillGrids) { _grids = fillGrids.ToList(); IsSolidFill = _grids.Count == 0; }
     }
 }

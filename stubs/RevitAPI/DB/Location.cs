@@ -136,6 +136,16 @@ namespace Autodesk.Revit.DB
             return ids;
         }
 
+        /// <summary>Copies view-specific elements from one view into another (the transform moves them).</summary>
+        public static ICollection<ElementId> CopyElements(View sourceView, ICollection<ElementId> elementIds, View destinationView,
+            Transform additionalTransform, CopyPasteOptions options)
+        {
+            XYZ shift = additionalTransform?.Origin ?? XYZ.Zero;
+            var ids = CopyElements(sourceView.Document, elementIds, shift);
+            foreach (ElementId id in ids) destinationView.Document.GetElement(id).OwnerViewId = destinationView.Id;
+            return ids;
+        }
+
         public static void MirrorElement(Document document, ElementId elementId, Plane plane) { }
         public static void MirrorElements(Document document, ICollection<ElementId> elementIds, Plane plane, bool mirrorCopies) { }
     }
@@ -154,6 +164,7 @@ namespace Autodesk.Revit.DB
 
     public class CopyPasteOptions
     {
+        public CopyPasteOptions() { }
         internal IDuplicateTypeNamesHandler Handler { get; private set; }
         public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
     }

@@ -74,8 +74,11 @@ namespace Autodesk.Revit.DB
         public int Size => _file.GroupRows.Count;
         public bool IsEmpty => Size == 0;
 
+        // Revit's Item is also reached as get_Item(name); the indexer keeps another metadata name so both compile.
+        [System.Runtime.CompilerServices.IndexerName("GroupByName")]
         public DefinitionGroup this[string name] =>
             _file.GroupRows.Where(g => g.Item2 == name).Select(g => new DefinitionGroup(_file, g.Item1, g.Item2)).FirstOrDefault();
+        public DefinitionGroup get_Item(string name) => this[name];
 
         public DefinitionGroup Create(string name)
         {
@@ -108,7 +111,9 @@ namespace Autodesk.Revit.DB
         private IEnumerable<ExternalDefinition> Mine => _file.ParamRows.Where(p => p.Item2 == _group).Select(p => p.Item1);
         public int Size => Mine.Count();
         public bool IsEmpty => Size == 0;
+        [System.Runtime.CompilerServices.IndexerName("DefinitionByName")]
         public Definition this[string name] => Mine.FirstOrDefault(d => d.Name == name);
+        public Definition get_Item(string name) => this[name];
         public bool Contains(Definition definition) => Mine.Any(d => d.Name == definition?.Name);
 
         /// <summary>As Revit: a name or GUID already in the file cannot be created again.</summary>
@@ -177,7 +182,13 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The document's parameter bindings (Document.ParameterBindings).</summary>
-    public class BindingMap : IEnumerable
+    public abstract class DefinitionBindingMap : IEnumerable
+    {
+        public abstract DefinitionBindingMapIterator ForwardIterator();
+        public abstract IEnumerator GetEnumerator();
+    }
+
+    public class BindingMap : DefinitionBindingMap
     {
         private readonly Document _doc;
         internal readonly List<KeyValuePair<Definition, Binding>> Items = new List<KeyValuePair<Definition, Binding>>();
@@ -205,32 +216,30 @@ namespace Autodesk.Revit.DB
             int i = IndexOf(key);
             var entry = new KeyValuePair<Definition, Binding>(i >= 0 ? Items[i].Key : key, item);
             if (i >= 0) Items[i] = entry; else Items.Add(entry);
-            StorageType st = SharedParameterTypes.StorageOf(key.DataType ?? ext?.DataType);
-            foreach (Element e in _doc.Elements)
-            {
-                bool wanted = item is TypeBinding ? e is ElementType : !(e is ElementType);
-                if (!wanted || e.Category == null || !item.Categories.Contains(e.Category)) continue;
-                if (ext != null) e.AddParameter(ext, st); else e.AddParameter(key.Name, st);
-            }
+            foreach (Element e in _doc.Elements) Apply(e, entry);
             return true;
         }
 
-        /// <summary>An element added later gets the parameters bound to its category, as in Revit.</summary>
+        /// <summary>Gives an element the bound parameters of its category (a new element gets them as it is made).</summary>
         internal void Apply(Element e)
         {
-            foreach (var entry in Items)
-            {
-                bool wanted = entry.Value is TypeBinding ? e is ElementType : !(e is ElementType);
-                if (!wanted || e.Category == null || !(entry.Value is ElementBinding b && b.Categories.Contains(e.Category)) || e.LookupParameter(entry.Key.Name) != null) continue;
-                ExternalDefinition ext = entry.Key as ExternalDefinition;
-                StorageType st = SharedParameterTypes.StorageOf(entry.Key.DataType ?? ext?.DataType);
-                if (ext != null) e.AddParameter(ext, st); else e.AddParameter(entry.Key.Name, st);
-            }
+            foreach (var entry in Items.ToList()) Apply(e, entry);
+        }
+
+        private void Apply(Element e, KeyValuePair<Definition, Binding> entry)
+        {
+            Binding item = entry.Value;
+            ExternalDefinition ext = entry.Key as ExternalDefinition
+                ?? _doc.Elements.OfType<SharedParameterElement>().FirstOrDefault(x => x.Definition.Name == entry.Key.Name)?.Definition;
+            bool wanted = item is TypeBinding ? e is ElementType : !(e is ElementType);
+            if (!wanted || e.Category == null || !item.Categories.Contains(e.Category)) return;
+            StorageType st = SharedParameterTypes.StorageOf(entry.Key.DataType ?? ext?.DataType);
+            if (ext != null) e.AddParameter(ext, st); else e.AddParameter(entry.Key.Name, st);
         }
 
         public bool Remove(Definition key) { int i = IndexOf(key); if (i < 0) return false; Items.RemoveAt(i); return true; }
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
-        public IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
+        public override DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
+        public override IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
 
         private int IndexOf(Definition key) => key == null ? -1 : Items.FindIndex(p => p.Key.Name == key.Name);
     }
@@ -290,9 +299,12 @@ namespace Autodesk.Revit.DB
 
     public class ElementParameterFilter : ElementSlowFilter
     {
-        private readonly FilterRule _rule;
-        public ElementParameterFilter(FilterRule rule) : base(false) { _rule = rule; }
-        public ElementParameterFilter(FilterRule rule, bool inverted) : base(inverted) { _rule = rule; }
-        protected override bool Test(Element element) => _rule.Passes(element);
+        private readonly List<FilterRule> _rules;
+        public ElementParameterFilter(FilterRule rule) : base(false) { _rules = new List<FilterRule> { rule }; }
+        public ElementParameterFilter(FilterRule rule, bool inverted) : base(inverted) { _rules = new List<FilterRule> { rule }; }
+        public ElementParameterFilter(IList<FilterRule> rules) : base(false) { _rules = rules.ToList(); }
+        public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted) { _rules = rules.ToList(); }
+        public IList<FilterRule> GetRules() => _rules.ToList();
+        protected override bool Test(Element element) => _rules.All(r => r.Passes(element));
     }
 }
