@@ -136,6 +136,9 @@ namespace Autodesk.Revit.DB
             return c;
         }
 
+        [System.Runtime.CompilerServices.IndexerName("ItemOf")]
+        public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
+
         public Category get_Item(string name)
         {
             Category c = _byId.Values.FirstOrDefault(x => x.Name == name);
