@@ -84,8 +84,15 @@ namespace Autodesk.Revit.DB
         public TextNoteType TextNoteType => Document?.GetElement(GetTypeId()) as TextNoteType;
         public XYZ BaseDirection => XYZ.BasisX;
         public XYZ UpDirection => XYZ.BasisY;
-        public FormattedText GetFormattedText() => new FormattedText(_text);
-        public void SetFormattedText(FormattedText text) => Text = text?.GetPlainText() ?? "";
+        private FormattedText _format = new FormattedText();
+        public FormattedText GetFormattedText() => new FormattedText(_text).CopyFormat(_format);
+        public void SetFormattedText(FormattedText text)
+        {
+            FormattedText old = _format;
+            Document?.RecordUndo(() => _format = old);
+            _format = new FormattedText().CopyFormat(text ?? new FormattedText());
+            Text = text?.GetPlainText() ?? "";
+        }
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
             Create(document, viewId, position, 0, text, new TextNoteOptions(typeId));
@@ -126,7 +133,26 @@ namespace Autodesk.Revit.DB
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
         public string GetPlainText() => _text;
+
+        // Stand-in: each format is kept for the whole text (All or None).
+        private bool _bold, _italic, _underline, _allCaps;
+        public FormatStatus GetBoldStatus() => _bold ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetItalicStatus() => _italic ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetUnderlineStatus() => _underline ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetAllCapsStatus() => _allCaps ? FormatStatus.All : FormatStatus.None;
+        public void SetBoldStatus(bool isBold) => _bold = isBold;
+        public void SetItalicStatus(bool isItalic) => _italic = isItalic;
+        public void SetUnderlineStatus(bool isUnderlined) => _underline = isUnderlined;
+        public void SetAllCapsStatus(bool isAllCaps) => _allCaps = isAllCaps;
+
+        internal FormattedText CopyFormat(FormattedText from)
+        {
+            _bold = from._bold; _italic = from._italic; _underline = from._underline; _allCaps = from._allCaps;
+            return this;
+        }
     }
+
+    public enum FormatStatus { None = 0, Mixed = 1, All = 2 }
 
     public class IndependentTag : AnnotationElement
     {

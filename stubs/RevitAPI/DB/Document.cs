@@ -145,6 +145,29 @@ namespace Autodesk.Revit.DB
             return gone;
         }
 
+        /// <summary>
+        /// Types, families and materials that nothing else in the model refers to (by its type, a parameter, its
+        /// materials, or a used family type); an empty set of categories takes all.
+        /// </summary>
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<ElementId>();
+            foreach (Element e in _elements)
+            {
+                if (!(e is ElementType)) used.Add(e.GetTypeId());
+                foreach (ElementId m in e.GetMaterialIds(false)) used.Add(m);
+                foreach (Parameter p in e.GetOrderedParameters())
+                    if (p.StorageType == StorageType.ElementId && p.AsElementId() != e.Id) used.Add(p.AsElementId());
+            }
+            foreach (FamilySymbol s in _elements.OfType<FamilySymbol>())
+                if (used.Contains(s.Id) && s.Family != null) used.Add(s.Family.Id);
+            return new HashSet<ElementId>(_elements
+                .Where(e => e is ElementType || e is Family || e is Material)
+                .Where(e => !used.Contains(e.Id))
+                .Where(e => categories == null || categories.Count == 0 || (e.Category != null && categories.Contains(e.Category.Id)))
+                .Select(e => e.Id));
+        }
+
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
             if (elementIds.Any(id => GetElement(id) == null))

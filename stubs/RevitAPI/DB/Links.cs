@@ -79,7 +79,10 @@ namespace Autodesk.Revit.DB
         internal LinkLoadResult(LinkLoadResultType result, ElementId id) { LoadResult = result; ElementId = id; }
         public LinkLoadResultType LoadResult { get; }
         public ElementId ElementId { get; }
+        public static bool IsCodeSuccess(LinkLoadResultType type) => type == LinkLoadResultType.LinkLoaded;
     }
+
+    public interface ISaveSharedCoordinatesCallback { }
 
     public class RevitLinkType : ElementType
     {
@@ -100,6 +103,15 @@ namespace Autodesk.Revit.DB
         }
 
         public LinkLoadResult Reload() => new LinkLoadResult(Load(), Id);
+
+        /// <summary>Stand-in: drops the linked model from the type and its instances; the link stays in the model.</summary>
+        public void Unload(ISaveSharedCoordinatesCallback callback)
+        {
+            LinkDocument = null;
+            foreach (RevitLinkInstance i in Document.Elements.OfType<RevitLinkInstance>().Where(i => i.GetTypeId() == Id))
+                i.LinkDocument = null;
+            Touch(false);
+        }
 
         public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config)
         {
