@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using PelraRel._07_ModelTekshiruvi.Utilitalar;
+using Xunit;
+
+namespace PelraRel.Tests.ChecksCde
+{
+    public class IfcUtilityJobTests
+    {
+        private static Solid Block(XYZ min, XYZ max)
+        {
+            XYZ a = new XYZ(min.X, min.Y, min.Z), b = new XYZ(max.X, min.Y, min.Z), c = new XYZ(max.X, max.Y, min.Z), d = new XYZ(min.X, max.Y, min.Z);
+            var loop = CurveLoop.Create(new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) });
+            return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, max.Z - min.Z);
+        }
+
+        private static Element Slab(Document doc, double x0, string mark, double areaM2)
+        {
+            var slab = doc.AddElement(new Floor { Category = Category.GetCategory(doc, BuiltInCategory.OST_Floors),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(x0, 0, 0), Max = new XYZ(x0 + 10, 10, 1) } });
+            slab.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set(mark);
+            slab.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).Set(UnitUtils.ConvertToInternalUnits(areaM2, UnitTypeId.SquareMeters));
+            return slab;
+        }
+
+        // IFCHostMappingCommand: the picked bar finds the slab it lies in and takes the slab's mark, category and the
+        // chess count of its area for the steps the form returns.
+        [Fact]
+        public void IfcHostMapping_BarTakesTheMarkAndCountOfTheSlabItLiesIn()
+        {
+            var doc = new Document("ifc");
+            Slab(doc, 20, "П-2", 40);
+            Element slab = Slab(doc, 0, "П-1", 10);
+            var bar = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_Rebar),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(1, 4.9, 0.4), Max = new XYZ(9, 5.1, 0.6) },
+                Geometry = new GeometryElement(new GeometryObject[] { Block(new XYZ(1, 4.9, 0.4), new XYZ(9, 5.1, 0.6)) }) });
+            bar.AddParameter("ADSK_Метка основы", StorageType.String);
+            bar.AddParameter("ADSK_Категория основы", StorageType.String);
+            bar.AddParameter("ADSK_Количество", StorageType.Integer);
+
+            Assert.True(new RebarSelectionFilter().AllowElement(bar));
+            Element host = new HostDetectorService(doc, new GeometryService()).FindHost(bar);
+            Assert.Same(slab, host);
+            Assert.Equal(3, new ParameterWriterService().Write(bar, host, 1000, 1000));
+            Assert.Equal("П-1", bar.LookupParameter("ADSK_Метка основы").AsString());
+            Assert.Equal(slab.Category.Name, bar.LookupParameter("ADSK_Категория основы").AsString());
+            Assert.Equal(10, bar.LookupParameter("ADSK_Количество").AsInteger());   // 10 m² × 0.95 = 9.5 → 10
+        }
+
+        [Fact]
+        public void IfcHostMapping_ChessCountRoundsHalvesUpAndRefusesAZeroStep()
+        {
+            var q = new QuantityCalculatorService();
+            Assert.Equal(10, q.Calculate(10, 1000, 1000));
+            Assert.Equal(38, q.Calculate(10, 500, 500));
+            Assert.Equal(0, q.Calculate(0, 0, 0));
+            Assert.Throws<ArgumentException>(() => q.Calculate(1, 0, 200));
+        }
+
+        [Fact]
+        public void IfcHostMapping_BarWithoutHostStillGetsItsNameQuantityTextAndMass()
+        {
+            var doc = new Document("bar");
+            var bar = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_Rebar) });
+            bar.AddParameter("ADSK_Наименование", StorageType.String).Set("12");
+            bar.AddParameter("ADSK_Длина арматуры", StorageType.String).Set("2360 мм");
+            bar.AddParameter("ADSK_Количество", StorageType.Integer).Set(10);
+            bar.AddParameter("ADSK_Масса на единицу длины", StorageType.String).Set("0.888 кг/м");
+            foreach (string name in new[] { "PelraRel_Наименование", "PelraRel_Арматура_Количество_Текст", "ADSK_Примечание" })
+                bar.AddParameter(name, StorageType.String);
+
+            Assert.Equal(3, new ParameterWriterService().Write(bar, null, 1000, 1000));
+            Assert.Equal("Ø 12; L=2360 мм", bar.LookupParameter("PelraRel_Наименование").AsString());
+            Assert.Equal("10", bar.LookupParameter("PelraRel_Арматура_Количество_Текст").AsString());
+            Assert.Equal((2.36 * 10 * 0.888).ToString("F2") + " ", bar.LookupParameter("ADSK_Примечание").AsString());
+        }
+
+        // ResetTextFormatCommand: bold/italic/underline/caps are cleared from the notes that have any; the text stays.
+        [Fact]
+        public void ResetTextFormat_ClearsFormattingOnlyWhereThereIsSome()
+        {
+            var doc = new Document("text");
+            var view = doc.AddElement(new ViewPlan { Name = "P" });
+            TextNote plain, bold;
+            using (var t = new Transaction(doc, "t"))
+            {
+                t.Start();
+                plain = TextNote.Create(doc, view.Id, XYZ.Zero, "a", ElementId.InvalidElementId);
+                bold = TextNote.Create(doc, view.Id, XYZ.Zero, "B", ElementId.InvalidElementId);
+                FormattedText ft = bold.GetFormattedText();
+                ft.SetBoldStatus(true);
+                ft.SetAllCapsStatus(true);
+                bold.SetFormattedText(ft);
+                Assert.Equal(1, ResetTextFormatCommand.Run(new[] { plain, bold }));
+                t.Commit();
+            }
+            Assert.Equal(FormatStatus.None, bold.GetFormattedText().GetBoldStatus());
+            Assert.Equal(FormatStatus.None, bold.GetFormattedText().GetAllCapsStatus());
+            Assert.Equal("B", bold.Text);
+        }
+
+        // SharedParamFamiliesCommand: the shared parameter goes into the family once (found again by GUID after the reload),
+        // a same-named parameter of another GUID is not overwritten, and removal takes it out.
+        [Fact]
+        public void SharedParamFamilies_AddsOnceByGuidAndRemovesAgain()
+        {
+            var doc = new Document("fam");
+            var door = doc.AddElement(new Family { Name = "Эшик" });
+            doc.AddElement(new FamilySymbol { Name = "900", Family = door });
+            var mark = new ExternalDefinition("ADSK_Марка", Guid.NewGuid());
+            var other = new ExternalDefinition("ADSK_Марка", Guid.NewGuid());
+            var families = new List<Family> { door };
+
+            var added = SharedParamFamiliesCommand.Run(doc, families, new[] { mark }, true, true, GroupTypeId.Data);
+            var again = SharedParamFamiliesCommand.Run(doc, families, new[] { mark }, true, true, GroupTypeId.Data);
+            var clash = SharedParamFamiliesCommand.Run(doc, families, new[] { other }, true, true, GroupTypeId.Data);
+            var removed = SharedParamFamiliesCommand.Run(doc, families, new[] { mark }, false, true, GroupTypeId.Data);
+
+            Assert.Equal((1, 1, 0), (added.Families, added.Added, added.Skipped));
+            Assert.Equal((0, 1), (again.Added, again.Skipped));
+            Assert.Equal((0, 1), (clash.Added, clash.Skipped));
+            Assert.Contains("ADSK_Марка", clash.Lines.Single());
+            Assert.Equal(1, removed.Removed);
+            Assert.Empty(doc.EditFamily(door).FamilyManager.Parameters.Cast<FamilyParameter>());
+        }
+
+        // PurgeUnusedCommand: an unused type goes in the first pass, the material only it used goes in the next one;
+        // what the model uses stays.
+        [Fact]
+        public void PurgeUnused_SecondPassTakesWhatTheFirstLeftUnused()
+        {
+            var doc = new Document("purge");
+            var used = doc.AddElement(new WallType { Name = "Used" });
+            var spare = doc.AddElement(new WallType { Name = "Spare" });
+            var brick = doc.AddElement(new Material { Name = "Кирпич" });
+            spare.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM).Set(brick.Id);
+            Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)), used.Id, ElementId.InvalidElementId, 10, 0, false, false);
+
+            ICollection<ElementId> first = PurgeUnusedCommand.Unused(doc);
+            Assert.Equal(new[] { spare.Id }, first);
+            Assert.Equal(2, PurgeUnusedCommand.Run(doc, first.ToList(), 3, new HashSet<string>()));
+            Assert.Null(doc.GetElement(brick.Id));
+            Assert.NotNull(doc.GetElement(used.Id));
+            Assert.Empty(PurgeUnusedCommand.Unused(doc));
+        }
+    }
+}
