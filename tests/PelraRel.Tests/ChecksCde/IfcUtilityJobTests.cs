@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using PelraRel._06_BIMDataManager.Models;
+using PelraRel._06_BIMDataManager.Services;
 using PelraRel._07_ModelTekshiruvi.Utilitalar;
 using Xunit;
 
@@ -75,6 +78,32 @@ namespace PelraRel.Tests.ChecksCde
             Assert.Equal("Ø 12; L=2360 мм", bar.LookupParameter("PelraRel_Наименование").AsString());
             Assert.Equal("10", bar.LookupParameter("PelraRel_Арматура_Количество_Текст").AsString());
             Assert.Equal((2.36 * 10 * 0.888).ToString("F2") + " ", bar.LookupParameter("ADSK_Примечание").AsString());
+        }
+
+        // BIM data: a bar is classified by its type's grade and diameter; a range that holds the diameter beats an open rule,
+        // other grades and material groups never match, and an element no classifier takes fails without a rule.
+        [Fact]
+        public void Classification_BarGetsTheNarrowestRuleOfItsGrade()
+        {
+            var doc = new Document("cls");
+            var type = doc.AddElement(new RebarBarType { Name = "Ø12 А400" });
+            type.get_Parameter(BuiltInParameter.REBAR_BAR_DIAMETER).Set(12 / 304.8);
+            var bar = doc.AddElement(new Rebar());
+            bar.InitTypeId(type.Id);
+            ClassificationRule Rule(string code, string name, string grade, double? from, double? to) =>
+                new ClassificationRule { ClassificationCode = code, MaterialType = MaterialTypeDetector.Detect(name), RebarClass = grade, DiameterFrom = from, DiameterTo = to };
+            var rules = new List<ClassificationRule>
+            {
+                Rule("1", "Сталь арматурная A-III", "A-III", null, null),
+                Rule("2", "Сталь арматурная A-III d10-14", "A-III", 10, 14),
+                Rule("3", "Бетон B25 A-III", "A-III", 12, 12),
+                Rule("4", "Сталь арматурная A500C", "A500C", 12, 12),
+            };
+
+            ClassificationResult r = new ClassificationEngine().Classify(bar, rules);
+            Assert.True(r.Success);
+            Assert.Equal("2", r.Code);
+            Assert.False(new ClassificationEngine().Classify(doc.AddElement(new Wall()), rules).Success);
         }
 
         // ResetTextFormatCommand: bold/italic/underline/caps are cleared from the notes that have any; the text stays.
