@@ -303,6 +303,7 @@ namespace Autodesk.Revit.DB
                 ElementType type = e.Document.GetElement(e.GetTypeId()) as ElementType;
                 if (id == (long)BuiltInParameter.ELEM_TYPE_PARAM || id == (long)BuiltInParameter.SYMBOL_NAME_PARAM) return type?.Name ?? "";
                 if (id == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM && type != null) return type.FamilyName + ": " + type.Name;
+                if (id == (long)BuiltInParameter.ELEM_FAMILY_PARAM && type != null) return type.FamilyName;
                 if (id == (long)BuiltInParameter.REBAR_ELEM_HOST_MARK && holder is Autodesk.Revit.DB.Structure.Rebar bar)
                     return e.Document.GetElement(bar.GetHostId())?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString() ?? "";
             }
