@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
+using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.Spec1pm;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VedomostChertezhey;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VedomostPeremychek;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VrsCheck;
@@ -200,6 +201,34 @@ namespace PelraRel.Tests.Documents
             Assert.Equal(10, totals["к-1"], 6);
             Assert.Single(totals);
             Assert.False(doc.IsModifiable);   // the reading transaction is rolled back
+        }
+
+        [Fact]
+        public void Spec1pm_MarksTheTypesBeams_AndSchedulesTheirBarsPerMetre()
+        {
+            var doc = new Document("t");
+            var cat = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming);
+            var type = doc.AddElement(new FamilySymbol { Name = "300x400", Category = cat });
+            var t12 = doc.AddElement(new RebarBarType { Name = "12 A500", BarNominalDiameter = 12 / 304.8 });
+            FamilyInstance Beam(double m)
+            {
+                var b = doc.AddElement(new FamilyInstance { Category = cat, Location = new LocationCurve(Line.CreateBound(XYZ.Zero, new XYZ(m / 0.3048, 0, 0))) });
+                b.InitTypeId(type.Id);
+                for (int i = 0; i < 4; i++) Bar(doc, t12, b, m / 0.3048);
+                return b;
+            }
+            var a = Beam(3); var b2 = Beam(6);
+
+            bool ok = Spec1pmCommand.RunForAgent(new Autodesk.Revit.UI.UIDocument(doc), a, "Б1", "Балка", false, out string result);
+
+            Assert.True(ok, result);
+            Assert.Equal(new[] { "Б1", "Б1" }, new[] { a, b2 }.Select(Spec1pmCalc.MarkOf));
+            var spec = doc.Elements.OfType<ViewSchedule>().Single(v => v.Name == Spec1pmSchedule.SpecName);
+            var rows = Body(spec);
+            Assert.Contains(rows, r => r[2] == "Балка Б1 (всего 9.0 п.м)");
+            // 4 bars a metre, each 1 m plus its share of a lap over the 4.5 m mean bar, rounded up to 10 mm
+            Assert.Contains(rows, r => r.Take(6).SequenceEqual(new[] { "1", "ГОСТ 34028-2016", "Ø12A500C,  L= 1140", "4", "1.01", "4.04" }));
+            Assert.Contains("Б1 — 2 та, 9.00 п.м", result);
         }
     }
 }
