@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
+using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.Common;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.Spec1pm;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VedomostChertezhey;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.VedomostPeremychek;
@@ -229,6 +230,31 @@ namespace PelraRel.Tests.Documents
             // 4 bars a metre, each 1 m plus its share of a lap over the 4.5 m mean bar, rounded up to 10 mm
             Assert.Contains(rows, r => r.Take(6).SequenceEqual(new[] { "1", "ГОСТ 34028-2016", "Ø12A500C,  L= 1140", "4", "1.01", "4.04" }));
             Assert.Contains("Б1 — 2 та, 9.00 п.м", result);
+        }
+
+        /// <summary>What PDF export, the stamp, view align, find/replace and sheets-from-list rest on (their own steps are inside Execute).</summary>
+        [Fact]
+        public void SheetRules_NaturalOrderWithoutPlaceholders_SectionFromTheTitleBlock_TextWrittenByStorageType()
+        {
+            var doc = new Document("t");
+            Sheet(doc, "А-10", "b"); var a2 = Sheet(doc, "А-2", "a"); Sheet(doc, "А-1", "p").IsPlaceholder = true;
+            Assert.Equal(new[] { "А-2", "А-10" }, HujjatRevitHelper.GetSheets(doc).Select(x => x.SheetNumber));
+
+            var tbType = doc.AddElement(new FamilySymbol { Name = "Форма 3", Category = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks) });
+            var tb = HujjatRevitHelper.TitleBlockOf(doc, ViewSheet.Create(doc, tbType.Id));
+            tb.AddParameter("Раздел проекта", StorageType.String).Set(" КЖ ");
+            Assert.Equal("КЖ", HujjatRevitHelper.GetSection(doc, doc.GetElement(tb.OwnerViewId) as ViewSheet));
+            Assert.Equal("", HujjatRevitHelper.GetSection(doc, a2));
+
+            tb.AddParameter("Лист", StorageType.Integer); tb.AddParameter("Масштаб", StorageType.Double);
+            tb.AddParameter("Стадия", StorageType.String).IsReadOnly = true;
+            Assert.True(HujjatRevitHelper.SetText(tb, "Лист", "3"));
+            Assert.True(HujjatRevitHelper.SetText(tb, "Масштаб", "2,5"));
+            Assert.False(HujjatRevitHelper.SetText(tb, "Лист", "три"));
+            Assert.False(HujjatRevitHelper.SetText(tb, "Стадия", "Р"));
+            Assert.Equal(3, tb.LookupParameter("Лист").AsInteger());
+            Assert.Equal(2.5, tb.LookupParameter("Масштаб").AsDouble());
+            Assert.Equal("A_B_C", HujjatRevitHelper.SafeFileName(" A/B:C "));
         }
     }
 }
