@@ -11,6 +11,7 @@ using PelraRel.Core.Localization;
 using PelraRel.Core.UI;
 using System.Windows.Forms;
 using PelraRel.Core.Annotation;
+using View = Autodesk.Revit.DB.View;
 
 namespace PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.RebarViews
 {

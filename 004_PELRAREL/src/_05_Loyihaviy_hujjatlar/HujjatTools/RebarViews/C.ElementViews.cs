@@ -13,6 +13,7 @@ using PelraRel.Core.Feedback;
 using PelraRel.Core.Licensing;
 using PelraRel.Core.Localization;
 using PelraRel.Core.UI;
+using View = Autodesk.Revit.DB.View;
 
 namespace PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.RebarViews
 {
