@@ -7,6 +7,7 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using PelraRel._04_Boshlangich_elementlar;
+using DwgModel = PelraRel._04_Boshlangich_elementlar.DwgModel;
 using PelraRel._05_Loyihaviy_hujjatlar.HujjatTools.Common;
 
 namespace PelraRel.Core.Ai;

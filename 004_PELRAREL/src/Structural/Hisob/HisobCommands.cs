@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit;
-using PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit.Services;
 using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace PELRAREL.Structural.Hisob

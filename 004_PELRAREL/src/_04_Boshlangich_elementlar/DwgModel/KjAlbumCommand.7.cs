@@ -8,7 +8,6 @@ using PelraRel.Core.Localization;
 
 namespace PelraRel._04_Boshlangich_elementlar.DwgModel;
 
-[Transaction(TransactionMode.Manual)]
 public sealed partial class KjAlbumCommand : IExternalCommand
 {
     private static string BasementRebar(Document doc)
