@@ -43,6 +43,8 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Architecture
 {
+    public enum StairsRunStyle { Straight = 0, Winder = 1, Spiral = 2, Sketched = 3, FreeForm = 4 }
+
     public class RoomTag : SpatialElementTag
     {
         public RoomTag() { }
@@ -86,6 +88,7 @@ namespace Autodesk.Revit.DB.Architecture
         public int ActualTreadsNumber { get; set; }
         public ElementId StairsId { get; set; } = ElementId.InvalidElementId;
         public bool EndsWithRiser { get; set; } = true;
+        public StairsRunStyle StairsRunStyle { get; set; } = StairsRunStyle.Straight;
         public Stairs GetStairs() => Document?.GetElement(StairsId) as Stairs;
 
         /// <summary>Stand-in: the run's walk line and footprint as the model gives them.</summary>

@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB
             {
                 case Wall _: case WallType _: bic = BuiltInCategory.OST_Walls; break;
                 case Floor _: case FloorType _: bic = BuiltInCategory.OST_Floors; break;
+                case RoofBase _: case RoofType _: bic = BuiltInCategory.OST_Roofs; break;
                 case Level _: bic = BuiltInCategory.OST_Levels; break;
                 case Grid _: bic = BuiltInCategory.OST_Grids; break;
                 case ViewSheet _: bic = BuiltInCategory.OST_Sheets; break;

@@ -168,7 +168,8 @@ namespace Autodesk.Revit.DB
             ModifiedIds.Remove(e.Id);
             DeletedIds.Add(e.Id);
             IsModified = true;
-            foreach (Element d in _elements.Where(x => x.OwnerViewId == e.Id || (x is FamilyInstance fi && fi.Host == e)).ToList())
+            foreach (Element d in _elements.Where(x => x.OwnerViewId == e.Id || (x is FamilyInstance fi && fi.Host == e)
+                || (x is Part pt && (pt.Maker == e || pt.Sources.Contains(e.Id))) || (x is PartMaker pm && pm.Sources.Contains(e.Id))).ToList())
                 DeleteWithDependents(d, gone);
         }
 

@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
         public Solid() { }
         public Solid(IEnumerable<Face> faces, double volume)
         {
-            foreach (Face f in faces) Faces.Append(f);
+            foreach (Face f in faces) { Faces.Append(f); f.Owner = this; }
             Volume = volume;
         }
 
@@ -127,7 +127,7 @@ namespace Autodesk.Revit.DB
                 foreach (CurveLoop loop in _loops)
                 {
                     var edges = new EdgeArray();
-                    foreach (Curve c in loop) edges.Append(new Edge(c));
+                    foreach (Curve c in loop) edges.Append(new Edge(c) { Faces = new[] { this, Owner?.Faces.FirstOrDefault(f => f != this && f.Holds(c)) } });
                     all.Append(edges);
                 }
                 return all;
@@ -136,6 +136,11 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Stand-in: the face's boundary, outer loop first.</summary>
         public void AddLoop(CurveLoop loop) => _loops.Add(loop);
+        /// <summary>Stand-in: the solid whose faces this face is among (its edges' other faces are found there).</summary>
+        internal Solid Owner;
+        internal bool Holds(Curve c) => _loops.SelectMany(l => l).Any(e =>
+            (e.GetEndPoint(0).IsAlmostEqualTo(c.GetEndPoint(0)) && e.GetEndPoint(1).IsAlmostEqualTo(c.GetEndPoint(1))) ||
+            (e.GetEndPoint(0).IsAlmostEqualTo(c.GetEndPoint(1)) && e.GetEndPoint(1).IsAlmostEqualTo(c.GetEndPoint(0))));
         public IList<CurveLoop> GetEdgesAsCurveLoops() => _loops.Select(CurveLoop.CreateViaCopy).ToList();
 
         public abstract XYZ Evaluate(UV params_);
@@ -179,6 +184,9 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Tessellate() => _curve.Tessellate();
         public XYZ Evaluate(double param) => _curve.Evaluate(param, true);
         public Reference Reference { get; set; }
+        internal Face[] Faces = new Face[2];
+        /// <summary>The face on one side of the edge (0 or 1); null where the edge bounds one face only.</summary>
+        public Face GetFace(int index) => index >= 0 && index < Faces.Length ? Faces[index] : null;
     }
 
     public class FaceArray : IEnumerable<Face>

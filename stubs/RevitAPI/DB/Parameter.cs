@@ -191,6 +191,11 @@ namespace Autodesk.Revit.DB
         public double Accuracy { get; set; } = 0.01;
         public bool UseDefault { get; set; }
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        public RoundingMethod RoundingMethod { get; set; }
+        public bool SuppressTrailingZeros { get; set; }
+        public bool CanSuppressTrailingZeros() => !UseDefault;
         public void SetUnitTypeId(ForgeTypeId id) => UnitTypeId = id;
     }
+
+    public enum RoundingMethod { Nearest = 0, Up = 1, Down = 2 }
 }

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
     public enum ScheduleFilterType { Equal = 2, NotEqual = 3, GreaterThan = 4, GreaterThanOrEqual = 5, LessThan = 6, LessThanOrEqual = 7, Contains = 8, NotContains = 9, BeginsWith = 10, NotBeginsWith = 11, EndsWith = 12, NotEndsWith = 13, HasValue = 14, HasNoValue = 15 }
     public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
     public enum ScheduleHorizontalAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum ScheduleVerticalAlignment { Top = 0, Middle = 1, Bottom = 2 }
     public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>
@@ -52,6 +53,10 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldDisplayType DisplayType { get; set; }
         public double GridColumnWidth { get; set; } = 1.0 / 12;
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
+        public ScheduleVerticalAlignment VerticalAlignment { get; set; }
+        public double SheetColumnWidth { get => GridColumnWidth; set => GridColumnWidth = value; }
+        /// <summary>Revit decides by the field's type; the stand-in lets every field total.</summary>
+        public bool CanTotal() => true;
         public string GetName() => Source.Name ?? Source.GetName(null);
         public SchedulableField GetSchedulableField() => Source;
         public FormatOptions GetFormatOptions() => _format;
@@ -270,6 +275,7 @@ namespace Autodesk.Revit.DB
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sorts.ToList();
         public void ClearSortGroupFields() => _sorts.Clear();
         public void RemoveSortGroupField(int index) => _sorts.RemoveAt(index);
+        public void InsertSortGroupField(ScheduleSortGroupField sortGroupField, int index) { Check(sortGroupField.FieldId); _sorts.Insert(index, sortGroupField); }
 
         private void Check(ScheduleFieldId id)
         {
@@ -379,6 +385,9 @@ namespace Autodesk.Revit.DB
         }
 
         public int NumberOfRows => _cells.Count;
+        public bool IsValidRowNumber(int rowNumber) => rowNumber >= 0 && rowNumber < _cells.Count;
+        /// <summary>The table's cells are read again from the schedule.</summary>
+        public void RefreshData() { _cells.Clear(); _cells.AddRange(_schedule.Cells(_type)); }
         public int NumberOfColumns => Math.Max(1, _schedule.Definition.GetFieldOrder().Count(id => !_schedule.Definition.GetField(id).IsHidden));
         public int FirstRowNumber => 0;
         public int LastRowNumber => _cells.Count - 1;

@@ -55,6 +55,7 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
         public SketchPlane SketchPlane { get; set; }
+        public PartsVisibility PartsVisibility { get; set; } = PartsVisibility.ShowPartsAndOriginal;
         public BoundingBoxUV Outline => new BoundingBoxUV(CropBox.Min.X / Scale, CropBox.Min.Y / Scale, CropBox.Max.X / Scale, CropBox.Max.Y / Scale);
         public bool CanBePrinted => !IsTemplate;
         public bool CanModifyDetailLevel() => ViewTemplateId == ElementId.InvalidElementId;
@@ -458,6 +459,13 @@ namespace Autodesk.Revit.DB
         public void Split(int numberOfSegments) => Split(Enumerable.Repeat(1.0 / System.Math.Max(1, numberOfSegments), System.Math.Max(1, numberOfSegments) - 1).ToList());
         public bool IsSplit() => _segments.Count > 0;
         public int GetSegmentCount() => _segments.Count + 1;
+        /// <summary>Joins segment segmentIndex with the next one (their heights are added).</summary>
+        public void MergeSegments(int segmentIndex, int nextSegmentIndex)
+        {
+            if (segmentIndex < 0 || segmentIndex >= _segments.Count) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(segmentIndex));
+            if (segmentIndex + 1 < _segments.Count) _segments[segmentIndex + 1] += _segments[segmentIndex];
+            _segments.RemoveAt(segmentIndex);
+        }
 
         internal override void CopyDetails(View source)
         {

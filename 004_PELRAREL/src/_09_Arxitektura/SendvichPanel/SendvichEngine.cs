@@ -144,7 +144,7 @@ internal sealed class SendvichEngine
         var xs = new List<double>();
         var ys = new List<double>();
 
-        if (_s.Layout == Layout.PerPanelModule)
+        if (_s.Layout == SpLayout.Horizontal)
         {
             // панеллар ётиқ: баландлик бўйича модул қадами билан чоклар
             for (double z = zMin + module; z < zMax - MmFt; z += module)
