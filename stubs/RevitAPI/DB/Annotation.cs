@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
     public enum LeaderEndCondition { Attached = 0, Free = 1 }
 
-    public enum ElementTypeGroup { TextNoteType = 0, LinearDimensionType = 1, AngularDimensionType = 2, WallType = 3, FloorType = 4, ViewTypeFloorPlan = 5 }
+    public enum ElementTypeGroup { TextNoteType = 0, LinearDimensionType = 1, AngularDimensionType = 2, WallType = 3, FloorType = 4, ViewTypeFloorPlan = 5, SpotElevationType = 6 }
 
     internal static class ElementTypeGroups
     {
@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
                 case ElementTypeGroup.AngularDimensionType: return t is DimensionType;
                 case ElementTypeGroup.WallType: return t is WallType;
                 case ElementTypeGroup.FloorType: return t is FloorType;
+                case ElementTypeGroup.SpotElevationType: return t is SpotDimensionType;
                 default: return false;
             }
         }
