@@ -29,7 +29,9 @@ namespace Autodesk.Revit.DB
         public BuiltInParameter BuiltInParameter { get; }
         public bool VariesAcrossGroups { get; private set; }
         public void SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups) { VariesAcrossGroups = allowVaryBetweenGroups; }
-        public ElementId Id => new ElementId(BuiltInParameter);
+        public ElementId Id => SharedId ?? new ElementId(BuiltInParameter);
+        /// <summary>Stand-in: a shared parameter's project definition has its SharedParameterElement's id.</summary>
+        internal ElementId SharedId;
         public bool Visible { get; set; } = true;
     }
 

@@ -129,7 +129,8 @@ namespace Autodesk.Revit.DB
             SolidPrism.Refresh(solid);
             var part = new Part { Name = "Part", Maker = maker, Category = Category.GetCategory(document, BuiltInCategory.OST_Parts), Geometry = new GeometryElement(new[] { solid }) };
             part.Sources.AddRange(sources);
-            return document.AddElement(part);
+            document.AddElement(part).get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Init("");
+            return part;
         }
 
         /// <summary>The pieces of the prisms on one side of the plane through p with normal n.</summary>

@@ -238,7 +238,9 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Remove(Definition key) { int i = IndexOf(key); if (i < 0) return false; Items.RemoveAt(i); return true; }
-        public override DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.ToList());
+        /// <summary>As in Revit, the keys are the project's (internal) definitions, a shared one with its element's id.</summary>
+        public override DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Items.Select(p => new KeyValuePair<Definition, Binding>(
+            p.Key is ExternalDefinition ext ? new InternalDefinition(ext.Name) { DataType = ext.DataType, SharedId = SharedParameterElement.Lookup(_doc, ext.GUID)?.Id } : p.Key, p.Value)).ToList());
         public override IEnumerator GetEnumerator() => Items.Select(p => p.Value).ToList().GetEnumerator();
 
         private int IndexOf(Definition key) => key == null ? -1 : Items.FindIndex(p => p.Key.Name == key.Name);
