@@ -29,7 +29,9 @@ namespace Autodesk.Revit.DB
         public BuiltInParameter BuiltInParameter { get; }
         public bool VariesAcrossGroups { get; private set; }
         public void SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups) { VariesAcrossGroups = allowVaryBetweenGroups; }
-        public ElementId Id => new ElementId(BuiltInParameter);
+        public ElementId Id => SharedId ?? new ElementId(BuiltInParameter);
+        /// <summary>Stand-in: a shared parameter's project definition has its SharedParameterElement's id.</summary>
+        internal ElementId SharedId;
         public bool Visible { get; set; } = true;
     }
 
@@ -191,6 +193,11 @@ namespace Autodesk.Revit.DB
         public double Accuracy { get; set; } = 0.01;
         public bool UseDefault { get; set; }
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        public RoundingMethod RoundingMethod { get; set; }
+        public bool SuppressTrailingZeros { get; set; }
+        public bool CanSuppressTrailingZeros() => !UseDefault;
         public void SetUnitTypeId(ForgeTypeId id) => UnitTypeId = id;
     }
+
+    public enum RoundingMethod { Nearest = 0, Up = 1, Down = 2 }
 }
