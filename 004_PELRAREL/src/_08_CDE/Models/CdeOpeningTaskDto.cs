@@ -1,0 +1,44 @@
+using System;
+
+namespace PelraRel._08_CDE.Models
+{
+    /// <summary>
+    /// An opening task on the CDE: where MEP crosses a wall or floor of another model, the size and
+    /// direction of the opening, and the structural reviewer's decision. Lengths in mm, in shared
+    /// coordinates.
+    /// </summary>
+    public class CdeOpeningTaskDto
+    {
+        public Guid id { get; set; }
+        public Guid projectId { get; set; }
+        public int number { get; set; }
+        public string mark { get; set; }
+        public string sourceModel { get; set; }
+        public string system { get; set; }
+        public string level { get; set; }
+        /// <summary>"Wall" or "Floor".</summary>
+        public string hostKind { get; set; }
+        public string hostText { get; set; }
+        public double cx { get; set; }
+        public double cy { get; set; }
+        public double cz { get; set; }
+        /// <summary>The host's direction: along the wall, or the opening's width direction in a floor.</summary>
+        public double ux { get; set; }
+        public double uy { get; set; }
+        public double uz { get; set; }
+        public double widthMm { get; set; }
+        public double heightMm { get; set; }
+        public double depthMm { get; set; }
+        public bool round { get; set; }
+        public string elevationText { get; set; }
+        /// <summary>New, Approved, Rejected or Cut.</summary>
+        public string status { get; set; }
+        public string decisionReason { get; set; }
+        public string decidedBy { get; set; }
+        public string cutBy { get; set; }
+
+        public string SizeText => round
+            ? "Ø" + widthMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
+            : widthMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "×" + heightMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+    }
+}
