@@ -40,6 +40,35 @@ namespace PelraRel
             CancelButton = btnCancel;
         }
 
+        /// <summary>Матн сўрайди: сарлавҳа, изоҳ ва киритиш сатри; бекор қилинса — null.</summary>
+        public static string Ask(IWin32Window owner, string title, string prompt) => Ask(owner, title, null, prompt);
+
+        /// <summary>Ўқиш учун матн (масалан, тарих) ва унинг остида изоҳ билан киритиш сатри; бекор қилинса — null.</summary>
+        public static string Ask(IWin32Window owner, string title, string text, string prompt)
+        {
+            using (var f = new PelrarelForm
+            {
+                Text = title, Width = 560, Height = text == null ? 170 : 460, FormBorderStyle = FormBorderStyle.FixedDialog,
+                StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false,
+            })
+            {
+                int top = 12;
+                if (text != null)
+                {
+                    f.Controls.Add(new TextBox { Text = text.Replace("\r\n", "\n").Replace("\n", "\r\n"), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Left = 12, Top = top, Width = 520, Height = 280 });
+                    top += 290;
+                }
+                f.Controls.Add(new Label { Text = prompt, Left = 12, Top = top, Width = 520, Height = 34 });
+                var input = new TextBox { Left = 12, Top = top + 36, Width = 520 };
+                var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Left = 352, Top = top + 66, Width = 85, Height = 28 };
+                var cancel = new Button { Text = Lang.Pick("Бекор", "Отмена"), DialogResult = DialogResult.Cancel, Left = 447, Top = top + 66, Width = 85, Height = 28 };
+                f.Controls.AddRange(new Control[] { input, ok, cancel });
+                f.AcceptButton = ok;
+                f.CancelButton = cancel;
+                return f.ShowDialog(owner) == DialogResult.OK ? input.Text : null;
+            }
+        }
+
         private void btnOK_Click(object sender, EventArgs e)
         {
             // Commas become dots so that "1,5" and "1.5" both parse under the invariant culture.

@@ -1,6 +1,7 @@
 // Stand-in for the CDE server (PelraRel CDE / СОД): the real server cannot be had, so this small program answers the
 // add-in's CdeApiClient. It keeps users, projects (with their ISO 19650 folders WIP / Shared / Published / Archive),
-// documents, versions and their files, work plans, parameter rules and their runs, and work zones on disk under the
+// documents, versions and their files, work plans, parameter rules and their runs, work zones, and opening tasks with
+// their history on disk under the
 // folder given on its command line, and answers from what it holds. It listens on 127.0.0.1 only.
 //
 //   dotnet CdeServer.dll <data folder> <port> [user:password ...]
@@ -113,6 +114,43 @@ app.MapPost("/api/zones/{id:guid}/elements", (Guid id, JsonObject b) =>
 {
     var z = store.Update("zones", id, x => { foreach (var kv in b) x[kv.Key] = kv.Value?.DeepClone(); });
     return z == null ? Err(404, "No such zone.") : Results.Json(z);
+});
+
+// ---- opening tasks ----
+app.MapGet("/api/projects/{id:guid}/openings", (Guid id, HttpContext c) =>
+{
+    string source = c.Request.Query["sourceModel"], status = c.Request.Query["status"];
+    return store.Where("openings", "projectId", id)
+        .Where(x => string.IsNullOrEmpty(source) || (string)x["sourceModel"] == source)
+        .Where(x => string.IsNullOrEmpty(status) || (string)x["status"] == status)
+        .OrderBy(x => (int)x["number"]).ToList();
+});
+app.MapPost("/api/projects/{id:guid}/openings/sync", (Guid id, JsonObject b, HttpContext c) =>
+{
+    if (store.Find("projects", id) == null) return Err(404, "No such project.");
+    string source = (string)b["sourceModel"];
+    if (string.IsNullOrEmpty(source)) return Err(400, "sourceModel is required.");
+    return Results.Json(store.SyncOpenings(id, source, (double)b["toleranceMm"], b["items"].AsArray(), UserOf(c)));
+});
+app.MapPost("/api/openings/{id:guid}/decision", (Guid id, JsonObject b, HttpContext c) =>
+{
+    bool approve = (bool)b["approve"];
+    string reason = ((string)b["reason"] ?? "").Trim();
+    if (!approve && reason.Length == 0) return Err(400, "A rejection needs a reason.");
+    string error = store.MoveOpening(id, s => s == "Cut" || s == "Cancelled" ? "A task that is " + s + " cannot be decided." : null,
+        approve ? "Approved" : "Rejected", UserOf(c), approve ? "" : reason);
+    return error == null ? Results.Json(store.Find("openings", id)) : Err(409, error);
+});
+app.MapPost("/api/openings/{id:guid}/cut", (Guid id, HttpContext c) =>
+{
+    string error = store.MoveOpening(id, s => s != "Approved" ? "Only an approved task can be cut; this one is " + s + "." : null, "Cut", UserOf(c), "");
+    return error == null ? Results.Json(store.Find("openings", id)) : Err(409, error);
+});
+app.MapGet("/api/openings/{id:guid}/history", (Guid id) => store.Where("openingEvents", "taskId", id).OrderBy(x => (DateTime)x["atUtc"]).ToList());
+app.MapPost("/api/openings/{id:guid}/comments", (Guid id, JsonObject b, HttpContext c) =>
+{
+    if (store.Find("openings", id) == null) return Err(404, "No such task.");
+    return Results.Json(store.Add("openingEvents", Store.Event(id, UserOf(c), "Comment", null, null, (string)b["text"])));
 });
 
 static JsonObject Stamp(JsonObject b, Guid projectId)
@@ -330,6 +368,100 @@ sealed class Store
             Save("workplan", plan);
             var unplanned = byNumber.Keys.Where(n => !planned.Contains(n)).OrderBy(n => n).Select(n => (JsonNode)n).ToArray();
             return new JsonObject { ["matched"] = matched, ["started"] = started, ["missing"] = missing, ["unplanned"] = new JsonArray(unplanned) };
+        }
+    }
+
+    // ---- opening tasks ----
+
+    private static readonly string[] TaskFields = { "mark", "hostKind", "hostText", "level", "elevationText", "system" };
+    private static readonly string[] SizeFields = { "widthMm", "heightMm", "depthMm" };
+
+    public static JsonObject Event(Guid taskId, string user, string kind, string from, string to, string text) => new JsonObject
+    {
+        ["id"] = Guid.NewGuid(), ["taskId"] = taskId, ["atUtc"] = DateTime.UtcNow, ["userName"] = user, ["kind"] = kind,
+        ["fromValue"] = from, ["toValue"] = to, ["text"] = text ?? ""
+    };
+
+    private static double Dist(JsonNode a, JsonNode b) =>
+        Math.Sqrt(new[] { "cx", "cy", "cz" }.Sum(k => Math.Pow((double)a[k] - (double)b[k], 2)));
+
+    /// <summary>
+    /// The MEP model's whole set of tasks: each sent task takes the number of the model's task at the same place (the
+    /// same element first, then the nearest) within the tolerance, else a new number in the project. A decided task
+    /// that moved or changed size goes back to review (Changed); a cancelled one comes back as New; a model's task not
+    /// sent any more is cancelled. Cut tasks stay as they are.
+    /// </summary>
+    public List<JsonObject> SyncOpenings(Guid projectId, string source, double toleranceMm, JsonArray items, string user)
+    {
+        lock (_lock)
+        {
+            var list = Load("openings");
+            var events = Load("openingEvents");
+            var all = list.Select(x => x.AsObject()).Where(x => (Guid)x["projectId"] == projectId).ToList();
+            var mine = all.Where(x => (string)x["sourceModel"] == source && (string)x["status"] != "Cut").ToList();
+            var matched = new HashSet<JsonObject>();
+            int next = all.Select(x => (int)x["number"]).DefaultIfEmpty(0).Max() + 1;
+            void Log(JsonObject t, string kind, string from, string to) => events.Add(Event((Guid)t["id"], user, kind, from, to, ""));
+            foreach (JsonObject item in items.Select(x => x.AsObject()))
+            {
+                var task = mine.Where(x => !matched.Contains(x) && (string)x["hostKind"] == (string)item["hostKind"] && Dist(x, item) <= toleranceMm)
+                    .OrderBy(x => (string)x["sourceUid"] == (string)item["sourceUid"] ? 0 : 1).ThenBy(x => Dist(x, item)).FirstOrDefault();
+                if (task == null)
+                {
+                    task = new JsonObject
+                    {
+                        ["id"] = Guid.NewGuid(), ["projectId"] = projectId, ["number"] = next++, ["sourceModel"] = source,
+                        ["status"] = "New", ["decisionReason"] = "", ["decidedBy"] = "", ["cutBy"] = ""
+                    };
+                    foreach (var kv in item) task[kv.Key] = kv.Value?.DeepClone();
+                    list.Add(task);
+                    Log(task, "Created", null, null);
+                    matched.Add(task);
+                    continue;
+                }
+                matched.Add(task);
+                bool moved = Dist(task, item) > 0.5;
+                bool resized = SizeFields.Any(k => Math.Abs((double)task[k] - (double)item[k]) > 0.5) || (bool)task["round"] != (bool)item["round"];
+                string was = (string)task["status"];
+                foreach (var kv in item) task[kv.Key] = kv.Value?.DeepClone();
+                if (moved) Log(task, "Moved", null, null);
+                if (resized) Log(task, "Resized", null, null);
+                string now = was == "Cancelled" ? "New" : (moved || resized) && (was == "Approved" || was == "Rejected") ? "Changed" : was;
+                if (now != was)
+                {
+                    task["status"] = now;
+                    Log(task, now == "New" ? "Restored" : "Changed", was, now);
+                }
+            }
+            foreach (var task in mine.Where(x => !matched.Contains(x) && (string)x["status"] != "Cancelled"))
+            {
+                Log(task, "Cancelled", (string)task["status"], "Cancelled");
+                task["status"] = "Cancelled";
+            }
+            Save("openings", list);
+            Save("openingEvents", events);
+            return list.Select(x => x.AsObject()).Where(x => (Guid)x["projectId"] == projectId && (string)x["sourceModel"] == source)
+                .OrderBy(x => (int)x["number"]).Select(x => (JsonObject)x.DeepClone()).ToList();
+        }
+    }
+
+    /// <summary>A decision or a cut: refused with the check's text, else the status changes and the history says who did it.</summary>
+    public string MoveOpening(Guid id, Func<string, string> check, string to, string user, string reason)
+    {
+        lock (_lock)
+        {
+            var task = Find("openings", id);
+            if (task == null) return "No such task.";
+            string from = (string)task["status"], error = check(from);
+            if (error != null) return error;
+            Update("openings", id, t =>
+            {
+                t["status"] = to;
+                if (to == "Cut") t["cutBy"] = user;
+                else { t["decidedBy"] = user; t["decisionReason"] = reason; }
+            });
+            Add("openingEvents", Event(id, user, to, from, to, reason));
+            return null;
         }
     }
 

@@ -149,6 +149,23 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>
+    /// Stand-in: another element intersects when the two boxes meet (touching counts); the stand-in holds no general
+    /// solid–solid intersection, so the boxes stand for the geometry.
+    /// </summary>
+    public class ElementIntersectsElementFilter : ElementSlowFilter
+    {
+        private readonly Element _element;
+        public ElementIntersectsElementFilter(Element element) : this(element, false) { }
+        public ElementIntersectsElementFilter(Element element, bool inverted) : base(inverted) { _element = element; }
+        public Element GetElement() => _element;
+        protected override bool Test(Element e)
+        {
+            BoundingBoxXYZ a = _element.get_BoundingBox(null), b = e.get_BoundingBox(null);
+            return e.Id != _element.Id && a != null && b != null && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0.0);
+        }
+    }
+
     public class BoundingBoxIsInsideFilter : ElementQuickFilter
     {
         private readonly Outline _outline;

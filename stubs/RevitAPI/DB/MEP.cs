@@ -234,6 +234,9 @@ namespace Autodesk.Revit.DB
         public BasePoint() { }
         public bool IsShared { get; set; }
         public XYZ Position { get; set; } = XYZ.Zero;
+        private XYZ _shared;
+        /// <summary>The point in shared coordinates; the model gives it, else it is the internal position.</summary>
+        public XYZ SharedPosition { get => _shared ?? Position; set => _shared = value; }
 
         public static BasePoint GetProjectBasePoint(Document doc) =>
             doc.Elements.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared) ?? new BasePoint();

@@ -12,6 +12,8 @@ namespace PelraRel._08_CDE.Models
         public Guid id { get; set; }
         public Guid projectId { get; set; }
         public int number { get; set; }
+        /// <summary>The UniqueId of the task element in the MEP model that sent it.</summary>
+        public string sourceUid { get; set; }
         public string mark { get; set; }
         public string sourceModel { get; set; }
         public string system { get; set; }
@@ -31,7 +33,7 @@ namespace PelraRel._08_CDE.Models
         public double depthMm { get; set; }
         public bool round { get; set; }
         public string elevationText { get; set; }
-        /// <summary>New, Approved, Rejected or Cut.</summary>
+        /// <summary>New, Changed, Approved, Rejected, Cut or Cancelled.</summary>
         public string status { get; set; }
         public string decisionReason { get; set; }
         public string decidedBy { get; set; }
@@ -40,5 +42,17 @@ namespace PelraRel._08_CDE.Models
         public string SizeText => round
             ? "Ø" + widthMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
             : widthMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "×" + heightMm.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>One entry of an opening task's history: a change, a decision or a comment.</summary>
+    public class CdeOpeningEventDto
+    {
+        public DateTime atUtc { get; set; }
+        public string userName { get; set; }
+        /// <summary>Created, Moved, Resized, Changed, Approved, Rejected, Cut, Cancelled, Restored or Comment.</summary>
+        public string kind { get; set; }
+        public string fromValue { get; set; }
+        public string toValue { get; set; }
+        public string text { get; set; }
     }
 }

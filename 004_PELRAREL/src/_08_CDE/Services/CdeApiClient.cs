@@ -105,6 +105,36 @@ namespace PelraRel._08_CDE.Services
         public Task<CdeZoneDto> SendZoneElementsAsync(Guid zoneId, string json) =>
             SendAsync<CdeZoneDto>(HttpMethod.Post, "api/zones/" + zoneId + "/elements", JObject.Parse(json));
 
+        /// <summary>Лойиҳанинг тешик вазифалари; sourceModel ва status бўш бўлса — барчаси.</summary>
+        public Task<List<CdeOpeningTaskDto>> GetOpeningsAsync(Guid projectId, string sourceModel, string status) =>
+            SendAsync<List<CdeOpeningTaskDto>>(HttpMethod.Get, "api/projects/" + projectId + "/openings?sourceModel=" + Uri.EscapeDataString(sourceModel ?? "")
+                + "&status=" + Uri.EscapeDataString(status ?? ""), null);
+
+        /// <summary>
+        /// MEP моделининг барча вазифалари (CdeJson матнлари) юборилади: toleranceMm ичида сурилгани эски рақамини сақлайди,
+        /// юборилмагани бекор қилинади. Шу моделнинг вазифалари қайтади.
+        /// </summary>
+        public Task<List<CdeOpeningTaskDto>> SendOpeningsAsync(Guid projectId, string sourceModel, double toleranceMm, IEnumerable<string> items)
+        {
+            var list = new JArray();
+            foreach (string json in items) list.Add(JObject.Parse(json));
+            return SendAsync<List<CdeOpeningTaskDto>>(HttpMethod.Post, "api/projects/" + projectId + "/openings/sync", new { sourceModel, toleranceMm, items = list });
+        }
+
+        /// <summary>Тасдиқлаш ёки сабаб билан рад этиш; сервердаги янги ҳолати қайтади.</summary>
+        public Task<CdeOpeningTaskDto> DecideOpeningAsync(Guid openingId, bool approve, string reason) =>
+            SendAsync<CdeOpeningTaskDto>(HttpMethod.Post, "api/openings/" + openingId + "/decision", new { approve, reason });
+
+        /// <summary>Тасдиқланган вазифа моделда кесилди.</summary>
+        public Task<CdeOpeningTaskDto> CutOpeningAsync(Guid openingId) =>
+            SendAsync<CdeOpeningTaskDto>(HttpMethod.Post, "api/openings/" + openingId + "/cut", new { });
+
+        public Task<List<CdeOpeningEventDto>> GetOpeningHistoryAsync(Guid openingId) =>
+            SendAsync<List<CdeOpeningEventDto>>(HttpMethod.Get, "api/openings/" + openingId + "/history", null);
+
+        public Task CommentOpeningAsync(Guid openingId, string text) =>
+            SendAsync<JObject>(HttpMethod.Post, "api/openings/" + openingId + "/comments", new { text });
+
         public void Dispose() => _http.Dispose();
 
         // ---- ёрдамчилар ----
