@@ -63,6 +63,7 @@ namespace Autodesk.Revit.DB
         public bool HideUnreferencedViewTags { get; set; }
         public RasterQualityType RasterQuality { get; set; }
         public ColorDepthType ColorDepth { get; set; } = ColorDepthType.Color;
+        public bool MaskCoincidentLines { get; set; }
     }
 
     public class DWFExportOptions
@@ -75,6 +76,8 @@ namespace Autodesk.Revit.DB
 
     public class DWFXExportOptions : DWFExportOptions { }
 
+    public enum FitDirectionType { Horizontal = 0, Vertical = 1 }
+
     public class ImageExportOptions
     {
         private readonly List<ElementId> _views = new List<ElementId>();
@@ -85,6 +88,8 @@ namespace Autodesk.Revit.DB
         public ImageResolution ImageResolution { get; set; }
         public ZoomFitType ZoomType { get; set; }
         public int Zoom { get; set; } = 50;
+        public FitDirectionType FitDirection { get; set; }
+        public int PixelSize { get; set; } = 512;
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { _views.Clear(); _views.AddRange(viewsAndSheets); }
         public IList<ElementId> GetViewsAndSheets() => _views.ToList();
     }

@@ -68,6 +68,14 @@ namespace Autodesk.Revit.DB
         public double BottomExtent { get; private set; } = double.NaN;
         public double TopExtent { get; private set; } = double.NaN;
         public void SetVerticalExtents(double bottom, double top) { BottomExtent = bottom; TopExtent = top; Touch(true); }
+
+        /// <summary>The grid's box: its line in plan, from the bottom to the top extent (the line's own heights when none is set).</summary>
+        public Outline GetExtents()
+        {
+            XYZ a = Curve.GetEndPoint(0), b = Curve.GetEndPoint(1);
+            double lo = double.IsNaN(BottomExtent) ? System.Math.Min(a.Z, b.Z) : BottomExtent, hi = double.IsNaN(TopExtent) ? System.Math.Max(a.Z, b.Z) : TopExtent;
+            return new Outline(new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), lo), new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), hi));
+        }
         public bool IsCurved => Curve is Arc;
 
         public static Grid Create(Document document, Line line) => Create(document, (Curve)line);

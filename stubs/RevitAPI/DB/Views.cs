@@ -73,6 +73,7 @@ namespace Autodesk.Revit.DB
         public bool IsElementHidden(ElementId id) => _hidden.Contains(id);
         public bool CanCategoryBeHidden(ElementId categoryId) => true;
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
+        public bool AreImportCategoriesHidden { get; set; }
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(false); }
 
         private readonly List<ElementId> _filters = new List<ElementId>();
@@ -520,5 +521,49 @@ namespace Autodesk.Revit.DB
         internal TransformWithBoundary(Transform transform) { _transform = transform; }
         public Transform GetModelToProjectionTransform() => _transform;
         public CurveLoop GetBoundary() => null;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>
+    /// An elevation marker: up to four elevation views looking at the marker's point from the four plan directions
+    /// (index 0 looks along +Y, 1 along +X, 2 along -Y, 3 along -X).
+    /// </summary>
+    public class ElevationMarker : Element
+    {
+        private readonly ElementId[] _views = { ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId };
+        public ElevationMarker() { }
+        public XYZ Origin { get; private set; }
+        public int MaximumViewCount => 4;
+        public int CurrentViewCount => _views.Count(v => v != ElementId.InvalidElementId);
+        public ElementId GetViewId(int index) => _views[index];
+        public bool IsAvailableIndex(int index) => index >= 0 && index < 4 && _views[index] == ElementId.InvalidElementId;
+
+        public static ElevationMarker CreateElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int initialViewScale)
+        {
+            var m = new ElevationMarker { Origin = origin, Scale = initialViewScale };
+            m.InitTypeId(viewFamilyTypeId);
+            return document.AddElement(m);
+        }
+
+        internal int Scale;
+
+        public ViewSection CreateElevation(Document document, ElementId planViewId, int index)
+        {
+            if (!IsAvailableIndex(index)) throw new Autodesk.Revit.Exceptions.ArgumentException("The index is not available.");
+            XYZ look = index == 0 ? XYZ.BasisY : index == 1 ? XYZ.BasisX : index == 2 ? -XYZ.BasisY : -XYZ.BasisX;
+            XYZ right = XYZ.BasisZ.CrossProduct(-look);
+            var v = new ViewSection
+            {
+                ViewType = ViewType.Elevation, Scale = Scale > 0 ? Scale : 100, Origin = Origin,
+                RightDirection = right, UpDirection = XYZ.BasisZ, ViewDirection = -look
+            };
+            v.InitTypeId(GetTypeId());
+            document.AddElement(v);
+            v.Name = "Elevation " + v.Id.Value;
+            _views[index] = v.Id;
+            return v;
+        }
     }
 }

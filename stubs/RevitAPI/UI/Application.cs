@@ -46,6 +46,7 @@ namespace Autodesk.Revit.UI
         public static bool IsValidObject => true;
         public RibbonPanel[] GetRibbonPanels(string tabName) => StandIn.Host.Ribbon.PanelsOf(tabName).ToArray();
         public void PostCommand(RevitCommandId id) => StandIn.Host.Log("PostCommand " + id?.Name);
+        public bool CanPostCommand(RevitCommandId id) => id != null;
         public UIDocument OpenAndActivateDocument(string path) => new UIDocument(StandIn.Host.Open(path));
         public Autodesk.Windows.RibbonControl Ribbon => Autodesk.Windows.ComponentManager.Ribbon;
         public IntPtr MainWindowHandle => IntPtr.Zero;

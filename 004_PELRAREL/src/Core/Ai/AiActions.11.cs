@@ -354,7 +354,7 @@ namespace PelraRel.Core.Ai
                 // testing.
                 if (o is Solid s && s.Volume > 1e-9) yield return s;
                 else if (o is GeometryInstance gi)
-                    foreach (var s in Solids(gi.GetInstanceGeometry())) yield return s;
+                    foreach (var inner in Solids(gi.GetInstanceGeometry())) yield return inner;
             }
         }
     }

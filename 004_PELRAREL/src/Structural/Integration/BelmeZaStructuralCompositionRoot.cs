@@ -27,7 +27,7 @@ namespace PELRAREL.Structural.Integration
         {
             var column = new BelmeZaColumnBridgeV11(_doc, _columnTemplateProvider);
             return new UnifiedDemandGenerator(
-                generateColumn: demand => column.GenerateAndTag(demand));
+                columnGenerator: demand => column.GenerateAndTag(demand));
         }
     }
 }
