@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Color = System.Drawing.Color;
+using Panel = System.Windows.Forms.Panel;
 using System.Linq;
 using System.Windows.Forms;
 using System.Globalization;

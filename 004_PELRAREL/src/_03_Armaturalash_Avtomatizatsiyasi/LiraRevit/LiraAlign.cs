@@ -9,6 +9,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using PelraRel.Core.UI;
 using PelraRel.Core.Localization;
 using Color = System.Drawing.Color;
+using Panel = System.Windows.Forms.Panel;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit
 {
