@@ -212,6 +212,10 @@ namespace Autodesk.Revit.DB
         private readonly ElementId _parameter;
         private readonly Func<string, bool> _test;
         internal FilterStringRule(ElementId parameterId, string ruleString, Func<string, bool> test) { _parameter = parameterId; RuleString = ruleString; _test = test; }
+        public FilterStringRule(ParameterValueProvider valueProvider, FilterStringRuleEvaluator evaluator, string ruleString)
+            : this(valueProvider.Parameter, ruleString, s => evaluator.Test(s, ruleString)) { _evaluator = evaluator; }
+        private readonly FilterStringRuleEvaluator _evaluator;
+        public FilterStringRuleEvaluator GetEvaluator() => _evaluator;
         public string RuleString { get; }
         public ElementId GetRuleParameter() => _parameter;
         internal override bool Passes(Element e)
@@ -235,15 +239,47 @@ namespace Autodesk.Revit.DB
         public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, true);
         public static FilterRule CreateNotEqualsRule(ElementId parameter, ElementId value) => new FilterElementIdRule(parameter, value, false);
         public static FilterRule CreateEqualsRule(ElementId parameter, string value) =>
-            new FilterStringRule(parameter, value, s => string.Equals(s, value, StringComparison.OrdinalIgnoreCase));
+            new FilterStringRule(new ParameterValueProvider(parameter), new FilterStringEquals(), value);
+        public static FilterRule CreateNotEqualsRule(ElementId parameter, string value) => new FilterInverseRule(CreateEqualsRule(parameter, value));
+        public static FilterRule CreateEqualsRule(ElementId parameter, double value, double epsilon) =>
+            new FilterDoubleRule(new ParameterValueProvider(parameter), new FilterNumericEquals(), value, epsilon);
         public static FilterRule CreateContainsRule(ElementId parameter, string value) =>
-            new FilterStringRule(parameter, value, s => s.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
+            new FilterStringRule(new ParameterValueProvider(parameter), new FilterStringContains(), value);
         public static FilterRule CreateNotContainsRule(ElementId parameter, string value) => new FilterInverseRule(CreateContainsRule(parameter, value));
         public static FilterRule CreateBeginsWithRule(ElementId parameter, string value) =>
-            new FilterStringRule(parameter, value, s => s.StartsWith(value, StringComparison.OrdinalIgnoreCase));
+            new FilterStringRule(new ParameterValueProvider(parameter), new FilterStringBeginsWith(), value);
     }
 
-    public class FilterElement : Element { public FilterElement() { } }
+    public abstract class FilterStringRuleEvaluator { internal abstract bool Test(string value, string rule); }
+    public class FilterStringEquals : FilterStringRuleEvaluator
+    { internal override bool Test(string value, string rule) => string.Equals(value, rule, StringComparison.OrdinalIgnoreCase); }
+    public class FilterStringContains : FilterStringRuleEvaluator
+    { internal override bool Test(string value, string rule) => value.IndexOf(rule, StringComparison.OrdinalIgnoreCase) >= 0; }
+    public class FilterStringBeginsWith : FilterStringRuleEvaluator
+    { internal override bool Test(string value, string rule) => value.StartsWith(rule, StringComparison.OrdinalIgnoreCase); }
+
+    public class FilterElement : Element
+    {
+        public FilterElement() { }
+        public static bool IsNameUnique(Document aDocument, string name) => !aDocument.Elements.OfType<FilterElement>().Any(f => f.Name == name);
+    }
+
+    public static class ParameterFilterUtilities
+    {
+        /// <summary>The parameters that the document's elements of every one of the categories (or their types) carry.</summary>
+        public static ICollection<ElementId> GetFilterableParametersInCommon(Document aDoc, ICollection<ElementId> categories)
+        {
+            HashSet<ElementId> common = null;
+            foreach (ElementId cat in categories)
+            {
+                var ids = new HashSet<ElementId>(aDoc.Elements.Where(e => e.Category?.Id == cat)
+                    .SelectMany(e => e.GetOrderedParameters().Concat(aDoc.GetElement(e.GetTypeId())?.GetOrderedParameters() ?? new List<Parameter>()))
+                    .Select(p => p.Id));
+                if (common == null) common = ids; else common.IntersectWith(ids);
+            }
+            return (ICollection<ElementId>)common ?? new List<ElementId>();
+        }
+    }
 
     /// <summary>A view filter: categories and an element filter; views apply it with their overrides.</summary>
     public class ParameterFilterElement : FilterElement

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
             IsSurfaceForegroundPatternVisible = other.IsSurfaceForegroundPatternVisible;
             CutForegroundPatternId = other.CutForegroundPatternId; CutForegroundPatternColor = other.CutForegroundPatternColor;
             IsCutForegroundPatternVisible = other.IsCutForegroundPatternVisible; Halftone = other.Halftone;
-            ProjectionLineWeight = other.ProjectionLineWeight;
+            ProjectionLineWeight = other.ProjectionLineWeight; Transparency = other.Transparency;
         }
 
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
@@ -40,6 +40,8 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public int Transparency { get; private set; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }
 
     public class FillPattern

@@ -103,6 +103,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>A boundary sketch (a floor's): its loops.</summary>
+    public class Sketch : Element
+    {
+        public Sketch() { }
+        public CurveArrArray Profile { get; } = new CurveArrArray();
+    }
+
     public class Floor : HostObject
     {
         private readonly List<CurveLoop> _profile = new List<CurveLoop>();
@@ -116,6 +123,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Stand-in: the boundary the floor was made from.</summary>
         public IList<CurveLoop> Profile => _profile;
+        /// <summary>The floor's boundary sketch, when the model gives one.</summary>
+        public ElementId SketchId { get; set; } = ElementId.InvalidElementId;
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) =>
             Create(document, profile, floorTypeId, levelId, false, null, 0.0);

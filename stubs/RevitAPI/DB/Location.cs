@@ -107,7 +107,15 @@ namespace Autodesk.Revit.DB
             CopyElements(document, new List<ElementId> { elementId }, translation);
 
         /// <summary>Copies each element with its parameters and location, moved by <paramref name="translation"/>.</summary>
-        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
+        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementIds, XYZ translation) =>
+            Copy(document, elementIds, document, translation);
+
+        /// <summary>Copies the elements into the destination document (the transform's origin moves them).</summary>
+        public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementIds, Document destinationDocument,
+            Transform transform, CopyPasteOptions options) =>
+            Copy(sourceDocument, elementIds, destinationDocument, transform?.Origin ?? XYZ.Zero);
+
+        private static ICollection<ElementId> Copy(Document document, ICollection<ElementId> elementIds, Document destination, XYZ translation)
         {
             var ids = new List<ElementId>();
             foreach (ElementId id in elementIds)
@@ -120,7 +128,8 @@ namespace Autodesk.Revit.DB
                 copy.LevelId = src.LevelId;
                 copy.OwnerViewId = src.OwnerViewId;
                 copy.InitTypeId(src.GetTypeId());
-                if (src.Location is LocationPoint lp) copy.Location = new LocationPoint(lp.Point + translation, lp.Rotation);
+                if (src is Structure.Rebar bar) ((Structure.Rebar)copy).CopyBarsFrom(bar, translation);
+                else if (src.Location is LocationPoint lp) copy.Location = new LocationPoint(lp.Point + translation, lp.Rotation);
                 else if (src.Location is LocationCurve lc) copy.Location = new LocationCurve(lc.Curve.CreateTransformed(Transform.CreateTranslation(translation)));
                 foreach (Parameter p in src.GetOrderedParameters().Where(p => p.HasValue))
                 {
@@ -129,7 +138,7 @@ namespace Autodesk.Revit.DB
                     q.Init(ElementType.ValueOf(p));
                     q.IsReadOnly = p.IsReadOnly;
                 }
-                ids.Add(document.AddElement(copy).Id);
+                ids.Add(destination.AddElement(copy).Id);
             }
             return ids;
         }

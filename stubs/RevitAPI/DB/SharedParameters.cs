@@ -297,6 +297,24 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public class FilterDoubleRule : FilterRule
+    {
+        private readonly ParameterValueProvider _provider;
+        private readonly FilterNumericRuleEvaluator _evaluator;
+        private readonly double _value, _epsilon;
+        public FilterDoubleRule(ParameterValueProvider valueProvider, FilterNumericRuleEvaluator evaluator, double ruleValue, double epsilon)
+        { _provider = valueProvider; _evaluator = evaluator; _value = ruleValue; _epsilon = epsilon; }
+        public double RuleValue => _value;
+        public double Epsilon => _epsilon;
+        internal override bool Passes(Element e)
+        {
+            Parameter p = _provider.Of(e) ?? (_provider.Parameter.Value < 0 ? e.get_Parameter((BuiltInParameter)_provider.Parameter.Value) : null);
+            if (p == null || !p.HasValue) return false;
+            double d = p.AsDouble() - _value;
+            return _evaluator.Test(Math.Abs(d) <= _epsilon ? 0 : Math.Sign(d));
+        }
+    }
+
     public class ElementParameterFilter : ElementSlowFilter
     {
         private readonly List<FilterRule> _rules;

@@ -144,6 +144,25 @@ namespace Autodesk.Revit.DB
 
         public static bool IsValidViewTemplate(ElementId templateId, View view) => true;
 
+        /// <summary>A new view template made from this view's settings.</summary>
+        public View CreateViewTemplate()
+        {
+            var t = (View)Document.GetElement(Duplicate(ViewDuplicateOption.Duplicate));
+            t.IsTemplate = true;
+            t.ViewTemplateId = ElementId.InvalidElementId;
+            return t;
+        }
+
+        // issue 4: category overrides (the rebar colouring makes concrete see-through)
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _categoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) =>
+            _categoryOverrides.TryGetValue(categoryId, out OverrideGraphicSettings o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            _categoryOverrides[categoryId] = new OverrideGraphicSettings(overrideGraphicSettings);
+            Touch(false);
+        }
+
         /// <summary>What a duplicate takes over besides the common view settings.</summary>
         internal virtual void CopyDetails(View source) { }
     }

@@ -11,6 +11,7 @@ using Autodesk.Revit.DB.Structure;
 using PelraRel.Core.Localization;
 using PelraRel.Core.Utils;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.LiraRevit.Zonalar;
+using Color = System.Drawing.Color;
 
 namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Uzellar
 {

@@ -315,9 +315,9 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Armaturalash
                     else
                         try
                         {
-                            BoundingBoxUV bb = f.GetBoundingBox();
-                            XYZ nrm = f.ComputeNormal(new UV((bb.Min.U + bb.Max.U) / 2,
-                                                             (bb.Min.V + bb.Max.V) / 2));
+                            BoundingBoxUV uvBox = f.GetBoundingBox();
+                            XYZ nrm = f.ComputeNormal(new UV((uvBox.Min.U + uvBox.Max.U) / 2,
+                                                             (uvBox.Min.V + uvBox.Max.V) / 2));
                             // A curved face counts only if it is not near vertical (|Z| > 0.1) and
                             // is bigger than 0.01 sq ft, so rounded side edges do not reject the
                             // slab.

@@ -100,7 +100,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Umumiy
             // bar.
             accessor.SetLayoutAsNumberWithSpacing(count, spacing, true, true, true);
 
-            Curve distributionPath = accessor.GetDistributionPath();
+            Line distributionPath = accessor.GetDistributionPath();
             string direction = GetDirectionName(distributionPath.Direction);
 
             // Some rebar instances expose this comments parameter as read-only, so it is set only
