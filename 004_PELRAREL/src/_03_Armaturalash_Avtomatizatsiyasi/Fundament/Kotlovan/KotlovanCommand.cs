@@ -235,7 +235,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Kotlovan
                 ShowReport(res0, docs, warnings);
                 // The sheet is preferred over the plan. The view is checked for validity again
                 // because switching to a deleted view throws.
-                Autodesk.Revit.DB.View activeView = docs != null ? (docs.Sheet ?? docs.Plan) : null;
+                Autodesk.Revit.DB.View activeView = docs != null ? ((Autodesk.Revit.DB.View)docs.Sheet ?? docs.Plan) : null;
                 if (activeView != null && !activeView.IsValidObject) activeView = null;
                 if (activeView != null) { try { uidoc.ActiveView = activeView; } catch { } }
                 return Result.Succeeded;
