@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
     public enum LeaderEndCondition { Attached = 0, Free = 1 }
 
-    public enum ElementTypeGroup { TextNoteType = 0, LinearDimensionType = 1, AngularDimensionType = 2, WallType = 3, FloorType = 4, ViewTypeFloorPlan = 5 }
+    public enum ElementTypeGroup { TextNoteType = 0, LinearDimensionType = 1, AngularDimensionType = 2, WallType = 3, FloorType = 4, ViewTypeFloorPlan = 5, SpotElevationType = 6 }
 
     internal static class ElementTypeGroups
     {
@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
                 case ElementTypeGroup.AngularDimensionType: return t is DimensionType;
                 case ElementTypeGroup.WallType: return t is WallType;
                 case ElementTypeGroup.FloorType: return t is FloorType;
+                case ElementTypeGroup.SpotElevationType: return t is SpotDimensionType;
                 default: return false;
             }
         }
@@ -84,8 +85,25 @@ namespace Autodesk.Revit.DB
         public TextNoteType TextNoteType => Document?.GetElement(GetTypeId()) as TextNoteType;
         public XYZ BaseDirection => XYZ.BasisX;
         public XYZ UpDirection => XYZ.BasisY;
-        public FormattedText GetFormattedText() => new FormattedText(_text);
-        public void SetFormattedText(FormattedText text) => Text = text?.GetPlainText() ?? "";
+        private FormattedText _format = new FormattedText();
+        public FormattedText GetFormattedText() => new FormattedText(_text).CopyFormat(_format);
+        public void SetFormattedText(FormattedText text)
+        {
+            FormattedText old = _format;
+            Document?.RecordUndo(() => _format = old);
+            _format = new FormattedText().CopyFormat(text ?? new FormattedText());
+            Text = text?.GetPlainText() ?? "";
+        }
+
+        private readonly List<Leader> _leaders = new List<Leader>();
+        public Leader AddLeader(TextNoteLeaderTypes leaderType)
+        {
+            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
+            _leaders.Add(l);
+            return l;
+        }
+        public IList<Leader> GetLeaders() => _leaders.ToList();
+        public int LeaderCount => _leaders.Count;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
             Create(document, viewId, position, 0, text, new TextNoteOptions(typeId));
@@ -120,13 +138,41 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L = 0, TNLT_STRAIGHT_R = 1, TNLT_ARC_L = 2, TNLT_ARC_R = 3 }
+
+    public class Leader : APIObject
+    {
+        public XYZ Anchor { get; internal set; }
+        public XYZ Elbow { get; set; }
+        public XYZ End { get; set; }
+    }
+
     public class FormattedText
     {
         private readonly string _text;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
         public string GetPlainText() => _text;
+
+        // Stand-in: each format is kept for the whole text (All or None).
+        private bool _bold, _italic, _underline, _allCaps;
+        public FormatStatus GetBoldStatus() => _bold ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetItalicStatus() => _italic ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetUnderlineStatus() => _underline ? FormatStatus.All : FormatStatus.None;
+        public FormatStatus GetAllCapsStatus() => _allCaps ? FormatStatus.All : FormatStatus.None;
+        public void SetBoldStatus(bool isBold) => _bold = isBold;
+        public void SetItalicStatus(bool isItalic) => _italic = isItalic;
+        public void SetUnderlineStatus(bool isUnderlined) => _underline = isUnderlined;
+        public void SetAllCapsStatus(bool isAllCaps) => _allCaps = isAllCaps;
+
+        internal FormattedText CopyFormat(FormattedText from)
+        {
+            _bold = from._bold; _italic = from._italic; _underline = from._underline; _allCaps = from._allCaps;
+            return this;
+        }
     }
+
+    public enum FormatStatus { None = 0, Mixed = 1, All = 2 }
 
     public class IndependentTag : AnnotationElement
     {

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
     public enum ScheduleFilterType { Equal = 2, NotEqual = 3, GreaterThan = 4, GreaterThanOrEqual = 5, LessThan = 6, LessThanOrEqual = 7, Contains = 8, NotContains = 9, BeginsWith = 10, NotBeginsWith = 11, EndsWith = 12, NotEndsWith = 13, HasValue = 14, HasNoValue = 15 }
     public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
     public enum ScheduleHorizontalAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum ScheduleVerticalAlignment { Top = 0, Middle = 1, Bottom = 2 }
     public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>
@@ -52,7 +53,14 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldDisplayType DisplayType { get; set; }
         public double GridColumnWidth { get; set; } = 1.0 / 12;
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
+        public ScheduleVerticalAlignment VerticalAlignment { get; set; }
+        public double SheetColumnWidth { get => GridColumnWidth; set => GridColumnWidth = value; }
+        /// <summary>Revit decides by the field's type; the stand-in lets every field total.</summary>
+        public bool CanTotal() => true;
         public string GetName() => Source.Name ?? Source.GetName(null);
+        internal IList<TableCellCombinedParameterData> Combined;
+        public bool IsCombinedParameterField => Combined != null;
+        public IList<TableCellCombinedParameterData> GetCombinedParameters() => Combined?.ToList() ?? new List<TableCellCombinedParameterData>();
         public SchedulableField GetSchedulableField() => Source;
         public FormatOptions GetFormatOptions() => _format;
         public void SetFormatOptions(FormatOptions options) { _format = options; }
@@ -179,6 +187,16 @@ namespace Autodesk.Revit.DB
         public bool ShowBlankLine { get; set; }
     }
 
+    public class TableCellCombinedParameterData
+    {
+        private TableCellCombinedParameterData() { }
+        public static TableCellCombinedParameterData Create() => new TableCellCombinedParameterData();
+        public ElementId ParamId { get; set; } = ElementId.InvalidElementId;
+        public string Prefix { get; set; } = "";
+        public string Suffix { get; set; } = "";
+        public string Separator { get; set; } = "";
+    }
+
     public class ScheduleDefinition
     {
         private readonly List<ScheduleField> _fields = new List<ScheduleField>();
@@ -246,6 +264,15 @@ namespace Autodesk.Revit.DB
             return f;
         }
 
+        /// <summary>One column made of several parameters, each with its prefix, suffix and separator.</summary>
+        public ScheduleField InsertCombinedParameterField(IList<TableCellCombinedParameterData> data, string name, int index)
+        {
+            if (data == null || data.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No parameters to combine.");
+            ScheduleField f = InsertField(new SchedulableField(ScheduleFieldType.Instance, ElementId.InvalidElementId) { Name = name }, index);
+            f.Combined = data.ToList();
+            return f;
+        }
+
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
         public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(f => f.FieldId == fieldId);
@@ -270,6 +297,7 @@ namespace Autodesk.Revit.DB
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sorts.ToList();
         public void ClearSortGroupFields() => _sorts.Clear();
         public void RemoveSortGroupField(int index) => _sorts.RemoveAt(index);
+        public void InsertSortGroupField(ScheduleSortGroupField sortGroupField, int index) { Check(sortGroupField.FieldId); _sorts.Insert(index, sortGroupField); }
 
         private void Check(ScheduleFieldId id)
         {
@@ -303,6 +331,7 @@ namespace Autodesk.Revit.DB
                 ElementType type = e.Document.GetElement(e.GetTypeId()) as ElementType;
                 if (id == (long)BuiltInParameter.ELEM_TYPE_PARAM || id == (long)BuiltInParameter.SYMBOL_NAME_PARAM) return type?.Name ?? "";
                 if (id == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM && type != null) return type.FamilyName + ": " + type.Name;
+                if (id == (long)BuiltInParameter.ELEM_FAMILY_PARAM && type != null) return type.FamilyName;
                 if (id == (long)BuiltInParameter.REBAR_ELEM_HOST_MARK && holder is Autodesk.Revit.DB.Structure.Rebar bar)
                     return e.Document.GetElement(bar.GetHostId())?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString() ?? "";
             }
@@ -379,6 +408,9 @@ namespace Autodesk.Revit.DB
         }
 
         public int NumberOfRows => _cells.Count;
+        public bool IsValidRowNumber(int rowNumber) => rowNumber >= 0 && rowNumber < _cells.Count;
+        /// <summary>The table's cells are read again from the schedule.</summary>
+        public void RefreshData() { _cells.Clear(); _cells.AddRange(_schedule.Cells(_type)); }
         public int NumberOfColumns => Math.Max(1, _schedule.Definition.GetFieldOrder().Count(id => !_schedule.Definition.GetField(id).IsHidden));
         public int FirstRowNumber => 0;
         public int LastRowNumber => _cells.Count - 1;

@@ -55,6 +55,7 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
         public SketchPlane SketchPlane { get; set; }
+        public PartsVisibility PartsVisibility { get; set; } = PartsVisibility.ShowPartsAndOriginal;
         public BoundingBoxUV Outline => new BoundingBoxUV(CropBox.Min.X / Scale, CropBox.Min.Y / Scale, CropBox.Max.X / Scale, CropBox.Max.Y / Scale);
         public bool CanBePrinted => !IsTemplate;
         public bool CanModifyDetailLevel() => ViewTemplateId == ElementId.InvalidElementId;
@@ -349,6 +350,12 @@ namespace Autodesk.Revit.DB
         }
 
         public Outline GetLabelOutline() => GetBoxOutline();
+        public XYZ LabelOffset { get; set; } = XYZ.Zero;
+        public double LabelLineLength { get; set; }
+
+        /// <summary>The viewport types of the document (element types of the viewport category).</summary>
+        public ICollection<ElementId> GetValidTypes() =>
+            Document.Elements.OfType<ElementType>().Where(t => t.Category?.Id.Value == (long)BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
 
         /// <summary>The view's plane to the sheet: scaled by 1/Scale, the crop box centre on the box centre.</summary>
         public Transform GetProjectionToSheetTransform()
@@ -426,6 +433,9 @@ namespace Autodesk.Revit.DB
         public ScheduleDefinition Definition { get; }
 
         public TableData GetTableData() => new TableData(this);
+        /// <summary>Stand-in: merged header cells are a drawing matter; the caption is kept per span.</summary>
+        public void GroupHeaders(int top, int left, int bottom, int right, string caption) => HeaderGroups[Tuple.Create(top, left, bottom, right)] = caption;
+        internal readonly Dictionary<Tuple<int, int, int, int>, string> HeaderGroups = new Dictionary<Tuple<int, int, int, int>, string>();
         public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
 
         /// <summary>The elements the schedule lists: instances of its category (sheets for a sheet list; any category when none is set).</summary>
@@ -477,6 +487,13 @@ namespace Autodesk.Revit.DB
         public void Split(int numberOfSegments) => Split(Enumerable.Repeat(1.0 / System.Math.Max(1, numberOfSegments), System.Math.Max(1, numberOfSegments) - 1).ToList());
         public bool IsSplit() => _segments.Count > 0;
         public int GetSegmentCount() => _segments.Count + 1;
+        /// <summary>Joins segment segmentIndex with the next one (their heights are added).</summary>
+        public void MergeSegments(int segmentIndex, int nextSegmentIndex)
+        {
+            if (segmentIndex < 0 || segmentIndex >= _segments.Count) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(segmentIndex));
+            if (segmentIndex + 1 < _segments.Count) _segments[segmentIndex + 1] += _segments[segmentIndex];
+            _segments.RemoveAt(segmentIndex);
+        }
 
         internal override void CopyDetails(View source)
         {
