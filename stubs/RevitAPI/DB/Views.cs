@@ -120,6 +120,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the parameters a template leaves to its views (none unless the model gives some).</summary>
         public IList<ElementId> NonControlledTemplateParameterIds { get; } = new List<ElementId>();
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds.ToList();
+        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> newSet)
+        {
+            var ids = newSet.ToList();
+            NonControlledTemplateParameterIds.Clear();
+            foreach (var id in ids) NonControlledTemplateParameterIds.Add(id);
+            Touch(false);
+        }
         public ElementId AssociatedAssemblyInstanceId => ElementId.InvalidElementId;
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate;
 
