@@ -26,14 +26,21 @@ namespace PelraRel.Core.Ai
             {
                 _handler = new JobHandler();
                 _event = ExternalEvent.Create(_handler);
-                _panel = new AiPanel();
-
-                application.RegisterDockablePane(PaneId, "PelraRel AI", new Provider(_panel));
+                CreatePane(application);
             }
             catch (Exception ex)
             {
                 CrashReporter.Report("AiPane.Register", ex, "ai", false);
             }
+        }
+
+        // The WPF panel is made in its own method, so that where WPF is missing the failure comes
+        // inside Register's try and the external event above still stands.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void CreatePane(UIControlledApplication application)
+        {
+            _panel = new AiPanel();
+            application.RegisterDockablePane(PaneId, "PelraRel AI", new Provider(_panel));
         }
 
         /// <summary>Модел маълумотини Revit оқимида йиғиб, callback'га қайтаради (бўлмаса null).</summary>
