@@ -122,7 +122,8 @@ namespace Autodesk.Revit.DB
                 copy.LevelId = src.LevelId;
                 copy.OwnerViewId = src.OwnerViewId;
                 copy.InitTypeId(src.GetTypeId());
-                if (src.Location is LocationPoint lp) copy.Location = new LocationPoint(lp.Point + translation, lp.Rotation);
+                if (src is Structure.Rebar bar) ((Structure.Rebar)copy).CopyBarsFrom(bar, translation);
+                else if (src.Location is LocationPoint lp) copy.Location = new LocationPoint(lp.Point + translation, lp.Rotation);
                 else if (src.Location is LocationCurve lc) copy.Location = new LocationCurve(lc.Curve.CreateTransformed(Transform.CreateTranslation(translation)));
                 foreach (Parameter p in src.GetOrderedParameters().Where(p => p.HasValue))
                 {
