@@ -27,6 +27,7 @@ namespace PelraRel.Tests.ChecksCde
         {
             var doc = new Document(title);
             var lvl = Level(doc, "1");
+            doc.AddElement(new WallType { Name = "Девор 200", Width = Ft(200) });
             wall = Wall(doc, lvl, new XYZ(0, 0, 0), new XYZ(20, 0, 0), Ft(200));
             return doc;
         }
