@@ -116,7 +116,7 @@ public partial class ColumnDocumentationService
         return PrepareScheduleForMark(sourceId, mark, suffix);
     }
 
-    public bool FilterScheduleByMark(ViewSchedule schedule, string mark, bool allowHostMark)
+    public bool FilterScheduleByMark(ViewSchedule schedule, string mark, bool allowHostMark = true)
     {
         return TryApplyMarkFilter(schedule, mark, allowHostMark);
     }
@@ -194,7 +194,7 @@ public partial class ColumnDocumentationService
         return GetSheetBounds(sheet);
     }
 
-    public bool TryApplyTemplate(View view, string[] exactNames, string[] keywords, string[] exclude)
+    public bool TryApplyTemplate(View view, string[] exactNames, string[] keywords, string[] exclude = null)
     {
         if (view == null) return false;
         var templates = new FilteredElementCollector(_doc)
@@ -227,7 +227,7 @@ public partial class ColumnDocumentationService
         }
     }
 
-    public void TagRebars(View view, IList<ElementId> rebarIds, bool longitudinal)
+    public void TagRebars(View view, IList<ElementId> rebarIds, bool longitudinal = false)
     {
         TryCreateRebarTags(view, null, rebarIds, longitudinal);
     }
