@@ -38,6 +38,9 @@ namespace Autodesk.Revit.DB
             _shell[0] = _shell[1] = 0;
         }
         public int GetFirstCoreLayerIndex() => _layers.Count == 0 ? -1 : _shell[0];
+        public int GetLastCoreLayerIndex() => _layers.Count == 0 ? -1 : _layers.Count - 1 - _shell[1];
+        public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
+        public void SetLayerWidth(int layerIdx, double width) => _layers[layerIdx].Width = width;
         public ElementId GetMaterialId(int layerIdx) => _layers[layerIdx].MaterialId;
         public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => _shell[(int)shellLayerType];
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers) => _shell[(int)shellLayerType] = numLayers;

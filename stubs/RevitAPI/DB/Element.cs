@@ -106,6 +106,8 @@ namespace Autodesk.Revit.DB
         public bool IsValidType(ElementId typeId) => Document?.GetElement(typeId) is ElementType;
 
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox ?? ComputeBox(view);
+        /// <summary>Whether the element may be hidden in the view (model and annotation elements; not views or types).</summary>
+        public bool CanBeHidden(View view) => view != null && !(this is View) && !(this is ElementType);
 
         /// <summary>The box Revit would compute, from the location.</summary>
         internal virtual BoundingBoxXYZ ComputeBox(View view)

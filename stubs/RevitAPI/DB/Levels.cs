@@ -30,6 +30,8 @@ namespace Autodesk.Revit.DB
         public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view) => !_hiddenBubbles.Contains((view.Id, datumEnd));
         public void ShowBubbleInView(DatumEnds datumEnd, View view) { _hiddenBubbles.Remove((view.Id, datumEnd)); Touch(false); }
         public void HideBubbleInView(DatumEnds datumEnd, View view) { _hiddenBubbles.Add((view.Id, datumEnd)); Touch(false); }
+        /// <summary>Stretches the datum's 3D extents over the model; Revit computes them, the stand-in keeps its line.</summary>
+        public void Maximize3DExtents() => Touch(false);
     }
 
     public class Level : DatumPlane

@@ -26,6 +26,16 @@ namespace Autodesk.Revit.DB
 
     public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3, ByBasePoint = 4 }
 
+    public enum ImportUnit { Default = 0, Foot = 1, Inch = 2, Meter = 3, Decimeter = 4, Centimeter = 5, Millimeter = 6 }
+
+    public class DWGImportOptions
+    {
+        public DWGImportOptions() { }
+        public ImportUnit Unit { get; set; }
+        public ImportPlacement Placement { get; set; }
+        public bool ThisViewOnly { get; set; }
+    }
+
     public class ModelPath
     {
         internal ModelPath(string path) { Path = path ?? ""; }
@@ -161,5 +171,16 @@ namespace Autodesk.Revit.DB
         public string CentralModelPath { get; set; } = "";
         public ModelPath GetWorksharingCentralModelPath() =>
             IsWorkshared && !string.IsNullOrEmpty(CentralModelPath) ? new FilePath(CentralModelPath) : null;
+
+        /// <summary>Imports a CAD file: a type named by the file and an instance of it (the drawing's curves are Revit's to read).</summary>
+        public bool Import(string file, DWGImportOptions options, View pDBView, out ElementId elementId)
+        {
+            if (!File.Exists(file)) throw new Autodesk.Revit.Exceptions.ArgumentException("The file does not exist.");
+            var type = AddElement(new CADLinkType { Name = Path.GetFileName(file) });
+            var inst = AddElement(new ImportInstance());
+            inst.InitTypeId(type.Id);
+            elementId = inst.Id;
+            return true;
+        }
     }
 }

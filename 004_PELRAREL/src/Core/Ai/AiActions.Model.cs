@@ -556,7 +556,7 @@ namespace PelraRel.Core.Ai
         }
 
         /// <summary>A new sheet (with the раздел set) holding only the schedule; returns what was made.</summary>
-        private static string ScheduleSheet(Document doc, ViewSchedule schedule, string title, List<ElementId> created, string razdel)
+        internal static string ScheduleSheet(Document doc, ViewSchedule schedule, string title, List<ElementId> created, string razdel)
         {
             if (schedule == null) return "жадвал йўқ";
             FamilySymbol tb = FindTitleBlock(doc, "ОсновнаяНадпись", "Форма 3");

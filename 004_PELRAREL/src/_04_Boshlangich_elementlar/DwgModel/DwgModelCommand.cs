@@ -222,12 +222,12 @@ public class DwgModelCommand : IExternalCommand
         return DwgTextSource.Load(path, out error);
     }
 
-    private static Dictionary<string, List<Poly2>> Layers(DxfDocument dxf) =>
+    internal static Dictionary<string, List<Poly2>> Layers(DxfDocument dxf) =>
         dxf.Polys.GroupBy(p => p.Layer ?? "0", StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.Select(p => new Poly2(p.Pts, p.Closed)).ToList(), StringComparer.Ordinal);
 
     /// <summary>Сақланган вазифа, бўлмаса қатлам номидан тахмин.</summary>
-    private static Dictionary<string, DwgLayerRole> Roles(DwgModelSettings s, IEnumerable<string> layers)
+    internal static Dictionary<string, DwgLayerRole> Roles(DwgModelSettings s, IEnumerable<string> layers)
     {
         var saved = s.RoleMap();
         return layers.Distinct().ToDictionary(l => l, l => saved.TryGetValue(l, out var r) ? r : DwgRecognizer.GuessRole(l));
@@ -244,7 +244,7 @@ public class DwgModelCommand : IExternalCommand
     }
 
     /// <summary>Режа соҳаси: сарлавҳага энг яқин режа ёки тартиб рақами бўйича.</summary>
-    private static bool PickRegion(DxfDocument dxf, Dictionary<string, List<Poly2>> layers, Dictionary<string, DwgLayerRole> roles,
+    internal static bool PickRegion(DxfDocument dxf, Dictionary<string, List<Poly2>> layers, Dictionary<string, DwgLayerRole> roles,
         int plan, string view, DwgRecognizeOptions o, out string where)
     {
         var plans = DwgRecognizer.FindPlans(layers, roles, o);

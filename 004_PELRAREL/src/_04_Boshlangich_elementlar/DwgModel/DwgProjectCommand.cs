@@ -758,7 +758,7 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
         /// Плитанинг ҳақиқий қалинлиги — Пм жадвалидаги бетон ҳажми (м³) ÷ плита майдони (м²);
         /// бўлмаса изоҳ матнидаги «толщина плиты … мм» каби ёзувдан.
         /// </summary>
-        static double Thickness(DxfDocument d, string viewTitle, double areaM2, out string note)
+        internal static double Thickness(DxfDocument d, string viewTitle, double areaM2, out string note)
         {
             note = "";
             // Spaces are removed so that «Пм 3» matches a table whose first cell is «Пм3».

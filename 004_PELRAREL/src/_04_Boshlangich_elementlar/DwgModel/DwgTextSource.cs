@@ -71,7 +71,7 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
         }
 
         /// <summary>Файл топилмаганда — киритувчи DWG'ни сўраймиз ва хотирага оламиз.</summary>
-        public static string Ask(string hintName)
+        public static string Ask(string hintName = null)
         {
             using (var d = new OpenFileDialog())
             {

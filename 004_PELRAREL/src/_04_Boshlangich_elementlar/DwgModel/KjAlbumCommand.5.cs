@@ -2,6 +2,7 @@ using PelraRel.Core.Ai;
 using PelraRel.Core.Elements;
 using PelraRel.Core.Localization;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 
 namespace PelraRel._04_Boshlangich_elementlar.DwgModel;

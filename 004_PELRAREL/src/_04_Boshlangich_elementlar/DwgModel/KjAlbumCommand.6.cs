@@ -319,11 +319,11 @@ public sealed partial class KjAlbumCommand : IExternalCommand
         var walls = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().ToList();
         // Any wall already marked ЛШ means the shafts exist, so repeated runs return null instead
         // of adding duplicates.
-        if (walls.Any(w => WallMarkText(w).StartsWith("ЛШ"))) return null;
+        if (walls.Any(w => WallMarkOf(w).StartsWith("ЛШ"))) return null;
         // Each distinct Пр- mark forms one shaft. Shafts are ordered by the lowest wall-midpoint
         // Y, so ЛШ numbers rise with Y.
-        var groups = walls.Where(w => WallMarkText(w).StartsWith("Пр-") && w.Location is LocationCurve)
-            .GroupBy(WallMarkText).Select(g => g.ToList())
+        var groups = walls.Where(w => WallMarkOf(w).StartsWith("Пр-") && w.Location is LocationCurve)
+            .GroupBy(WallMarkOf).Select(g => g.ToList())
             .OrderBy(g => g.Min(w => ((w.Location as LocationCurve)!.Curve.GetEndPoint(0).Y
                                      + (w.Location as LocationCurve)!.Curve.GetEndPoint(1).Y) / 2)).ToList();
         if (groups.Count == 0) return null;

@@ -64,6 +64,8 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
                 {
                     // A tie in plan extent counts as along X.
                     bool alongX = ((pxMax - pxMin) >= (pyMax - pyMin));
+                    // A plan point from a coordinate along the section band and one across it.
+                    XYZ Sav(double along, double across) => alongX ? new XYZ(along, across, 0) : new XYZ(across, along, 0);
                     // The failure preprocessor must be attached before Start so it also covers the
                     // warnings raised at commit.
                     var qw = new QuietWarn(); var o = tg.GetFailureHandlingOptions(); o.SetFailuresPreprocessor(qw);

@@ -268,8 +268,8 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
         /// </summary>
         static string Tags(Document doc, List<ViewPlan> plans, List<ElementId> created)
         {
-            var famCol = Family(doc, BuiltInCategory.OST_StructuralColumnTags, new[] { "ВправоВверх : Марка", "Марка_Полка" });
-            var famFl  = Family(doc, BuiltInCategory.OST_FloorTags, new[] { "Перекрытие : Марка_Полка", "Марка" });
+            var famCol = PickSymbol(doc, BuiltInCategory.OST_StructuralColumnTags, new[] { "ВправоВверх : Марка", "Марка_Полка" });
+            var famFl  = PickSymbol(doc, BuiltInCategory.OST_FloorTags, new[] { "Перекрытие : Марка_Полка", "Марка" });
             int nc = 0, nf = 0;
             var cols = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType().OfType<FamilyInstance>().ToList();
             var floors = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(f => !f.IsInvalidStructure()).ToList();

@@ -100,7 +100,7 @@ namespace PelraRel._04_Boshlangich_elementlar.Peremychka
                 }
                 // The sync question is only asked when some opening already has lintels. With
                 // none, the run goes straight to placing new ones.
-                OpeningSync.Choice sync = jobs.Count == 0 ? OpeningSync.Choice.Continue
+                OpeningSync.Choice sync = jobs.Count == 0 ? OpeningSync.Choice.Replace
                     : OpeningSync.Ask(Title, jobs.Count, openings.Count, OpeningSync.CountNeedsUpdate(doc, openings, "lintel"));
                 if (sync == OpeningSync.Choice.Cancel) return Result.Cancelled;
                 bool updateMode = sync == OpeningSync.Choice.Update;
