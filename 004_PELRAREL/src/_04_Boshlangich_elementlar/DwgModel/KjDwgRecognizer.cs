@@ -77,7 +77,7 @@ internal static class KjDwgRecognizer
     }
 
     /// <summary>Режа боши: энг чапки тик ва энг пастки ётиқ ўқ кесишмаси (ўқ бўлмаса — режа соҳасининг бурчаги).</summary>
-    private static P2 Origin(DwgRecognizeResult rec, DwgRecognizeOptions opt)
+    internal static P2 Origin(DwgRecognizeResult rec, DwgRecognizeOptions opt)
     {
         var vert = rec.Grids.Where(g => Math.Abs(g.B.X - g.A.X) < Math.Abs(g.B.Y - g.A.Y)).ToList();
         var horz = rec.Grids.Where(g => Math.Abs(g.B.X - g.A.X) >= Math.Abs(g.B.Y - g.A.Y)).ToList();
