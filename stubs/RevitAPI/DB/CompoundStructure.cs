@@ -43,6 +43,9 @@ namespace Autodesk.Revit.DB
             _layers[layerIdx] = new CompoundStructureLayer(width, l.Function, l.MaterialId);
         }
         public int GetFirstCoreLayerIndex() => _layers.Count == 0 ? -1 : _shell[0];
+        public int GetLastCoreLayerIndex() => _layers.Count == 0 ? -1 : _layers.Count - 1 - _shell[1];
+        public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
+        public void SetLayerWidth(int layerIdx, double width) => _layers[layerIdx].Width = width;
         public ElementId GetMaterialId(int layerIdx) => _layers[layerIdx].MaterialId;
         public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => _shell[(int)shellLayerType];
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers) => _shell[(int)shellLayerType] = numLayers;
