@@ -37,11 +37,6 @@ namespace Autodesk.Revit.DB
             _layers = layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
             _shell[0] = _shell[1] = 0;
         }
-        public void SetLayerWidth(int layerIdx, double width)
-        {
-            var l = _layers[layerIdx];
-            _layers[layerIdx] = new CompoundStructureLayer(width, l.Function, l.MaterialId);
-        }
         public int GetFirstCoreLayerIndex() => _layers.Count == 0 ? -1 : _shell[0];
         public int GetLastCoreLayerIndex() => _layers.Count == 0 ? -1 : _layers.Count - 1 - _shell[1];
         public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;

@@ -20,12 +20,12 @@ namespace PelraRel.Tests.Ai
             var doc = new Document("ai");
             var fam = doc.AddElement(new Family { Name = "Колонна" });
             var col = doc.AddElement(new FamilySymbol { Name = "400×400", Family = fam, Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
-            col.AddParameter("b", 400 / 304.8);
-            col.AddParameter("h", 400 / 304.8);
+            col.AddParameter("b", StorageType.Double).Set(400 / 304.8);
+            col.AddParameter("h", StorageType.Double).Set(400 / 304.8);
             var bfam = doc.AddElement(new Family { Name = "Балка" });
             var beam = doc.AddElement(new FamilySymbol { Name = "300×500", Family = bfam, Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming) });
-            beam.AddParameter("b", 300 / 304.8);
-            beam.AddParameter("h", 500 / 304.8);
+            beam.AddParameter("b", StorageType.Double).Set(300 / 304.8);
+            beam.AddParameter("h", StorageType.Double).Set(500 / 304.8);
             var ft = doc.AddElement(new FloorType { Name = "Перекрытие 200" });
             ft.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / 304.8, ElementId.InvalidElementId));
             var wt = doc.AddElement(new WallType { Name = "Девор 250" });
