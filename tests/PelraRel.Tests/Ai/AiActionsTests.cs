@@ -18,6 +18,10 @@ namespace PelraRel.Tests.Ai
         {
             Host.Reset();
             var doc = new Document("ai");
+            // A project starts with its ground level, as Revit's templates do.
+            doc.AddElement(new Level { Name = "1-қават", Elevation = 0 });
+            doc.AddElement(new ViewFamilyType { Name = "Конструктив план", ViewFamily = ViewFamily.StructuralPlan });
+            doc.AddElement(new ViewFamilyType { Name = "Кесим", ViewFamily = ViewFamily.Section });
             var fam = doc.AddElement(new Family { Name = "Колонна" });
             var col = doc.AddElement(new FamilySymbol { Name = "400×400", Family = fam, Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
             col.AddParameter("b", StorageType.Double).Set(400 / 304.8);
@@ -47,7 +51,7 @@ namespace PelraRel.Tests.Ai
                 Act("place_beams", ("width_mm", "300"), ("height_mm", "500")),
                 Act("place_floors", ("thickness_mm", "200")),
                 Act("place_walls", ("thickness_mm", "250")));
-            Assert.DoesNotContain("✖", report);
+            Assert.False(report.Contains("✖"), report);
             Assert.Equal(5, doc.Elements.OfType<Grid>().Count());
             // 3 × 2 crossings on each of the storeys between the levels.
             int storeys = doc.Elements.OfType<Level>().Count() - 1;

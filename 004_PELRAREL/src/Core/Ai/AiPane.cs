@@ -16,7 +16,8 @@ namespace PelraRel.Core.Ai
         public static readonly DockablePaneId PaneId =
             new DockablePaneId(new Guid("6E0B3C51-6A2F-4C8B-9B62-2B7E1D4A9C35"));
 
-        private static AiPanel _panel;
+        // Held as object so that AiPane loads where WPF is missing (the bridge runs through it).
+        private static object _panel;
         private static ExternalEvent _event;
         private static JobHandler _handler;
 
@@ -39,8 +40,9 @@ namespace PelraRel.Core.Ai
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CreatePane(UIControlledApplication application)
         {
-            _panel = new AiPanel();
-            application.RegisterDockablePane(PaneId, "PelraRel AI", new Provider(_panel));
+            var panel = new AiPanel();
+            _panel = panel;
+            application.RegisterDockablePane(PaneId, "PelraRel AI", new Provider(panel));
         }
 
         /// <summary>Модел маълумотини Revit оқимида йиғиб, callback'га қайтаради (бўлмаса null).</summary>
