@@ -21,8 +21,8 @@ public sealed class BridgeFixture : IAsyncLifetime
           { "class": "Level", "id": 312, "name": "2-қават", "Elevation": 9.84 },
           { "class": "WallType", "id": 400, "name": "Девор 250" },
           { "class": "ViewPlan", "id": 500, "name": "1-қават план", "level": 311, "Scale": 100 },
-          { "class": "Wall", "id": 1001, "type": 400, "level": 311, "curve": [[0,0,0],[20,0,0]], "parameters": { "Mark": "D1" } },
-          { "class": "Wall", "id": 1002, "type": 400, "level": 311, "curve": [[20,0,0],[20,15,0]], "parameters": { "Mark": "D2" } } ]
+          { "class": "Wall", "id": 1001, "type": 400, "level": 311, "curve": [[0,0,0],[20,0,0]], "parameters": { "ALL_MODEL_MARK": "D1" } },
+          { "class": "Wall", "id": 1002, "type": 400, "level": 311, "curve": [[20,0,0],[20,15,0]], "parameters": { "ALL_MODEL_MARK": "D2" } } ]
         """;
 
     public async Task InitializeAsync()
