@@ -7,6 +7,7 @@ using PelraRel._09_Arxitektura.Kvartira.Commands;
 using PelraRel._09_Arxitektura.Kvartira.Models;
 using PelraRel._09_Arxitektura.Kvartira.Services;
 using PelraRel._09_Arxitektura.Models;
+using PelraRel._09_Arxitektura.PolEksplikatsiya;
 using PelraRel._09_Arxitektura.Services;
 using PelraRel._09_Arxitektura.XonalarniJoylash.Models;
 using PelraRel._09_Arxitektura.XonalarniJoylash.Services;
@@ -182,11 +183,116 @@ namespace PelraRel.Tests.ArchitectureRooms
             Assert.Equal("ДВ-2", small.LookupParameter(EshikMarking.Param).AsString());
         }
 
-        private static FamilySymbol Symbol(Document doc, string name, int w, int h)
+        [Fact]
+        public void FloorExplication_GroupsRoomsByFloorFinishIntoTheSchedule()
         {
-            var s = doc.AddElement(new FamilySymbol { Name = name, Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors) });
-            s.get_Parameter(BuiltInParameter.DOOR_WIDTH).Init(w / 304.8);
-            s.get_Parameter(BuiltInParameter.DOOR_HEIGHT).Init(h / 304.8);
+            var doc = new Document("floors");
+            Level level = Level.Create(doc, 0);
+            var rooms = new[] { "Линолеум", "Керамогранит", "Линолеум", "Линолеум" }.Select((finish, i) =>
+            {
+                Room r = Room(doc, level, "Хона", i * 4, 4, 3);
+                r.Number = (101 + i).ToString();
+                r.get_Parameter(BuiltInParameter.ROOM_FINISH_FLOOR).Set(finish);
+                return r;
+            }).ToList();
+            var created = new List<ElementId>();
+
+            Assert.True(PolEksplikatsiyaCommand.RunForAgent(doc, null, false, created, out string result));
+
+            Assert.Contains(created, id => doc.GetElement(id) is ViewSchedule vs && vs.Name == PolSchedule.BaseName);
+            Assert.Equal("1", rooms[3].LookupParameter(PolSchedule.Turi).AsString());
+            Assert.Equal("101, 103, 104", rooms[0].LookupParameter(PolSchedule.Xonalar).AsString());
+            Assert.Equal("2", rooms[1].LookupParameter(PolSchedule.Turi).AsString());
+            Assert.Equal("Керамогранит", rooms[1].LookupParameter(PolSchedule.Tarkibi).AsString());
+            Assert.StartsWith("4 та хона, 2 қатор", result);
+        }
+
+        [Fact]
+        public void DoorSchedule_MarksTheDoorsAndPutsScheduleAndLegendOnASheet()
+        {
+            var doc = new Document("doors");
+            Level level = Level.Create(doc, 0);
+            var small = Symbol(doc, "ДГ 700", 700, 2100);
+            var big = Symbol(doc, "ДГ 900", 900, 2100);
+            foreach (var s in new[] { small, big, small }) Instance(doc, level, s);
+            doc.AddElement(new FamilySymbol { Name = EshikSheet.TitleType, Family = doc.AddElement(new Family { Name = EshikSheet.TitleFamily }),
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks) });
+            var legends = doc.AddElement(new View { Name = "Легенда", ViewType = ViewType.Legend, Scale = 50 });
+            var component = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_LegendComponents), OwnerViewId = legends.Id,
+                Location = new LocationPoint(XYZ.Zero) });
+            component.get_Parameter(BuiltInParameter.LEGEND_COMPONENT).Init(small.Id);
+            component.get_Parameter(BuiltInParameter.LEGEND_COMPONENT_VIEW).Init(-7);
+            var created = new List<ElementId>();
+
+            Assert.True(EshikJadvaliCommand.RunForAgent(doc, JadvalKind.Door, "Д-", true, true, created, out string result));
+
+            Assert.StartsWith("эшиклар: 3 та", result);
+            Assert.Contains(created, id => doc.GetElement(id) is ViewSchedule vs && vs.Name == JadvalKind.Door.ScheduleName);
+            View legend = created.Select(doc.GetElement).OfType<View>().Single(v => v.Name == JadvalKind.Door.LegendName);
+            var shown = doc.Elements.Where(e => e.OwnerViewId == legend.Id && e.Category?.Id == new ElementId(BuiltInCategory.OST_LegendComponents))
+                .Select(e => e.get_Parameter(BuiltInParameter.LEGEND_COMPONENT).AsElementId()).ToList();
+            Assert.Equal(new[] { big.Id, small.Id }, shown);
+            ViewSheet sheet = created.Select(doc.GetElement).OfType<ViewSheet>().Single();
+            Assert.Equal(JadvalKind.Door.SheetName, sheet.Name);
+        }
+
+        [Fact]
+        public void WindowSchedule_SizesWindowsByTheWindowWidth()
+        {
+            var doc = new Document("windows");
+            Level level = Level.Create(doc, 0);
+            var narrow = Symbol(doc, "ОК 1200", 1200, 1500, BuiltInCategory.OST_Windows);
+            var wide = Symbol(doc, "ОК 1800", 1800, 1500, BuiltInCategory.OST_Windows);
+            Instance(doc, level, narrow);
+            Instance(doc, level, wide);
+            var created = new List<ElementId>();
+
+            Assert.True(EshikJadvaliCommand.RunForAgent(doc, JadvalKind.Window, "ОК-", false, false, created, out string result));
+
+            Assert.StartsWith("деразалар: 2 та", result);
+            Assert.Equal("ОК-1", wide.LookupParameter(EshikMarking.Param).AsString());
+            Assert.Equal("ОК-2", narrow.LookupParameter(EshikMarking.Param).AsString());
+            var vs = (ViewSchedule)doc.GetElement(created.Single());
+            Assert.Equal(JadvalKind.Window.ScheduleName, vs.Name);
+        }
+
+        [Fact]
+        public void CurtainSchedule_FillsBlankMarksByWallFunctionAndKeepsTheSetOnes()
+        {
+            var doc = new Document("curtain");
+            Level level = Level.Create(doc, 0);
+            var outer = doc.AddElement(new WallType { Name = "Витраж наружный", Kind = WallKind.Curtain, Function = WallFunction.Exterior });
+            Wall Curtain(double y, string mark)
+            {
+                Wall w = Wall.Create(doc, Line.CreateBound(new XYZ(0, y, 0), new XYZ(3 * M, y, 0)), outer.Id, level.Id, 3 * M, 0, false, false);
+                w.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Init(mark ?? "");
+                return w;
+            }
+            Wall set = Curtain(0, "ВН-7");
+            Wall blank = Curtain(10, null);
+            var created = new List<ElementId>();
+
+            Assert.True(EshikJadvaliCommand.RunForAgent(doc, JadvalKind.Curtain, null, false, false, created, out string result));
+
+            Assert.StartsWith("витражлар: 2 та", result);
+            Assert.Equal("ВН-7", set.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString());
+            Assert.Equal("ВН-7", blank.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString());
+            Assert.Equal(JadvalKind.Curtain.ScheduleName, ((ViewSchedule)doc.GetElement(created.Single())).Name);
+        }
+
+        private static void Instance(Document doc, Level level, FamilySymbol s)
+        {
+            var fi = doc.AddElement(new FamilyInstance { Category = s.Category, LevelId = level.Id,
+                Geometry = new GeometryElement(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { Square() }, XYZ.BasisZ, 1) }) });
+            fi.InitTypeId(s.Id);
+        }
+
+        private static FamilySymbol Symbol(Document doc, string name, int w, int h, BuiltInCategory cat = BuiltInCategory.OST_Doors)
+        {
+            var s = doc.AddElement(new FamilySymbol { Name = name, Category = Category.GetCategory(doc, cat) });
+            bool door = cat == BuiltInCategory.OST_Doors;
+            s.get_Parameter(door ? BuiltInParameter.DOOR_WIDTH : BuiltInParameter.WINDOW_WIDTH).Init(w / 304.8);
+            s.get_Parameter(door ? BuiltInParameter.DOOR_HEIGHT : BuiltInParameter.WINDOW_HEIGHT).Init(h / 304.8);
             s.AddParameter(EshikMarking.Param, StorageType.String);
             return s;
         }
