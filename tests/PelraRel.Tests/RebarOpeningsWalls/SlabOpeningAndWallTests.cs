@@ -62,6 +62,7 @@ namespace PelraRel.Tests.RebarOpeningsWalls
 
 namespace PelraRel.Tests.RebarOpeningsWalls
 {
+    using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Devor.Command;
     using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Devor.Engine;
     using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Devor.Models;
 
@@ -88,6 +89,30 @@ namespace PelraRel.Tests.RebarOpeningsWalls
             var faces = bars.Where(b => b.GetTypeId() == m.Bar.Id)
                 .Select(b => System.Math.Round(b.GetCenterlineCurves(false, false, false)[0].GetEndPoint(0).Y / WallModel.Mm)).Distinct().OrderBy(v => v).ToList();
             Assert.Equal(new double[] { -100 + 40 + 10 + 6, 100 - 40 - 10 - 6 }, faces);
+        }
+
+        [Fact]
+        public void WallAgent_TakesItsBarsFromTheProjectByDiameter_AndARerunReplacesTheEarlierBars()
+        {
+            var m = new WallModel();
+            m.Doc.AddElement(new RebarBarType { Name = "Ø10 A500", BarModelDiameter = 10 * WallModel.Mm, BarNominalDiameter = 10 * WallModel.Mm });
+            m.Wall.Geometry = new GeometryElement(new List<GeometryObject> { Box(new XYZ(0, -100 * WallModel.Mm, 0), new XYZ(20, 100 * WallModel.Mm, 10)) });
+            var o = new DevorAgentOptions { VerticalDiameterMm = 12, HorizontalDiameterMm = 10, VerticalSpacingMm = 200, HorizontalSpacingMm = 200, FoundationDowels = false, Ties = false };
+
+            string report = DevorArmaturaCommand.RunForAgent(m.Doc, new List<Wall> { m.Wall, m.Wall }, o, out int count);
+
+            List<Rebar> bars = m.Doc.Elements.OfType<Rebar>().ToList();
+            Assert.Contains("1 / 1", report);
+            Assert.True(count > 0);
+            Assert.Equal(new[] { "Ø10 A500", "Ø12 A500" }, bars.Select(b => m.Doc.GetElement(b.GetTypeId()).Name).Distinct().OrderBy(n => n));
+            Assert.Equal(bars.Count, RebarJobStore.Load(m.Wall, "Devor").RebarUniqueIds.Count);
+
+            DevorArmaturaCommand.RunForAgent(m.Doc, new List<Wall> { m.Wall }, o, out int again);
+            Assert.Equal(count, again);
+            Assert.Equal(bars.Count, m.Doc.Elements.OfType<Rebar>().Count());
+            // a diameter the project has no type for is named, nothing is made
+            Assert.Contains("Ø25", DevorArmaturaCommand.RunForAgent(m.Doc, new List<Wall> { m.Wall }, new DevorAgentOptions { VerticalDiameterMm = 25 }, out int none));
+            Assert.Equal(0, none);
         }
 
         /// <summary>The wall's solid as Revit gives it: a box with its six planar faces.</summary>
