@@ -116,7 +116,7 @@ namespace PelraRel.Tests.RebarOpeningsWalls
         }
 
         /// <summary>The wall's solid as Revit gives it: a box with its six planar faces.</summary>
-        private static Solid Box(XYZ a, XYZ b)
+        internal static Solid Box(XYZ a, XYZ b)
         {
             XYZ p1 = new XYZ(b.X, a.Y, a.Z), p2 = new XYZ(b.X, b.Y, a.Z), p3 = new XYZ(a.X, b.Y, a.Z);
             Solid solid = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(new List<Curve>
