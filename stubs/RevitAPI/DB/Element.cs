@@ -57,12 +57,18 @@ namespace Autodesk.Revit.DB
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
         /// <summary>A built-in parameter is there on every element, empty until set.</summary>
+        /// <summary>Built-in parameters that Revit always keeps as text, even before a value is set.</summary>
+        private static readonly HashSet<string> TextBuiltIns = new HashSet<string>
+        {
+            "ALL_MODEL_MARK", "ALL_MODEL_INSTANCE_COMMENTS", "ALL_MODEL_TYPE_MARK", "ALL_MODEL_DESCRIPTION", "ALL_MODEL_TYPE_COMMENTS", "ALL_MODEL_MODEL"
+        };
+
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {
             Parameter p = _parameters.FirstOrDefault(x => x.BuiltIn == parameterId);
             if (p == null && parameterId != BuiltInParameter.INVALID)
             {
-                p = new Parameter(this, parameterId.ToString(), StorageType.None, parameterId);
+                p = new Parameter(this, parameterId.ToString(), TextBuiltIns.Contains(parameterId.ToString()) ? StorageType.String : StorageType.None, parameterId);
                 _parameters.Add(p);
             }
             return p;
