@@ -70,6 +70,30 @@ namespace PelraRel.Tests.Structural
         }
 
         [Fact]
+        public void ColumnCalculation_BatchUpdate_DetailsTheReadyColumnOnce_AndARepeatWithTheSameDesignIsUnchanged()
+        {
+            var doc = new Document("t");
+            var col = Column(doc);
+            InstallParameters(doc);
+            col.LookupParameter("PELRAREL_N_DESIGN_KN").Set(1500.0);
+            col.LookupParameter("PELRAREL_MX_DESIGN_KNM").Set(80.0);
+            foreach (int d in new[] { 12, 14, 16, 18, 20, 22, 25, 28, 32 })
+                doc.AddElement(new Autodesk.Revit.DB.Structure.RebarBarType { Name = "Ø" + d, BarNominalDiameter = Ft(d), BarModelDiameter = Ft(d) });
+            var rows = new ShnqColumnWorkflowV26().Run(new RevitColumnDemandReaderV26(doc).ReadSelectedOrAll(new ElementId[0]), new ColumnDesignSettingsV24());
+            // the layout form's answer: longitudinal bars only, 40 mm covers
+            var template = new PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna.ColumnRebarSettings
+                { CreateTies = false, BottomCover = Ft(40), TopCover = Ft(40), SideCover = Ft(40) };
+
+            var first = new ShnqColumnBatchUpdateV28(doc).Execute(rows, template);
+            Assert.Equal(1, first.NewCount);
+            var best = rows[0].Uniaxial.Best;
+            var bars = doc.Elements.OfType<Autodesk.Revit.DB.Structure.Rebar>().ToList();
+            Assert.Equal(best.TotalBars, bars.Sum(b => b.Quantity));
+            Assert.All(bars, b => Assert.Equal(col.Id, b.GetHostId()));
+            Assert.Equal(1, new ShnqColumnBatchUpdateV28(doc).Execute(rows, template).UnchangedCount);
+        }
+
+        [Fact]
         public void BeamCalculation_SizesBottomBarsForTheSpanMoment_AndTopBarsOnlyWhereTheSupportHogs()
         {
             var s = new HisobSettings(); // B25, A500, cover 25, stirrup Ø8, bar Ø16
