@@ -138,4 +138,20 @@ public class BridgeTests : IClassFixture<BridgeFixture>
         var (_, scenarios) = await Call("pelrarel_test_scenarios");
         Assert.Contains("NOT_EXECUTED", scenarios);
     }
+
+    [Fact]
+    public async Task ViewImage_ReturnsThePictureTheAddInExported()
+    {
+        var r = await _client.CallToolAsync("pelrarel_view_image", new Dictionary<string, object?> { ["name"] = "1-қават план", ["pixels"] = 600 });
+        Assert.True(r.IsError != true, string.Join("\n", r.Content.OfType<TextContentBlock>().Select(c => c.Text)));
+        Assert.Single(r.Content.OfType<ImageContentBlock>());
+    }
+
+    [Fact]
+    public async Task TidyAnnotations_WithoutALicence_IsNotExecuted()
+    {
+        var (error, text) = await Call("pelrarel_tidy_annotations", new Dictionary<string, object?> { ["name"] = "1-қават план" });
+        Assert.True(error);
+        Assert.Contains("NOT_EXECUTED", text);
+    }
 }
