@@ -8,6 +8,8 @@ using Xunit;
 
 namespace PelraRel.Tests.Lira
 {
+    // LiraApply keeps its bar types in a static cache, which the rebar jobs run with LIRA read too.
+    [Collection("rebar jobs")]
     public class LiraZonePlacementTests
     {
         /// <summary>The zones of a 3 m × 3 m grid whose bottom X layer needs 1200 mm²/m in one corner (or demand elsewhere).</summary>
