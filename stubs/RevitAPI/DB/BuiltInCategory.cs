@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInCategory): Revit is a host program and is not rebuilt here.
 // Every BuiltInCategory name the add-in uses, each with its own negative id as Revit's are.
-// Doors, windows, floors, structural foundations and the electrical and lighting categories carry Revit's own ids:
+// Doors, windows, floors, walls, structural foundations and the electrical and lighting categories carry Revit's own ids:
 // the add-in compares those raw values.
 namespace Autodesk.Revit.DB
 {
@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         OST_Callouts = -2000008,
         OST_Casework = -2000009,
         OST_Ceilings = -2000010,
-        OST_Columns = -2000011,
+        OST_Columns = -2000112,
         OST_Conduit = -2000012,
         OST_ConduitFitting = -2000013,
         OST_ConduitTags = -2000017,
@@ -118,7 +118,7 @@ namespace Autodesk.Revit.DB
         OST_Viewers = -2000109,
         OST_Viewports = -2000110,
         OST_Views = -2000111,
-        OST_Walls = -2000112,
+        OST_Walls = -2000011,
         OST_Windows = -2000014,
         // The categories the stand-in gives its own element classes.
         OST_Schedules = -2000114,

@@ -19,8 +19,7 @@ namespace PelraRel.Tests.ChecksCde
             return w;
         }
 
-        // JoinGeometryService compares Revit's raw category ids (-2000011 walls, -2001330 columns...); the stand-in's
-        // BuiltInCategory numbers differ, so these tests start from joined pairs and check the order that JoinOrderCommand sets.
+        // These tests start from joined pairs and check the order that JoinOrderCommand sets.
         [Fact]
         public void JoinOrder_TheColumnCutsTheWallItIsJoinedTo()
         {
