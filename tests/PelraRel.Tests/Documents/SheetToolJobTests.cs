@@ -18,7 +18,7 @@ using Xunit;
 namespace PelraRel.Tests.Documents
 {
     /// <summary>PDF export, the stamp, view align, find/replace, the sheet duplicator, sheets from a list and the rebar views:
-    /// their steps sit inside Execute after the licence check, so the private steps are called by reflection.</summary>
+    /// their steps sit inside Execute after the licence check, so the private steps are called by reflection (sheets from a list through its Run).</summary>
     public class SheetToolJobTests
     {
         private const double Ft = 304.8;
@@ -167,6 +167,34 @@ namespace PelraRel.Tests.Documents
             Assert.True((bool)Call(t, "LooksLikeHeader", new object[] { rows[0] }));
             Assert.False((bool)Call(t, "LooksLikeHeader", new object[] { rows[1] }));
             Assert.Equal(new[] { "АР-1", "План", "Иванов" }, rows[1]);
+        }
+
+        [Fact]
+        public void SheetsFromExcel_MakesASheetPerNewNumber_WithItsNameStampAndColumns_AnExistingNumberSkipped()
+        {
+            var doc = new Document("t");
+            var tbCat = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks);
+            var tbType = doc.AddElement(new FamilySymbol { Name = "Форма 3", Category = tbCat });
+            Sheet(doc, "АР-1", "Титул");
+            var onSheets = new CategorySet(); onSheets.Insert(Category.GetCategory(doc, BuiltInCategory.OST_Sheets));
+            var onStamps = new CategorySet(); onStamps.Insert(tbCat);
+            doc.ParameterBindings.Insert(new ExternalDefinition("Разработал", Guid.NewGuid()) { DataType = SpecTypeId.String.Text }, new InstanceBinding(onSheets));
+            doc.ParameterBindings.Insert(new ExternalDefinition("Стадия", Guid.NewGuid()) { DataType = SpecTypeId.String.Text }, new InstanceBinding(onStamps));
+            var list = new SheetsFromExcelResult
+            {
+                ExtraColumns = new List<string> { "Разработал", "Стадия" },
+                Rows = new List<string[]> { new[] { "ар-1", "Дубль" }, new[] { "АР-2", "План", "Иванов", "Р" }, new[] { "АР-3", "Разрез" } },
+                TitleBlock = new TbTypeOption { Name = "Форма 3", Tag = tbType.Id }
+            };
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, SheetsFromExcelCommand.Run(doc, list));
+
+            var made = doc.Elements.OfType<ViewSheet>().Skip(1).ToList();   // «ар-1» is the existing АР-1, whatever its case
+            Assert.Equal(new[] { "АР-2 План", "АР-3 Разрез" }, made.Select(s => s.SheetNumber + " " + s.Name));
+            Assert.All(made, s => Assert.Equal(tbType.Id, HujjatRevitHelper.TitleBlockOf(doc, s).GetTypeId()));
+            Assert.Equal("Иванов", made[0].LookupParameter("Разработал").AsString());                          // on the sheet
+            Assert.Equal("Р", HujjatRevitHelper.TitleBlockOf(doc, made[0]).LookupParameter("Стадия").AsString()); // not on the sheet: on its stamp
+            Assert.True(string.IsNullOrEmpty(made[1].LookupParameter("Разработал").AsString()));                 // a short row leaves it alone
         }
 
         private static Wall RebarWall(Document doc, string mark, double y, out Rebar bar)

@@ -56,6 +56,20 @@ public sealed class SheetsFromExcelCommand : IExternalCommand
                 result = dlg.Result;
             }
 
+            return Run(doc, result);
+        }
+        catch (Exception ex)
+        {
+            // Any exception makes the command fail; the message goes both to Revit and to the
+            // error reporter.
+            message = ex.Message;
+            ErrorReporter.Show(Title, ex);
+            return Result.Failed;
+        }
+    }
+
+    internal static Result Run(Document doc, SheetsFromExcelResult result)
+    {
             // 2) Мавжуд варақ рақамлари.
             var existing = new HashSet<string>(
                 new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
@@ -144,15 +158,6 @@ public sealed class SheetsFromExcelCommand : IExternalCommand
             }
             LTaskDialog.Show(Title, sb.ToString().TrimEnd());
             return Result.Succeeded;
-        }
-        catch (Exception ex)
-        {
-            // Any exception makes the command fail; the message goes both to Revit and to the
-            // error reporter.
-            message = ex.Message;
-            ErrorReporter.Show(Title, ex);
-            return Result.Failed;
-        }
     }
 }
 
