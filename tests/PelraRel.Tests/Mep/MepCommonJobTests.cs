@@ -8,6 +8,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using PelraRel._09_Arxitektura.Teshiklar.Commands;
 using PelraRel._10_MEP.Aksonometriya;
+using PelraRel._10_MEP.AvtoMarka;
 using PelraRel._10_MEP.Common;
 using PelraRel._10_MEP.HavoBalansi;
 using PelraRel._10_MEP.IssiqlikYoqotish;
@@ -16,6 +17,7 @@ using PelraRel._10_MEP.Spetsifikatsiya;
 using PelraRel._10_MEP.TizimFiltrlari;
 using PelraRel._10_MEP.Tizimlar;
 using Xunit;
+using WinForms = System.Windows.Forms;
 using static PelraRel.Tests.Mep.MepKit;
 
 namespace PelraRel.Tests.Mep
@@ -182,6 +184,41 @@ namespace PelraRel.Tests.Mep
             Assert.Equal("105", hit.Number);
             Assert.True(MepUtil.SetText(e, "PelraRel_Хона_рақами", hit.Number));
             Assert.Null(new RoomLocator(doc, false).Find(RoomLocator.PointOf(e)));
+        }
+
+        [Fact]
+        public void MepAvtoMarka_TagsStraightRunsOfTheChosenKinds_RepeatingAlongLongOnes_AndNotTwice()
+        {
+            var doc = new Document("t");
+            var lvl = Level(doc, "1");
+            var plan = doc.AddElement(new ViewPlan { Name = "План" });
+            var st = doc.AddElement(new PipingSystemType { Name = "Т1" });
+            var run = PipeOf(doc, st, XYZ.Zero, new XYZ(10 / 0.3048, 0, 0), 50);               // 10 m along the view's right
+            PipeOf(doc, st, new XYZ(0, 20, 0), new XYZ(0, 20, 3 / 0.3048), 50);                 // riser: skipped in a plan
+            PipeOf(doc, st, new XYZ(0, 30, 0), new XYZ(0.5 / 0.3048, 30, 0), 50);              // 0.5 m < 1 m: skipped
+            var duct = Duct.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, lvl.Id, new XYZ(20, 0, 0), new XYZ(20, 4 / 0.3048, 0));
+            var cbs = new[] { true, true, false, false }.Select(c => new WinForms.CheckBox { Checked = c }).ToList();
+            var cmbs = cbs.Select(c => new WinForms.ComboBox()).ToList();          // no type chosen: tags by category
+            var numMin = new WinForms.NumericUpDown { Maximum = 100000, Value = 1000 };
+            var numRep = new WinForms.NumericUpDown { Maximum = 1000, Value = 3 };
+            var skipVert = new WinForms.CheckBox { Checked = true };
+            var skipDup = new WinForms.CheckBox { Checked = true };
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, MepAvtoMarkaCommand.Run(doc, plan, cbs, cmbs, numMin, numRep, skipVert, skipDup));
+            var tags = doc.Elements.OfType<IndependentTag>().ToList();
+            Assert.All(tags, t => Assert.Equal(plan.Id, t.OwnerViewId));
+            // 10 m every 3 m: at 3, 6 and 9 m, along the run
+            var onRun = tags.Where(t => t.GetTaggedLocalElementIds().Contains(run.Id)).ToList();
+            Assert.Equal(new[] { 3.0, 6.0, 9.0 }, onRun.Select(t => Math.Round(t.TagHeadPosition.X * 0.3048, 6)));
+            Assert.All(onRun, t => Assert.Equal(TagOrientation.Horizontal, t.TagOrientation));
+            // 4 m is under 1.5 × 3 m: one tag at the middle, turned along the view's up direction
+            var onDuct = Assert.Single(tags, t => t.GetTaggedLocalElementIds().Contains(duct.Id));
+            Assert.True(onDuct.TagHeadPosition.IsAlmostEqualTo(new XYZ(20, 2 / 0.3048, 0)));
+            Assert.Equal(TagOrientation.Vertical, onDuct.TagOrientation);
+            Assert.Equal(4, tags.Count);
+
+            MepAvtoMarkaCommand.Run(doc, plan, cbs, cmbs, numMin, numRep, skipVert, skipDup);
+            Assert.Equal(4, doc.Elements.OfType<IndependentTag>().Count());      // already tagged: skipped
         }
 
         [Fact]

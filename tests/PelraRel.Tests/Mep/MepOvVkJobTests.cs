@@ -15,9 +15,12 @@ using PelraRel._10_MEP.Izolyatsiya;
 using PelraRel._10_MEP.KanalOlcham;
 using PelraRel._10_MEP.Otmetkalar;
 using PelraRel._10_MEP.Qiyalik;
+using PelraRel._10_MEP.Stoyaklar;
 using PelraRel._10_MEP.SuvSarfi;
 using PelraRel._10_MEP.Svetilniklar;
+using PelraRel._10_MEP.Tezlik;
 using Xunit;
+using WinForms = System.Windows.Forms;
 using static PelraRel.Tests.Mep.MepKit;
 
 namespace PelraRel.Tests.Mep
@@ -146,6 +149,70 @@ namespace PelraRel.Tests.Mep
             var b = new XYZ(10, 0, -0.2);
             Assert.True((bool)Call(typeof(QiyalikCommand), "Apply", doc, p, XYZ.Zero, b));
             Assert.True(((LocationCurve)p.Location).Curve.GetEndPoint(1).IsAlmostEqualTo(b));
+        }
+
+        private static Pipe Riser(Document doc, string sys, double x, double y, double z0, double z1)
+        {
+            var p = Pipe.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, new XYZ(x, y, z0), new XYZ(x, y, z1));
+            p.get_Parameter(BuiltInParameter.RBS_SYSTEM_ABBREVIATION_PARAM).Set(sys);
+            return p;
+        }
+
+        [Fact]
+        public void Stoyaklar_VerticalPipesGroupIntoRisers_NumberedTopDownLeftToRightPerSystem()
+        {
+            var doc = new Document("t");
+            var plan = doc.AddElement(new ViewPlan { Name = "План", Scale = 100 });
+            doc.AddElement(new TextNoteType { Name = "2.5" });
+            var a1 = Riser(doc, "К1", 0, 0, 0, 10);
+            var a2 = Riser(doc, "К1", 0.2, 0, 10, 20);          // the next floor's segment, 61 mm off: the same riser
+            var b = Riser(doc, "К1", 5, 0, 0, 10);
+            var c = Riser(doc, "К1", 0, -10, 0, 10);
+            var t = Riser(doc, "Т1", 20, 20, 0, 10);
+            var shortOne = Riser(doc, "К1", 30, 30, 0, 0.5);   // 152 mm < 300 mm
+            var flat = Pipe.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, new XYZ(0, 5, 0), new XYZ(10, 5, 0));
+
+            var order = new WinForms.ComboBox();
+            order.Items.AddRange(new object[] { "Юқоридан пастга, чапдан ўнгга", "Чапдан ўнгга, юқоридан пастга" });
+            order.SelectedIndex = 0;
+            var r = StoyaklarCommand.Run(doc, plan, new WinForms.TextBox { Text = "Ст {С}-{N}" }, order,
+                new WinForms.NumericUpDown { Maximum = 2000, Value = 150 }, new WinForms.NumericUpDown { Maximum = 10000, Value = 300 },
+                new WinForms.TextBox(), new WinForms.CheckBox { Checked = true });
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, r);
+            string Mark(Element e) => e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString();
+            Assert.Equal(new[] { "Ст К1-1", "Ст К1-1", "Ст К1-2", "Ст К1-3", "Ст Т1-1" }, new[] { a1, a2, b, c, t }.Select(Mark));
+            Assert.True(string.IsNullOrEmpty(Mark(shortOne)) && string.IsNullOrEmpty(Mark(flat)));
+            // one label on the plan per riser
+            Assert.Equal(new[] { "Ст К1-1", "Ст К1-2", "Ст К1-3", "Ст Т1-1" }, doc.Elements.OfType<TextNote>().Select(n => n.Text).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Tezlik_PipeAboveTheLimitIsListedHighAndColouredRed_AZeroVelocityOneCountsUnknown()
+        {
+            var doc = new Document("t");
+            var plan = doc.AddElement(new ViewPlan { Name = "План" });
+            Pipe P(double ms)
+            {
+                var p = Pipe.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, XYZ.Zero, new XYZ(10, 0, 0));
+                if (ms > 0) p.get_Parameter(BuiltInParameter.RBS_PIPE_VELOCITY_PARAM).Set(ms / 0.3048);
+                return p;
+            }
+            var fast = P(2.0);
+            var ok = P(1.0);
+            P(0);
+            WinForms.NumericUpDown N(decimal v) => new WinForms.NumericUpDown { DecimalPlaces = 2, Maximum = 50, Value = v };
+
+            using (var win = TezlikCommand.Run(doc, plan, true, N(1.5m), N(0), N(8), N(0), new WinForms.CheckBox { Checked = true }, new WinForms.CheckBox()))
+            {
+                Assert.Equal("Текширилди: 2, меъёрдан ташқари: 1, тезлиги 0: 1.", win.Controls.OfType<WinForms.Label>().First().Text);
+                var row = Assert.Single(win.Controls.OfType<WinForms.DataGridView>().Single().Rows.Cast<WinForms.DataGridViewRow>());
+                Assert.Equal("2.00", row.Cells[3].Value);
+                Assert.Equal("юқори", row.Cells[4].Value);
+                Assert.Equal(fast.Id.ToString(), row.Cells[5].Value);
+            }
+            Assert.Equal(220, plan.GetElementOverrides(fast.Id).ProjectionLineColor.Red);
+            Assert.Equal(0, plan.GetElementOverrides(ok.Id).ProjectionLineColor.Red);   // within the limit: left as it was
         }
 
         [Fact]

@@ -78,88 +78,7 @@ namespace PelraRel._10_MEP.AvtoMarka
                 CheckBox skipVert = ofrm.AddCheck("Планда тик (стояк) сегментларни ўтказиш", true);
                 CheckBox skipDup = ofrm.AddCheck("Аллақачон маркаланганларни ўтказиш", true);
                 if (!ofrm.ShowOk("Марка қўйиш")) return Result.Cancelled;
-
-                // Both values are converted to internal feet: 1000 mm / 304.8 ≈ 3.28 ft, and 5 m /
-                // 0.3048 ≈ 16.4 ft.
-                double minLen = (double)numMin.Value / 304.8;
-                double repLen = (double)numRep.Value / 0.3048;
-                // Аллақачон маркаланганларни аниқлаш — кўринишдаги маркаларнинг
-                // ўзлари тегланаётган элементлар рўйхатидан.
-                var tagged = new HashSet<ElementId>();
-                if (skipDup.Checked)
-                    foreach (IndependentTag it in new FilteredElementCollector(doc, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>())
-                    {
-                        // A tag whose referenced elements cannot be read is ignored rather than
-                        // stopping the scan.
-                        try { foreach (ElementId mid in it.GetTaggedLocalElementIds()) tagged.Add(mid); } catch { }
-                    }
-                XYZ right = view.RightDirection, up = view.UpDirection;
-                bool planView = view is ViewPlan;
-                int made = 0, skipped = 0, fail = 0;
-                using (var tr = new Transaction(doc, "PelraRel — MEP авто-марка"))
-                {
-                    tr.Start();
-                    for (int i = 0; i < Map.Length; i++)
-                    {
-                        if (!cbs[i].Checked) continue;
-                        var opt = cmbs[i].SelectedItem as TagOpt;
-                        ElementId tagType = opt != null ? opt.Id : ElementId.InvalidElementId;
-                        foreach (Element e in new Autodesk.Revit.DB.FilteredElementCollector(doc, view.Id)
-                            .OfCategory(Map[i].Item1).WhereElementIsNotElementType())
-                        {
-                            LocationCurve lc = e.Location as LocationCurve;
-                            Line li = lc != null ? lc.Curve as Line : null;
-                            // Only straight elements are tagged. Arcs and elements with no
-                            // location curve count as skipped.
-                            if (li == null) { skipped++; continue; }
-                            if (tagged.Contains(e.Id)) { skipped++; continue; }
-                            if (li.Length < minLen) { skipped++; continue; }
-                            // In plans, a direction with |Z| above 0.9 (about 26° from vertical)
-                            // counts as a riser.
-                            if (planView && skipVert.Checked && Math.Abs(li.Direction.Z) > 0.9) { skipped++; continue; }
-                            double d1 = Math.Abs(li.Direction.DotProduct(right));
-                            // The tag lies along whichever view axis the run follows more closely
-                            // on screen.
-                            TagOrientation orient = Math.Abs(li.Direction.DotProduct(up)) > d1 ? TagOrientation.Vertical : TagOrientation.Horizontal;
-                            var mids = new List<double>();
-                            // Repeats start only above 1.5 × the interval. With a 3 m interval, a
-                            // 10 m run gets tags at 3, 6 and 9 m (parameters 0.3, 0.6, 0.9), since
-                            // 9 < 10 − 0.75. A 4 m run gets a single tag at its midpoint.
-                            if (repLen > 0 && li.Length > repLen * 1.5)
-                            {
-                                for (double p = repLen; p < li.Length - repLen * 0.25; p += repLen)
-                                    mids.Add(p / li.Length);
-                            }
-                            else mids.Add(0.5);
-                            foreach (double par in mids)
-                            {
-                                // The parameter is normalized, so 0.5 is the midpoint whatever the
-                                // run length.
-                                XYZ pt = li.Evaluate(par, true);
-                                try
-                                {
-                                    var refr = new Reference(e);
-                                    if (tagType != ElementId.InvalidElementId)
-                                        IndependentTag.Create(doc, tagType, view.Id, refr, false, orient, pt);
-                                    else
-                                        IndependentTag.Create(doc, view.Id, refr, false, TagMode.TM_ADDBY_CATEGORY, orient, pt);
-                                    made++;
-                                }
-                                catch { fail++; }
-                            }
-                        }
-                    }
-                    // All tags are committed together in one undoable step.
-                    tr.Commit();
-                }
-                var report = new StringBuilder();
-                report.AppendLine("Тайёр.");
-                report.AppendLine("Қўйилган маркалар: " + made);
-                // The skipped count mixes every skip reason, including non-straight elements.
-                if (skipped > 0) report.AppendLine("Ўтказилди (қисқа, тик ёки маркаланган): " + skipped);
-                if (fail > 0) report.AppendLine("Қўйиб бўлмади: " + fail + " (марка семейству юкланганини текширинг)");
-                LTaskDialog.Show(Title, report.ToString().TrimEnd());
-                return Result.Succeeded;
+                return Run(doc, view, cbs, cmbs, numMin, numRep, skipVert, skipDup);
             }
             catch (Exception ex)
             {
@@ -167,6 +86,92 @@ namespace PelraRel._10_MEP.AvtoMarka
                 ErrorReporter.Show(Title, ex);
                 return Result.Failed;
             }
+        }
+
+        internal static Result Run(Document doc, Autodesk.Revit.DB.View view, List<CheckBox> cbs, List<System.Windows.Forms.ComboBox> cmbs,
+            NumericUpDown numMin, NumericUpDown numRep, CheckBox skipVert, CheckBox skipDup)
+        {
+            // Both values are converted to internal feet: 1000 mm / 304.8 ≈ 3.28 ft, and 5 m /
+            // 0.3048 ≈ 16.4 ft.
+            double minLen = (double)numMin.Value / 304.8;
+            double repLen = (double)numRep.Value / 0.3048;
+            // Аллақачон маркаланганларни аниқлаш — кўринишдаги маркаларнинг
+            // ўзлари тегланаётган элементлар рўйхатидан.
+            var tagged = new HashSet<ElementId>();
+            if (skipDup.Checked)
+                foreach (IndependentTag it in new FilteredElementCollector(doc, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>())
+                {
+                    // A tag whose referenced elements cannot be read is ignored rather than
+                    // stopping the scan.
+                    try { foreach (ElementId mid in it.GetTaggedLocalElementIds()) tagged.Add(mid); } catch { }
+                }
+            XYZ right = view.RightDirection, up = view.UpDirection;
+            bool planView = view is ViewPlan;
+            int made = 0, skipped = 0, fail = 0;
+            using (var tr = new Transaction(doc, "PelraRel — MEP авто-марка"))
+            {
+                tr.Start();
+                for (int i = 0; i < Map.Length; i++)
+                {
+                    if (!cbs[i].Checked) continue;
+                    var opt = cmbs[i].SelectedItem as TagOpt;
+                    ElementId tagType = opt != null ? opt.Id : ElementId.InvalidElementId;
+                    foreach (Element e in new Autodesk.Revit.DB.FilteredElementCollector(doc, view.Id)
+                        .OfCategory(Map[i].Item1).WhereElementIsNotElementType())
+                    {
+                        LocationCurve lc = e.Location as LocationCurve;
+                        Line li = lc != null ? lc.Curve as Line : null;
+                        // Only straight elements are tagged. Arcs and elements with no
+                        // location curve count as skipped.
+                        if (li == null) { skipped++; continue; }
+                        if (tagged.Contains(e.Id)) { skipped++; continue; }
+                        if (li.Length < minLen) { skipped++; continue; }
+                        // In plans, a direction with |Z| above 0.9 (about 26° from vertical)
+                        // counts as a riser.
+                        if (planView && skipVert.Checked && Math.Abs(li.Direction.Z) > 0.9) { skipped++; continue; }
+                        double d1 = Math.Abs(li.Direction.DotProduct(right));
+                        // The tag lies along whichever view axis the run follows more closely
+                        // on screen.
+                        TagOrientation orient = Math.Abs(li.Direction.DotProduct(up)) > d1 ? TagOrientation.Vertical : TagOrientation.Horizontal;
+                        var mids = new List<double>();
+                        // Repeats start only above 1.5 × the interval. With a 3 m interval, a
+                        // 10 m run gets tags at 3, 6 and 9 m (parameters 0.3, 0.6, 0.9), since
+                        // 9 < 10 − 0.75. A 4 m run gets a single tag at its midpoint.
+                        if (repLen > 0 && li.Length > repLen * 1.5)
+                        {
+                            for (double p = repLen; p < li.Length - repLen * 0.25; p += repLen)
+                                mids.Add(p / li.Length);
+                        }
+                        else mids.Add(0.5);
+                        foreach (double par in mids)
+                        {
+                            // The parameter is normalized, so 0.5 is the midpoint whatever the
+                            // run length.
+                            XYZ pt = li.Evaluate(par, true);
+                            try
+                            {
+                                var refr = new Reference(e);
+                                if (tagType != ElementId.InvalidElementId)
+                                    IndependentTag.Create(doc, tagType, view.Id, refr, false, orient, pt);
+                                else
+                                    IndependentTag.Create(doc, view.Id, refr, false, TagMode.TM_ADDBY_CATEGORY, orient, pt);
+                                made++;
+                            }
+                            catch { fail++; }
+                        }
+                    }
+                }
+                // All tags are committed together in one undoable step.
+                tr.Commit();
+            }
+            var report = new StringBuilder();
+            report.AppendLine("Тайёр.");
+            report.AppendLine("Қўйилган маркалар: " + made);
+            // The skipped count mixes every skip reason, including non-straight elements.
+            if (skipped > 0) report.AppendLine("Ўтказилди (қисқа, тик ёки маркаланган): " + skipped);
+            if (fail > 0) report.AppendLine("Қўйиб бўлмади: " + fail + " (марка семейству юкланганини текширинг)");
+            LTaskDialog.Show(Title, report.ToString().TrimEnd());
+            return Result.Succeeded;
         }
 
         private sealed class TagOpt { public ElementId Id; public string Name; public override string ToString() => Name; }
