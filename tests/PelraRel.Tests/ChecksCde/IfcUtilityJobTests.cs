@@ -174,5 +174,85 @@ namespace PelraRel.Tests.ChecksCde
             Assert.NotNull(doc.GetElement(used.Id));
             Assert.Empty(PurgeUnusedCommand.Unused(doc));
         }
+
+        // DisableAnalyticalCommand: the analytical member is deleted and the structural column's analytical flag goes to 0.
+        [Fact]
+        public void DisableAnalytical_DeletesAnalyticalMembersAndSwitchesTheFlagOff()
+        {
+            var doc = new Document("an");
+            var column = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
+            column.get_Parameter(BuiltInParameter.STRUCTURAL_ANALYTICAL_MODEL).Set(1);
+            var member = doc.AddElement(new AnalyticalMember());
+            string message = null;
+
+            Autodesk.Revit.StandIn.Host.QueueAnswer(Autodesk.Revit.UI.TaskDialogResult.Yes);
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, DisableAnalyticalCommand.Run(doc, ref message));
+            Assert.Null(doc.GetElement(member.Id));
+            Assert.Equal(0, column.get_Parameter(BuiltInParameter.STRUCTURAL_ANALYTICAL_MODEL).AsInteger());
+        }
+
+        // LinkManagerCommand: Unload drops the loaded link from its type and instance and skips the one already unloaded;
+        // Reload reads the link's file again.
+        [Fact]
+        public void LinkManager_UnloadsTheLoadedLinkAndReloadsTheOtherFromItsFile()
+        {
+            var doc = new Document("links");
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pelrarel-link-" + Guid.NewGuid().ToString("N") + ".json");
+            System.IO.File.WriteAllText(file, "[ { \"class\": \"Wall\", \"id\": 5 } ]");
+            var ar = doc.AddElement(new RevitLinkType { Name = "AR.rvt", LinkDocument = new Document("AR") });
+            var ov = doc.AddElement(new RevitLinkType { Name = "OV.rvt", LinkPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(file) });
+            var arInstance = doc.AddElement(new RevitLinkInstance { LinkDocument = ar.LinkDocument });
+            arInstance.InitTypeId(ar.Id);
+            System.Windows.Forms.CheckedListBox List(params RevitLinkType[] types)
+            {
+                var list = new System.Windows.Forms.CheckedListBox();
+                foreach (var t in types) list.Items.Add(new LinkManagerCommand.Item { Type = t, Loaded = RevitLinkType.IsLoaded(doc, t.Id) }, true);
+                return list;
+            }
+            System.Windows.Forms.ComboBox Action(int index)
+            {
+                var action = new System.Windows.Forms.ComboBox();
+                action.Items.AddRange(new object[] { "Unload", "Reload" });
+                action.SelectedIndex = index;
+                return action;
+            }
+
+            try
+            {
+                Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, LinkManagerCommand.Run(Action(0), List(ar, ov)));
+                Assert.Null(ar.LinkDocument);
+                Assert.Null(arInstance.GetLinkDocument());
+                Assert.NotNull(doc.GetElement(ar.Id));
+                Assert.Null(ov.LinkDocument);
+
+                Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, LinkManagerCommand.Run(Action(1), List(ov)));
+                Assert.NotNull(ov.LinkDocument.GetElement(new ElementId(5L)));
+            }
+            finally { System.IO.File.Delete(file); }
+        }
+
+        // CopyPropertiesCommand: the chosen values go from the sample to each target; a target without the parameter or with
+        // another storage type keeps what it had.
+        [Fact]
+        public void CopyProperties_WritesTheChosenValuesOfTheSampleIntoTheTargets()
+        {
+            var doc = new Document("copy");
+            var src = doc.AddElement(new Wall());
+            src.AddParameter("Марка", StorageType.String).Set("С-1");
+            src.AddParameter("Толщина", StorageType.Double).Set(0.5);
+            src.AddParameter("Этаж", StorageType.Integer).Set(3);
+            var a = doc.AddElement(new Wall());
+            a.AddParameter("Марка", StorageType.String).Set("old");
+            a.AddParameter("Толщина", StorageType.Double).Set(0.1);
+            a.AddParameter("Этаж", StorageType.Integer).Set(1);
+            var b = doc.AddElement(new Wall());
+            b.AddParameter("Марка", StorageType.String);
+            b.AddParameter("Толщина", StorageType.String).Set("толстая");
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded,
+                CopyPropertiesCommand.Run(doc, src, new List<string> { "Марка", "Толщина" }, new List<Element> { a, b }));
+            Assert.Equal(("С-1", 0.5, 1), (a.LookupParameter("Марка").AsString(), a.LookupParameter("Толщина").AsDouble(), a.LookupParameter("Этаж").AsInteger()));
+            Assert.Equal(("С-1", "толстая"), (b.LookupParameter("Марка").AsString(), b.LookupParameter("Толщина").AsString()));
+        }
     }
 }

@@ -19,7 +19,7 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
     {
         private const string Title = "PelraRel - Связлар";
 
-        private sealed class Item
+        internal sealed class Item
         {
             public RevitLinkType Type;
             public bool Loaded;
@@ -56,7 +56,15 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
                 // empty past this point.
                 form.Validator = () => list.CheckedItems.Count == 0 ? Lang.Pick("Камида битта связни белгиланг.", "Отметьте хотя бы одну связь.") : null;
                 if (!form.ShowOk(Lang.Pick("Бажариш", "Выполнить"))) return Result.Cancelled;
+                return Run(action, list);
+            }
+            catch (System.Exception ex)
+            { message = ex.Message; ErrorReporter.Show(Title, ex); return Result.Failed; }
+        }
 
+        internal static Result Run(System.Windows.Forms.ComboBox action, System.Windows.Forms.CheckedListBox list)
+        {
+            {
                 List<Item> chosen = list.CheckedItems.Cast<Item>().ToList();
                 List<string> report = new List<string>();
                 foreach (Item it in chosen)
@@ -91,8 +99,6 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
                 LTaskDialog.Show(Title, string.Join("\n", report));
                 return Result.Succeeded;
             }
-            catch (System.Exception ex)
-            { message = ex.Message; ErrorReporter.Show(Title, ex); return Result.Failed; }
         }
     }
 
@@ -304,7 +310,11 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
         {
             if (!LicenseGuard.Demand(GetType())) return Result.Cancelled;
             Document doc = commandData.Application.ActiveUIDocument.Document;
+            return Run(doc, ref message);
+        }
 
+        internal static Result Run(Document doc, ref string message)
+        {
             try
             {
                 // Both analytical members and analytical panels are gathered into one list. The

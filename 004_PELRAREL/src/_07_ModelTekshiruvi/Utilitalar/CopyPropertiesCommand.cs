@@ -62,7 +62,20 @@ public class CopyPropertiesCommand : IExternalCommand
             var targets = uiDoc.Selection.PickObjects(ObjectType.Element, new ModelElementFilter(), Lang.Pick("Қийматлар ёзиладиган элементларни танланг ва «Готово» ни босинг", "Выберите элементы для записи значений и нажмите «Готово»"))
                 .Select(r => doc.GetElement(r)).Where(e => e != null && e.Id != src.Id).ToList();
             if (targets.Count == 0) return Result.Cancelled;
+            return Run(doc, src, chosen, targets);
+        }
+        catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
+        catch (Exception ex)
+        {
+            ErrorReporter.Show(Title, ex);
+            message = ex.Message;
+            return Result.Failed;
+        }
+    }
 
+    internal static Result Run(Document doc, Element src, List<string> chosen, List<Element> targets)
+    {
+        {
             // Counts are per parameter per element: 3 targets × 4 names with one missing gives ok
             // 11, skip 1.
             int ok = 0, skip = 0;
@@ -99,13 +112,6 @@ public class CopyPropertiesCommand : IExternalCommand
 
             LTaskDialog.Show(Title, Lang.Pick("Ёзилган қийматлар: ", "Записано значений: ") + ok + Lang.Pick(" (", " (") + targets.Count + Lang.Pick(" та элемент)", " элем.)") + (skip > 0 ? Lang.Pick("\nЁзилмади (параметр йўқ ёки фақат ўқиш учун): ", "\nНе записано (нет параметра или только чтение): ") + skip : ""));
             return Result.Succeeded;
-        }
-        catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
-        catch (Exception ex)
-        {
-            ErrorReporter.Show(Title, ex);
-            message = ex.Message;
-            return Result.Failed;
         }
     }
 
