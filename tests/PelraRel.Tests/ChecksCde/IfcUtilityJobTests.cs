@@ -254,5 +254,99 @@ namespace PelraRel.Tests.ChecksCde
             Assert.Equal(("С-1", 0.5, 1), (a.LookupParameter("Марка").AsString(), a.LookupParameter("Толщина").AsDouble(), a.LookupParameter("Этаж").AsInteger()));
             Assert.Equal(("С-1", "толстая"), (b.LookupParameter("Марка").AsString(), b.LookupParameter("Толщина").AsString()));
         }
+
+        // UnjoinSelectedCommand, "only between selected": the join of the two picked walls goes, the join to an unpicked
+        // neighbour stays.
+        [Fact]
+        public void UnjoinSelected_OnlyBetweenSelectedKeepsTheJoinToAnUnpickedNeighbour()
+        {
+            var doc = new Document("unjoin");
+            Element a = doc.AddElement(new Wall()), b = doc.AddElement(new Wall()), c = doc.AddElement(new Wall());
+            JoinGeometryUtils.JoinGeometry(doc, a, b);
+            JoinGeometryUtils.JoinGeometry(doc, a, c);
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, UnjoinSelectedCommand.Run(doc, new List<Element> { a, b }, true));
+            Assert.False(JoinGeometryUtils.AreElementsJoined(doc, a, b));
+            Assert.True(JoinGeometryUtils.AreElementsJoined(doc, a, c));
+        }
+
+        // ParamSearchCommand: "greater" compares the first number of the text, and an element without the parameter is
+        // judged by its type's.
+        [Fact]
+        public void ParamSearch_GreaterFindsByTheNumberInTheTextAndFallsBackToTheType()
+        {
+            var doc = new Document("search");
+            var type = doc.AddElement(new WallType { Name = "Тип" });
+            type.AddParameter("Длина", StorageType.String).Set("3000");
+            Wall Add(string length)
+            {
+                var w = doc.AddElement(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls) });
+                w.InitTypeId(type.Id);
+                if (length != null) w.AddParameter("Длина", StorageType.String).Set(length);
+                return w;
+            }
+            Wall longWall = Add("2 500 мм"), shortWall = Add("1500"), byType = Add(null);
+
+            var found = ParamSearchCommand.Run(ParamSearchCommand.ModelElements(doc, null), null, "Длина", "greater", "2000");
+            Assert.Equal(new[] { longWall.Id, byType.Id }, found.Select(f => f.Item1.Id).OrderBy(i => i.Value));
+        }
+
+        // FamilyReloadCommand: the project family is matched to the .rfa of its name (backup copies left out) and loaded
+        // over; a family with no file is left alone.
+        [Fact]
+        public void FamilyReload_ReloadsTheFamilyThatHasAFileOfItsName()
+        {
+            var doc = new Document("fam");
+            var door = doc.AddElement(new Family { Name = "Door" });
+            doc.AddElement(new FamilySymbol { Name = "900", Family = door });
+            doc.AddElement(new Family { Name = "Window" });
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pelrarel-fam-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "door.rfa"), "");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "Window.0001.rfa"), "");
+            try
+            {
+                var items = FamilyReloadCommand.Match(doc, dir);
+                Assert.Equal(new[] { door.Id }, items.Select(i => i.Id));
+                Assert.Equal(1, FamilyReloadCommand.Run(doc, items, out var lines));
+                Assert.StartsWith("Door: ", lines.Single());
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
+        // WorksetAssignCommand: elements go to the chosen workset; one already there is counted as unchanged.
+        [Fact]
+        public void WorksetAssign_MovesElementsIntoTheWorksetAndCountsThoseAlreadyThere()
+        {
+            var doc = new Document("ws") { IsWorkshared = true };
+            Workset kr = Workset.Create(doc, "КР");
+            Element a = doc.AddElement(new Wall()), b = doc.AddElement(new Wall { WorksetId = kr.Id });
+            WorksetAssignCommand.Report rep;
+            using (var t = new Transaction(doc, "ws"))
+            {
+                t.Start();
+                rep = WorksetAssignCommand.Run(new[] { a, b }, kr.Id);
+                t.Commit();
+            }
+            Assert.Equal((1, 1, 0), (rep.Moved, rep.Same, rep.Failed));
+            Assert.Equal(kr.Id, a.WorksetId);
+        }
+
+        // RenameViewsCommand: find/replace and the prefix give the new names the preview lists; templates stay out, and the
+        // number mode works on the sheet number.
+        [Fact]
+        public void RenameViews_PlanReplacesAndPrefixesNamesAndSheetNumbers()
+        {
+            var doc = new Document("views");
+            var plan = doc.AddElement(new ViewPlan { Name = "План 1" });
+            var template = doc.AddElement(new ViewPlan { Name = "План шаблон", IsTemplate = true });
+            var sheet = doc.AddElement(new ViewSheet { Name = "Лист" });
+            sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER).Set("01");
+
+            var names = RenameViewsCommand.Plan(new View[] { plan, template }, false, "План", "Plan", "A-", "");
+            Assert.Equal(Tuple.Create((View)plan, "План 1", "A-Plan 1"), names.Single());
+            var numbers = RenameViewsCommand.Plan(new View[] { sheet }, true, "", "", "КР-", "");
+            Assert.Equal("КР-01", numbers.Single().Item3);
+        }
     }
 }

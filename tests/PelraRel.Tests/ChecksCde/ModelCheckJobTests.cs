@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using PelraRel._07_ModelTekshiruvi.EirCheck;
 using PelraRel._07_ModelTekshiruvi.JoinOrder;
 using PelraRel._07_ModelTekshiruvi.ModelChecker;
+using PelraRel._07_ModelTekshiruvi.NormCheck;
 using Xunit;
 
 namespace PelraRel.Tests.ChecksCde
@@ -89,6 +90,31 @@ namespace PelraRel.Tests.ChecksCde
         {
             string csv = ModelCheckerForm.ToCsv(new[] { new ModelIssue { Level = IssueLevel.Warning, Check = "a;b", Text = "t", Elements = { new ElementId(7L), new ElementId(9L) } } });
             Assert.Contains("\"a;b\";t;7,9", csv);
+        }
+
+        // NormCheckCommand: the rule of the chosen building type flags the door with an empty mark; a rule scoped to another
+        // building type is skipped.
+        [Fact]
+        public void NormCheck_FlagsTheDoorBreakingARuleOfTheChosenBuildingType()
+        {
+            var doc = new Document("norm");
+            Element Door(string mark)
+            {
+                var d = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors) });
+                d.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set(mark);
+                return d;
+            }
+            Door("Д-1");
+            Element blank = Door(" ");
+            NormRuleDto Rule(string id, string scope) => new NormRuleDto { Id = id, Category = "Doors", Bip = "ALL_MODEL_MARK", Op = "not_empty",
+                Status = "tasdiqlangan", Scope = new System.Collections.Generic.List<string> { scope } };
+
+            var results = NormCheckService.Check(doc, new System.Collections.Generic.List<NormRuleDto> { Rule("R1", "turar_joy"), Rule("R2", "jamoat") },
+                null, "turar_joy", out var skipped);
+            var r = Assert.Single(results);
+            Assert.Equal(("R1", "XATO", 2, 1), (r.Rule.Id, r.Status, r.Checked, r.Failed));
+            Assert.Equal(blank.Id, r.Violations.Single().Id);
+            Assert.Equal(new[] { "R2" }, skipped);
         }
     }
 }

@@ -242,7 +242,20 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
                 // closing the dialog, or any other button ends the command without a transaction.
                 if (r != (TaskDialogResult)1001 && r != (TaskDialogResult)1002) return Result.Cancelled;
                 bool onlySelected = r == (TaskDialogResult)1001;
+                return Run(doc, seeds, onlySelected);
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
+            catch (System.Exception ex)
+            {
+                ErrorReporter.Show(Title, ex);
+                message = ex.Message;
+                return Result.Failed;
+            }
+        }
 
+        internal static Result Run(Document doc, List<Element> seeds, bool onlySelected)
+        {
+            {
                 HashSet<ElementId> seedIds = new HashSet<ElementId>(seeds.Select(e => e.Id));
                 HashSet<string> processed = new HashSet<string>(); // har bir juftlikni bir marta hisoblash uchun
                 int unjoined = 0; int failed = 0;
@@ -287,13 +300,6 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
 
                 LTaskDialog.Show(Title, Lang.Pick("Ажратилган жуфтликлар: ", "Разъединено пар: ") + unjoined + (failed > 0 ? Lang.Pick("\nАжратиб бўлмади: ", "\nНе удалось: ") + failed : ""));
                 return Result.Succeeded;
-            }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
-            catch (System.Exception ex)
-            {
-                ErrorReporter.Show(Title, ex);
-                message = ex.Message;
-                return Result.Failed;
             }
         }
     }
