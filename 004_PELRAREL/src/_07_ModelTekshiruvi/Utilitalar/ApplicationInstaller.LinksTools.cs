@@ -64,41 +64,39 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
 
         internal static Result Run(System.Windows.Forms.ComboBox action, System.Windows.Forms.CheckedListBox list)
         {
+            List<Item> chosen = list.CheckedItems.Cast<Item>().ToList();
+            List<string> report = new List<string>();
+            foreach (Item it in chosen)
             {
-                List<Item> chosen = list.CheckedItems.Cast<Item>().ToList();
-                List<string> report = new List<string>();
-                foreach (Item it in chosen)
+                try
                 {
-                    try
+                    if (action.SelectedIndex == 0)
                     {
-                        if (action.SelectedIndex == 0)
-                        {
-                            // Unloading a link that is already unloaded is reported and skipped
-                            // rather than attempted. Reload is called for every chosen item
-                            // whatever its state, so it also refreshes loaded links.
-                            if (!it.Loaded) { report.Add(it.Type.Name + ": " + Lang.Pick("аллақачон ўчирилган", "уже выгружена")); continue; }
-                            // Unload(null) is called with no save-options callback. Each link's
-                            // failure is caught below and written into the report, so the
-                            // remaining links are still processed.
-                            it.Type.Unload(null);
-                            report.Add(it.Type.Name + ": " + Lang.Pick("ўчирилди", "выгружена"));
-                        }
-                        else
-                        {
-                            LinkLoadResult res = it.Type.Reload();
-                            // A Reload that does not throw but returns an unsuccessful code is
-                            // reported with the code text rather than counted as loaded.
-                            report.Add(it.Type.Name + ": " + (LinkLoadResult.IsCodeSuccess(res.LoadResult) ? Lang.Pick("юкланди", "загружена") : Lang.Pick("юкланмади (", "не загружена (") + res.LoadResult + ")"));
-                        }
+                        // Unloading a link that is already unloaded is reported and skipped
+                        // rather than attempted. Reload is called for every chosen item
+                        // whatever its state, so it also refreshes loaded links.
+                        if (!it.Loaded) { report.Add(it.Type.Name + ": " + Lang.Pick("аллақачон ўчирилган", "уже выгружена")); continue; }
+                        // Unload(null) is called with no save-options callback. Each link's
+                        // failure is caught below and written into the report, so the
+                        // remaining links are still processed.
+                        it.Type.Unload(null);
+                        report.Add(it.Type.Name + ": " + Lang.Pick("ўчирилди", "выгружена"));
                     }
-                    catch (System.Exception ex)
+                    else
                     {
-                        report.Add(it.Type.Name + ": " + ex.Message);
+                        LinkLoadResult res = it.Type.Reload();
+                        // A Reload that does not throw but returns an unsuccessful code is
+                        // reported with the code text rather than counted as loaded.
+                        report.Add(it.Type.Name + ": " + (LinkLoadResult.IsCodeSuccess(res.LoadResult) ? Lang.Pick("юкланди", "загружена") : Lang.Pick("юкланмади (", "не загружена (") + res.LoadResult + ")"));
                     }
                 }
-                LTaskDialog.Show(Title, string.Join("\n", report));
-                return Result.Succeeded;
+                catch (System.Exception ex)
+                {
+                    report.Add(it.Type.Name + ": " + ex.Message);
+                }
             }
+            LTaskDialog.Show(Title, string.Join("\n", report));
+            return Result.Succeeded;
         }
     }
 
@@ -255,52 +253,50 @@ namespace PelraRel._07_ModelTekshiruvi.Utilitalar
 
         internal static Result Run(Document doc, List<Element> seeds, bool onlySelected)
         {
+            HashSet<ElementId> seedIds = new HashSet<ElementId>(seeds.Select(e => e.Id));
+            HashSet<string> processed = new HashSet<string>(); // har bir juftlikni bir marta hisoblash uchun
+            int unjoined = 0; int failed = 0;
+
+            using (Transaction t = new Transaction(doc, "PelraRel: Бирлаштиришни ажратиш"))
             {
-                HashSet<ElementId> seedIds = new HashSet<ElementId>(seeds.Select(e => e.Id));
-                HashSet<string> processed = new HashSet<string>(); // har bir juftlikni bir marta hisoblash uchun
-                int unjoined = 0; int failed = 0;
+                t.Start();
+                // The preprocessor is attached after Start and before any unjoin. Join
+                // warnings raised during the loop are then handled before Commit, instead of
+                // stopping it with a prompt.
+                QaSelect.SilenceWarnings(t);
 
-                using (Transaction t = new Transaction(doc, "PelraRel: Бирлаштиришни ажратиш"))
+                foreach (Element seed in seeds)
                 {
-                    t.Start();
-                    // The preprocessor is attached after Start and before any unjoin. Join
-                    // warnings raised during the loop are then handled before Commit, instead of
-                    // stopping it with a prompt.
-                    QaSelect.SilenceWarnings(t);
+                    ICollection<ElementId> joined;
+                    // Some seeds cannot take part in joins and make GetJoinedElements throw.
+                    // Such a seed is skipped without counting as a failure, so "failed" counts
+                    // only pairs whose UnjoinGeometry threw.
+                    try { joined = JoinGeometryUtils.GetJoinedElements(doc, seed); }
+                    catch { continue; }
 
-                    foreach (Element seed in seeds)
+                    foreach (ElementId otherId in joined)
                     {
-                        ICollection<ElementId> joined;
-                        // Some seeds cannot take part in joins and make GetJoinedElements throw.
-                        // Such a seed is skipped without counting as a failure, so "failed" counts
-                        // only pairs whose UnjoinGeometry threw.
-                        try { joined = JoinGeometryUtils.GetJoinedElements(doc, seed); }
-                        catch { continue; }
+                        // In "only between selected" mode, joins to elements outside the pick
+                        // are left in place. The other mode unjoins every neighbour
+                        // GetJoinedElements returns.
+                        if (onlySelected && !seedIds.Contains(otherId)) continue;
 
-                        foreach (ElementId otherId in joined)
-                        {
-                            // In "only between selected" mode, joins to elements outside the pick
-                            // are left in place. The other mode unjoins every neighbour
-                            // GetJoinedElements returns.
-                            if (onlySelected && !seedIds.Contains(otherId)) continue;
+                        // The pair key puts the smaller id first, so A–B and B–A give the same
+                        // string. When both elements are picked, each joined pair is unjoined
+                        // and counted only once.
+                        string key = System.Math.Min(seed.Id.Value, otherId.Value) + "_" + System.Math.Max(seed.Id.Value, otherId.Value);
+                        if (!processed.Add(key)) continue;
 
-                            // The pair key puts the smaller id first, so A–B and B–A give the same
-                            // string. When both elements are picked, each joined pair is unjoined
-                            // and counted only once.
-                            string key = System.Math.Min(seed.Id.Value, otherId.Value) + "_" + System.Math.Max(seed.Id.Value, otherId.Value);
-                            if (!processed.Add(key)) continue;
-
-                            Element otherEl = doc.GetElement(otherId); if (otherEl == null) continue;
-                            try { JoinGeometryUtils.UnjoinGeometry(doc, seed, otherEl); unjoined++; }
-                            catch { failed++; }
-                        }
+                        Element otherEl = doc.GetElement(otherId); if (otherEl == null) continue;
+                        try { JoinGeometryUtils.UnjoinGeometry(doc, seed, otherEl); unjoined++; }
+                        catch { failed++; }
                     }
-                    t.Commit();
                 }
-
-                LTaskDialog.Show(Title, Lang.Pick("Ажратилган жуфтликлар: ", "Разъединено пар: ") + unjoined + (failed > 0 ? Lang.Pick("\nАжратиб бўлмади: ", "\nНе удалось: ") + failed : ""));
-                return Result.Succeeded;
+                t.Commit();
             }
+
+            LTaskDialog.Show(Title, Lang.Pick("Ажратилган жуфтликлар: ", "Разъединено пар: ") + unjoined + (failed > 0 ? Lang.Pick("\nАжратиб бўлмади: ", "\nНе удалось: ") + failed : ""));
+            return Result.Succeeded;
         }
     }
 

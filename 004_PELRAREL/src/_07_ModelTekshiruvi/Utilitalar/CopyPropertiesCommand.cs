@@ -75,44 +75,42 @@ public class CopyPropertiesCommand : IExternalCommand
 
     internal static Result Run(Document doc, Element src, List<string> chosen, List<Element> targets)
     {
+        // Counts are per parameter per element: 3 targets × 4 names with one missing gives ok
+        // 11, skip 1.
+        int ok = 0, skip = 0;
+        using (var tx = new Transaction(doc, "PelraRel: Хоссаларни нусхалаш"))
         {
-            // Counts are per parameter per element: 3 targets × 4 names with one missing gives ok
-            // 11, skip 1.
-            int ok = 0, skip = 0;
-            using (var tx = new Transaction(doc, "PelraRel: Хоссаларни нусхалаш"))
+            // One transaction for every target, so a single Undo reverts the whole copy.
+            tx.Start();
+            foreach (var t in targets)
+            foreach (var name in chosen)
             {
-                // One transaction for every target, so a single Undo reverts the whole copy.
-                tx.Start();
-                foreach (var t in targets)
-                foreach (var name in chosen)
+                // Lookup by name picks the first parameter with that name, which may not be
+                // the one listed when names repeat.
+                var sp = src.LookupParameter(name);
+                var tp = t.LookupParameter(name);
+                // Storage types must match, since Set overloads are typed; a mismatch is
+                // counted as skipped, not as an error.
+                if (sp == null || tp == null || tp.IsReadOnly || tp.StorageType != sp.StorageType) { skip++; continue; }
+                try
                 {
-                    // Lookup by name picks the first parameter with that name, which may not be
-                    // the one listed when names repeat.
-                    var sp = src.LookupParameter(name);
-                    var tp = t.LookupParameter(name);
-                    // Storage types must match, since Set overloads are typed; a mismatch is
-                    // counted as skipped, not as an error.
-                    if (sp == null || tp == null || tp.IsReadOnly || tp.StorageType != sp.StorageType) { skip++; continue; }
-                    try
+                    switch (sp.StorageType)
                     {
-                        switch (sp.StorageType)
-                        {
-                            case StorageType.Double: tp.Set(sp.AsDouble()); break;
-                            case StorageType.Integer: tp.Set(sp.AsInteger()); break;
-                            // A null string is written as empty, so the target is cleared instead
-                            // of keeping its old value.
-                            case StorageType.String: tp.Set(sp.AsString() ?? ""); break;
-                        }
-                        ok++;
+                        case StorageType.Double: tp.Set(sp.AsDouble()); break;
+                        case StorageType.Integer: tp.Set(sp.AsInteger()); break;
+                        // A null string is written as empty, so the target is cleared instead
+                        // of keeping its old value.
+                        case StorageType.String: tp.Set(sp.AsString() ?? ""); break;
                     }
-                    catch { skip++; }
+                    ok++;
                 }
-                tx.Commit();
+                catch { skip++; }
             }
-
-            LTaskDialog.Show(Title, Lang.Pick("Ёзилган қийматлар: ", "Записано значений: ") + ok + Lang.Pick(" (", " (") + targets.Count + Lang.Pick(" та элемент)", " элем.)") + (skip > 0 ? Lang.Pick("\nЁзилмади (параметр йўқ ёки фақат ўқиш учун): ", "\nНе записано (нет параметра или только чтение): ") + skip : ""));
-            return Result.Succeeded;
+            tx.Commit();
         }
+
+        LTaskDialog.Show(Title, Lang.Pick("Ёзилган қийматлар: ", "Записано значений: ") + ok + Lang.Pick(" (", " (") + targets.Count + Lang.Pick(" та элемент)", " элем.)") + (skip > 0 ? Lang.Pick("\nЁзилмади (параметр йўқ ёки фақат ўқиш учун): ", "\nНе записано (нет параметра или только чтение): ") + skip : ""));
+        return Result.Succeeded;
     }
 
     private static List<string> AskParams(List<Parameter> pars)

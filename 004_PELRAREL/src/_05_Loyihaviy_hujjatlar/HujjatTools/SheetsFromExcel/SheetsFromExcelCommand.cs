@@ -70,94 +70,94 @@ public sealed class SheetsFromExcelCommand : IExternalCommand
 
     internal static Result Run(Document doc, SheetsFromExcelResult result)
     {
-            // 2) Мавжуд варақ рақамлари.
-            var existing = new HashSet<string>(
-                new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-                .Select(s => s.SheetNumber), StringComparer.CurrentCultureIgnoreCase);
+        // 2) Мавжуд варақ рақамлари.
+        var existing = new HashSet<string>(
+            new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+            .Select(s => s.SheetNumber), StringComparer.CurrentCultureIgnoreCase);
 
-            // 3) Штамп тури фаол бўлмаса, фаоллаштириш.
-            var tb = result.TitleBlock != null && result.TitleBlock.Tag is ElementId
-                ? (ElementId)result.TitleBlock.Tag : ElementId.InvalidElementId;
-            // With no title block chosen, tb stays InvalidElementId and sheets are created without
-            // one.
-            if (tb != ElementId.InvalidElementId)
+        // 3) Штамп тури фаол бўлмаса, фаоллаштириш.
+        var tb = result.TitleBlock != null && result.TitleBlock.Tag is ElementId
+            ? (ElementId)result.TitleBlock.Tag : ElementId.InvalidElementId;
+        // With no title block chosen, tb stays InvalidElementId and sheets are created without
+        // one.
+        if (tb != ElementId.InvalidElementId)
+        {
+            var fs = doc.GetElement(tb) as FamilySymbol;
+            if (fs != null && !fs.IsActive)
             {
-                var fs = doc.GetElement(tb) as FamilySymbol;
-                if (fs != null && !fs.IsActive)
-                {
-                    // Activated in its own committed transaction before the sheet transaction
-                    // starts.
-                    using(var t=new Transaction(doc,"PelraRel — штамп фаоллаштириш")){t.Start();fs.Activate();t.Commit();}
-                }
+                // Activated in its own committed transaction before the sheet transaction
+                // starts.
+                using(var t=new Transaction(doc,"PelraRel — штамп фаоллаштириш")){t.Start();fs.Activate();t.Commit();}
+            }
+        }
+
+        int created = 0, skipped = 0, paramsWarn = 0;
+        var skippedNums = new List<string>();
+        var paramsWarnSet = new HashSet<string>();
+        // Листлар ва уларнинг параметрлари битта транзакцияда.
+        using (var t = new Transaction(doc, "PelraRel — Листларни яратиш"))
+        {
+            t.Start();
+            var toFill = new List<Tuple<ViewSheet, string[]>>();
+            foreach (var excel in result.Rows)
+            {
+                var num = excel[0]; var nam = excel.Length > 1 ? excel[1] : "";
+                // Skipped numbers are listed in the report, at most the first 15.
+                if (existing.Contains(num)) { skipped++; skippedNums.Add(num); continue; }
+                // A sheet is created first and given its number after; if Revit rejects the
+                // number, the new sheet is deleted and the row counted as skipped.
+                var sh = ViewSheet.Create(doc, tb);
+                try { sh.SheetNumber = num; }
+                catch { skipped++; skippedNums.Add(num); doc.Delete(sh.Id); continue; }
+                if (!string.IsNullOrWhiteSpace(nam)) { sh.Name = nam; }
+                existing.Add(num); created++; toFill.Add(Tuple.Create(sh, excel));
             }
 
-            int created = 0, skipped = 0, paramsWarn = 0;
-            var skippedNums = new List<string>();
-            var paramsWarnSet = new HashSet<string>();
-            // Листлар ва уларнинг параметрлари битта транзакцияда.
-            using (var t = new Transaction(doc, "PelraRel — Листларни яратиш"))
+            // Regenerate before looking up each sheet's title block, so instances placed by
+            // ViewSheet.Create are found.
+            if (result.ExtraColumns.Count > 0 && toFill.Count > 0)
             {
-                t.Start();
-                var toFill = new List<Tuple<ViewSheet, string[]>>();
-                foreach (var excel in result.Rows)
+                doc.Regenerate();
+                foreach (var one in toFill)
                 {
-                    var num = excel[0]; var nam = excel.Length > 1 ? excel[1] : "";
-                    // Skipped numbers are listed in the report, at most the first 15.
-                    if (existing.Contains(num)) { skipped++; skippedNums.Add(num); continue; }
-                    // A sheet is created first and given its number after; if Revit rejects the
-                    // number, the new sheet is deleted and the row counted as skipped.
-                    var sh = ViewSheet.Create(doc, tb);
-                    try { sh.SheetNumber = num; }
-                    catch { skipped++; skippedNums.Add(num); doc.Delete(sh.Id); continue; }
-                    if (!string.IsNullOrWhiteSpace(nam)) { sh.Name = nam; }
-                    existing.Add(num); created++; toFill.Add(Tuple.Create(sh, excel));
-                }
-
-                // Regenerate before looking up each sheet's title block, so instances placed by
-                // ViewSheet.Create are found.
-                if (result.ExtraColumns.Count > 0 && toFill.Count > 0)
-                {
-                    doc.Regenerate();
-                    foreach (var one in toFill)
+                    var sheet = one.Item1;
+                    var titleBlock = HujjatRevitHelper.TitleBlockOf(doc, sheet);
+                    for (int i = 0; i < result.ExtraColumns.Count; i++)
                     {
-                        var sheet = one.Item1;
-                        var titleBlock = HujjatRevitHelper.TitleBlockOf(doc, sheet);
-                        for (int i = 0; i < result.ExtraColumns.Count; i++)
-                        {
-                            // Extra column i maps to row cell i + 2; short rows and empty cells
-                            // leave that parameter untouched.
-                            var ci = i + 2; // рақам ва номдан кейинги устун
-                            if (ci >= one.Item2.Length) { continue; }
-                            var val = one.Item2[ci];
-                            if (string.IsNullOrEmpty(val)) { continue; }
-                            var pname = result.ExtraColumns[i];
-                            // Tries the sheet parameter first and falls back to the title block; a
-                            // name failing both is reported once, however many sheets fail.
-                            if (!HujjatRevitHelper.SetText(sheet, pname, val)
-                                && (titleBlock == null || !HujjatRevitHelper.SetText(titleBlock, pname, val)))
-                            { paramsWarn++; paramsWarnSet.Add(pname); }
-                        }
+                        // Extra column i maps to row cell i + 2; short rows and empty cells
+                        // leave that parameter untouched.
+                        var ci = i + 2; // рақам ва номдан кейинги устун
+                        if (ci >= one.Item2.Length) { continue; }
+                        var val = one.Item2[ci];
+                        if (string.IsNullOrEmpty(val)) { continue; }
+                        var pname = result.ExtraColumns[i];
+                        // Tries the sheet parameter first and falls back to the title block; a
+                        // name failing both is reported once, however many sheets fail.
+                        if (!HujjatRevitHelper.SetText(sheet, pname, val)
+                            && (titleBlock == null || !HujjatRevitHelper.SetText(titleBlock, pname, val)))
+                        { paramsWarn++; paramsWarnSet.Add(pname); }
                     }
                 }
-                t.Commit();
             }
+            t.Commit();
+        }
 
-            // 4) Хабар.
-            var sb = new StringBuilder();
-            sb.AppendLine("Тайёр.");
-            sb.AppendLine("Яратилган листлар: " + created);
-            if (skipped > 0)
-            {
-                sb.AppendLine("Бундай рақамли лист бор эди (ўтказилди): " + skipped + "  ("
-                              + string.Join(", ", skippedNums.Take(15)) + ")");
-            }
-            if (paramsWarn > 0)
-            {
-                sb.AppendLine("Ёзилмаган параметрлар: " + string.Join(", ", paramsWarnSet)
-                              + "  (листда ҳам, штампда ҳам топилмади ёки фақат ўқиш учун)");
-            }
-            LTaskDialog.Show(Title, sb.ToString().TrimEnd());
-            return Result.Succeeded;
+        // 4) Хабар.
+        var sb = new StringBuilder();
+        sb.AppendLine("Тайёр.");
+        sb.AppendLine("Яратилган листлар: " + created);
+        if (skipped > 0)
+        {
+            sb.AppendLine("Бундай рақамли лист бор эди (ўтказилди): " + skipped + "  ("
+                          + string.Join(", ", skippedNums.Take(15)) + ")");
+        }
+        if (paramsWarn > 0)
+        {
+            sb.AppendLine("Ёзилмаган параметрлар: " + string.Join(", ", paramsWarnSet)
+                          + "  (листда ҳам, штампда ҳам топилмади ёки фақат ўқиш учун)");
+        }
+        LTaskDialog.Show(Title, sb.ToString().TrimEnd());
+        return Result.Succeeded;
     }
 }
 
