@@ -3,14 +3,34 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Utilitalar;
 using Xunit;
 
 namespace PelraRel.Tests.RebarFoundations
 {
-    /// <summary>Move to host and bulk parameters keep their work inside Execute: the steps they rest on.</summary>
+    /// <summary>Move to host and bulk parameters keep their work inside Execute: the steps they rest on; delete from host runs whole.</summary>
     public class RebarHostJobTests
     {
+        [Fact]
+        public void DeleteFromHost_DeletesTheBarsOfTheChosenHost_AndLeavesTheOthers()
+        {
+            var m = new RebarModel();
+            FamilyInstance a = m.Column(0, 0), b = m.Column(5000, 0);
+            Rebar ra1 = m.Bar(a, new XYZ(0, 0, 0), new XYZ(0, 0, 3000));
+            Rebar ra2 = m.Bar(a, new XYZ(100, 0, 0), new XYZ(100, 0, 3000));
+            Rebar rb = m.Bar(b, new XYZ(5000, 0, 0), new XYZ(5000, 0, 3000));
+            Autodesk.Revit.StandIn.Host.Preselect(m.Doc, a.Id);
+            Autodesk.Revit.StandIn.Host.QueueAnswer(TaskDialogResult.Yes);
+
+            string msg = "";
+            Assert.Equal(Result.Succeeded, RebarDeleteFromHostCommand.Run(new UIDocument(m.Doc), ref msg));
+            Assert.Null(m.Doc.GetElement(ra1.Id));
+            Assert.Null(m.Doc.GetElement(ra2.Id));
+            Assert.NotNull(m.Doc.GetElement(rb.Id));
+            Assert.NotNull(m.Doc.GetElement(a.Id));
+        }
+
         [Fact]
         public void MoveToHost_TakesEachBarOfTheChosenHostsOnce_AndTheNewHostPickRefusesThemAndBars()
         {

@@ -314,7 +314,11 @@ public class RebarDeleteFromHostCommand : IExternalCommand
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
         if (!LicenseGuard.Demand(GetType())) return Result.Cancelled;
-        UIDocument uidoc = commandData.Application.ActiveUIDocument;
+        return Run(commandData.Application.ActiveUIDocument, ref message);
+    }
+
+    internal static Result Run(UIDocument uidoc, ref string message)
+    {
         Document doc = uidoc.Document;
         try
         {
