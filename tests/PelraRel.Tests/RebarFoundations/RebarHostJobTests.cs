@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelraRel.Tests.RebarFoundations
 {
-    /// <summary>Move to host and bulk parameters keep their work inside Execute: the steps they rest on; delete from host runs whole.</summary>
+    /// <summary>Move to host and delete from host run through their Run; bulk parameters keeps its work inside Execute: the steps it rests on.</summary>
     public class RebarHostJobTests
     {
         [Fact]
@@ -46,6 +46,22 @@ namespace PelraRel.Tests.RebarFoundations
             Assert.False(pick.AllowElement(a));
             Assert.False(pick.AllowElement(ra));
             Assert.True(pick.AllowElement(target));
+        }
+
+        [Fact]
+        public void MoveToHost_PutsTheBarsOfTheChosenHostOnThePickedOne()
+        {
+            var m = new RebarModel();
+            FamilyInstance a = m.Column(0, 0), b = m.Column(5000, 0), target = m.Column(9000, 0);
+            Rebar ra = m.Bar(a, new XYZ(0, 0, 0), new XYZ(0, 0, 3000));
+            Rebar rb = m.Bar(b, new XYZ(5000, 0, 0), new XYZ(5000, 0, 3000));
+            Autodesk.Revit.StandIn.Host.Preselect(m.Doc, a.Id);
+            Autodesk.Revit.StandIn.Host.QueuePick(target.Id);
+
+            string msg = "";
+            Assert.Equal(Result.Succeeded, RebarMoveToHostCommand.Run(new UIDocument(m.Doc), ref msg));
+            Assert.Equal(target.Id, ra.GetHostId());
+            Assert.Equal(b.Id, rb.GetHostId());
         }
 
         private static T Call<T>(string name, params object[] args) =>

@@ -232,7 +232,11 @@ public class RebarMoveToHostCommand : IExternalCommand
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
         if (!LicenseGuard.Demand(GetType())) return Result.Cancelled;
-        UIDocument uidoc = commandData.Application.ActiveUIDocument;
+        return Run(commandData.Application.ActiveUIDocument, ref message);
+    }
+
+    internal static Result Run(UIDocument uidoc, ref string message)
+    {
         Document doc = uidoc.Document;
         try
         {
