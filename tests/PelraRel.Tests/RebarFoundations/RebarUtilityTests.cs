@@ -177,6 +177,24 @@ namespace PelraRel.Tests.RebarFoundations
         }
 
         [Fact]
+        public void Waste_EachBarPositionIsCut_AndTheTableGivesTheDiameterRowAndK()
+        {
+            var m = new RebarModel();
+            FamilyInstance col = m.Column(0, 0);
+            Rebar set = m.Bar(col, new XYZ(-150, 100, 0), new XYZ(-150, 100, 3000), XYZ.BasisX);
+            set.GetShapeDrivenAccessor().SetLayoutAsNumberWithSpacing(3, 100 * Mm, true, true, true);
+            Rebar single = m.Bar(col, new XYZ(0, 0, 0), new XYZ(5000, 0, 0));
+            var bars = new Dictionary<ElementId, Rebar> { [set.Id] = set, [single.Id] = single };
+            Autodesk.Revit.StandIn.Host.Logged.Clear();
+            Autodesk.Revit.StandIn.Host.QueueAnswer(TaskDialogResult.Close);
+
+            Assert.Equal(Result.Succeeded, RebarWasteCommand.Run(m.Doc, bars, "", new List<double> { 11700, 6000 }));
+            // 5000+3000+3000 share an 11700 bar (700 left), the last 3000 takes a 6000 bar (3000 left):
+            // 14 m needed, 3.7 m of Ø12 (0.888 kg/m) wasted, K = 17.7 / 14
+            Assert.Contains(Autodesk.Revit.StandIn.Host.Logged, l => l.Contains("Ø12 | 14.0 | 2 | 3.3 | 26.4 | 1.264"));
+        }
+
+        [Fact]
         public void ColumnGrouping_SameSectionHeightAndBars_ShareOneMark()
         {
             var m = new RebarModel();

@@ -61,55 +61,60 @@ public class RebarWasteCommand : IExternalCommand
             List<double> stock = AskStock();
             if (stock == null) return Result.Cancelled;
 
-            // Диаметр (Ø мм) бўйича стержен узунликлари йиғилади
-            SortedDictionary<double, List<double>> groups = new();
-            int skipped = 0;
-            foreach (Rebar r in bars.Values)
-            {
-                if (!BarLengths(doc, r, out double dMm, out List<double> lens) || lens.Count == 0) { skipped++; continue; }
-                if (!groups.TryGetValue(dMm, out List<double> bucket)) groups[dMm] = bucket = new List<double>();
-                bucket.AddRange(lens);
-            }
-
-            StringBuilder rows = new();
-            rows.AppendLine(Lang.Pick("Ø, мм | Керак, м | Савдо стержень, дона | Обрезь, кг | Обрезь, % | К", "Ø, мм | Нужно, м | Прутков, шт | Обрезь, кг | Обрезь, % | К"));
-            double totalNeedKg = 0, totalWasteKg = 0;
-            foreach (var kv in groups)
-            {
-                WasteResult w = CuttingPlan.Solve(kv.Value, stock);
-                // This is the standard steel mass per metre for a diameter in millimetres: 0.00617
-                // × d². For Ø12 that gives about 0.888 kg/m, so 100 m weighs about 88.8 kg.
-                double kgPerMm = 0.00617 * kv.Key * kv.Key;
-                double needKg = w.NeedMm / 1000.0 * kgPerMm;
-                double wasteKg = w.WasteMm / 1000.0 * kgPerMm;
-                totalNeedKg += needKg; totalWasteKg += wasteKg;
-                rows.AppendLine(string.Format(CultureInfo.InvariantCulture,
-                    "Ø{0:0} | {1:0.0} | {2} | {3:0.0} | {4:0.0} | {5:0.000}",
-                    kv.Key, w.NeedMm / 1000.0, w.StockBars, wasteKg, w.NeedMm > 0 ? w.WasteMm / w.NeedMm * 100.0 : 0.0,
-                    w.NeedMm > 0 ? (w.NeedMm + w.WasteMm) / w.NeedMm : 1.0));
-            }
-            // The overall K is weighted by mass, not by length. Thick bars therefore count more
-            // than their metres alone would suggest.
-            double kTotal = totalNeedKg > 0 ? (totalNeedKg + totalWasteKg) / totalNeedKg : 1.0;
-
-            string main = Lang.Pick("Сарф коэффициенти К = ", "Коэффициент расхода К = ") + kTotal.ToString("0.000", CultureInfo.InvariantCulture) +
-                Lang.Pick("  (обрезь ", "  (обрезь ") + totalWasteKg.ToString("0", CultureInfo.InvariantCulture) + Lang.Pick(" кг)", " кг)");
-            string content = Lang.Pick("Қамров: ", "Охват: ") + scope + ", " + bars.Count + Lang.Pick(" та арматура элементи. Савдо узунликлари: ", " элем. армирования. Длины прутков: ") +
-                             string.Join(", ", stock.Select(s => s.ToString("0", CultureInfo.InvariantCulture))) + Lang.Pick(" мм.\nНахлест/муфталар моделда бўлгани каби ҳисобга олинади (стерженлар 11,7 м дан узун бўлса — бўлинади).", " мм.\nНахлёсты/муфты учитываются как в модели (стержни длиннее прутка делятся).") +
-                             (skipped > 0 ? Lang.Pick("\nЎтказиб юборилди: ", "\nПропущено: ") + skipped : "");
-            LTaskDialog dlg = new LTaskDialog(Title)
-            {
-                MainInstruction = main,
-                MainContent = content,
-                ExpandedContent = rows.ToString(),
-                CommonButtons = TaskDialogCommonButtons.Close,
-            };
-            dlg.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, Lang.Pick("Жадвални нусхалаш (Excel'га қўйиш учун)", "Скопировать таблицу (для вставки в Excel)"));
-            if (dlg.Show() == TaskDialogResult.CommandLink1)
-                try { System.Windows.Forms.Clipboard.SetText(rows.ToString().Replace(" | ", "\t")); } catch { }
-            return Result.Succeeded;
+            return Run(doc, bars, scope, stock);
         }
         catch (Exception e) { ErrorReporter.Show(Title, e); message = e.Message; return Result.Failed; }
+    }
+
+    internal static Result Run(Document doc, Dictionary<ElementId, Rebar> bars, string scope, List<double> stock)
+    {
+        // Диаметр (Ø мм) бўйича стержен узунликлари йиғилади
+        SortedDictionary<double, List<double>> groups = new();
+        int skipped = 0;
+        foreach (Rebar r in bars.Values)
+        {
+            if (!BarLengths(doc, r, out double dMm, out List<double> lens) || lens.Count == 0) { skipped++; continue; }
+            if (!groups.TryGetValue(dMm, out List<double> bucket)) groups[dMm] = bucket = new List<double>();
+            bucket.AddRange(lens);
+        }
+
+        StringBuilder rows = new();
+        rows.AppendLine(Lang.Pick("Ø, мм | Керак, м | Савдо стержень, дона | Обрезь, кг | Обрезь, % | К", "Ø, мм | Нужно, м | Прутков, шт | Обрезь, кг | Обрезь, % | К"));
+        double totalNeedKg = 0, totalWasteKg = 0;
+        foreach (var kv in groups)
+        {
+            WasteResult w = CuttingPlan.Solve(kv.Value, stock);
+            // This is the standard steel mass per metre for a diameter in millimetres: 0.00617
+            // × d². For Ø12 that gives about 0.888 kg/m, so 100 m weighs about 88.8 kg.
+            double kgPerMm = 0.00617 * kv.Key * kv.Key;
+            double needKg = w.NeedMm / 1000.0 * kgPerMm;
+            double wasteKg = w.WasteMm / 1000.0 * kgPerMm;
+            totalNeedKg += needKg; totalWasteKg += wasteKg;
+            rows.AppendLine(string.Format(CultureInfo.InvariantCulture,
+                "Ø{0:0} | {1:0.0} | {2} | {3:0.0} | {4:0.0} | {5:0.000}",
+                kv.Key, w.NeedMm / 1000.0, w.StockBars, wasteKg, w.NeedMm > 0 ? w.WasteMm / w.NeedMm * 100.0 : 0.0,
+                w.NeedMm > 0 ? (w.NeedMm + w.WasteMm) / w.NeedMm : 1.0));
+        }
+        // The overall K is weighted by mass, not by length. Thick bars therefore count more
+        // than their metres alone would suggest.
+        double kTotal = totalNeedKg > 0 ? (totalNeedKg + totalWasteKg) / totalNeedKg : 1.0;
+
+        string main = Lang.Pick("Сарф коэффициенти К = ", "Коэффициент расхода К = ") + kTotal.ToString("0.000", CultureInfo.InvariantCulture) +
+            Lang.Pick("  (обрезь ", "  (обрезь ") + totalWasteKg.ToString("0", CultureInfo.InvariantCulture) + Lang.Pick(" кг)", " кг)");
+        string content = Lang.Pick("Қамров: ", "Охват: ") + scope + ", " + bars.Count + Lang.Pick(" та арматура элементи. Савдо узунликлари: ", " элем. армирования. Длины прутков: ") +
+                         string.Join(", ", stock.Select(s => s.ToString("0", CultureInfo.InvariantCulture))) + Lang.Pick(" мм.\nНахлест/муфталар моделда бўлгани каби ҳисобга олинади (стерженлар 11,7 м дан узун бўлса — бўлинади).", " мм.\nНахлёсты/муфты учитываются как в модели (стержни длиннее прутка делятся).") +
+                         (skipped > 0 ? Lang.Pick("\nЎтказиб юборилди: ", "\nПропущено: ") + skipped : "");
+        LTaskDialog dlg = new LTaskDialog(Title)
+        {
+            MainInstruction = main,
+            MainContent = content,
+            ExpandedContent = rows.ToString(),
+            CommonButtons = TaskDialogCommonButtons.Close,
+        };
+        dlg.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, Lang.Pick("Жадвални нусхалаш (Excel'га қўйиш учун)", "Скопировать таблицу (для вставки в Excel)"));
+        if (dlg.Show() == TaskDialogResult.CommandLink1)
+            try { System.Windows.Forms.Clipboard.SetText(rows.ToString().Replace(" | ", "\t")); } catch { }
+        return Result.Succeeded;
     }
 
     private static List<double> AskStock()
