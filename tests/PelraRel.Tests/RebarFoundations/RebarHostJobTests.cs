@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelraRel.Tests.RebarFoundations
 {
-    /// <summary>Move to host and delete from host run through their Run; bulk parameters keeps its work inside Execute: the steps it rests on.</summary>
+    /// <summary>Move to host, delete from host and bulk parameters through their Run, then the steps they rest on.</summary>
     public class RebarHostJobTests
     {
         [Fact]
@@ -62,6 +62,21 @@ namespace PelraRel.Tests.RebarFoundations
             Assert.Equal(Result.Succeeded, RebarMoveToHostCommand.Run(new UIDocument(m.Doc), ref msg));
             Assert.Equal(target.Id, ra.GetHostId());
             Assert.Equal(b.Id, rb.GetHostId());
+        }
+
+        [Fact]
+        public void BulkParameters_WritesTheValueToEveryBarWhereItIsWritable()
+        {
+            var m = new RebarModel();
+            FamilyInstance col = m.Column(0, 0);
+            Rebar a = m.Bar(col, new XYZ(0, 0, 0), new XYZ(0, 0, 3000));
+            Rebar b = m.Bar(col, new XYZ(100, 0, 0), new XYZ(100, 0, 3000));
+            Parameter pa = a.AddParameter("Марка", StorageType.String), pb = b.AddParameter("Марка", StorageType.String);
+            pb.IsReadOnly = true;
+
+            Assert.Equal(Result.Succeeded, RebarBulkParametersCommand.Run(m.Doc, new List<Rebar> { a, b }, "Марка", "К-1"));
+            Assert.Equal("К-1", pa.AsString());
+            Assert.NotEqual("К-1", pb.AsString());
         }
 
         private static T Call<T>(string name, params object[] args) =>

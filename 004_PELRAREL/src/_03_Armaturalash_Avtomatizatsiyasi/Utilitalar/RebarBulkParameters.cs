@@ -59,67 +59,7 @@ public class RebarBulkParametersCommand : IExternalCommand
                 value = form.Value;
             }
 
-            // The first rebar that has the parameter decides the type check; this lets a bad
-            // integer or Yes/No value stop the command before any transaction opens.
-            Parameter? sample = rebars.Select(r => r.LookupParameter(name)).FirstOrDefault(p => p != null);
-            int yn = 0;
-            if (sample != null && sample.StorageType == StorageType.Integer)
-            {
-                bool yes = IsYesNo(sample);
-                if (!TryParseInt(value, yes, out yn))
-                {
-                    LTaskDialog.Show(Title, yes
-                        ? "«" + name + "» Ҳа/Йўқ параметри: «" + value + "» қиймати тушунилмади.\nРухсат этилган қийматлар: 1/0, ҳа/йўқ, да/нет, true/false."
-                        : "«" + name + "» бутун сонли параметр: «" + value + "» бутун сон эмас.");
-                    return Result.Cancelled;
-                }
-            }
-
-            int ok = 0, bad = 0;
-            var errors = new List<string>();
-            using (var tx = new Transaction(doc, "PelraRel: Арматура параметрлари"))
-            {
-                tx.Start();
-                foreach (var rb in rebars)
-                {
-                    Parameter? p = rb.LookupParameter(name);
-                    // Skipped rebars count toward neither ok nor bad, so ok + bad can be less than
-                    // the selection total.
-                    if (p == null || p.IsReadOnly) continue;
-                    try
-                    {
-                        bool set;
-                        switch (p.StorageType)
-                        {
-                            case StorageType.Integer:
-                                // Yes/No is checked again per parameter because rebars can carry
-                                // same-named parameters of different kinds.
-                                set = TryParseInt(value, IsYesNo(p), out int v) && p.Set(v);
-                                break;
-                            case StorageType.String:
-                                set = p.Set(value);
-                                break;
-                            default:
-                                // Double and other storage go through SetValueString, so the text
-                                // is read in the project's display units, e.g. length in mm.
-                                set = p.SetValueString(value);
-                                break;
-                        }
-                        if (set) ok++; else bad++;
-                    }
-                    catch (Exception ex) { bad++; errors.Add(ex.Message); }
-                }
-                tx.Commit();
-            }
-
-            string summary = "Ўрнатилди: " + ok + " / " + rebars.Count;
-            if (bad > 0) summary += "\nЎрнатилмади: " + bad + " та (қиймат параметр турига мос эмас ёки параметр қулфланган).";
-            var dlg = new LTaskDialog(Title) { MainInstruction = "«" + name + "» = «" + value + "»", MainContent = summary };
-            // Only distinct messages, at most 20, so repeated failures do not flood the expanded
-            // section.
-            if (errors.Count > 0) dlg.ExpandedContent = string.Join("\n", errors.Distinct().Take(20));
-            dlg.Show();
-            return Result.Succeeded;
+            return Run(doc, rebars, name, value);
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
         catch (Exception ex)
@@ -129,6 +69,71 @@ public class RebarBulkParametersCommand : IExternalCommand
             LTaskDialog.Show(Title, ex.Message);
             return Result.Failed;
         }
+    }
+
+    internal static Result Run(Document doc, List<Rebar> rebars, string name, string value)
+    {
+        // The first rebar that has the parameter decides the type check; this lets a bad
+        // integer or Yes/No value stop the command before any transaction opens.
+        Parameter? sample = rebars.Select(r => r.LookupParameter(name)).FirstOrDefault(p => p != null);
+        int yn = 0;
+        if (sample != null && sample.StorageType == StorageType.Integer)
+        {
+            bool yes = IsYesNo(sample);
+            if (!TryParseInt(value, yes, out yn))
+            {
+                LTaskDialog.Show(Title, yes
+                    ? "«" + name + "» Ҳа/Йўқ параметри: «" + value + "» қиймати тушунилмади.\nРухсат этилган қийматлар: 1/0, ҳа/йўқ, да/нет, true/false."
+                    : "«" + name + "» бутун сонли параметр: «" + value + "» бутун сон эмас.");
+                return Result.Cancelled;
+            }
+        }
+
+        int ok = 0, bad = 0;
+        var errors = new List<string>();
+        using (var tx = new Transaction(doc, "PelraRel: Арматура параметрлари"))
+        {
+            tx.Start();
+            foreach (var rb in rebars)
+            {
+                Parameter? p = rb.LookupParameter(name);
+                // Skipped rebars count toward neither ok nor bad, so ok + bad can be less than
+                // the selection total.
+                if (p == null || p.IsReadOnly) continue;
+                try
+                {
+                    bool set;
+                    switch (p.StorageType)
+                    {
+                        case StorageType.Integer:
+                            // Yes/No is checked again per parameter because rebars can carry
+                            // same-named parameters of different kinds.
+                            set = TryParseInt(value, IsYesNo(p), out int v) && p.Set(v);
+                            break;
+                        case StorageType.String:
+                            set = p.Set(value);
+                            break;
+                        default:
+                            // Double and other storage go through SetValueString, so the text
+                            // is read in the project's display units, e.g. length in mm.
+                            set = p.SetValueString(value);
+                            break;
+                    }
+                    if (set) ok++; else bad++;
+                }
+                catch (Exception ex) { bad++; errors.Add(ex.Message); }
+            }
+            tx.Commit();
+        }
+
+        string summary = "Ўрнатилди: " + ok + " / " + rebars.Count;
+        if (bad > 0) summary += "\nЎрнатилмади: " + bad + " та (қиймат параметр турига мос эмас ёки параметр қулфланган).";
+        var dlg = new LTaskDialog(Title) { MainInstruction = "«" + name + "» = «" + value + "»", MainContent = summary };
+        // Only distinct messages, at most 20, so repeated failures do not flood the expanded
+        // section.
+        if (errors.Count > 0) dlg.ExpandedContent = string.Join("\n", errors.Distinct().Take(20));
+        dlg.Show();
+        return Result.Succeeded;
     }
 
     // Names of the writable String/Integer/Double parameters of a rebar.
