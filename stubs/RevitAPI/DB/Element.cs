@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Built-in parameters that Revit always keeps as text, even before a value is set.</summary>
         private static readonly HashSet<string> TextBuiltIns = new HashSet<string>
         {
-            "ALL_MODEL_MARK", "ALL_MODEL_INSTANCE_COMMENTS", "ALL_MODEL_TYPE_MARK", "ALL_MODEL_DESCRIPTION", "ALL_MODEL_TYPE_COMMENTS", "ALL_MODEL_MODEL"
+            "ALL_MODEL_MARK", "ALL_MODEL_INSTANCE_COMMENTS", "ALL_MODEL_TYPE_MARK", "ALL_MODEL_DESCRIPTION", "ALL_MODEL_TYPE_COMMENTS", "ALL_MODEL_MODEL", "REBAR_ELEM_PARTITION_NUMBER"
         };
 
         public Parameter get_Parameter(BuiltInParameter parameterId)

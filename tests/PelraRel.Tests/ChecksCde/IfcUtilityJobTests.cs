@@ -335,18 +335,25 @@ namespace PelraRel.Tests.ChecksCde
         // RenameViewsCommand: find/replace and the prefix give the new names the preview lists; templates stay out, and the
         // number mode works on the sheet number.
         [Fact]
-        public void RenameViews_PlanReplacesAndPrefixesNamesAndSheetNumbers()
+        public void RenameViews_PlanReplacesAndPrefixesNamesAndSheetNumbers_RenamingTheTickedRowsOrAll()
         {
             var doc = new Document("views");
             var plan = doc.AddElement(new ViewPlan { Name = "План 1" });
+            var plan2 = doc.AddElement(new ViewPlan { Name = "План 2" });
             var template = doc.AddElement(new ViewPlan { Name = "План шаблон", IsTemplate = true });
             var sheet = doc.AddElement(new ViewSheet { Name = "Лист" });
             sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER).Set("01");
 
-            var names = RenameViewsCommand.Plan(new View[] { plan, template }, false, "План", "Plan", "A-", "");
-            Assert.Equal(Tuple.Create((View)plan, "План 1", "A-Plan 1"), names.Single());
+            var names = RenameViewsCommand.Plan(new View[] { plan, plan2, template }, false, "План", "Plan", "A-", "");
+            Assert.Equal(Tuple.Create((View)plan, "План 1", "A-Plan 1"), names.First());
+            Assert.Equal(2, names.Count);
+            RenameViewsCommand.Run(doc, names, false, new HashSet<ElementId> { plan2.Id });
+            Assert.Equal(new[] { "План 1", "A-Plan 2" }, new[] { plan.Name, plan2.Name });
+
             var numbers = RenameViewsCommand.Plan(new View[] { sheet }, true, "", "", "КР-", "");
             Assert.Equal("КР-01", numbers.Single().Item3);
+            RenameViewsCommand.Run(doc, numbers, true, new HashSet<ElementId>());
+            Assert.Equal("КР-01", sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString());
         }
     }
 }

@@ -195,11 +195,11 @@ namespace PelraRel.Tests.RebarFoundations
         }
 
         [Fact]
-        public void ColumnGrouping_SameSectionHeightAndBars_ShareOneMark()
+        public void ColumnGrouping_SameSectionHeightAndBars_ShareOneMark_WrittenOnTheColumnsAndTheirBars()
         {
             var m = new RebarModel();
             FamilyInstance a = m.Column(0, 0), b = m.Column(6000, 0), c = m.Column(12000, 0);
-            m.Bar(a, new XYZ(-150, -150, 50), new XYZ(-150, -150, 2950));
+            Rebar barA = m.Bar(a, new XYZ(-150, -150, 50), new XYZ(-150, -150, 2950));
             m.Bar(b, new XYZ(5850, -150, 50), new XYZ(5850, -150, 2950));
             List<ColumnGroup> groups = ColumnGroupingCommand.BuildGroups(m.Doc, new List<FamilyInstance> { a, b, c });
             ColumnGroupingCommand.AssignMarks(groups, "К-", 1);
@@ -208,6 +208,10 @@ namespace PelraRel.Tests.RebarFoundations
             Assert.Equal(new[] { a, b }, groups[0].Columns);
             Assert.Equal("400×400", groups[0].Section);
             Assert.Equal(3000, groups[0].HeightMm);
+
+            Assert.Equal(Result.Succeeded, ColumnGroupingCommand.Run(m.Doc, new List<FamilyInstance> { a, b, c }, groups));
+            Assert.Equal(new[] { "К-1", "К-1", "К-2" }, new[] { a, b, c }.Select(x => x.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString()));
+            Assert.Equal("К-1", barA.get_Parameter(BuiltInParameter.REBAR_ELEM_PARTITION_NUMBER).AsString());
         }
 
         [Fact]

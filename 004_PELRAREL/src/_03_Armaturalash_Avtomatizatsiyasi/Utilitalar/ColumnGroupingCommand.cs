@@ -37,33 +37,37 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Utilitalar
                 // Marks are assigned again from the final dialog values, because Fill reassigns
                 // them on every keystroke using its own parsing fallback.
                 using (ColumnGroupingForm form = new ColumnGroupingForm(groups, scope, columns.Count)) { if (form.ShowDialog() != DialogResult.OK) return Result.Cancelled; AssignMarks(groups, form.Prefix, form.StartNumber); }
-                int rebarTagged = 0;
-                using (Transaction t = new Transaction(doc, "PelraRel: Колонналарни гуруҳлаш"))
-                {
-                    FailureHandlingOptions fho = t.GetFailureHandlingOptions();
-                    // Giving several columns the same mark raises a duplicate-value warning per
-                    // element; the preprocessor deletes only those warnings and lets other
-                    // failures pass through.
-                    fho.SetFailuresPreprocessor(new SameMarkSwallower());
-                    t.SetFailureHandlingOptions(fho);
-                    t.Start();
-                    foreach (ColumnGroup g in groups)
-                        foreach (FamilyInstance c in g.Columns)
-                        {
-                            Parameter p = c.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
-                            if (p != null && !p.IsReadOnly) p.Set(g.Mark);
-                            // The group mark also goes into the rebar partition, so bars of
-                            // identical columns are scheduled together under one partition.
-                            foreach (Rebar r in HostedRebars(c)) { RebarSplitCommand.SetString(r, BuiltInParameter.REBAR_ELEM_PARTITION_NUMBER, g.Mark); rebarTagged++; }
-                        }
-                    t.Commit();
-                }
-                StringBuilder sb = new StringBuilder();
-                foreach (ColumnGroup g in groups) sb.AppendLine(g.Mark + " — " + g.Columns.Count + " дона, " + g.Section + ", h=" + g.HeightMm.ToString("0") + " мм");
-                new LTaskDialog(Title) { MainInstruction = columns.Count + " та колонна → " + groups.Count + " та гуруҳ", MainContent = "Марка колонналарга, «Раздел» — " + rebarTagged + " та арматурага ёзилди.\nБир хил колонналар учун битта лист ва спецификация етарли.", ExpandedContent = sb.ToString() }.Show();
-                return Result.Succeeded;
+                return Run(doc, columns, groups);
             }
             catch (Exception ex) { CrashReporter.Report("ColumnGroupingCommand", ex, "command", false); message = ex.Message; LTaskDialog.Show(Title, ex.Message); return Result.Failed; }
+        }
+        internal static Result Run(Document doc, List<FamilyInstance> columns, List<ColumnGroup> groups)
+        {
+            int rebarTagged = 0;
+            using (Transaction t = new Transaction(doc, "PelraRel: Колонналарни гуруҳлаш"))
+            {
+                FailureHandlingOptions fho = t.GetFailureHandlingOptions();
+                // Giving several columns the same mark raises a duplicate-value warning per
+                // element; the preprocessor deletes only those warnings and lets other
+                // failures pass through.
+                fho.SetFailuresPreprocessor(new SameMarkSwallower());
+                t.SetFailureHandlingOptions(fho);
+                t.Start();
+                foreach (ColumnGroup g in groups)
+                    foreach (FamilyInstance c in g.Columns)
+                    {
+                        Parameter p = c.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                        if (p != null && !p.IsReadOnly) p.Set(g.Mark);
+                        // The group mark also goes into the rebar partition, so bars of
+                        // identical columns are scheduled together under one partition.
+                        foreach (Rebar r in HostedRebars(c)) { RebarSplitCommand.SetString(r, BuiltInParameter.REBAR_ELEM_PARTITION_NUMBER, g.Mark); rebarTagged++; }
+                    }
+                t.Commit();
+            }
+            StringBuilder sb = new StringBuilder();
+            foreach (ColumnGroup g in groups) sb.AppendLine(g.Mark + " — " + g.Columns.Count + " дона, " + g.Section + ", h=" + g.HeightMm.ToString("0") + " мм");
+            new LTaskDialog(Title) { MainInstruction = columns.Count + " та колонна → " + groups.Count + " та гуруҳ", MainContent = "Марка колонналарга, «Раздел» — " + rebarTagged + " та арматурага ёзилди.\nБир хил колонналар учун битта лист ва спецификация етарли.", ExpandedContent = sb.ToString() }.Show();
+            return Result.Succeeded;
         }
         private static bool IsColumn(FamilyInstance fi) { return fi != null && fi.Category != null && fi.Category.Id.Value == (long)BuiltInCategory.OST_StructuralColumns; }
         internal static List<Rebar> HostedRebars(Element host)

@@ -81,36 +81,7 @@ public sealed class RenameViewsCommand : IExternalCommand
             if (tbl.ShowDialog() != WinForms.DialogResult.OK) return Result.Cancelled;
 
             var chosen = new HashSet<ElementId>(tbl.SelectedTags.OfType<ElementId>());
-            // With no rows ticked in the preview, every planned row is renamed.
-            if (chosen.Count == 0) chosen = new HashSet<ElementId>(plan.Select(p => p.Item1.Id));
-
-            int done = 0;
-            var errors = new List<string>();
-            // One transaction for the whole batch: a row that throws is recorded and skipped, and
-            // the rest still commit.
-            using (var tx = new Transaction(doc, "PelraRel: қайта номлаш"))
-            {
-                tx.Start();
-                foreach (var p in plan.Where(p => chosen.Contains(p.Item1.Id)))
-                {
-                    try
-                    {
-                        if (byNumber)
-                            p.Item1.get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(p.Item3);
-                        else p.Item1.Name = p.Item3;
-                        done++;
-                    }
-                    catch (Exception ex) { errors.Add(p.Item2 + " → " + p.Item3 + ": " + ex.Message); }
-                }
-                tx.Commit();
-            }
-
-            new LTaskDialog(Title)
-            {
-                MainInstruction = Lang.Pick("Қайта номланди: ", "Переименовано: ") + done + (errors.Count > 0 ? Lang.Pick("\nХато: ", "\nОшибок: ") + errors.Count : ""),
-                ExpandedContent = string.Join("\n", errors.Take(50)),
-            }.Show();
-            return Result.Succeeded;
+            return Run(doc, plan, byNumber, chosen);
         }
         catch (Exception ex)
         {
@@ -118,6 +89,40 @@ public sealed class RenameViewsCommand : IExternalCommand
             Core.Feedback.ErrorReporter.Show(Title, ex);
             return Result.Failed;
         }
+    }
+
+    internal static Result Run(Document doc, List<Tuple<View, string, string>> plan, bool byNumber, HashSet<ElementId> chosen)
+    {
+        // With no rows ticked in the preview, every planned row is renamed.
+        if (chosen.Count == 0) chosen = new HashSet<ElementId>(plan.Select(p => p.Item1.Id));
+
+        int done = 0;
+        var errors = new List<string>();
+        // One transaction for the whole batch: a row that throws is recorded and skipped, and
+        // the rest still commit.
+        using (var tx = new Transaction(doc, "PelraRel: қайта номлаш"))
+        {
+            tx.Start();
+            foreach (var p in plan.Where(p => chosen.Contains(p.Item1.Id)))
+            {
+                try
+                {
+                    if (byNumber)
+                        p.Item1.get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(p.Item3);
+                    else p.Item1.Name = p.Item3;
+                    done++;
+                }
+                catch (Exception ex) { errors.Add(p.Item2 + " → " + p.Item3 + ": " + ex.Message); }
+            }
+            tx.Commit();
+        }
+
+        new LTaskDialog(Title)
+        {
+            MainInstruction = Lang.Pick("Қайта номланди: ", "Переименовано: ") + done + (errors.Count > 0 ? Lang.Pick("\nХато: ", "\nОшибок: ") + errors.Count : ""),
+            ExpandedContent = string.Join("\n", errors.Take(50)),
+        }.Show();
+        return Result.Succeeded;
     }
 
     /// <summary>
