@@ -92,6 +92,34 @@ namespace PelraRel.Tests.ChecksCde
             Assert.Contains("\"a;b\";t;7,9", csv);
         }
 
+        // NormCheckCommand: with no rule files on disk the rules shipped in the add-in are loaded, and of two doors only the
+        // 700 mm one breaks the 800 mm evacuation exit width.
+        [Fact]
+        public void NormCheck_ShippedRulesFlagTheNarrowDoorOnly()
+        {
+            string old = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N")));
+            try
+            {
+                var rules = NormCheckService.LoadRules(out _);
+                var doc = new Document("norm");
+                Element Door(double widthMm)
+                {
+                    var d = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_Doors) });
+                    d.get_Parameter(BuiltInParameter.DOOR_WIDTH).Set(widthMm / 304.8);
+                    return d;
+                }
+                Element narrow = Door(700);
+                Door(900);
+
+                var results = NormCheckService.Check(doc, rules, null, "turar_joy", out _);
+                var width = Assert.Single(results, r => r.Failed > 0);
+                Assert.Equal(("СП 1.13130.2020", "XATO", 2), (width.Rule.Doc, width.Status, width.Checked));
+                Assert.Equal(narrow.Id, width.Violations.Single().Id);
+            }
+            finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
+        }
+
         // NormCheckCommand: the rule of the chosen building type flags the door with an empty mark; a rule scoped to another
         // building type is skipped.
         [Fact]
