@@ -41,6 +41,17 @@ namespace Autodesk.Revit.Creation
             return room;
         }
 
+        /// <summary>A room at the point: in the level's plan circuit that holds it, else unbounded (no area).</summary>
+        public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+        {
+            var at = new XYZ(point.U, point.V, level.Elevation);
+            var c = _doc.get_PlanTopology(level).Circuits.FirstOrDefault(x => x.Contains(at));
+            var room = c != null ? NewRoom(null, c) : _doc.AddElement(new Autodesk.Revit.DB.Architecture.Room
+                { LevelId = level.Id, Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_Rooms) });
+            room.Location = new LocationPoint(at);
+            return room;
+        }
+
         /// <summary>A room tag in the view at the point, of the project's first room tag type.</summary>
         public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
         {

@@ -9,6 +9,8 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using PelraRel._04_Boshlangich_elementlar.DwgModel;
 using PelraRel._04_Boshlangich_elementlar.Zinapoya;
+using PelraRel._09_Arxitektura.DwgArModel;
+using Autodesk.Revit.DB.Architecture;
 using Xunit;
 
 namespace PelraRel.Tests.BaseElementsDwg
@@ -165,6 +167,82 @@ namespace PelraRel.Tests.BaseElementsDwg
             var shape = Assert.IsType<DirectShape>(Assert.Single(built.AllIds.Select(doc.GetElement)));
             Assert.True(ZinapoyaStore.IsZinapoya(shape));
             Assert.Equal(2, ZinapoyaStore.Load(shape).Flights.Count);
+        }
+
+        /// <summary>AR plan at (dx, 0): a 12×6 m box of 380 walls on axes 1–3/А–Б with a 1500 window gap in the bottom wall, and a
+        /// 120 partition on axis 2 with a 900 door gap.</summary>
+        private static string ArPlan(double dx, string title)
+        {
+            var sb = new StringBuilder();
+            foreach (double x in new[] { 0.0, 6000, 12000 }) sb.Append(Ln("Оси", dx + x, -1500, dx + x, 7500));
+            foreach (double y in new[] { 0.0, 6000 }) sb.Append(Ln("Оси", dx - 1500, y, dx + 13500, y));
+            void W(double x0, double y0, double x1, double y1) => sb.Append(Ln("Стены", dx + x0, y0, dx + x1, y1));
+            W(-190, -190, 2000, -190); W(3500, -190, 12190, -190); W(190, 190, 2000, 190); W(3500, 190, 11810, 190);
+            W(-190, 6190, 12190, 6190); W(190, 5810, 11810, 5810); W(-190, -190, -190, 6190); W(190, 190, 190, 5810);
+            W(12190, -190, 12190, 6190); W(11810, 190, 11810, 5810);
+            W(5940, 190, 5940, 2000); W(6060, 190, 6060, 2000); W(5940, 2900, 5940, 5810); W(6060, 2900, 6060, 5810);
+            return sb.Append(Txt("Надписи", dx + 6000, 8500, title)).ToString();
+        }
+
+        [Fact]
+        public void DwgArModel_BuildsPlansDoorsWindowsRoomsAndTheStair_AndOpeningsOffMakesNone()
+        {
+            var e = new StringBuilder(ArPlan(0, "План 1 этажа на отм. 0.000") + ArPlan(50000, "План 2 этажа на отм. +3.000"))
+                .Append(Txt("Помещения", 3000, 3000, "101")).Append(Txt("Помещения", 3000, 2500, "Кабинет")).Append(Txt("Помещения", 3000, 2000, "35,50"))
+                .Append(Txt("Помещения", 10000, 2000, "102")).Append(Txt("Помещения", 10000, 1500, "Коридор"))
+                .Append(Txt("Текст", 100000, 10000, "Спецификация элементов заполнения проемов")).Append(Txt("Текст", 100000, 9000, "Поз."))
+                .Append(Txt("Текст", 102000, 9000, "Обозначение")).Append(Txt("Текст", 105000, 9000, "Наименование"))
+                .Append(Txt("Текст", 100000, 8000, "ОК-1")).Append(Txt("Текст", 102000, 8000, "ГОСТ 23166")).Append(Txt("Текст", 105000, 8000, "Окно 1500х1500"));
+            for (int k = 0; k <= 7; k++)                                     // two flights of 7 treads side by side
+                e.Append(Ln("Лестница", 6300, 3600 + k * 300, 7500, 3600 + k * 300)).Append(Ln("Лестница", 7600, 3600 + k * 300, 8800, 3600 + k * 300));
+            string path = Path.Combine(Path.GetTempPath(), "pelrarel-ar-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(path, Dxf(e.ToString()), new UTF8Encoding(false));
+            var dxf = DwgTextSource.Load(path, out string why);
+            Assert.NotNull(dxf);
+            var b = ArDwgRecognizer.Recognize(dxf);
+            ArTableReader.Read(dxf, b, "Спецификация элементов заполнения");
+            Assert.Contains("эшик 1, дераза 1, витраж 0, колонна 0, хона 2, зина 1", ArDwgRecognizer.Summary(b));
+
+            Document Doc()
+            {
+                var doc = new Document("t");
+                doc.AddElement(new WallType { Name = "380", Width = 380 / Ft });
+                doc.AddElement(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan });
+                foreach (var (c, w, h) in new[] { (BuiltInCategory.OST_Doors, 900.0, 2100.0), (BuiltInCategory.OST_Windows, 1500.0, 1500.0) })
+                {
+                    var fam = doc.AddElement(new Family { Name = c == BuiltInCategory.OST_Doors ? "Дверь" : "Окно", Category = Category.GetCategory(doc, c) });
+                    var sym = doc.AddElement(new FamilySymbol { Name = w + "x" + h, Family = fam, Category = fam.Category });
+                    sym.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM).Init(w / Ft);
+                    sym.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM).Init(h / Ft);
+                }
+                return doc;
+            }
+            List<FamilyInstance> Of(Document doc, BuiltInCategory c) => doc.Elements.OfType<FamilyInstance>().Where(x => x.Category?.Id == new ElementId(c)).ToList();
+
+            var d1 = Doc();
+            string r = DwgArModelCommand.Build(d1, b, new DwgArSettings(), new List<ElementId>());
+            var plans = d1.Elements.OfType<ViewPlan>().Select(v => v.Name).ToList();
+            Assert.Contains("План 1 этажа на отм. 0.000", plans);
+            Assert.Contains("План 2 этажа на отм. +3.000", plans);
+            var doors = Of(d1, BuiltInCategory.OST_Doors);
+            Assert.Equal(2, doors.Count);                                    // one a floor, in the partition on axis 2
+            Assert.All(doors, x => Assert.Equal(6000, ((LocationPoint)x.Location).Point.X * Ft, 3));
+            Assert.All(doors, x => Assert.IsType<Wall>(x.Host));
+            var win = Of(d1, BuiltInCategory.OST_Windows);
+            Assert.Equal(2, win.Count);
+            Assert.All(win, x => Assert.Equal(900, x.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM).AsDouble() * Ft, 3));
+            Assert.All(win, x => Assert.Equal("ОК-1", x.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString()));   // mark from the table
+            var rooms = d1.Elements.OfType<Room>().ToList();
+            Assert.Equal(new[] { "101 Кабинет", "102 Коридор" }, rooms.Select(x => x.Number + " " + x.get_Parameter(BuiltInParameter.ROOM_NAME).AsString()).OrderBy(x => x));
+            Assert.Equal(2, d1.Elements.OfType<RoomTag>().Count());
+            Assert.Contains("эшик 1 (чизмада 1), дераза 1 (чизмада 1)", r);
+            Assert.Contains("хона 2 (чизмада 2), маркаси 2", r);
+            Assert.Contains("Зиналар: 1 (чизмада 1)", r);
+
+            var d2 = Doc();
+            DwgArModelCommand.Build(d2, b, new DwgArSettings { Openings = false }, new List<ElementId>());
+            Assert.Empty(Of(d2, BuiltInCategory.OST_Doors).Concat(Of(d2, BuiltInCategory.OST_Windows)));
+            Assert.Equal(2, d2.Elements.OfType<Room>().Count());
         }
 
         // ---- rules the jobs rest on ----

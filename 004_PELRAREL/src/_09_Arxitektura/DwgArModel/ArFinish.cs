@@ -17,7 +17,7 @@ internal static class ArFinishReader
         public double X0 => X[0]; public double X1 => X[X.Count - 1];
     }
     private static readonly Regex DigitRx = new(@"^\d{1,2}$", RegexOptions.Compiled);
-    private static readonly Regex RoomTok = new(@"^\d{3,4}(\.\d)?[а-яa-z]?$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    internal static readonly Regex RoomTok = new(@"^\d{3,4}(\.\d)?[а-яa-z]?$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static string Clean(string t) => Regex.Replace((t ?? "").Replace("\n", " "), @"\s+", " ").Trim();
     /// <summary>Список номеров помещений из текста ячейки; null, если в нём есть что-то кроме номеров.</summary>
     private static List<string> RoomList(string t)

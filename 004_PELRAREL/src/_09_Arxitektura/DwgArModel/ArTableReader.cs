@@ -8,6 +8,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using PelraRel._04_Boshlangich_elementlar.DwgModel;
@@ -37,6 +38,17 @@ namespace PelraRel._09_Arxitektura.DwgArModel
             }
             if (b.Tables.Count > 0)
                 b.Notes.Add("Жадваллар чизмадан: " + string.Join(", ", b.Tables.Select(x => x.Title + " (" + x.Rows.Count + ")")));
+            // марка → ўлчам: қатордаги биринчи «эни×баландлиги»; эни 50 мм ичида мос тешик шу марка ва баландликни олади
+            foreach (var r in b.Tables.SelectMany(x => x.Rows).Where(r => !string.IsNullOrEmpty(r[0])))
+            {
+                var m = Regex.Match(string.Join(" ", r.Skip(1)), @"(\d{3,4})\s*[xх×*]\s*(\d{3,4})");
+                if (m.Success) b.OpeningSizes[r[0]] = (double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
+            }
+            foreach (var op in b.Floors.SelectMany(f => f.Openings))
+            {
+                var k = b.OpeningSizes.Where(kv => Math.Abs(kv.Value.W - op.Width) <= 50).OrderBy(kv => Math.Abs(kv.Value.W - op.Width)).FirstOrDefault();
+                if (k.Key != null) { op.Mark = k.Key; op.Height = k.Value.H; }
+            }
         }
 
         static ArTable ReadOne(DxfDocument d, string title)
