@@ -59,6 +59,52 @@ namespace PelraRel.Tests.BaseElementsDwg
 
         private static Level Level(Document doc, double mm) => Autodesk.Revit.DB.Level.Create(doc, mm / Ft);
 
+        /// <summary>A slab plan at (dx, 0): the 3×3 axes and the slab's outline a little past the outer axes.</summary>
+        private static string SlabPlan(double dx, string title)
+        {
+            var sb = new StringBuilder();
+            foreach (double c in new[] { 0.0, 6000, 12000 })
+                sb.Append(Ln("Оси", dx + c, -1500, dx + c, 13500)).Append(Ln("Оси", dx - 1500, c, dx + 13500, c));
+            return sb.Append(Box("Плиты", dx - 200, -200, dx + 12200, 12200)).Append(Txt("Надписи", dx + 6000, 14500, title)).ToString();
+        }
+
+        /// <summary>An A3 sheet frame at 1:100 around the plan at (dx, 0): outer and inner frame, the sheet number and name in the stamp.</summary>
+        private static string Sheet(double dx, string number, string name) =>
+            Box("Рамка", dx - 5000, -5000, dx + 37000, 24700) + Box("Рамка", dx - 3000, -4500, dx + 36500, 24200)
+            + Txt("Штамп", dx + 34000, -2500, number) + Txt("Штамп", dx + 28000, -4000, name);
+
+        /// <summary>A КЖ album: the column plan at 0.000 and the slab plan at +3.000, each on its own sheet.</summary>
+        private static string KjAlbum()
+        {
+            const string cols = "Схема расположения колонн на отм. 0.000", slab = "Схема расположения плит перекрытия на отм. +3.000";
+            return Dxf(Plan(0, cols) + Sheet(0, "1", cols) + SlabPlan(50000, slab) + Sheet(50000, "2", slab));
+        }
+
+        private static string TempDir() => Path.Combine(Path.GetTempPath(), "pelrarel-kj-" + Guid.NewGuid().ToString("N"));
+
+        private static string Write(string dir, string name, string text)
+        {
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text, new UTF8Encoding(false));
+            return path;
+        }
+
+        /// <summary>What the КЖ jobs build with: a sized column type, a wall type, a slab type, plan and title-block types.</summary>
+        private static Document KjModel()
+        {
+            var doc = new Document("t");
+            var sym = doc.AddElement(new FamilySymbol { Name = "300×300", Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
+            sym.AddParameter("b", StorageType.Double).Init(300 / Ft);
+            sym.AddParameter("h", StorageType.Double).Init(300 / Ft);
+            doc.AddElement(new WallType { Name = "Бетон 250", Width = 250 / Ft });
+            doc.AddElement(new FloorType { Name = "Плита 200", Width = 200 / Ft })
+                .SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / Ft, ElementId.InvalidElementId));
+            doc.AddElement(new ViewFamilyType { Name = "Конструктивный план", ViewFamily = ViewFamily.StructuralPlan });
+            doc.AddElement(new FamilySymbol { Name = "Форма 3", Category = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks) });
+            return doc;
+        }
+
         [Fact]
         public void DwgModel_BuildsGridsColumnsWalls_AndAlignsTheNextFloorToTheModelGrids()
         {
@@ -165,6 +211,66 @@ namespace PelraRel.Tests.BaseElementsDwg
             var shape = Assert.IsType<DirectShape>(Assert.Single(built.AllIds.Select(doc.GetElement)));
             Assert.True(ZinapoyaStore.IsZinapoya(shape));
             Assert.Equal(2, ZinapoyaStore.Load(shape).Flights.Count);
+        }
+
+        [Fact]
+        public void KjAlbum_BuildsTheColumnsTheDiaphragmAndTheSlabOnTheirLevels()
+        {
+            string dxf = Write(TempDir(), "КЖ.dxf", KjAlbum());
+            var doc = KjModel();
+            KjBuilding b = KjDwgRecognizer.Recognize(DwgTextSource.Load(dxf, out string why) ?? throw new Exception(why));
+
+            Assert.Equal(Result.Succeeded, KjAlbumCommand.Run(new UIDocument(doc), b, TaskDialogResult.CommandLink1));
+            var levels = doc.Elements.OfType<Level>().OrderBy(l => l.Elevation).ToList();
+            Assert.Equal(new double[] { 0, 3000 }, levels.Select(l => Math.Round(l.Elevation * Ft)));
+            var cols = doc.Elements.OfType<FamilyInstance>().Where(c => c.StructuralType == StructuralType.Column).ToList();
+            Assert.Equal(9, cols.Count);
+            Assert.All(cols, c => Assert.Equal(levels[1].Id, c.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM).AsElementId()));
+            var wall = Assert.Single(doc.Elements.OfType<Wall>());
+            Assert.Equal(200, wall.Width * Ft, 3);                            // the diaphragm keeps its drawn thickness
+            Assert.Equal(3000, ((LocationCurve)wall.Location).Curve.GetEndPoint(0).Y * Ft, 3);
+            var slab = Assert.Single(doc.Elements.OfType<Floor>());
+            Assert.Equal(levels[1].Id, slab.LevelId);
+            var bb = slab.get_BoundingBox(null);
+            Assert.Equal(new double[] { -200, -200, 12200, 12200 }, new[] { bb.Min.X, bb.Min.Y, bb.Max.X, bb.Max.Y }.Select(v => Math.Round(v * Ft)));
+        }
+
+        [Fact]
+        public void KjSheets_PutsEachPlanOfTheAlbumOnItsNumberedSheet()
+        {
+            string dxf = Write(TempDir(), "КЖ.dxf", KjAlbum());
+            var doc = KjModel();
+            Level l0 = Level(doc, 0), l1 = Level(doc, 3000);
+
+            Assert.Equal(Result.Succeeded, KjSheetsCommand.Run(new UIDocument(doc), dxf));
+            var sheets = doc.Elements.OfType<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
+            Assert.Equal(new[] { "М-1", "М-2" }, sheets.Select(s => s.SheetNumber));
+            Assert.Equal("Схема расположения колонн на отм. 0.000 (модель)", sheets[0].Name);
+            var onSheet = sheets.Select(s => (ViewPlan)doc.GetElement(Assert.Single(s.GetAllPlacedViews()))).ToList();
+            Assert.Equal(new[] { l0.Id, l1.Id }, onSheet.Select(v => v.GenLevel.Id));
+        }
+
+        [Fact]
+        public void DwgProject_BuildsTheFrameAlbumThenTheSlabAlbumOnItsLevel()
+        {
+            string dir = TempDir();
+            // each album as the DWG and, next to it, the DXF it was saved as
+            foreach (var (name, text) in new[] { ("01. Схемы каркасов", Dxf(Plan(0, "Схема расположения колонн на отм. 0.000"))),
+                                                 ("03. Плиты перекрытия", Dxf(SlabPlan(0, "Схема расположения плит перекрытия на отм. +3.300") + Txt("Надписи", 0, 16000, "Толщина плиты 220 мм"))) })
+            {
+                Write(dir, name + ".dwg", "");
+                Write(dir, name + ".dxf", text);
+            }
+            var doc = KjModel();
+
+            Assert.True(DwgProjectCommand.Run(new UIDocument(doc), dir, new List<ElementId>(), out string r), r);
+            Assert.Equal(new[] { "Отм. +0.000", "Отм. +3.300" }, doc.Elements.OfType<Level>().OrderBy(l => l.Elevation).Select(l => l.Name));
+            Assert.Equal(6, doc.Elements.OfType<Grid>().Count());
+            Assert.Equal(9, doc.Elements.OfType<FamilyInstance>().Count(c => c.StructuralType == StructuralType.Column));
+            Assert.Single(doc.Elements.OfType<Wall>());
+            var slab = Assert.Single(doc.Elements.OfType<Floor>());
+            Assert.Equal(3300, ((Level)doc.GetElement(slab.LevelId)).Elevation * Ft, 3);
+            Assert.Equal(220, slab.FloorType.GetCompoundStructure().GetWidth() * Ft, 3);   // the thickness the album's note gives
         }
 
         // ---- rules the jobs rest on ----

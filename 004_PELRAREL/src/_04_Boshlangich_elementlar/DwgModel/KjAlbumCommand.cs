@@ -67,71 +67,7 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
                 // untouched because no transaction has started yet.
                 if (res != TaskDialogResult.CommandLink1 && res != TaskDialogResult.CommandLink2) return Result.Cancelled;
 
-                var allCreated = new List<ElementId>();
-                // These collections are static, so they survive between runs in the same Revit
-                // session; they are emptied before anything is built so that marks, numbers and
-                // sheets from an earlier run are not reused.
-                HostMarks.Clear(); TakenNumbers.Clear(); KeepSheets.Clear(); PendingHide.Clear();
-                string report;
-                using (var tg = new TransactionGroup(uidoc.Document, Title))
-                {
-                    tg.Start();
-                    report = Build(uidoc.Document, b, allCreated);
-                    if (res == TaskDialogResult.CommandLink2)
-                    {
-                        // While the rebar steps run, this handler deletes every warning-level
-                        // failure, so warnings never stop the batch. It has to be detached on
-                        // every path, either in the finally after the wall step or in the else
-                        // branch.
-                        EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> killDiaFieldWarn =
-                            (s2, e2) =>
-                            {
-                                var fa = e2.GetFailuresAccessor();
-                                foreach (var fm in fa.GetFailureMessages())
-                                    if (fm.GetSeverity() == FailureSeverity.Warning) fa.DeleteWarning(fm);
-                            };
-                        uidoc.Application.Application.FailuresProcessing += killDiaFieldWarn;
-                        try
-                        {
-                            // Each rebar step has its own catch, so one failure goes into the
-                            // report and the later steps still run.
-                            report += Environment.NewLine + ColumnRebar(uidoc.Document, b, allCreated);
-                        }
-                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("арматура: ", "армирование: ") + ex.Message; }
-                        if (b.FoundationRebar != null)
-                            try { report += Environment.NewLine + FoundationRebar(uidoc.Document, b, allCreated); }
-                            catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("фундамент арматураси: ", "армирование фундамента: ") + ex.Message; }
-                        if (b.BeamSpecs.Count > 0)
-                            try { report += Environment.NewLine + BeamRebar(uidoc.Document, b, allCreated); }
-                            catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("ригель арматураси: ", "армирование ригелей: ") + ex.Message; }
-                        if (b.SlabMeshMm > 0)
-                            try { report += Environment.NewLine + SlabRebar(uidoc.Document, b, allCreated); }
-                            catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("монолит плита арматураси: ", "армирование монолитных участков: ") + ex.Message; }
-                        if (b.WallSpecs.Count > 0)
-                        {
-                            try { report += Environment.NewLine + WallRebar(uidoc.Document, b, allCreated); }
-                            catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("диафрагма арматураси: ", "армирование диафрагм: ") + ex.Message; }
-                            finally { uidoc.Application.Application.FailuresProcessing -= killDiaFieldWarn; }
-                        }
-                        else uidoc.Application.Application.FailuresProcessing -= killDiaFieldWarn;
-                        // Pending hides are applied after all rebar steps have added to them; a
-                        // failure here is ignored and does not reach the report.
-                        try { HidePending(uidoc.Document); } catch { }
-                        try { report += Environment.NewLine + TagRebars(uidoc.Document, b); }
-                        catch (Exception ex) { report += Environment.NewLine + "✗ ADSK_Марка конструкции: " + ex.Message; }
-                        try
-                        {
-                            string ws = WallSheets(uidoc.Document, b, allCreated);
-                            if (ws != null) report += Environment.NewLine + ws;
-                        }
-                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("диафрагма листлари: ", "листы диафрагм: ") + ex.Message; }
-                    }
-                    // Merges every inner transaction into one undo step. Failed rebar steps are
-                    // only reported, so whatever was built still gets kept.
-                    tg.Assimilate();
-                }
-                LTaskDialog.Show(Title, report);
-                return Result.Succeeded;
+                return Run(uidoc, b, res);
             }
             catch (Exception ex)
             {
@@ -139,6 +75,76 @@ namespace PelraRel._04_Boshlangich_elementlar.DwgModel
                 LTaskDialog.Show(Title, ex.Message);
                 return Result.Failed;
             }
+        }
+
+        /// <summary>The build after the licence check and the form: the model, and the rebar when CommandLink2 was chosen.</summary>
+        internal static Result Run(UIDocument uidoc, KjBuilding b, TaskDialogResult res)
+        {
+            var allCreated = new List<ElementId>();
+            // These collections are static, so they survive between runs in the same Revit
+            // session; they are emptied before anything is built so that marks, numbers and
+            // sheets from an earlier run are not reused.
+            HostMarks.Clear(); TakenNumbers.Clear(); KeepSheets.Clear(); PendingHide.Clear();
+            string report;
+            using (var tg = new TransactionGroup(uidoc.Document, Title))
+            {
+                tg.Start();
+                report = Build(uidoc.Document, b, allCreated);
+                if (res == TaskDialogResult.CommandLink2)
+                {
+                    // While the rebar steps run, this handler deletes every warning-level
+                    // failure, so warnings never stop the batch. It has to be detached on
+                    // every path, either in the finally after the wall step or in the else
+                    // branch.
+                    EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> killDiaFieldWarn =
+                        (s2, e2) =>
+                        {
+                            var fa = e2.GetFailuresAccessor();
+                            foreach (var fm in fa.GetFailureMessages())
+                                if (fm.GetSeverity() == FailureSeverity.Warning) fa.DeleteWarning(fm);
+                        };
+                    uidoc.Application.Application.FailuresProcessing += killDiaFieldWarn;
+                    try
+                    {
+                        // Each rebar step has its own catch, so one failure goes into the
+                        // report and the later steps still run.
+                        report += Environment.NewLine + ColumnRebar(uidoc.Document, b, allCreated);
+                    }
+                    catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("арматура: ", "армирование: ") + ex.Message; }
+                    if (b.FoundationRebar != null)
+                        try { report += Environment.NewLine + FoundationRebar(uidoc.Document, b, allCreated); }
+                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("фундамент арматураси: ", "армирование фундамента: ") + ex.Message; }
+                    if (b.BeamSpecs.Count > 0)
+                        try { report += Environment.NewLine + BeamRebar(uidoc.Document, b, allCreated); }
+                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("ригель арматураси: ", "армирование ригелей: ") + ex.Message; }
+                    if (b.SlabMeshMm > 0)
+                        try { report += Environment.NewLine + SlabRebar(uidoc.Document, b, allCreated); }
+                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("монолит плита арматураси: ", "армирование монолитных участков: ") + ex.Message; }
+                    if (b.WallSpecs.Count > 0)
+                    {
+                        try { report += Environment.NewLine + WallRebar(uidoc.Document, b, allCreated); }
+                        catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("диафрагма арматураси: ", "армирование диафрагм: ") + ex.Message; }
+                        finally { uidoc.Application.Application.FailuresProcessing -= killDiaFieldWarn; }
+                    }
+                    else uidoc.Application.Application.FailuresProcessing -= killDiaFieldWarn;
+                    // Pending hides are applied after all rebar steps have added to them; a
+                    // failure here is ignored and does not reach the report.
+                    try { HidePending(uidoc.Document); } catch { }
+                    try { report += Environment.NewLine + TagRebars(uidoc.Document, b); }
+                    catch (Exception ex) { report += Environment.NewLine + "✗ ADSK_Марка конструкции: " + ex.Message; }
+                    try
+                    {
+                        string ws = WallSheets(uidoc.Document, b, allCreated);
+                        if (ws != null) report += Environment.NewLine + ws;
+                    }
+                    catch (Exception ex) { report += Environment.NewLine + "✗ " + Lang.Pick("диафрагма листлари: ", "листы диафрагм: ") + ex.Message; }
+                }
+                // Merges every inner transaction into one undo step. Failed rebar steps are
+                // only reported, so whatever was built still gets kept.
+                tg.Assimilate();
+            }
+            LTaskDialog.Show(Title, report);
+            return Result.Succeeded;
         }
 
         /// <summary>

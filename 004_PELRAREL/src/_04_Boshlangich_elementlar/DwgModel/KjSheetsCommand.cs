@@ -25,17 +25,7 @@ public sealed class KjSheetsCommand : IExternalCommand
         {
             var file = DwgTextSource.Ask();
             if (file == null) return Result.Cancelled;
-            var dxf = DwgTextSource.Load(file, out var why);
-            if (dxf == null) { LTaskDialog.Show(Title, why); return Result.Failed; }
-            string report;
-            using (var tg = new TransactionGroup(uidoc.Document, Title))
-            {
-                tg.Start();
-                report = KjAlbumCommand.Sheets(uidoc.Document, KjDwgRecognizer.Recognize(dxf), new List<ElementId>());
-                tg.Assimilate();
-            }
-            LTaskDialog.Show(Title, report);
-            return Result.Succeeded;
+            return Run(uidoc, file);
         }
         catch (Exception ex)
         {
@@ -43,5 +33,21 @@ public sealed class KjSheetsCommand : IExternalCommand
             ErrorReporter.Show(Title, ex);
             return Result.Failed;
         }
+    }
+
+    /// <summary>The sheets from the chosen DWG/DXF, after the licence check and the file dialog.</summary>
+    internal static Result Run(UIDocument uidoc, string file)
+    {
+        var dxf = DwgTextSource.Load(file, out var why);
+        if (dxf == null) { LTaskDialog.Show(Title, why); return Result.Failed; }
+        string report;
+        using (var tg = new TransactionGroup(uidoc.Document, Title))
+        {
+            tg.Start();
+            report = KjAlbumCommand.Sheets(uidoc.Document, KjDwgRecognizer.Recognize(dxf), new List<ElementId>());
+            tg.Assimilate();
+        }
+        LTaskDialog.Show(Title, report);
+        return Result.Succeeded;
     }
 }
