@@ -30,6 +30,36 @@ namespace PelraRel.Tests.Lira
             File.WriteAllLines(path, new[] { "EntityType;ElementId;StartX;StartY;StartZ;EndX;EndY;EndZ;AU1;AS1;AS3" }.Concat(rows));
             return path;
         }
+
+        /// <summary>
+        /// A LIRA model file (.lir): the signature, a header at 92 with the node count at +4 and the element count at +12, then from 136
+        /// the nodes (x, y, z in metres and an int) and the elements (eight node indices, the kind, an int). Here a 6 m × 6 m plate at
+        /// z = 3 m meshed 3×3 (four-node plates, kind 2), then the plates' stiffness name as an MFC string and each plate's stiffness index.
+        /// </summary>
+        public static string Lir(string stiffness)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(System.Text.Encoding.ASCII.GetBytes("\u0001LIRA-SAPR\0"));
+            ms.Position = 96; w.Write(16);
+            ms.Position = 104; w.Write(9);
+            ms.Position = 136;
+            for (int j = 0; j < 4; j++)
+                for (int i = 0; i < 4; i++) { w.Write(i * 2.0); w.Write(j * 2.0); w.Write(3.0); w.Write(0); }
+            for (int j = 0; j < 3; j++)
+                for (int i = 0; i < 3; i++)
+                {
+                    foreach (int n in new[] { j * 4 + i, j * 4 + i + 1, j * 4 + i + 4, j * 4 + i + 5, 0, 0, 0, 0 }) w.Write(n);
+                    w.Write((short)2); w.Write(0);
+                }
+            w.Write(new byte[] { 0xFF, 0xFE, 0xFF, (byte)stiffness.Length }); w.Write(System.Text.Encoding.Unicode.GetBytes(stiffness));
+            w.Write(ushort.MaxValue);
+            for (int e = 0; e < 9; e++) w.Write((short)0);
+            w.Write(ushort.MaxValue);
+            string path = Path.Combine(Path.GetTempPath(), "lira-" + System.Guid.NewGuid().ToString("N") + ".lir");
+            File.WriteAllBytes(path, ms.ToArray());
+            return path;
+        }
     }
 
     public class LiraJobTests
@@ -134,23 +164,22 @@ namespace PelraRel.Tests.Lira
         }
 
         [Fact]
-        public void LiraModel_BuildsTheSlabOnItsLevel_WithTheLiraNameAndA20mmCover()
+        public void LiraModel_ReadsTheLirFile_BuildsOneSlabOfItsPlatesOnItsLevel_WithTheLiraNameAndA20mmCover()
         {
             var doc = new Document("t");
             var concrete = doc.AddElement(new Material { Name = "Бетон B25" });
             var ft = doc.AddElement(new FloorType { Name = "Монолит 200" });
             ft.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 * LiraModel.Mm, concrete.Id));
-            var plan = new LiraModelPlan { LevelsM = { 0, 3 } };
-            var shell = new LiraModelPlan.Shell { Name = "П1", T = 250 };
-            shell.Loops.Add(new List<XYZ> { new XYZ(0, 0, 3), new XYZ(6, 0, 3), new XYZ(6, 6, 3), new XYZ(0, 6, 3) });
-            plan.Slabs.Add(shell);
+            LiraModelPlan plan = LiraModelAnalyzer.Analyze(LirFile.Read(LiraModel.Lir("П1 t=250")));
 
             var b = new LiraModelBuilder(doc, new LiraModelOptions());
             b.Build(plan, null);
 
-            Assert.Equal(1, b.Created);
+            Assert.Equal(1, b.Created);                                        // the nine plates make one slab
             Floor floor = doc.Elements.OfType<Floor>().Single();
-            Assert.Equal("LIRA: П1", floor.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+            var bb = floor.get_BoundingBox(null);
+            Assert.Equal(new double[] { 0, 0, 6000, 6000 }, new[] { bb.Min.X, bb.Min.Y, bb.Max.X, bb.Max.Y }.Select(v => System.Math.Round(v * 304.8)));
+            Assert.Equal("LIRA: П1 t=250", floor.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
             Assert.Equal("LIRA Плита 250", doc.GetElement(floor.GetTypeId()).Name);
             Assert.Contains(doc.Elements.OfType<Level>(), l => System.Math.Abs(l.Elevation - 3000 * LiraModel.Mm) < 1e-6);
             var cover = (RebarCoverType)doc.GetElement(floor.get_Parameter(BuiltInParameter.CLEAR_COVER_TOP).AsElementId());
