@@ -12,8 +12,10 @@ using PelraRel._10_MEP.AvtoMarka;
 using PelraRel._10_MEP.Common;
 using PelraRel._10_MEP.HavoBalansi;
 using PelraRel._10_MEP.IssiqlikYoqotish;
+using PelraRel._10_MEP.Kolliziya;
 using PelraRel._10_MEP.MepSmeta;
 using PelraRel._10_MEP.Spetsifikatsiya;
+using PelraRel._10_MEP.TeshikVazifasi;
 using PelraRel._10_MEP.TizimFiltrlari;
 using PelraRel._10_MEP.Tizimlar;
 using Xunit;
@@ -63,6 +65,72 @@ namespace PelraRel.Tests.Mep
             Tx(doc, () => r = TeshiklarCommand.Cut(doc, segs, hosts, 50, 50));
             Assert.Empty(r.Created);
             Assert.Equal(2, r.Existing);
+        }
+
+        private static WinForms.CheckBox On(bool on = true) => new WinForms.CheckBox { Checked = on };
+        private static WinForms.ComboBox WholeModel() => new WinForms.ComboBox { Items = { "Бутун модел", "Актив кўриниш", "Танланганлар" }, SelectedIndex = 0 };
+
+        [Fact]
+        public void TeshikVazifasi_PipeThroughAWallAndDuctThroughASlab_GetSizedMarkedTasks_ARerunAddsNone()
+        {
+            var doc = new Document("t");
+            var lvl = Level(doc, "1");
+            Level(doc, "2", 10);
+            var st = doc.AddElement(new PipingSystemType { Name = "Т1" });
+            Wall(doc, lvl, new XYZ(0, 0, 0), new XYZ(20, 0, 0), Ft(200));
+            Floor(doc, lvl, 0, 1, 20, 20, 10);
+            PipeOf(doc, st, new XYZ(5, -5, 4), new XYZ(5, 5, 4), 100);
+            var duct = Duct.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, lvl.Id, new XYZ(10, 10, 5), new XYZ(10, 10, 15));
+            duct.Width = Ft(300);
+            duct.Height = Ft(200);
+            Autodesk.Revit.UI.Result Run() => TeshikVazifasiCommand.Run(new Autodesk.Revit.UI.ExternalCommandData(new Autodesk.Revit.UI.UIApplication(doc.Application)),
+                doc, new List<ElementId>(), WholeModel(), On(), On(), On(), On(false), On(false), On(), On(), On(), On(false),
+                new WinForms.NumericUpDown { Maximum = 500, Value = 50 }, new WinForms.NumericUpDown { Maximum = 200, Value = 50 },
+                On(false), null, null, new WinForms.TextBox { Text = "ОТ-" }, On());
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, Run());
+            string P(Element e, string name) => e.LookupParameter(name).AsString();
+            double Mm(Element e, string name) => e.LookupParameter(name).AsDouble() * 304.8;
+            var tasks = TeshikVazifasiCommand.ExistingTasks(doc).OrderBy(d => P(d, TeshikVazifasiCommand.PMark)).ToList();
+            Assert.Equal(new[] { "ОТ-1", "ОТ-2" }, tasks.Select(d => P(d, TeshikVazifasiCommand.PMark)));
+            // numbered top row (larger Y) first: the duct's slab task, then the pipe's wall task
+            Assert.StartsWith("Перекрытие", P(tasks[0], TeshikVazifasiCommand.PHost));
+            Assert.Equal(400, Mm(tasks[0], TeshikVazifasiCommand.PWidth), 6);   // the larger side 300 + 2 × 50
+            Assert.Equal(400, Mm(tasks[0], TeshikVazifasiCommand.PHeight), 6);
+            Assert.StartsWith("Стена", P(tasks[1], TeshikVazifasiCommand.PHost));
+            Assert.Equal(200, Mm(tasks[1], TeshikVazifasiCommand.PWidth), 6);   // Ø100 + 2 × 50
+            Assert.Equal(200, Mm(tasks[1], TeshikVazifasiCommand.PHeight), 6);
+            Assert.Equal("1", P(tasks[1], TeshikVazifasiCommand.PLevel));
+
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, Run());
+            Assert.Equal(2, TeshikVazifasiCommand.ExistingTasks(doc).Count);
+        }
+
+        [Fact]
+        public void Kolliziya_DuctThroughABeamIsCritical_ListedBeforeAPipeThroughAWall()
+        {
+            var doc = new Document("t");
+            var lvl = Level(doc, "1");
+            var st = doc.AddElement(new PipingSystemType { Name = "Т1" });
+            Wall(doc, lvl, new XYZ(0, 0, 0), new XYZ(20, 0, 0));
+            var beam = doc.AddElement(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming) });
+            beam.Geometry = new GeometryElement(new GeometryObject[] { Box(new XYZ(0, 10, 9), XYZ.BasisX, XYZ.BasisY, 20, Ft(300), Ft(500)) });
+            var duct = Duct.Create(doc, ElementId.InvalidElementId, ElementId.InvalidElementId, lvl.Id, new XYZ(5, 5, 9.5), new XYZ(5, 15, 9.5));
+            duct.Width = Ft(300);
+            duct.Height = Ft(200);
+            var pipe = PipeOf(doc, st, new XYZ(8, -5, 4), new XYZ(8, 5, 4), 100);
+
+            var r = KolliziyaCommand.Run(doc, new List<ElementId>(), WholeModel(), On(), On(), On(), On(false),
+                On(), On(), On(), On(), On(false), On(false), On(), out var clashes, out var tf);
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, r);
+            using (tf)
+            {
+                var rows = tf.Controls.OfType<WinForms.DataGridView>().Single().Rows.Cast<WinForms.DataGridViewRow>().ToList();
+                Assert.Equal(new[] { "Критик", "Тешик керак" }, rows.Select(x => (string)x.Cells[1].Value));
+                Assert.EndsWith("#" + duct.Id, (string)rows[0].Cells[2].Value);
+                Assert.StartsWith("Балка #" + beam.Id, (string)rows[0].Cells[3].Value);
+                Assert.EndsWith("#" + pipe.Id, (string)rows[1].Cells[2].Value);
+            }
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace PelraRel._10_MEP.Kolliziya
     {
         private const string Title = "PelraRel - Коллизиялар";
 
-        private sealed class Clash
+        internal sealed class Clash
         {
             public string Kind;
             public Element Mep;
@@ -68,153 +68,9 @@ namespace PelraRel._10_MEP.Kolliziya
                 };
                 if (!f.ShowOk("Текшириш")) { return Result.Cancelled; }
 
-                var mepCats = new HashSet<BuiltInCategory>();
-                if (cPipe.Checked) { mepCats.Add(BuiltInCategory.OST_PipeCurves); }
-                if (cDuct.Checked) { mepCats.Add(BuiltInCategory.OST_DuctCurves); }
-                if (cTray.Checked) { mepCats.Add(BuiltInCategory.OST_CableTray); }
-                if (cCond.Checked) { mepCats.Add(BuiltInCategory.OST_Conduit); }
-                var hostCats = new List<BuiltInCategory>();
-                if (sFraming.Checked)
-                {
-                    hostCats.Add(BuiltInCategory.OST_StructuralFraming);
-                    hostCats.Add(BuiltInCategory.OST_StructuralColumns);
-                    hostCats.Add(BuiltInCategory.OST_StructuralFoundation);
-                }
-                if (sWalls.Checked) { hostCats.Add(BuiltInCategory.OST_Walls); }
-                if (sFloors.Checked) { hostCats.Add(BuiltInCategory.OST_Floors); }
-
-                // MEP элементлари
-                List<Element> elems;
-                // Index 2 is the selection scope; non-MEP curves in the selection are dropped
-                // here.
-                if (scope.SelectedIndex == 2)
-                    elems = sel.Select(id => doc.GetElement(id)).Where(e => e is MEPCurve).ToList();
-                else if (scope.SelectedIndex == 1)
-                    elems = ViewCollector(doc, doc.ActiveView).OfClass(typeof(MEPCurve)).ToElements().ToList();
-                else
-                    elems = new FilteredElementCollector(doc).OfClass(typeof(MEPCurve)).ToElements().ToList();
-                // Category filtering happens in segment collection, so unchecked MEP types yield
-                // no segments.
-                var segs = MepGeometry.CollectSegments(doc, elems, mepCats, false);
-                // Nothing to check means no report; the command ends as cancelled, not succeeded.
-                if (segs.Count == 0)
-                { Core.Localization.LTaskDialog.Show(Title, "MEP элементлари топилмади."); return Result.Cancelled; }
-
-                var clashes = new List<Clash>();
-
-                // ---- Конструкция билан ----
-                if (hostCats.Count > 0 && (sHost.Checked || sLink.Checked))
-                {
-                    var hosts = MepGeometry.CollectHosts(doc, hostCats, sHost.Checked, sLink.Checked);
-                    // Tasks are reduced to their bounding boxes once, before the loops; tasks
-                    // without a box are ignored.
-                    List<BoundingBoxXYZ> existing = skipDone.Checked
-                        ? TeshikVazifasiCommand.ExistingTasks(doc).Select(d => d.get_BoundingBox(null)).Where(b => b != null).ToList()
-                        : new List<BoundingBoxXYZ>();
-                    foreach (var s in segs)
-                    {
-                        foreach (var h in hosts)
-                        {
-                            // The box test is a cheap pre-check; exact geometry hits are only
-                            // computed for pairs whose boxes meet.
-                            if (!MepGeometry.BoxHit(h, s)) { continue; }
-                            // Structural framing, columns and foundations are critical; walls and
-                            // floors only need an opening.
-                            bool critical = h.Cat == BuiltInCategory.OST_StructuralFraming
-                                            || h.Cat == BuiltInCategory.OST_StructuralColumns
-                                            || h.Cat == BuiltInCategory.OST_StructuralFoundation;
-                            foreach (var hit in MepGeometry.Hits(h, s.L))
-                            {
-                                // Existing task boxes suppress only non-critical hits; a clash
-                                // with framing, columns or foundations is still listed even when a
-                                // task box covers the point.
-                                if (!critical && InAny(existing, hit.Item1)) { continue; }
-                                clashes.Add(new Clash
-                                {
-                                    Kind = critical ? "Критик" : "Тешик керак",
-                                    Mep = s.Source, MepLinked = s.Linked,
-                                    MepText = MepText(s.Source),
-                                    OtherText = MepGeometry.HostCategoryText(h.Cat) + " #" + h.E.Id + " — " + h.SourceName,
-                                    Point = hit.Item1,
-                                });
-                            }
-                        }
-                    }
-                }
-
-                // ---- MEP ↔ MEP ----
-                if (mm.Checked)
-                {
-                    // MEP элементларини категория бўйича индекслаймиз.
-                    var byCat = elems.Where(e => mepCats.Contains(MepUtil.CategoryOf(e)))
-                                     .GroupBy(e => MepUtil.CategoryOf(e))
-                                     .ToDictionary(g => g.Key, g => g.Select(e => e.Id).ToList());
-                    var done = new HashSet<string>();
-                    foreach (var el in elems)
-                    {
-                        BuiltInCategory cat = MepUtil.CategoryOf(el);
-                        if (!mepCats.Contains(cat)) { continue; }
-                        // Фақат ҲАР ХИЛ турлар билан — бир тур ичидагилар "коллизия" эмас.
-                        List<ElementId> others = byCat.Where(kv => kv.Key != cat).SelectMany(kv => kv.Value).ToList();
-                        if (others.Count == 0) { continue; }
-                        IList<Element> hit;
-                        // The intersection filter can throw for some elements; that element is
-                        // skipped and the check goes on with the rest.
-                        try
-                        {
-                            hit = new FilteredElementCollector(doc, others)
-                                .WherePasses(new ElementIntersectsElementFilter(el)).ToElements();
-                        }
-                        catch { continue; }
-                        foreach (var o in hit)
-                        {
-                            // The key joins both ids in ordinal string order, so the pair A–B and
-                            // B–A map to one key and each MEP↔MEP clash is listed once even though
-                            // both elements are visited in the outer loop.
-                            string key = Min(el.Id, o.Id);
-                            if (!done.Add(key)) { continue; }
-                            clashes.Add(new Clash
-                            {
-                                Kind = "MEP ↔ MEP", Mep = el, MepText = MepText(el),
-                                OtherText = MepText(o), Point = Center(el, o),
-                            });
-                        }
-                    }
-                }
-
-                if (clashes.Count == 0)
-                {
-                    Core.Localization.LTaskDialog.Show(Title, "Коллизия топилмади. Текширилган MEP сегментлари: " + segs.Count);
-                    return Result.Succeeded;
-                }
-
-                var levels = MepUtil.Levels(doc);
-                // критиклар биринчи
-                clashes = clashes.OrderBy(c => c.Kind == "Критик" ? 0 : c.Kind == "Тешик керак" ? 1 : 2)
-                                 .ThenBy(c => c.Point == null ? 0 : c.Point.Z).ToList();
-                var hdrs = new[] { "№", "Тури", "MEP элемент", "Нима билан", "Сатҳ", "X, м", "Y, м", "Z, м" };
-                var rows = new List<string[]>();
-                var tags = new List<object>();
-                int n = 1;
-                foreach (var c in clashes)
-                {
-                    // The level shown is the one found below the clash height; no level gives an
-                    // empty cell.
-                    Level lvl = c.Point == null ? null : MepUtil.LevelBelow(levels, c.Point.Z);
-                    rows.Add(new[] { (n++).ToString(), c.Kind, c.MepText, c.OtherText,
-                        lvl == null ? "" : lvl.Name,
-                        c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.X), 2),
-                        c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.Y), 2),
-                        c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.Z), 2) });
-                    tags.Add(c);
-                }
-                int nCrit = clashes.Count(c => c.Kind == "Критик");
-                int nHole = clashes.Count(c => c.Kind == "Тешик керак");
-                int nMm = clashes.Count(c => c.Kind == "MEP ↔ MEP");
-                string summary = "Топилди: " + clashes.Count + "   (критик: " + nCrit + ", тешик керак: " + nHole +
-                    ", MEP↔MEP: " + nMm + "). Қаторларни белгилаб «Танлаш ва кўрсатиш» ёки «3D кўриниш» ни босинг" +
-                    " (ҳеч бири белгиланмаса — ҳаммаси).";
-                var tf = new TableForm("Коллизиялар", summary, hdrs, rows, tags, "Танлаш ва кўрсатиш", "3D кўриниш яратиш");
+                Result result = Run(doc, sel, scope, cPipe, cDuct, cTray, cCond, sFraming, sWalls, sFloors, sHost, sLink, mm, skipDone,
+                    out List<Clash> clashes, out TableForm tf);
+                if (tf == null) { return result; }
                 if (tf.ShowDialog() != DialogResult.OK) { return Result.Succeeded; }
 
                 var chosen = tf.SelectedTags.OfType<Clash>().ToList();
@@ -247,6 +103,162 @@ namespace PelraRel._10_MEP.Kolliziya
                 Core.Feedback.ErrorReporter.Show(Title, ex);
                 return Result.Failed;
             }
+        }
+
+        internal static Result Run(Document doc, ICollection<ElementId> sel, System.Windows.Forms.ComboBox scope, CheckBox cPipe, CheckBox cDuct,
+            CheckBox cTray, CheckBox cCond, CheckBox sFraming, CheckBox sWalls, CheckBox sFloors, CheckBox sHost, CheckBox sLink, CheckBox mm,
+            CheckBox skipDone, out List<Clash> clashes, out TableForm tf)
+        {
+            clashes = null;
+            tf = null;
+            var mepCats = new HashSet<BuiltInCategory>();
+            if (cPipe.Checked) { mepCats.Add(BuiltInCategory.OST_PipeCurves); }
+            if (cDuct.Checked) { mepCats.Add(BuiltInCategory.OST_DuctCurves); }
+            if (cTray.Checked) { mepCats.Add(BuiltInCategory.OST_CableTray); }
+            if (cCond.Checked) { mepCats.Add(BuiltInCategory.OST_Conduit); }
+            var hostCats = new List<BuiltInCategory>();
+            if (sFraming.Checked)
+            {
+                hostCats.Add(BuiltInCategory.OST_StructuralFraming);
+                hostCats.Add(BuiltInCategory.OST_StructuralColumns);
+                hostCats.Add(BuiltInCategory.OST_StructuralFoundation);
+            }
+            if (sWalls.Checked) { hostCats.Add(BuiltInCategory.OST_Walls); }
+            if (sFloors.Checked) { hostCats.Add(BuiltInCategory.OST_Floors); }
+
+            // MEP элементлари
+            List<Element> elems;
+            // Index 2 is the selection scope; non-MEP curves in the selection are dropped
+            // here.
+            if (scope.SelectedIndex == 2)
+                elems = sel.Select(id => doc.GetElement(id)).Where(e => e is MEPCurve).ToList();
+            else if (scope.SelectedIndex == 1)
+                elems = ViewCollector(doc, doc.ActiveView).OfClass(typeof(MEPCurve)).ToElements().ToList();
+            else
+                elems = new FilteredElementCollector(doc).OfClass(typeof(MEPCurve)).ToElements().ToList();
+            // Category filtering happens in segment collection, so unchecked MEP types yield
+            // no segments.
+            var segs = MepGeometry.CollectSegments(doc, elems, mepCats, false);
+            // Nothing to check means no report; the command ends as cancelled, not succeeded.
+            if (segs.Count == 0)
+            { Core.Localization.LTaskDialog.Show(Title, "MEP элементлари топилмади."); return Result.Cancelled; }
+
+            clashes = new List<Clash>();
+
+            // ---- Конструкция билан ----
+            if (hostCats.Count > 0 && (sHost.Checked || sLink.Checked))
+            {
+                var hosts = MepGeometry.CollectHosts(doc, hostCats, sHost.Checked, sLink.Checked);
+                // Tasks are reduced to their bounding boxes once, before the loops; tasks
+                // without a box are ignored.
+                List<BoundingBoxXYZ> existing = skipDone.Checked
+                    ? TeshikVazifasiCommand.ExistingTasks(doc).Select(d => d.get_BoundingBox(null)).Where(b => b != null).ToList()
+                    : new List<BoundingBoxXYZ>();
+                foreach (var s in segs)
+                {
+                    foreach (var h in hosts)
+                    {
+                        // The box test is a cheap pre-check; exact geometry hits are only
+                        // computed for pairs whose boxes meet.
+                        if (!MepGeometry.BoxHit(h, s)) { continue; }
+                        // Structural framing, columns and foundations are critical; walls and
+                        // floors only need an opening.
+                        bool critical = h.Cat == BuiltInCategory.OST_StructuralFraming
+                                        || h.Cat == BuiltInCategory.OST_StructuralColumns
+                                        || h.Cat == BuiltInCategory.OST_StructuralFoundation;
+                        foreach (var hit in MepGeometry.Hits(h, s.L))
+                        {
+                            // Existing task boxes suppress only non-critical hits; a clash
+                            // with framing, columns or foundations is still listed even when a
+                            // task box covers the point.
+                            if (!critical && InAny(existing, hit.Item1)) { continue; }
+                            clashes.Add(new Clash
+                            {
+                                Kind = critical ? "Критик" : "Тешик керак",
+                                Mep = s.Source, MepLinked = s.Linked,
+                                MepText = MepText(s.Source),
+                                OtherText = MepGeometry.HostCategoryText(h.Cat) + " #" + h.E.Id + " — " + h.SourceName,
+                                Point = hit.Item1,
+                            });
+                        }
+                    }
+                }
+            }
+
+            // ---- MEP ↔ MEP ----
+            if (mm.Checked)
+            {
+                // MEP элементларини категория бўйича индекслаймиз.
+                var byCat = elems.Where(e => mepCats.Contains(MepUtil.CategoryOf(e)))
+                                 .GroupBy(e => MepUtil.CategoryOf(e))
+                                 .ToDictionary(g => g.Key, g => g.Select(e => e.Id).ToList());
+                var done = new HashSet<string>();
+                foreach (var el in elems)
+                {
+                    BuiltInCategory cat = MepUtil.CategoryOf(el);
+                    if (!mepCats.Contains(cat)) { continue; }
+                    // Фақат ҲАР ХИЛ турлар билан — бир тур ичидагилар "коллизия" эмас.
+                    List<ElementId> others = byCat.Where(kv => kv.Key != cat).SelectMany(kv => kv.Value).ToList();
+                    if (others.Count == 0) { continue; }
+                    IList<Element> hit;
+                    // The intersection filter can throw for some elements; that element is
+                    // skipped and the check goes on with the rest.
+                    try
+                    {
+                        hit = new FilteredElementCollector(doc, others)
+                            .WherePasses(new ElementIntersectsElementFilter(el)).ToElements();
+                    }
+                    catch { continue; }
+                    foreach (var o in hit)
+                    {
+                        // The key joins both ids in ordinal string order, so the pair A–B and
+                        // B–A map to one key and each MEP↔MEP clash is listed once even though
+                        // both elements are visited in the outer loop.
+                        string key = Min(el.Id, o.Id);
+                        if (!done.Add(key)) { continue; }
+                        clashes.Add(new Clash
+                        {
+                            Kind = "MEP ↔ MEP", Mep = el, MepText = MepText(el),
+                            OtherText = MepText(o), Point = Center(el, o),
+                        });
+                    }
+                }
+            }
+
+            if (clashes.Count == 0)
+            {
+                Core.Localization.LTaskDialog.Show(Title, "Коллизия топилмади. Текширилган MEP сегментлари: " + segs.Count);
+                return Result.Succeeded;
+            }
+
+            var levels = MepUtil.Levels(doc);
+            // критиклар биринчи
+            clashes = clashes.OrderBy(c => c.Kind == "Критик" ? 0 : c.Kind == "Тешик керак" ? 1 : 2)
+                             .ThenBy(c => c.Point == null ? 0 : c.Point.Z).ToList();
+            var hdrs = new[] { "№", "Тури", "MEP элемент", "Нима билан", "Сатҳ", "X, м", "Y, м", "Z, м" };
+            var rows = new List<string[]>();
+            var tags = new List<object>();
+            int n = 1;
+            foreach (var c in clashes)
+            {
+                // The level shown is the one found below the clash height; no level gives an
+                // empty cell.
+                Level lvl = c.Point == null ? null : MepUtil.LevelBelow(levels, c.Point.Z);
+                rows.Add(new[] { (n++).ToString(), c.Kind, c.MepText, c.OtherText,
+                    lvl == null ? "" : lvl.Name,
+                    c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.X), 2),
+                    c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.Y), 2),
+                    c.Point == null ? "" : MepUtil.F(MepUtil.M(c.Point.Z), 2) });
+                tags.Add(c);
+            }
+            int nCrit = clashes.Count(c => c.Kind == "Критик");
+            int nHole = clashes.Count(c => c.Kind == "Тешик керак");
+            int nMm = clashes.Count(c => c.Kind == "MEP ↔ MEP");
+            string summary = "Топилди: " + clashes.Count + "   (критик: " + nCrit + ", тешик керак: " + nHole +
+                ", MEP↔MEP: " + nMm + "). Қаторларни белгилаб «Танлаш ва кўрсатиш» ёки «3D кўриниш» ни босинг" +
+                " (ҳеч бири белгиланмаса — ҳаммаси).";
+            tf = new TableForm("Коллизиялар", summary, hdrs, rows, tags, "Танлаш ва кўрсатиш", "3D кўриниш яратиш");
+            return Result.Succeeded;
         }
 
         private static FilteredElementCollector ViewCollector(Document doc, Autodesk.Revit.DB.View v)

@@ -118,195 +118,8 @@ public sealed class TeshikVazifasiCommand : IExternalCommand
             };
             if (!dlg.ShowOk("Вазифа қўйиш")) return Result.Cancelled;
 
-            // ---- Рўйхатлар
-            var mepCats = new HashSet<BuiltInCategory>();
-            if (cPipe.Checked) mepCats.Add(BuiltInCategory.OST_PipeCurves);
-            if (cDuct.Checked) mepCats.Add(BuiltInCategory.OST_DuctCurves);
-            if (cTray.Checked) mepCats.Add(BuiltInCategory.OST_CableTray);
-            if (cCond.Checked) mepCats.Add(BuiltInCategory.OST_Conduit);
-            var hostCats = new List<BuiltInCategory>();
-            if (hWalls.Checked) hostCats.Add(BuiltInCategory.OST_Walls);
-            if (hFloors.Checked) hostCats.Add(BuiltInCategory.OST_Floors);
-
-            // MEP — актив/бутун/танланган/линклардан
-            IEnumerable<Element> mepEls;
-            if (scope.SelectedIndex == 2)
-                mepEls = sel.Select(id => doc.GetElement(id)).Where(e => e is MEPCurve);
-            else if (scope.SelectedIndex == 1)
-                mepEls = SafeViewCollector(doc, doc.ActiveView)
-                    .OfClass(typeof(MEPCurve)).ToElements();
-            else
-                mepEls = new FilteredElementCollector(doc)
-                    .OfClass(typeof(MEPCurve)).ToElements();
-            List<MepSeg> segs = MepGeometry.CollectSegments(doc, mepEls, mepCats,
-                links.Checked && scope.SelectedIndex != 2);
-            if (segs.Count == 0)
-            {
-                LTaskDialog.Show(Title, "Танланган турдаги тўғри MEP элементлари топилмади.");
-                return Result.Cancelled;
-            }
-            List<HostItem> hosts = MepGeometry.CollectHosts(doc, hostCats, hHost.Checked, hLinks.Checked);
-            if (hosts.Count == 0)
-            {
-                LTaskDialog.Show(Title, "Девор ёки плита топилмади.");
-                return Result.Cancelled;
-            }
-
-            // Revit works in feet internally, so every mm value from the form is divided by 304.8.
-            double clrFt = (double)clr.Value / 304.8;
-            double stepMm = (double)step.Value;
-            // Rounds a size in feet up to the next multiple of the rounding step in mm; the 1e-9
-            // keeps an exact multiple from being bumped a whole step. With step 50, 130 mm becomes
-            // 150 mm and 150 mm stays 150 mm.
-            Func<double, double> up = ft => Math.Ceiling(ft * 304.8 / stepMm - 1e-9) * stepMm / 304.8;
-            double margin = 20.0 / 304.8; // конструкция чегарасини кесиб ўтмаслик учун запас
-
-            // Мавжуд вазифалар — такрорламаслик учун (қайта ишга тушганда)
-            var tasks = ExistingTasks(doc);
-            // Boxes of existing tasks, plus every task created in this run, are checked before
-            // placing a new one, so running the command again or hitting the same spot twice adds
-            // no duplicate.
-            var foundBoxes = tasks
-                .Select(d => d.get_BoundingBox(null))
-                .Where(b => b != null)
-                .Select(b => Tuple.Create(b.Min, b.Max))
-                .ToList();
-
-            var warnings = new List<string>();
-            var created = new List<NewTask>();
-            int skippedParallel = 0, skippedCurved = 0, errors = 0, skippedFound = 0, merged = 0, mergedLayers = 0;
-            var levels = MepUtil.Levels(doc);
-            double z0 = MepUtil.ProjectZeroZ(doc);
-
-            using (var tg = new TransactionGroup(doc, "PelraRel — Тешик вазифаси"))
-            {
-                tg.Start();
-                using (var tx = new Transaction(doc, "PelraRel — вазифа параметрлари"))
-                {
-                    tx.Start();
-                    MepSharedParams.Ensure(doc, commandData.Application.Application,
-                        new[] { BuiltInCategory.OST_GenericModel }, Specs, warnings);
-                    tx.Commit();
-                }
-
-                using var t = new Transaction(doc, "PelraRel — тешик вазифалари");
-                t.Start();
-                // With the small-hit option off or absent the threshold is 0, so no hit is counted
-                // as skipped for being too short.
-                double minHitFt = merge != null && merge.Checked ? MinPenetrationMm / 304.8 : 0;
-                foreach (MepSeg s in segs)
-                {
-                    XYZ v = s.L.Direction;
-                    var hz = new XYZ(v.X, v.Y, 0);
-                    double hl = hz.GetLength();
-                    var hits = new List<SegHit>();
-                    foreach (HostItem h in hosts)
-                    {
-                        if (!MepGeometry.BoxHit(h, s)) continue;
-                        bool isWall = h.Cat == BuiltInCategory.OST_Walls;
-                        // Thresholds on the Z component of the unit direction: above 0.9 (about
-                        // 64° from horizontal) a run is treated as a riser and never gets a wall
-                        // task; below 0.3 it is treated as horizontal and never gets a floor task.
-                        if (isWall && Math.Abs(v.Z) > 0.9) continue; // тик қувур — девордан ўтмайди
-                        if (!isWall && Math.Abs(v.Z) < 0.3) continue; // горизонтал қувур — плитадан ўтмайди
-                        foreach (Tuple<XYZ, double> hit in MepGeometry.Hits(h, s.L))
-                        {
-                            if (hit.Item2 < minHitFt) { merged++; continue; }
-                            hits.Add(new SegHit
-                            {
-                                H = h,
-                                P = hit.Item1,
-                                Len = hit.Item2,
-                                IsWall = isWall,
-                                T = (hit.Item1 - s.L.GetEndPoint(0)).DotProduct(v),
-                            });
-                        }
-                    }
-                    if (joinLayers != null && joinLayers.Checked)
-                        mergedLayers += MergeWallLayers(hits, v);
-                    foreach (SegHit hit in hits)
-                    {
-                        XYZ p = hit.P;
-                        HostItem h = hit.H;
-                        bool isWall = hit.IsWall;
-                        // Only the hit point is tested, with a 0.01 ft tolerance, so a new task
-                        // overlapping an existing one off that point is still created.
-                        if (Inside(foundBoxes, p)) { skippedFound++; continue; }
-                        try
-                        {
-                            NewTask task = isWall
-                                ? WallTask(doc, s, h, p, hl, hz, clrFt, up, margin, roundPipes.Checked,
-                                    ref skippedParallel, ref skippedCurved, hit.SpanDepth)
-                                : FloorTask(doc, s, h, p, hit.Len, Math.Abs(v.Z), clrFt, up, margin,
-                                    roundPipes.Checked);
-                            if (task is null) continue;
-                            if (hit.Layers > 1)
-                                task.HostText += " + " + (hit.Layers - 1) + Lang.Pick(" қатлам", " сл.");
-                            task.System = MepUtil.SystemKey(s.Source);
-                            created.Add(task);
-                            BoundingBoxXYZ b = task.Ds.get_BoundingBox(null);
-                            // Adding the new box right away stops a second segment through the
-                            // same spot in this run from creating another task; the small fallback
-                            // box covers a missing bounding box.
-                            if (b != null) foundBoxes.Add(Tuple.Create(b.Min, b.Max));
-                            else foundBoxes.Add(Tuple.Create(p - new XYZ(.05, .05, .05), p + new XYZ(.05, .05, .05)));
-                        }
-                        catch { errors++; }
-                    }
-                }
-
-                // Номерлаш: қаватдан қаватга, Y ва X бўйича (пастки чегара бўйича қават)
-                string prefix = mark.Text ?? "";
-                // Numbering continues after the highest number already used with this prefix, so
-                // earlier marks are never reused.
-                int next = MaxMark(tasks, prefix) + 1;
-                foreach (NewTask nt in created
-                             .OrderBy(t => MepUtil.LevelBelow(levels, t.Bottom) is Level lv ? lv.Elevation : 0)
-                             .ThenByDescending(t => Math.Round(t.Center.Y, 1)) // Y 0.1 фут бирлигида яхлитланади
-                             .ThenBy(t => t.Center.X))
-                {
-                    Level lv = MepUtil.LevelBelow(levels, nt.Bottom);
-                    MepUtil.SetText(nt.Ds, PMark, prefix + next++);
-                    MepUtil.SetText(nt.Ds, PHost, nt.HostText);
-                    MepUtil.SetDouble(nt.Ds, PWidth, nt.Width);
-                    MepUtil.SetDouble(nt.Ds, PHeight, nt.Height);
-                    MepUtil.SetText(nt.Ds, PElev, MepUtil.ElevText(nt.Bottom - z0));
-                    MepUtil.SetDouble(nt.Ds, PFromLevel, lv is not null ? nt.Bottom - lv.Elevation : nt.Bottom);
-                    MepUtil.SetText(nt.Ds, PLevel, lv is not null ? lv.Name : "");
-                    MepUtil.SetText(nt.Ds, PShape, nt.Round ? "Круглое" : "Прямоугольное");
-                    MepUtil.SetText(nt.Ds, PSystem, nt.System);
-                }
-
-                // Parameters are written in the same transaction as the shapes, after
-                // MepSharedParams.Ensure has bound them to Generic Models in the earlier
-                // transaction.
-                t.Commit();
-
-                // The schedule is also made when nothing new was created but tasks already exist.
-                if (makeSchedule.Checked && (created.Count > 0 || tasks.Count > 0))
-                {
-                    using var t2 = new Transaction(doc, "PelraRel — ведомость отверстий");
-                    t2.Start();
-                    EnsureSchedule(doc, warnings);
-                    t2.Commit();
-                }
-                // Assimilate folds the inner transactions into a single undo step.
-                tg.Assimilate();
-            }
-
-            var sb = new StringBuilder();
-            sb.AppendLine("Тайёр.");
-            sb.AppendLine("Текширилган MEP сегментлари: " + segs.Count + ",  конструкциялар: " + hosts.Count);
-            sb.AppendLine("Янги тешик вазифалари: " + created.Count);
-            if (skippedFound > 0) sb.AppendLine("Вазифа аллақачон бор (ўтказилди): " + skippedFound);
-            if (skippedParallel > 0) sb.AppendLine("Деворга деярли параллел қувурлар (ўтказилди): " + skippedParallel);
-            if (skippedCurved > 0) sb.AppendLine("Эгри деворлар (ўтказилди): " + skippedCurved);
-            if (merged > 0) sb.AppendLine("Кичик тегишлар (< " + MinPenetrationMm + " мм, ўтказилди): " + merged);
-            if (mergedLayers > 0) sb.AppendLine("Ёндош девор қатламлари бирлаштирилди: " + mergedLayers);
-            if (errors > 0) sb.AppendLine("Яратиб бўлмади: " + errors);
-            foreach (string wmsg in warnings) sb.AppendLine(wmsg);
-            LTaskDialog.Show(Title, sb.ToString().TrimEnd());
-            return Result.Succeeded;
+            return Run(commandData, doc, sel, scope, cPipe, cDuct, cTray, cCond, links, hWalls, hFloors, hHost, hLinks,
+                clr, step, roundPipes, merge, joinLayers, mark, makeSchedule);
         }
         catch (Exception ex)
         {
@@ -314,6 +127,202 @@ public sealed class TeshikVazifasiCommand : IExternalCommand
             ErrorReporter.Show(Title, ex);
             return Result.Failed;
         }
+    }
+
+    internal static Result Run(ExternalCommandData commandData, Document doc, ICollection<ElementId> sel, ComboBox scope,
+        CheckBox cPipe, CheckBox cDuct, CheckBox cTray, CheckBox cCond, CheckBox links, CheckBox hWalls, CheckBox hFloors,
+        CheckBox hHost, CheckBox hLinks, NumericUpDown clr, NumericUpDown step, CheckBox roundPipes, CheckBox merge,
+        CheckBox joinLayers, TextBox mark, CheckBox makeSchedule)
+    {
+        // ---- Рўйхатлар
+        var mepCats = new HashSet<BuiltInCategory>();
+        if (cPipe.Checked) mepCats.Add(BuiltInCategory.OST_PipeCurves);
+        if (cDuct.Checked) mepCats.Add(BuiltInCategory.OST_DuctCurves);
+        if (cTray.Checked) mepCats.Add(BuiltInCategory.OST_CableTray);
+        if (cCond.Checked) mepCats.Add(BuiltInCategory.OST_Conduit);
+        var hostCats = new List<BuiltInCategory>();
+        if (hWalls.Checked) hostCats.Add(BuiltInCategory.OST_Walls);
+        if (hFloors.Checked) hostCats.Add(BuiltInCategory.OST_Floors);
+
+        // MEP — актив/бутун/танланган/линклардан
+        IEnumerable<Element> mepEls;
+        if (scope.SelectedIndex == 2)
+            mepEls = sel.Select(id => doc.GetElement(id)).Where(e => e is MEPCurve);
+        else if (scope.SelectedIndex == 1)
+            mepEls = SafeViewCollector(doc, doc.ActiveView)
+                .OfClass(typeof(MEPCurve)).ToElements();
+        else
+            mepEls = new FilteredElementCollector(doc)
+                .OfClass(typeof(MEPCurve)).ToElements();
+        List<MepSeg> segs = MepGeometry.CollectSegments(doc, mepEls, mepCats,
+            links.Checked && scope.SelectedIndex != 2);
+        if (segs.Count == 0)
+        {
+            LTaskDialog.Show(Title, "Танланган турдаги тўғри MEP элементлари топилмади.");
+            return Result.Cancelled;
+        }
+        List<HostItem> hosts = MepGeometry.CollectHosts(doc, hostCats, hHost.Checked, hLinks.Checked);
+        if (hosts.Count == 0)
+        {
+            LTaskDialog.Show(Title, "Девор ёки плита топилмади.");
+            return Result.Cancelled;
+        }
+
+        // Revit works in feet internally, so every mm value from the form is divided by 304.8.
+        double clrFt = (double)clr.Value / 304.8;
+        double stepMm = (double)step.Value;
+        // Rounds a size in feet up to the next multiple of the rounding step in mm; the 1e-9
+        // keeps an exact multiple from being bumped a whole step. With step 50, 130 mm becomes
+        // 150 mm and 150 mm stays 150 mm.
+        Func<double, double> up = ft => Math.Ceiling(ft * 304.8 / stepMm - 1e-9) * stepMm / 304.8;
+        double margin = 20.0 / 304.8; // конструкция чегарасини кесиб ўтмаслик учун запас
+
+        // Мавжуд вазифалар — такрорламаслик учун (қайта ишга тушганда)
+        var tasks = ExistingTasks(doc);
+        // Boxes of existing tasks, plus every task created in this run, are checked before
+        // placing a new one, so running the command again or hitting the same spot twice adds
+        // no duplicate.
+        var foundBoxes = tasks
+            .Select(d => d.get_BoundingBox(null))
+            .Where(b => b != null)
+            .Select(b => Tuple.Create(b.Min, b.Max))
+            .ToList();
+
+        var warnings = new List<string>();
+        var created = new List<NewTask>();
+        int skippedParallel = 0, skippedCurved = 0, errors = 0, skippedFound = 0, merged = 0, mergedLayers = 0;
+        var levels = MepUtil.Levels(doc);
+        double z0 = MepUtil.ProjectZeroZ(doc);
+
+        using (var tg = new TransactionGroup(doc, "PelraRel — Тешик вазифаси"))
+        {
+            tg.Start();
+            using (var tx = new Transaction(doc, "PelraRel — вазифа параметрлари"))
+            {
+                tx.Start();
+                MepSharedParams.Ensure(doc, commandData.Application.Application,
+                    new[] { BuiltInCategory.OST_GenericModel }, Specs, warnings);
+                tx.Commit();
+            }
+
+            using var t = new Transaction(doc, "PelraRel — тешик вазифалари");
+            t.Start();
+            // With the small-hit option off or absent the threshold is 0, so no hit is counted
+            // as skipped for being too short.
+            double minHitFt = merge != null && merge.Checked ? MinPenetrationMm / 304.8 : 0;
+            foreach (MepSeg s in segs)
+            {
+                XYZ v = s.L.Direction;
+                var hz = new XYZ(v.X, v.Y, 0);
+                double hl = hz.GetLength();
+                var hits = new List<SegHit>();
+                foreach (HostItem h in hosts)
+                {
+                    if (!MepGeometry.BoxHit(h, s)) continue;
+                    bool isWall = h.Cat == BuiltInCategory.OST_Walls;
+                    // Thresholds on the Z component of the unit direction: above 0.9 (about
+                    // 64° from horizontal) a run is treated as a riser and never gets a wall
+                    // task; below 0.3 it is treated as horizontal and never gets a floor task.
+                    if (isWall && Math.Abs(v.Z) > 0.9) continue; // тик қувур — девордан ўтмайди
+                    if (!isWall && Math.Abs(v.Z) < 0.3) continue; // горизонтал қувур — плитадан ўтмайди
+                    foreach (Tuple<XYZ, double> hit in MepGeometry.Hits(h, s.L))
+                    {
+                        if (hit.Item2 < minHitFt) { merged++; continue; }
+                        hits.Add(new SegHit
+                        {
+                            H = h,
+                            P = hit.Item1,
+                            Len = hit.Item2,
+                            IsWall = isWall,
+                            T = (hit.Item1 - s.L.GetEndPoint(0)).DotProduct(v),
+                        });
+                    }
+                }
+                if (joinLayers != null && joinLayers.Checked)
+                    mergedLayers += MergeWallLayers(hits, v);
+                foreach (SegHit hit in hits)
+                {
+                    XYZ p = hit.P;
+                    HostItem h = hit.H;
+                    bool isWall = hit.IsWall;
+                    // Only the hit point is tested, with a 0.01 ft tolerance, so a new task
+                    // overlapping an existing one off that point is still created.
+                    if (Inside(foundBoxes, p)) { skippedFound++; continue; }
+                    try
+                    {
+                        NewTask task = isWall
+                            ? WallTask(doc, s, h, p, hl, hz, clrFt, up, margin, roundPipes.Checked,
+                                ref skippedParallel, ref skippedCurved, hit.SpanDepth)
+                            : FloorTask(doc, s, h, p, hit.Len, Math.Abs(v.Z), clrFt, up, margin,
+                                roundPipes.Checked);
+                        if (task is null) continue;
+                        if (hit.Layers > 1)
+                            task.HostText += " + " + (hit.Layers - 1) + Lang.Pick(" қатлам", " сл.");
+                        task.System = MepUtil.SystemKey(s.Source);
+                        created.Add(task);
+                        BoundingBoxXYZ b = task.Ds.get_BoundingBox(null);
+                        // Adding the new box right away stops a second segment through the
+                        // same spot in this run from creating another task; the small fallback
+                        // box covers a missing bounding box.
+                        if (b != null) foundBoxes.Add(Tuple.Create(b.Min, b.Max));
+                        else foundBoxes.Add(Tuple.Create(p - new XYZ(.05, .05, .05), p + new XYZ(.05, .05, .05)));
+                    }
+                    catch { errors++; }
+                }
+            }
+
+            // Номерлаш: қаватдан қаватга, Y ва X бўйича (пастки чегара бўйича қават)
+            string prefix = mark.Text ?? "";
+            // Numbering continues after the highest number already used with this prefix, so
+            // earlier marks are never reused.
+            int next = MaxMark(tasks, prefix) + 1;
+            foreach (NewTask nt in created
+                         .OrderBy(t => MepUtil.LevelBelow(levels, t.Bottom) is Level lv ? lv.Elevation : 0)
+                         .ThenByDescending(t => Math.Round(t.Center.Y, 1)) // Y 0.1 фут бирлигида яхлитланади
+                         .ThenBy(t => t.Center.X))
+            {
+                Level lv = MepUtil.LevelBelow(levels, nt.Bottom);
+                MepUtil.SetText(nt.Ds, PMark, prefix + next++);
+                MepUtil.SetText(nt.Ds, PHost, nt.HostText);
+                MepUtil.SetDouble(nt.Ds, PWidth, nt.Width);
+                MepUtil.SetDouble(nt.Ds, PHeight, nt.Height);
+                MepUtil.SetText(nt.Ds, PElev, MepUtil.ElevText(nt.Bottom - z0));
+                MepUtil.SetDouble(nt.Ds, PFromLevel, lv is not null ? nt.Bottom - lv.Elevation : nt.Bottom);
+                MepUtil.SetText(nt.Ds, PLevel, lv is not null ? lv.Name : "");
+                MepUtil.SetText(nt.Ds, PShape, nt.Round ? "Круглое" : "Прямоугольное");
+                MepUtil.SetText(nt.Ds, PSystem, nt.System);
+            }
+
+            // Parameters are written in the same transaction as the shapes, after
+            // MepSharedParams.Ensure has bound them to Generic Models in the earlier
+            // transaction.
+            t.Commit();
+
+            // The schedule is also made when nothing new was created but tasks already exist.
+            if (makeSchedule.Checked && (created.Count > 0 || tasks.Count > 0))
+            {
+                using var t2 = new Transaction(doc, "PelraRel — ведомость отверстий");
+                t2.Start();
+                EnsureSchedule(doc, warnings);
+                t2.Commit();
+            }
+            // Assimilate folds the inner transactions into a single undo step.
+            tg.Assimilate();
+        }
+
+        var sb = new StringBuilder();
+        sb.AppendLine("Тайёр.");
+        sb.AppendLine("Текширилган MEP сегментлари: " + segs.Count + ",  конструкциялар: " + hosts.Count);
+        sb.AppendLine("Янги тешик вазифалари: " + created.Count);
+        if (skippedFound > 0) sb.AppendLine("Вазифа аллақачон бор (ўтказилди): " + skippedFound);
+        if (skippedParallel > 0) sb.AppendLine("Деворга деярли параллел қувурлар (ўтказилди): " + skippedParallel);
+        if (skippedCurved > 0) sb.AppendLine("Эгри деворлар (ўтказилди): " + skippedCurved);
+        if (merged > 0) sb.AppendLine("Кичик тегишлар (< " + MinPenetrationMm + " мм, ўтказилди): " + merged);
+        if (mergedLayers > 0) sb.AppendLine("Ёндош девор қатламлари бирлаштирилди: " + mergedLayers);
+        if (errors > 0) sb.AppendLine("Яратиб бўлмади: " + errors);
+        foreach (string wmsg in warnings) sb.AppendLine(wmsg);
+        LTaskDialog.Show(Title, sb.ToString().TrimEnd());
+        return Result.Succeeded;
     }
 
     // === Девор ичидаги туташ қатламлар (пардоз + девор) — битта вазифага ===
