@@ -42,6 +42,25 @@ namespace PelraRel.Tests.ChecksCde
         }
 
         [Fact]
+        public void NwdToCde_TheChosenFileIsUploaded_AndTheSameBytesDownloadBack()
+        {
+            Guid project = _cde.NewProject("NWD");
+            string path = TempFile("House.nwd", "");
+            byte[] bytes = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
+            File.WriteAllBytes(path, bytes);
+            using (var client = _cde.Login())
+            {
+                Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, NwdToCdeCommand.Run(client, new CdeProjectDto { id = project }, path, "AR"));
+                var d = client.GetDocumentsAsync(project).Result.Single();
+                Assert.Equal(("House.nwd", "AR", 1), (d.fileName, d.discipline, d.currentVersion));
+                Assert.Equal("NWD", client.GetVersionsAsync(d.id).Result.Single().comment);
+                string back = Path.Combine(Path.GetDirectoryName(TempFile("x", "")), "back.nwd");
+                client.DownloadToFileAsync(d.id, 1, back).Wait();
+                Assert.Equal(bytes, File.ReadAllBytes(back));
+            }
+        }
+
+        [Fact]
         public void CdeStatus_PromotedDocumentMovesToTheSharedFolder()
         {
             Guid project = _cde.NewProject("STAT");
