@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
             Definition = definition;
             IsShared = true;
             GUID = definition.GUID;
-            Id = new ElementId(_nextId++);
+            Id = (element?.Document != null ? SharedParameterElement.Lookup(element.Document, definition.GUID)?.Id : null) ?? new ElementId(_nextId++);
         }
 
         public Element Element { get; }

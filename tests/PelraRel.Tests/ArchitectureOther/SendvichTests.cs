@@ -113,13 +113,23 @@ namespace PelraRel.Tests.ArchitectureOther
             List<SpPanel> panels = new SendvichEngine(doc, new SendvichSettings()).CollectModelPanels();
             var engine = new SpDoborEngine(doc, new SpDoborSettings { Drawings = false });
 
+            ViewSchedule spec = null;
             using (var t = new Transaction(doc, "t"))
             {
                 t.Start();
                 engine.EnsureParams();
                 engine.Run(panels, new[] { wall.Id });
+                // a roof node's item: the roof has its own schedule
+                var roofItem = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+                roofItem.LookupParameter(SpDoborEngine.PNode).Set(SpRoofCatalog.NodeRidge);
+                roofItem.LookupParameter("PelraRel_Наименование").Set("Уплотнитель кровельный");
+                spec = engine.EnsureSchedule();
                 t.Commit();
             }
+            var body = spec.GetTableData().GetSectionData(SectionType.Body);
+            var cells = Enumerable.Range(0, body.NumberOfRows).SelectMany(r => Enumerable.Range(0, body.NumberOfColumns).Select(c => body.GetCellText(r, c))).ToList();
+            Assert.Contains("ПХГ-2", cells);
+            Assert.DoesNotContain("Уплотнитель кровельный", cells);
             // base and top flashings over 6 m; the grid support falls on a panel joint, so it is the joint profile ПХГ-2
             Assert.Equal(3, engine.Pieces);
             Assert.Equal(15.0, engine.Meters, 2);

@@ -690,7 +690,7 @@ namespace PelraRel._09_Arxitektura.SendvichPanel
                 fNode.IsHidden = true;
                 def.AddSortGroupField(new ScheduleSortGroupField(fNode.FieldId) { ShowHeader = true });
                 // Elements with an empty node value are dropped from the schedule.
-                try { def.AddFilter(new ScheduleFilter(fNode.FieldId, ScheduleFilterType.HasNoValue)); } catch { }
+                try { def.AddFilter(new ScheduleFilter(fNode.FieldId, ScheduleFilterType.HasValue)); } catch { }
             }
             if (fName != null) def.AddSortGroupField(new ScheduleSortGroupField(fName.FieldId));
             if (fDesc != null) def.AddSortGroupField(new ScheduleSortGroupField(fDesc.FieldId));
@@ -715,8 +715,8 @@ namespace PelraRel._09_Arxitektura.SendvichPanel
                     var fld = def.GetField(i);
                     if (fld.ParameterId != pid) continue;
                     foreach (var f in def.GetFilters())
-                        if (f.FieldId == fld.FieldId && f.FilterType == ScheduleFilterType.NotEndsWith) return;
-                    def.AddFilter(new ScheduleFilter(fld.FieldId, ScheduleFilterType.NotEndsWith, "Кровля"));
+                        if (f.FieldId == fld.FieldId && f.FilterType == ScheduleFilterType.NotBeginsWith) return;
+                    def.AddFilter(new ScheduleFilter(fld.FieldId, ScheduleFilterType.NotBeginsWith, "Кровля"));
                     return;
                 }
             }
