@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInCategory): Revit is a host program and is not rebuilt here.
 // Every BuiltInCategory name the add-in uses, each with its own negative id as Revit's are.
-// Doors, windows, floors, walls, structural foundations and the electrical and lighting categories carry Revit's own ids:
-// the add-in compares those raw values.
+// The categories the add-in compares by raw value carry Revit's own ids: doors, windows, floors, walls, structural
+// columns, framing and foundations, door and window tags, toposolids and the electrical and lighting categories.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
@@ -24,6 +24,7 @@ namespace Autodesk.Revit.DB
         OST_Coupler = -2000015,
         OST_CurtainWallPanels = -2000016,
         OST_Doors = -2000023,
+        OST_DoorTags = -2000460,
         OST_DuctAccessory = -2000018,
         OST_DuctCurves = -2000019,
         OST_DuctFitting = -2000020,
@@ -108,18 +109,20 @@ namespace Autodesk.Revit.DB
         OST_StructConnectionWelds = -2000098,
         OST_StructConnections = -2000099,
         OST_StructuralColumnTags = -2000100,
-        OST_StructuralColumns = -2000101,
+        OST_StructuralColumns = -2001330,
         OST_StructuralFoundation = -2001300,
-        OST_StructuralFraming = -2000103,
+        OST_StructuralFraming = -2001320,
         OST_StructuralFramingTags = -2000104,
         OST_StructuralTruss = -2000105,
         OST_TitleBlocks = -2000107,
         OST_Topography = -2000108,
+        OST_Toposolid = -2001079,
         OST_Viewers = -2000109,
         OST_Viewports = -2000110,
         OST_Views = -2000111,
         OST_Walls = -2000011,
         OST_Windows = -2000014,
+        OST_WindowTags = -2000450,
         // The categories the stand-in gives its own element classes.
         OST_Schedules = -2000114,
         OST_TextNotes = -2000115,

@@ -20,21 +20,24 @@ namespace PelraRel.Tests.ChecksCde
             return w;
         }
 
-        // These tests start from joined pairs and check the order that JoinOrderCommand sets.
+        // As JoinOrderCommand: the touching column and wall are joined, then the order is set.
         [Fact]
-        public void JoinOrder_TheColumnCutsTheWallItIsJoinedTo()
+        public void JoinOrder_JoinsTheColumnToTheWallAndTheColumnCutsIt()
         {
             var doc = new Document("join");
             Wall wall = WallAt(doc, true, new XYZ(0, 0, 0), new XYZ(10, 0, 0));
             Element column = Box(doc, BuiltInCategory.OST_StructuralColumns, new XYZ(4, -1, 0), new XYZ(6, 1, 10));
-            JoinOrderResult order;
+            JoinOrderResult geo, order;
             using (var t = new Transaction(doc, "join"))
             {
                 t.Start();
-                JoinGeometryUtils.JoinGeometry(doc, wall, column);
+                geo = new JoinGeometryService().Process(doc);
+                doc.Regenerate();
                 order = new JoinOrderService().Process(doc);
                 t.Commit();
             }
+            Assert.Equal(1, geo.Joined);
+            Assert.True(JoinGeometryUtils.AreElementsJoined(doc, wall, column));
             Assert.Equal(1, order.Corrected);
             Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(doc, column, wall));
             Assert.Equal(0, new JoinOrderService().Process(doc).Corrected);
