@@ -139,9 +139,13 @@ namespace Autodesk.Revit.Creation
         {
             DetailCurve dc = geometryCurve is Arc ? new DetailArc() : (DetailCurve)new DetailLine();
             dc.OwnerViewId = view.Id;
-            dc.GeometryCurve = geometryCurve;
+            Curve c = dc.GeometryCurve = geometryCurve.Clone();
             dc.Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
-            return _doc.AddElement(dc);
+            _doc.AddElement(dc);
+            // The element's curve references itself and its ends, which dimensions take.
+            c.Reference = new Reference(dc);
+            c.EndReferences = new[] { new Reference(dc) { GlobalPoint = c.GetEndPoint(0) }, new Reference(dc) { GlobalPoint = c.GetEndPoint(1) } };
+            return dc;
         }
 
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)

@@ -59,7 +59,9 @@ namespace Autodesk.Revit.DB
             return PointAt(index == 0 ? Start : End);
         }
 
-        public Reference GetEndPointReference(int index) => Reference;
+        /// <summary>An element's curve references its ends too; otherwise the curve's own reference.</summary>
+        internal Reference[] EndReferences;
+        public Reference GetEndPointReference(int index) => EndReferences?[index] ?? Reference;
 
         public double ComputeRawParameter(double normalized) => Start + normalized * (End - Start);
         public double ComputeNormalizedParameter(double raw) => Math.Abs(End - Start) < 1e-15 ? 0 : (raw - Start) / (End - Start);

@@ -137,7 +137,7 @@ namespace PelraRel.Tests.Steel
         }
 
         [Fact]
-        public void UzelChizma_MakesASideSectionOfEachNodeType_AndPutsItOnASheet()
+        public void UzelChizma_MakesADimensionedSideSectionOfEachNodeType_AndPutsItOnASheet()
         {
             var doc = new Document("t");
             var (beam, _) = BeamOnColumn(doc);
@@ -159,6 +159,10 @@ namespace PelraRel.Tests.Steel
             var sheet = doc.Elements.OfType<ViewSheet>().Single(x => x.SheetNumber == "КМ-У1");
             Assert.Contains(doc.Elements.OfType<Viewport>(), v => v.SheetId == sheet.Id && v.ViewId == view.Id);
             Assert.Contains(doc.Elements.OfType<TextNote>(), n => n.OwnerViewId == sheet.Id && n.Text.StartsWith("Примечания"));
+            // dimensioned on the reference lines: the plate's edges and bolt rows, then the node face, plate edge and beam end
+            var dims = doc.Elements.OfType<Dimension>().Where(d => d.OwnerViewId == view.Id)
+                .Select(d => string.Join(",", d.Segments.Cast<DimensionSegment>().Select(g => g.ValueString)));
+            Assert.Equal(new[] { "90,80,90", "45,175" }, dims);
         }
 
         [Fact]
