@@ -29,6 +29,14 @@ namespace Autodesk.Revit.DB
             if (_structure != null) Width = _structure.GetWidth();
             Touch(true);
         }
+
+        public override ElementType Duplicate(string name)
+        {
+            var copy = (HostObjAttributes)base.Duplicate(name);
+            copy._structure = _structure?.Copy();
+            copy.Width = Width;
+            return copy;
+        }
     }
 
     public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5 }

@@ -67,15 +67,19 @@ namespace PelraRel.Tests.Ai
         }
 
         [Fact]
-        public void PlaceColumns_OfANewSize_CopiesTheTypeAndSetsItsSizes()
+        public void PlaceColumnsAndWalls_OfANewSize_CopyTheTypeAndSetItsSizes()
         {
             var doc = Model();
-            Run(Act("create_grids", ("number_axes_count", "2"), ("letter_axes_count", "2"), ("levels_above", "2")),
-                Act("place_columns", ("width_mm", "500"), ("depth_mm", "600")));
+            string report = Run(Act("create_grids", ("number_axes_count", "2"), ("letter_axes_count", "2"), ("levels_above", "2")),
+                Act("place_columns", ("width_mm", "500"), ("depth_mm", "600")),
+                Act("place_walls", ("thickness_mm", "380")));
+            Assert.False(report.Contains("✖"), report);
             var sym = doc.Elements.OfType<FamilyInstance>().First(f => f.StructuralType == StructuralType.Column).Symbol;
             Assert.Equal("500×600", sym.Name);
             Assert.Equal(500, sym.LookupParameter("b").AsDouble() * 304.8, 3);
             Assert.Equal(600, sym.LookupParameter("h").AsDouble() * 304.8, 3);
+            Assert.Equal(4, doc.Elements.OfType<Wall>().Count());
+            Assert.All(doc.Elements.OfType<Wall>(), w => Assert.Equal(380, w.Width * 304.8, 3));
         }
 
         [Fact]
