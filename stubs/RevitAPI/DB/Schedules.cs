@@ -229,6 +229,14 @@ namespace Autodesk.Revit.DB
                 Add(result, seen, e, ScheduleFieldType.Instance);
                 if (doc.GetElement(e.GetTypeId()) is ElementType t) Add(result, seen, t, ScheduleFieldType.ElementType);
             }
+            // So are the shared parameters bound to the schedule's category, before any element holds them.
+            foreach (var b in doc.ParameterBindings.Items)
+            {
+                var type = b.Value is TypeBinding ? ScheduleFieldType.ElementType : ScheduleFieldType.Instance;
+                ElementId id = doc.Elements.OfType<SharedParameterElement>().FirstOrDefault(x => x.Definition.Name == b.Key.Name)?.Id;
+                if (id != null && b.Value.Categories.Any(c => c.Id == CategoryId) && !result.Any(f => f.FieldType == type && f.Name == b.Key.Name))
+                    result.Add(new SchedulableField(type, id) { Name = b.Key.Name });
+            }
             // Built-in parameters are schedulable whether an element has been given a value or not.
             foreach (BuiltInParameter bip in Enum.GetValues(typeof(BuiltInParameter)))
                 if (bip != BuiltInParameter.INVALID && seen.Add(ScheduleFieldType.Instance + "|" + new ElementId(bip)))

@@ -148,6 +148,9 @@ namespace PelraRel.Tests.ArchitectureRooms
 
             var vs = (ViewSchedule)doc.GetElement(created.Single());
             Assert.Equal(TepSchedule.Name, vs.Name);
+            var body = vs.GetTableData().GetSectionData(SectionType.Body);
+            Assert.Equal(new[] { "№", "Наименование показателя", "Ед. изм.", "Значение" }, Enumerable.Range(0, body.NumberOfColumns).Select(c => body.GetCellText(0, c)));
+            Assert.Contains(Enumerable.Range(1, body.LastRowNumber), r => body.GetCellText(r, 1) == "Количество квартир" && body.GetCellText(r, 3) == "1");
             var rows = new FilteredElementCollector(doc, vs.Id).WhereElementIsNotElementType().ToElements()
                 .Where(e => e.LookupParameter(TepSchedule.PNomi) != null).OrderBy(e => e.Id.Value)
                 .ToDictionary(e => e.LookupParameter(TepSchedule.PNomi).AsString(), e => e.LookupParameter(TepSchedule.PQiymat).AsString());
