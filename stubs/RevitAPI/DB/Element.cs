@@ -56,19 +56,37 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
-        /// <summary>A built-in parameter is there on every element, empty until set.</summary>
-        /// <summary>Built-in parameters that Revit always keeps as text, even before a value is set.</summary>
-        private static readonly HashSet<string> TextBuiltIns = new HashSet<string>
+        /// <summary>A built-in parameter is there on every element, empty until set, with Revit's storage type:
+        /// text, integer and id ones as listed, a few with none, the rest numbers.</summary>
+        private static readonly Dictionary<string, StorageType> BuiltInTypes = new[]
         {
-            "ALL_MODEL_MARK", "ALL_MODEL_INSTANCE_COMMENTS", "ALL_MODEL_TYPE_MARK", "ALL_MODEL_DESCRIPTION", "ALL_MODEL_TYPE_COMMENTS", "ALL_MODEL_MODEL", "REBAR_ELEM_PARTITION_NUMBER"
-        };
+            (StorageType.String, "ALL_MODEL_DESCRIPTION ALL_MODEL_INSTANCE_COMMENTS ALL_MODEL_MANUFACTURER ALL_MODEL_MARK ALL_MODEL_TYPE_COMMENTS "
+                + "ALL_MODEL_TYPE_MARK ALL_MODEL_TYPE_NAME FIRE_RATING NUMBER_PARTITION_PARAM RBS_CALCULATED_SIZE RBS_CTC_SERVICE_TYPE "
+                + "RBS_ELEC_CIRCUIT_NAME RBS_ELEC_CIRCUIT_NUMBER RBS_ELEC_CIRCUIT_PANEL_PARAM RBS_ELEC_CIRCUIT_WIRE_SIZE_PARAM RBS_ELEC_PANEL_NAME "
+                + "RBS_SYSTEM_ABBREVIATION_PARAM RBS_SYSTEM_NAME_PARAM REBAR_BASEMARK_PARAM REBAR_ELEM_HOST_MARK REBAR_ELEM_MARK "
+                + "REBAR_ELEM_PARTITION_NUMBER REBAR_ELEM_REMARKS REF_TABLE_ELEM_NAME ROOM_FINISH_BASE ROOM_FINISH_CEILING ROOM_FINISH_FLOOR "
+                + "ROOM_FINISH_WALL ROOM_NAME ROOM_NUMBER SHEET_APPROVED_BY SHEET_CHECKED_BY SHEET_CURRENT_REVISION SHEET_CURRENT_REVISION_DATE "
+                + "SHEET_DESIGNED_BY SHEET_DRAWN_BY SHEET_NAME SHEET_NUMBER SYMBOL_NAME_PARAM VIEWPORT_DETAIL_NUMBER"),
+            (StorageType.Integer, "DPART_MATERIAL_BY_ORIGINAL ELEM_PARTITION_PARAM FLOOR_PARAM_IS_STRUCTURAL FUNCTION_PARAM LEGEND_COMPONENT_VIEW "
+                + "LEVEL_IS_BUILDING_STORY RBS_ELEC_NUMBER_OF_POLES REBAR_ELEM_HOOK_STYLE REBAR_ELEM_QUANTITY_OF_BARS SHEET_SCHEDULED "
+                + "STRUCTURAL_ANALYTICAL_MODEL STRUCTURAL_BEAM_END0_CUT STRUCTURAL_BEAM_END1_CUT VIEWER_BOUND_FAR_CLIPPING VIEW_DETAIL_LEVEL "
+                + "WALL_ATTR_ROOM_BOUNDING WALL_KEY_REF_PARAM WALL_STRUCTURAL_SIGNIFICANT Y_JUSTIFICATION Z_JUSTIFICATION"),
+            (StorageType.ElementId, "ALL_MODEL_IMAGE CLEAR_COVER_BOTTOM CLEAR_COVER_EXTERIOR CLEAR_COVER_INTERIOR CLEAR_COVER_OTHER CLEAR_COVER_TOP "
+                + "DPART_MATERIAL_ID_PARAM ELEM_CATEGORY_PARAM ELEM_CATEGORY_PARAM_MT ELEM_FAMILY_AND_TYPE_PARAM ELEM_FAMILY_PARAM ELEM_TYPE_PARAM "
+                + "FAMILY_BASE_LEVEL_PARAM FAMILY_LEVEL_PARAM FAMILY_TOP_LEVEL_PARAM HOST_ID_PARAM INSTANCE_REFERENCE_LEVEL_PARAM LEGEND_COMPONENT "
+                + "LEVEL_PARAM MATERIAL_ID_PARAM PHASE_CREATED PHASE_DEMOLISHED RBS_DUCT_SYSTEM_TYPE_PARAM RBS_ELEC_CIRCUIT_WIRE_TYPE_PARAM "
+                + "RBS_PIPE_MATERIAL_PARAM RBS_PIPE_SEGMENT_PARAM RBS_PIPING_SYSTEM_TYPE_PARAM RBS_START_LEVEL_PARAM REBAR_SHAPE ROOM_LEVEL_ID "
+                + "ROOM_PHASE ROOM_UPPER_LEVEL SCHEDULE_LEVEL_PARAM STAIRS_BASE_LEVEL_PARAM STRUCTURAL_MATERIAL_PARAM VIEW_PHASE "
+                + "WALL_BASE_CONSTRAINT WALL_HEIGHT_TYPE"),
+            (StorageType.None, "PLAN_VIEW_RANGE VIS_GRAPHICS_FILTERS VIS_GRAPHICS_MODEL"),
+        }.SelectMany(t => t.Item2.Split(' ').Select(n => (Name: n, Type: t.Item1))).ToDictionary(x => x.Name, x => x.Type);
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {
             Parameter p = _parameters.FirstOrDefault(x => x.BuiltIn == parameterId);
             if (p == null && parameterId != BuiltInParameter.INVALID)
             {
-                p = new Parameter(this, parameterId.ToString(), TextBuiltIns.Contains(parameterId.ToString()) ? StorageType.String : StorageType.None, parameterId);
+                p = new Parameter(this, parameterId.ToString(), BuiltInTypes.TryGetValue(parameterId.ToString(), out StorageType st) ? st : StorageType.Double, parameterId);
                 _parameters.Add(p);
             }
             return p;

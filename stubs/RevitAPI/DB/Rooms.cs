@@ -14,6 +14,12 @@ namespace Autodesk.Revit.DB
             get => get_Parameter(BuiltInParameter.ROOM_NUMBER).AsString() ?? "";
             set => get_Parameter(BuiltInParameter.ROOM_NUMBER).Init(value ?? "");
         }
+        /// <summary>The room's «Name» parameter, as in Revit.</summary>
+        public override string Name
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NAME).AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.ROOM_NAME).Set(value ?? "");
+        }
         public double Area { get; set; }
         public double Perimeter { get; set; }
         public Level Level => Document?.GetElement(LevelId) as Level;

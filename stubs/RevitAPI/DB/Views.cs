@@ -290,12 +290,24 @@ namespace Autodesk.Revit.DB
 
     public class ViewSheet : View
     {
-        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        /// <summary>A sheet carries its signature parameters from the start, empty, as Revit's do.</summary>
+        public ViewSheet()
+        {
+            ViewType = ViewType.DrawingSheet;
+            foreach (var b in new[] { BuiltInParameter.SHEET_DESIGNED_BY, BuiltInParameter.SHEET_CHECKED_BY, BuiltInParameter.SHEET_APPROVED_BY, BuiltInParameter.SHEET_DRAWN_BY }) get_Parameter(b);
+        }
 
         public string SheetNumber
         {
             get => get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString() ?? "";
             set => get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(value);
+        }
+
+        /// <summary>The sheet's «Sheet Name» parameter, as in Revit.</summary>
+        public override string Name
+        {
+            get => get_Parameter(BuiltInParameter.SHEET_NAME).AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.SHEET_NAME).Set(value ?? "");
         }
 
         public bool IsPlaceholder { get; set; }

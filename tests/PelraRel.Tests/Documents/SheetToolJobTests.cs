@@ -61,7 +61,7 @@ namespace PelraRel.Tests.Documents
         }
 
         [Fact]
-        public void Shtamp_DesignerWrittenOnTheSheet_AlsoGoesToTheStampRowWhoseRoleIsDesigner()
+        public void Shtamp_DesignerWrittenOnAFreshSheet_AlsoGoesToTheStampRowWhoseRoleIsDesigner()
         {
             var doc = new Document("t");
             var tbType = doc.AddElement(new FamilySymbol { Name = "Форма 3", Category = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks) });
@@ -72,8 +72,13 @@ namespace PelraRel.Tests.Documents
             tb.AddParameter("2 должность", StorageType.String).Set("Пров.");
             tb.AddParameter("2 фамилия", StorageType.String).Set("Каримов");
 
+            var order = new List<Tuple<StampScope, string>>();
+            Call(typeof(ShtampCommand), "Collect", sheet, StampScope.Sheet, new Dictionary<string, List<string>>(), order);
             var roles = (Dictionary<string, string[]>)Call(typeof(ShtampCommand), "RoleNames", sheet);
             string designer = sheet.get_Parameter(BuiltInParameter.SHEET_DESIGNED_BY).Definition.Name;
+            Assert.Contains(Tuple.Create(StampScope.Sheet, designer), order);
+            Assert.True(HujjatRevitHelper.SetText(sheet, designer, "Иванов"));
+            Assert.Equal("Иванов", sheet.get_Parameter(BuiltInParameter.SHEET_DESIGNED_BY).AsString());
             Assert.Equal(1, Call(typeof(ShtampCommand), "SyncSignature", tb, roles[designer], "Иванов"));
             Assert.Equal("Иванов", tb.LookupParameter("1 фамилия").AsString());
             Assert.Equal("Каримов", tb.LookupParameter("2 фамилия").AsString());   // the checker's row is left alone
