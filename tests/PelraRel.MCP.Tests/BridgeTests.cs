@@ -113,6 +113,7 @@ public class BridgeTests : IClassFixture<BridgeFixture>
         var (error, text) = await Call("pelrarel_get_element_info", new Dictionary<string, object?> { ["ids"] = new[] { 1001L } });
         Assert.False(error, text);
         Assert.Contains("D1", text);
+        Assert.Contains("L=6096", text);   // the wall's curve is 20 ft long
     }
 
     [Fact]

@@ -89,6 +89,8 @@ namespace Autodesk.Revit.DB
                 p = new Parameter(this, parameterId.ToString(), BuiltInTypes.TryGetValue(parameterId.ToString(), out StorageType st) ? st : StorageType.Double, parameterId);
                 _parameters.Add(p);
             }
+            // A wall's length is worked out from its curve, as Revit does.
+            if (parameterId == BuiltInParameter.CURVE_ELEM_LENGTH && this is Wall && Location is LocationCurve lc && lc.Curve != null) { p.Init(lc.Curve.Length); p.IsReadOnly = true; }
             return p;
         }
 
