@@ -145,7 +145,10 @@ public class BridgeTests : IClassFixture<BridgeFixture>
     {
         var r = await _client.CallToolAsync("pelrarel_view_image", new Dictionary<string, object?> { ["name"] = "1-қават план", ["pixels"] = 600 });
         Assert.True(r.IsError != true, string.Join("\n", r.Content.OfType<TextContentBlock>().Select(c => c.Text)));
-        Assert.Single(r.Content.OfType<ImageContentBlock>());
+        byte[] png = Assert.Single(r.Content.OfType<ImageContentBlock>()).DecodedData.ToArray();
+        // a PNG file whose header gives the width asked for
+        Assert.Equal("\u0089PNG\r\n\u001a\nIHDR", string.Concat(png.Take(8).Concat(png.Skip(12).Take(4)).Select(b => (char)b)));
+        Assert.Equal(600, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB exports: DWG, PDF, DWF/DWFx, image, schedule text; ViewSet, export setups):
 // Revit is a host program and is not rebuilt here. Exports write a plain file at the path Revit would write, naming
-// what was exported; the drawing content itself is not produced.
+// what was exported (an image, a blank one of the asked size and type); the drawing content itself is not produced.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -157,8 +157,26 @@ namespace Autodesk.Revit.DB
                 : options.HLRandWFViewsFileType == ImageFileType.BMP ? ".bmp"
                 : options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg";
             var ids = options.GetViewsAndSheets();
-            if (ids.Count <= 1) { WriteExport(options.FilePath + ext, "IMAGE", ids); return; }
-            foreach (ElementId id in ids) WriteExport(options.FilePath + " - " + ExportName(id) + ext, "IMAGE", new[] { id });
+            if (ids.Count <= 1) { if (WriteExport(options.FilePath + ext, "IMAGE", ids)) WriteImage(options.FilePath + ext, options); return; }
+            foreach (ElementId id in ids)
+            {
+                string path = options.FilePath + " - " + ExportName(id) + ext;
+                if (WriteExport(path, "IMAGE", new[] { id })) WriteImage(path, options);
+            }
+        }
+
+        /// <summary>Rendering is Revit's: the file is a blank image of the asked pixel size and file type.</summary>
+        private static void WriteImage(string path, ImageExportOptions options)
+        {
+#if NETFRAMEWORK
+            using (var bmp = new System.Drawing.Bitmap(options.PixelSize, options.PixelSize))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.White);
+                ImageFileType t = options.HLRandWFViewsFileType;
+                bmp.Save(path, t == ImageFileType.TIFF ? System.Drawing.Imaging.ImageFormat.Tiff : t == ImageFileType.BMP ? System.Drawing.Imaging.ImageFormat.Bmp
+                    : t == ImageFileType.PNG ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+#endif
         }
 
         private string ExportName(ElementId id)
