@@ -217,7 +217,7 @@ namespace Autodesk.Revit.DB
         public bool ShowGridLines { get; set; } = true;
         public bool IsFilteredBySheet { get; set; }
 
-        /// <summary>Count, then each parameter the elements of the schedule's category hold (instance, then type).</summary>
+        /// <summary>Count, then each parameter the elements of the schedule's category hold (instance, then type), then those bound to it.</summary>
         public IList<SchedulableField> GetSchedulableFields()
         {
             var result = new List<SchedulableField> { new SchedulableField(ScheduleFieldType.Count, ElementId.InvalidElementId) { Name = "Count" } };
@@ -229,7 +229,7 @@ namespace Autodesk.Revit.DB
                 Add(result, seen, e, ScheduleFieldType.Instance);
                 if (doc.GetElement(e.GetTypeId()) is ElementType t) Add(result, seen, t, ScheduleFieldType.ElementType);
             }
-            // So are the shared parameters bound to the schedule's category, before any element holds them.
+            // The project's shared parameters bound to the schedule's category are schedulable before any element holds them.
             foreach (var b in doc.ParameterBindings.Items)
             {
                 var type = b.Value is TypeBinding ? ScheduleFieldType.ElementType : ScheduleFieldType.Instance;
