@@ -113,6 +113,7 @@ public class BridgeTests : IClassFixture<BridgeFixture>
         var (error, text) = await Call("pelrarel_get_element_info", new Dictionary<string, object?> { ["ids"] = new[] { 1001L } });
         Assert.False(error, text);
         Assert.Contains("D1", text);
+        Assert.Contains("L=6096", text);   // the wall's curve is 20 ft long
     }
 
     [Fact]
@@ -144,7 +145,10 @@ public class BridgeTests : IClassFixture<BridgeFixture>
     {
         var r = await _client.CallToolAsync("pelrarel_view_image", new Dictionary<string, object?> { ["name"] = "1-қават план", ["pixels"] = 600 });
         Assert.True(r.IsError != true, string.Join("\n", r.Content.OfType<TextContentBlock>().Select(c => c.Text)));
-        Assert.Single(r.Content.OfType<ImageContentBlock>());
+        byte[] png = Assert.Single(r.Content.OfType<ImageContentBlock>()).DecodedData.ToArray();
+        // a PNG file whose header gives the width asked for
+        Assert.Equal("\u0089PNG\r\n\u001a\nIHDR", string.Concat(png.Take(8).Concat(png.Skip(12).Take(4)).Select(b => (char)b)));
+        Assert.Equal(600, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
     }
 
     [Fact]
