@@ -79,6 +79,15 @@ namespace PelraRel.Tests.Structural
         }
 
         [Fact]
+        public void DesignCodes_ShnqV23PutsTheCompressionSteelOfADoublyReinforcedFaceOnTheOppositeFace()
+        {
+            var code = ConcreteDesignCodeRegistry.Create(ConcreteDesignCodeRegistry.UzbekistanShnqV23, new FrameRcDesignSettings());
+            var o = code.DesignBeam(new BeamSectionDesignInput { WidthMm = 300, HeightMm = 500, CoverMm = 40, MPositiveKNm = 450 });
+            // B25/A400, h0 = 460: ξR·h0 carries 383.1 kN·m; the rest over h0 − a' = 420 mm needs As' = 436.6 mm²
+            Assert.Equal(436.6, o.TopAsMm2, 1);
+        }
+
+        [Fact]
         public void UnsetSupportAndEndConditions_AreSimplySupportedAndPinned()
         {
             Assert.Equal(10 * 36 / 8.0, BeamMechanics.UniformLoadMomentKNm(10, 6, default), 9);

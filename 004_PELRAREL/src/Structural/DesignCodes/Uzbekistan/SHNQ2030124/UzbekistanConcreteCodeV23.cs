@@ -31,8 +31,8 @@ public sealed class UzbekistanConcreteDesignCodeV23 : IConcreteDesignCode
         double xiR=ShnqCoreChecks.XiR(concrete.RbMPa,longRebar.RsMPa,_s.ShortDurationOrSpecial);
         double minAs=ShnqCoreChecks.FlexuralAsMin(input.WidthMm,h0);
 
-        double bottom=DesignFace(Math.Max(0,input.MPositiveKNm),input.WidthMm,h0,concrete.RbMPa,longRebar,xiR,minAs);
-        double top=DesignFace(Math.Max(0,input.MNegativeKNm),input.WidthMm,h0,concrete.RbMPa,longRebar,xiR,minAs);
+        double bottom=DesignFace(Math.Max(0,input.MPositiveKNm),input.WidthMm,h0,concrete.RbMPa,longRebar,xiR,minAs,out double bottomAsc);
+        double top=DesignFace(Math.Max(0,input.MNegativeKNm),input.WidthMm,h0,concrete.RbMPa,longRebar,xiR,minAs,out double topAsc);
         // Spacing and Asw are left at 0 because the search supplies its own Asw/s. N is passed as
         // a magnitude, so it always acts as compression here.
         double stirrup_As_per_s=ShearDesignV23.RequiredAswPerS(new ShearDesignInputV23
@@ -50,8 +50,8 @@ public sealed class UzbekistanConcreteDesignCodeV23 : IConcreteDesignCode
 
         return new BeamSectionDesignOutput
         {
-            BottomAsMm2=bottom,
-            TopAsMm2=top,
+            BottomAsMm2=Math.Max(bottom,topAsc),
+            TopAsMm2=Math.Max(top,bottomAsc),
             AswPerSmm2PerMm=stirrup_As_per_s,
             Status="SHNQ_V23",
             CodeName=CodeName,
@@ -60,8 +60,9 @@ public sealed class UzbekistanConcreteDesignCodeV23 : IConcreteDesignCode
         };
     }
 
-    private double DesignFace(double m,double b,double h0,double rb,RebarMaterialData steel,double xiR,double minAs)
+    private double DesignFace(double m,double b,double h0,double rb,RebarMaterialData steel,double xiR,double minAs,out double compressionAs)
     {
+        compressionAs=0;
         var flex=ShnqCoreChecks.RectangularFlexure(m,b,h0,rb,steel.RsMPa,xiR);
         // When the face passes or has no demand, the result is the flexure As or minAs. Any other
         // status goes to the doubly reinforced design.
@@ -69,8 +70,8 @@ public sealed class UzbekistanConcreteDesignCodeV23 : IConcreteDesignCode
 
         var doubly=DoublyReinforcedBeamV23.Design(m,b,h0,_s.CompressionSteelCoverMm,rb,
             steel.RsMPa,steel.RscMPa,xiR);
-        // Only the tension steel is returned. Compression steel from the doubly reinforced design
-        // is not part of the output.
+        // The tension steel is returned; the compression steel goes out for the opposite face.
+        compressionAs=doubly.CompressionAsMm2;
         return Math.Max(minAs,doubly.TensionAsMm2);
     }
 }
