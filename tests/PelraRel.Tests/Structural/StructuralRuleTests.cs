@@ -88,6 +88,21 @@ namespace PelraRel.Tests.Structural
         }
 
         [Fact]
+        public void ColumnSettingsMappers_KeepTheFormsAnchorJoinAndCoverChoices()
+        {
+            var bar = new Autodesk.Revit.DB.Document("t").AddElement(new Autodesk.Revit.DB.Structure.RebarBarType { Name = "Ø20" });
+            var candidate = new PELRAREL.Structural.DesignCodes.Uzbekistan.SHNQ2030124.ColumnReinforcementCandidateV24 { BarsPerFace = 3, TotalBars = 8 };
+            var template = new PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna.ColumnRebarSettings
+                { BottomAnchor = true, CoverToTie = false, JoinType = PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna.ColumnJoinType.Coupler };
+            foreach (var s in new[] { new BelmeZaColumnSettingsMapperV25().Map(candidate, bar, template), new BelmeZaColumnSettingsMapperV26().Map(candidate, bar, template) })
+            {
+                Assert.True(s.BottomAnchor);
+                Assert.False(s.CoverToTie);
+                Assert.Equal(template.JoinType, s.JoinType);
+            }
+        }
+
+        [Fact]
         public void UnsetSupportAndEndConditions_AreSimplySupportedAndPinned()
         {
             Assert.Equal(10 * 36 / 8.0, BeamMechanics.UniformLoadMomentKNm(10, 6, default), 9);

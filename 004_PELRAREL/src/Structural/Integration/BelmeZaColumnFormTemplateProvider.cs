@@ -51,8 +51,8 @@ public sealed class BelmeZaColumnFormTemplateProvider : IBelmeZaColumnTemplatePr
     }
 
     /// <summary>
-    /// Unlike the V25 mapper's copy, this copy also keeps ConnectionType, and it keeps
-    /// BottomTieStartOffset and TopTieEndOffset.
+    /// Like the V25 mapper's copy, this copy leaves out AsYBarTypeId and RoundBarCount, so the
+    /// selected bar type and counts decide the longitudinal bars.
     /// </summary>
     private static ColumnRebarSettings Clone(ColumnRebarSettings s)
     {
@@ -94,7 +94,33 @@ public sealed class BelmeZaColumnFormTemplateProvider : IBelmeZaColumnTemplatePr
             AdditionalTieStartOffset = s.AdditionalTieStartOffset,
             AdditionalTieEndOffset = s.AdditionalTieEndOffset,
 
-            ConnectionType = s.ConnectionType
+            ConnectionType = s.ConnectionType,
+            BottomAnchor = s.BottomAnchor,
+            BottomAnchorPlate = s.BottomAnchorPlate,
+            BottomAnchorLength = s.BottomAnchorLength,
+            BottomAnchorOutward = s.BottomAnchorOutward,
+            AnchorPlateSide = s.AnchorPlateSide,
+            AnchorPlateThickness = s.AnchorPlateThickness,
+            SplitByStories = s.SplitByStories,
+
+            TopCrank = s.TopCrank,
+            TopSlabBend = s.TopSlabBend,
+            TopSlabBendLength = s.TopSlabBendLength,
+
+            CoverToTie = s.CoverToTie,
+            AdditionalTieType = s.AdditionalTieType,
+            AdditionalTieFlipHooks = s.AdditionalTieFlipHooks,
+
+            AutoJoin = s.AutoJoin,
+            JoinType = s.JoinType,
+            FoundationDowels = s.FoundationDowels,
+            FoundationDowelStraight = s.FoundationDowelStraight,
+            CouplerTypeId = s.CouplerTypeId,
+            MaxCrankOffset = s.MaxCrankOffset,
+
+            WeightNote = s.WeightNote,
+            WeightNoteCount = s.WeightNoteCount,
+            CreateDocumentation = s.CreateDocumentation
         };
     }
 }

@@ -77,7 +77,35 @@ public sealed class BelmeZaColumnSettingsMapperV25
             AdditionalTieShapeId = s.AdditionalTieShapeId,
             AdditionalTieSpacing = s.AdditionalTieSpacing,
             AdditionalTieStartOffset = s.AdditionalTieStartOffset,
-            AdditionalTieEndOffset = s.AdditionalTieEndOffset
+            AdditionalTieEndOffset = s.AdditionalTieEndOffset,
+
+            ConnectionType = s.ConnectionType,
+            BottomAnchor = s.BottomAnchor,
+            BottomAnchorPlate = s.BottomAnchorPlate,
+            BottomAnchorLength = s.BottomAnchorLength,
+            BottomAnchorOutward = s.BottomAnchorOutward,
+            AnchorPlateSide = s.AnchorPlateSide,
+            AnchorPlateThickness = s.AnchorPlateThickness,
+            SplitByStories = s.SplitByStories,
+
+            TopCrank = s.TopCrank,
+            TopSlabBend = s.TopSlabBend,
+            TopSlabBendLength = s.TopSlabBendLength,
+
+            CoverToTie = s.CoverToTie,
+            AdditionalTieType = s.AdditionalTieType,
+            AdditionalTieFlipHooks = s.AdditionalTieFlipHooks,
+
+            AutoJoin = s.AutoJoin,
+            JoinType = s.JoinType,
+            FoundationDowels = s.FoundationDowels,
+            FoundationDowelStraight = s.FoundationDowelStraight,
+            CouplerTypeId = s.CouplerTypeId,
+            MaxCrankOffset = s.MaxCrankOffset,
+
+            WeightNote = s.WeightNote,
+            WeightNoteCount = s.WeightNoteCount,
+            CreateDocumentation = s.CreateDocumentation
         };
     }
 }

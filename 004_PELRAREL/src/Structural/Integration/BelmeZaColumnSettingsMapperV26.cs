@@ -58,7 +58,35 @@ public sealed class BelmeZaColumnSettingsMapperV26
             AdditionalTieShapeId = template.AdditionalTieShapeId,
             AdditionalTieSpacing = template.AdditionalTieSpacing,
             AdditionalTieStartOffset = template.AdditionalTieStartOffset,
-            AdditionalTieEndOffset = template.AdditionalTieEndOffset
+            AdditionalTieEndOffset = template.AdditionalTieEndOffset,
+
+            ConnectionType = template.ConnectionType,
+            BottomAnchor = template.BottomAnchor,
+            BottomAnchorPlate = template.BottomAnchorPlate,
+            BottomAnchorLength = template.BottomAnchorLength,
+            BottomAnchorOutward = template.BottomAnchorOutward,
+            AnchorPlateSide = template.AnchorPlateSide,
+            AnchorPlateThickness = template.AnchorPlateThickness,
+            SplitByStories = template.SplitByStories,
+
+            TopCrank = template.TopCrank,
+            TopSlabBend = template.TopSlabBend,
+            TopSlabBendLength = template.TopSlabBendLength,
+
+            CoverToTie = template.CoverToTie,
+            AdditionalTieType = template.AdditionalTieType,
+            AdditionalTieFlipHooks = template.AdditionalTieFlipHooks,
+
+            AutoJoin = template.AutoJoin,
+            JoinType = template.JoinType,
+            FoundationDowels = template.FoundationDowels,
+            FoundationDowelStraight = template.FoundationDowelStraight,
+            CouplerTypeId = template.CouplerTypeId,
+            MaxCrankOffset = template.MaxCrankOffset,
+
+            WeightNote = template.WeightNote,
+            WeightNoteCount = template.WeightNoteCount,
+            CreateDocumentation = template.CreateDocumentation
         };
 
         // Two bars on each face are corners, so 4 bars per face give 2 intermediate bars on each
