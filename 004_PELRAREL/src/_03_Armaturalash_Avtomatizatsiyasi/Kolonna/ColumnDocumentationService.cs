@@ -361,17 +361,17 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
             _doc.Regenerate();
             PlaceOnSheet(sheet, longitudinalView, crossView, result.RebarScheduleId, result.ConcreteScheduleId, result.ElementScheduleId, result.VrsScheduleId);
 
-            // Larger formats are tried in order; each attempt first clears the sheet and lays
-            // everything out again. The loop stops at the first format that fits, and otherwise
-            // ends on the last format that was applied.
+            // Larger formats are tried in order; each format that is applied clears the sheet
+            // and lays everything out again. The loop stops at the first format that fits, and
+            // otherwise ends on the last format that was applied.
             if (!PlacementsFit(sheet))
             {
                 bool placed = false;
                 foreach (SheetFormat largerFormat in LargerSheetFormats(sheet))
                 {
-                    ClearSheetPlacements(sheet, false);
                     if (SetSheetFormat(sheet, largerFormat))
                     {
+                        ClearSheetPlacements(sheet, false);
                         PlaceOnSheet(sheet, longitudinalView, crossView, result.RebarScheduleId, result.ConcreteScheduleId, result.ElementScheduleId, result.VrsScheduleId);
                         placed = true;
                         result.SheetFormatNote = $"Кўринишлар сиғмагани учун лист формати {largerFormat} га ўзгартирилди.";

@@ -416,15 +416,16 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Armaturalash
                 PlaceOnSheet(col, sheet, views, schedules);
 
                 // Content that overflows is retried on each larger format in turn; placements are
-                // cleared first so no viewport or schedule is placed twice on the same sheet.
+                // cleared once a format is set, so no viewport or schedule is placed twice on the
+                // same sheet.
                 if (!col.PlacementsFit(sheet))
                 {
                     bool recovered = false;
                     foreach (ColumnDocumentationService.SheetFormat fmt in col.LargerSheetFormats(sheet))
                     {
-                        col.ClearSheetPlacements(sheet, false);
                         if (col.SetSheetFormat(sheet, fmt))
                         {
+                            col.ClearSheetPlacements(sheet, false);
                             PlaceOnSheet(col, sheet, views, schedules);
                             // This is set as soon as any format change succeeds, even if the
                             // content still does not fit; the final check below then tells "no
@@ -440,9 +441,8 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Armaturalash
                     }
                     if (!recovered)
                     {
-                        // If every format change failed after the clear, the sheet may be left
-                        // with no viewports, so the views are placed once more at the original
-                        // size rather than leaving the sheet empty.
+                        // A sheet that has no viewports gets the views placed once more at the
+                        // original size rather than being left empty.
                         if (new FilteredElementCollector(_doc, sheet.Id).OfClass(typeof(Viewport)).GetElementCount() == 0)
                             PlaceOnSheet(col, sheet, views, schedules);
                         result.Warnings.Add($"{name}: кўринишлар листга тўлиқ сиғмади: "

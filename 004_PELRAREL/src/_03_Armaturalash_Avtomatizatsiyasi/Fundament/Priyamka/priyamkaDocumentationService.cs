@@ -141,10 +141,10 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Priyamka
                         var fit = false;
                         foreach (var bigger in col.LargerSheetFormats(sheet))
                         {
-                            // Each larger format starts from an empty sheet, so views and
-                            // schedules are never placed twice.
-                            col.ClearSheetPlacements(sheet, false);
+                            // Each larger format that is set starts from an empty sheet, so views
+                            // and schedules are never placed twice; a rejected one keeps the sheet.
                             if (!col.SetSheetFormat(sheet, bigger)) continue;
+                            col.ClearSheetPlacements(sheet, false);
                             Place(col, sheet, viewsWithPlans, manual);
                             if (col.PlacementsFit(sheet)) { fit = true; result.Warnings.Add("Кўринишлар сиғмагани учун лист формати " + bigger + " га ўзгартирилди."); break; }
                         }
