@@ -104,12 +104,11 @@ public sealed class SheetsFromExcelCommand : IExternalCommand
                 var num = excel[0]; var nam = excel.Length > 1 ? excel[1] : "";
                 // Skipped numbers are listed in the report, at most the first 15.
                 if (existing.Contains(num)) { skipped++; skippedNums.Add(num); continue; }
-                // A sheet is created first and given its number after; if Revit rejects the
-                // number, the new sheet is deleted and the row counted as skipped.
+                // A sheet is created first and given its number and name after; if Revit rejects
+                // either, the new sheet is deleted and the row counted as skipped.
                 var sh = ViewSheet.Create(doc, tb);
-                try { sh.SheetNumber = num; }
+                try { sh.SheetNumber = num; if (!string.IsNullOrWhiteSpace(nam)) { sh.Name = nam; } }
                 catch { skipped++; skippedNums.Add(num); doc.Delete(sh.Id); continue; }
-                if (!string.IsNullOrWhiteSpace(nam)) { sh.Name = nam; }
                 existing.Add(num); created++; toFill.Add(Tuple.Create(sh, excel));
             }
 
