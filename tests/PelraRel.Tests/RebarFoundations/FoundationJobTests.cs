@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Armaturalash;
+using PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Umumiy;
 using PelraRel.Core.Storage;
 using Xunit;
 using static PelraRel.Tests.RebarFoundations.RebarModel;
@@ -160,6 +161,21 @@ namespace PelraRel.Tests.RebarFoundations
             Assert.Equal(new[] { 8, 12, 12, 8 }, sets.Select(b => b.NumberOfBarPositions));
             Assert.All(sets, b => Assert.Equal(250, b.GetShapeDrivenAccessor().GetBarPositionTransform(1).Origin.GetLength() / Mm, 6));
             Assert.NotNull(RebarJobStore.Load(slab, "Fundament.Slab"));
+        }
+
+        [Fact]
+        public void BarTypeCombo_KeepsTheTypedFilterText_WhileTheSelectedBarStillMatches()
+        {
+            var m = new RebarModel();
+            using (var form = new FoundationReinforcementForm(new[] { m.Bar12 }, new RebarShape[0]))
+            {
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                var combo = (System.Windows.Forms.ComboBox)typeof(FoundationReinforcementForm).GetField("cmbBottomDiameter", flags).GetValue(form);
+                combo.Text = "Ø12";
+                typeof(FoundationReinforcementForm).GetMethod("BarTypeCombo_KeyUp", flags)
+                    .Invoke(form, new object[] { combo, new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Back) });
+                Assert.Equal(("Ø12", m.Bar12), (combo.Text, form.BottomBarType));
+            }
         }
     }
 }

@@ -269,12 +269,6 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Umumiy
                 foreach (var item in filtered)
                     combo.Items.Add(item);
 
-                // Clearing items can overwrite the typed text, so it is restored and the caret put
-                // back at the end.
-                combo.Text = query;
-                combo.SelectionStart = combo.Text.Length;
-                combo.SelectionLength = 0;
-
                 if (filtered.Count > 0)
                 {
                     // Reference equality: the kept selection survives only if that same object
@@ -292,6 +286,12 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Fundament.Umumiy
                     combo.DroppedDown = false;
                     combo.SelectedIndex = -1;
                 }
+
+                // Clearing items and reselecting can overwrite the typed text, so it is restored
+                // and the caret put back at the end.
+                combo.Text = query;
+                combo.SelectionStart = combo.Text.Length;
+                combo.SelectionLength = 0;
             }
             finally
             {
