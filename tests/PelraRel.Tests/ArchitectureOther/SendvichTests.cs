@@ -171,6 +171,32 @@ namespace PelraRel.Tests.ArchitectureOther
             Assert.Equal(6.0, engine.Eave, 3);
             Assert.Equal(6.0, engine.TopWall, 3);
         }
+
+        [Fact]
+        public void SendvichKrovlya_NodeScheduleNotesTheFlashingColour()
+        {
+            var doc = new Document("roof");
+            var roof = doc.AddElement(new RoofBase { Name = "Том" });
+            roof.InitTypeId(doc.AddElement(new RoofType { Name = "Кровля ТСП-К", Width = Ft(150) }).Id);
+            XYZ a = XYZ.Zero, b = new XYZ(Ft(6000), 0, 0), c = new XYZ(Ft(6000), Ft(4000), Ft(1000)), e = new XYZ(0, Ft(4000), Ft(1000));
+            var face = new PlanarFace(a, XYZ.BasisX, (e - a).Normalize()) { Id = 1, Area = Ft(6000) * e.GetLength() };
+            face.AddLoop(CurveLoop.Create(new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, e), Line.CreateBound(e, a) }));
+            roof.Geometry = new GeometryElement(new[] { new Solid(new[] { face }, Ft(6000) * Ft(4000) * Ft(150)) });
+            var engine = new SpRoofEngine(doc, new SpRoofSettings());
+            ViewSchedule spec;
+            using (var t = new Transaction(doc, "t"))
+            {
+                t.Start();
+                engine.EnsurePanelParams();
+                new SpDoborEngine(doc, new SpDoborSettings()).EnsureParams();
+                engine.Dobor(engine.Analyze(roof), new List<SpPanel>(), "RAL 9003");
+                engine.WriteQuantities();
+                spec = engine.EnsureDoborSchedule();
+                t.Commit();
+            }
+            var body = spec.GetTableData().GetSectionData(SectionType.Body);
+            Assert.Contains("RAL 9003", Enumerable.Range(0, body.NumberOfRows).Select(r => body.GetCellText(r, body.NumberOfColumns - 1)));
+        }
     }
 
     /// <summary>The rules the sandwich-panel results rest on.</summary>

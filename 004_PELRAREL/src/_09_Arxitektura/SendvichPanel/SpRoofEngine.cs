@@ -811,7 +811,7 @@ namespace PelraRel._09_Arxitektura.SendvichPanel
             N(ds, "PelraRel_Количество", Math.Round(m, 2));
             S(ds, "PelraRel_ЕдИзм", "п.м");
             N(ds, "PelraRel_Масса", Math.Round(m * it.KgM, 2));
-            S(ds, "", ral);
+            S(ds, "PelraRel_Примечание", ral);
         }
 
         /// <summary>Ведомость деталей по узлам и — если включено — ведомость креплений.</summary>
