@@ -94,7 +94,9 @@ namespace PelraRel._11_Metall
             var all = Symbols(doc, f);
             var sameRole = all.Where(s => IsTip2(s) == middle).ToList();
             var tip2Fallback = false;
-            if (sameRole.Count == 0) { sameRole = all; tip2Fallback = middle; }
+            // Middle-post types made earlier from an ordinary post carry the "у-" mark; they are found
+            // again by their mark but do not count as the family's own middle-post types.
+            if (sameRole.Count == 0 || middle && sameRole.All(s => (Str(s, "ADSK_Марка изделия") ?? "").Contains("у-"))) { sameRole = all; tip2Fallback = middle; }
             var baseType = sameRole.FirstOrDefault(x => x.Name == rule.BaseTypeName) ?? sameRole.First();
             var baseMark = Str(baseType, "ADSK_Марка изделия"); if (string.IsNullOrEmpty(baseMark)) baseMark = rule.BaseMark;
             var mark = baseMark + (tip2Fallback ? "у" : "") + "-" + Round(tMm);

@@ -68,6 +68,29 @@ namespace PelraRel.Tests.Steel
         }
 
         [Fact]
+        public void ProyomKarkas_MiddlePostsOfTwoWallThicknessesTakeTheRuleMarkEach()
+        {
+            var doc = new Document("t");
+            var level = Level.Create(doc, 0);
+            var walls = new List<Wall>();
+            foreach (double mm in new[] { 200.0, 250 })
+            {
+                var wall = Wall.Create(doc, Line.CreateBound(new XYZ(0, Ft(walls.Count * 3000), 0), new XYZ(Ft(6000), Ft(walls.Count * 3000), 0)), level.Id, false);
+                wall.ChangeTypeId(doc.AddElement(new WallType { Name = mm.ToString(), Width = Ft(mm) }).Id);
+                wall.BoundingBox = Box(0, walls.Count * 3000 - 100, 0, 6000, walls.Count * 3000 + 100, 3000);
+                walls.Add(wall);
+            }
+            var post = Type(doc, "Стойки крепления_63х5_200мм_R23", "Стойка_L63х5_Ст5", BuiltInCategory.OST_StructuralColumns, ("Толщина стены", 200));
+            post.AddParameter("Тип2", StorageType.Integer).Set(0);
+            post.AddParameter("ADSK_Марка изделия", StorageType.String).Set("Ст5");
+
+            Assert.Equal(Result.Succeeded, MetallProyomKarkasCommand.Run(doc, walls, false, out _, middlePosts: true));
+
+            var marks = doc.Elements.OfType<FamilyInstance>().Select(ProyomKarkasRules.Mark).OrderBy(m => m);
+            Assert.Equal(new[] { "Ст5у-200", "Ст5у-250" }, marks);
+        }
+
+        [Fact]
         public void Ferma_PlacesEveryMemberWithItsMarkAndMass_AndGussetsAtEachNode()
         {
             var doc = new Document("t");
