@@ -98,6 +98,27 @@ namespace PelraRel.Tests.Structural
             Assert.Equal(1, new ShnqColumnBatchUpdateV28(doc).Execute(rows, template).UnchangedCount);
         }
 
+        [Fact]
+        public void ColumnCalculation_BatchUpdate_ReportsARowWhoseColumnWasDeleted_AndDetailsTheNextColumn()
+        {
+            var doc = new Document("t");
+            var gone = Column(doc);
+            var col = Column(doc);
+            InstallParameters(doc);
+            foreach (var c in new[] { gone, col }) { c.LookupParameter("PELRAREL_N_DESIGN_KN").Set(1500.0); c.LookupParameter("PELRAREL_MX_DESIGN_KNM").Set(80.0); }
+            foreach (int d in new[] { 12, 14, 16, 18, 20, 22, 25, 28, 32 })
+                doc.AddElement(new RebarBarType { Name = "Ø" + d, BarNominalDiameter = Ft(d), BarModelDiameter = Ft(d) });
+            var rows = new ShnqColumnWorkflowV26().Run(new RevitColumnDemandReaderV26(doc).ReadSelectedOrAll(new ElementId[0]), new ColumnDesignSettingsV24());
+            doc.Delete(gone.Id);   // deleted after the calculation, before the update
+
+            var summary = new ShnqColumnBatchUpdateV28(doc).Execute(rows, new PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna.ColumnRebarSettings
+                { CreateTies = false, BottomCover = Ft(40), TopCover = Ft(40), SideCover = Ft(40) });
+
+            Assert.Equal(1, summary.ErrorCount);
+            Assert.Equal(1, summary.NewCount);
+            Assert.All(doc.Elements.OfType<Rebar>(), b => Assert.Equal(col.Id, b.GetHostId()));
+        }
+
         /// <summary>A 300×500 beam of the given length along X at z = 3 m, with Ø8–Ø20 bar types in the model.</summary>
         private static FamilyInstance Beam(Document doc, double lengthMm)
         {

@@ -40,40 +40,12 @@ public sealed class ShnqColumnAtomicUpdateCoordinatorV27
         // Row.Demand is read without a null check; a null Demand throws before any model change.
         int hostId = row.Demand.RevitElementId;
 
-        FamilyInstance column =
-            _doc.GetElement(new ElementId((long)hostId))
-            as FamilyInstance;
-
-        if (column == null)
-        {
-            throw new InvalidOperationException(
-                $"Column {hostId} not found.");
-        }
-
         // Old generated rebar is collected before the group starts, so ids reflect the model as it
         // was before this call.
         ShnqGeneratedSnapshotV27 old =
             ShnqColumnGeneratedCollectorV27.Collect(
                 _doc,
                 hostId);
-
-        // Bar type lookup and settings mapping happen outside the group, so a missing type throws
-        // with the model untouched.
-        var barType = FindBarType(
-            row.Uniaxial.Best.BarDiameterMm);
-
-        if (barType == null)
-        {
-            throw new InvalidOperationException(
-                $"RebarBarType Ø{row.Uniaxial.Best.BarDiameterMm:0.#} mm not found.");
-        }
-
-        var settings =
-            new BelmeZaColumnSettingsMapperV26()
-                .Map(
-                    row.Uniaxial.Best,
-                    barType,
-                    template);
 
         var result = new ShnqColumnAtomicUpdateResultV27
         {
@@ -91,6 +63,35 @@ public sealed class ShnqColumnAtomicUpdateCoordinatorV27
 
         try
         {
+            FamilyInstance column =
+                _doc.GetElement(new ElementId((long)hostId))
+                as FamilyInstance;
+
+            if (column == null)
+            {
+                throw new InvalidOperationException(
+                    $"Column {hostId} not found.");
+            }
+
+            // The column, bar type and settings are looked up inside the group before any deletion,
+            // so a deleted column or a missing type comes back as this row's error with the model
+            // untouched.
+            var barType = FindBarType(
+                row.Uniaxial.Best.BarDiameterMm);
+
+            if (barType == null)
+            {
+                throw new InvalidOperationException(
+                    $"RebarBarType Ø{row.Uniaxial.Best.BarDiameterMm:0.#} mm not found.");
+            }
+
+            var settings =
+                new BelmeZaColumnSettingsMapperV26()
+                    .Map(
+                        row.Uniaxial.Best,
+                        barType,
+                        template);
+
             // The delete transaction is skipped when there is no old rebar, so no empty
             // transaction is committed.
             if (old.RebarIds.Count > 0)

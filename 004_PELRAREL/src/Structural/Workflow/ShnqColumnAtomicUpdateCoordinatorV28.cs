@@ -32,15 +32,15 @@ public sealed class ShnqColumnAtomicUpdateCoordinatorV28
         // document untouched.
         if (plan.State == ShnqColumnUpdateStateV28.Unchanged)
             return new ShnqColumnAtomicUpdateResultV27 { HostId=hostId, DeletedOld=0, CreatedNew=0, Status="UNCHANGED", Message="Fingerprint matched; regeneration skipped." };
-        var host=_doc.GetElement(new ElementId(hostId)) as FamilyInstance ?? throw new InvalidOperationException($"Column {hostId} not found.");
-        // The bar type lookup happens before the group starts, so a missing diameter fails without
-        // deleting any old rebar.
-        var barType=FindBarType(row.Uniaxial.Best.BarDiameterMm) ?? throw new InvalidOperationException($"RebarBarType Ø{row.Uniaxial.Best.BarDiameterMm:0.#} mm not found.");
-        var settings=new BelmeZaColumnSettingsMapperV26().Map(row.Uniaxial.Best, barType, template);
-        // Everything from here to the tag step shares one transaction group, so on any exception
-        // RollBack restores the old rebar as well.
+        // Everything from here to the tag step, the host and bar type lookups included, shares one
+        // transaction group, so on any exception RollBack restores the old rebar as well.
         var result=new ShnqColumnAtomicUpdateResultV27{HostId=hostId}; using var group=new TransactionGroup(_doc,$"PELRAREL SHNQ Column v2.8 {hostId}"); group.Start();
         try{
+            var host=_doc.GetElement(new ElementId(hostId)) as FamilyInstance ?? throw new InvalidOperationException($"Column {hostId} not found.");
+            // The host and bar type lookups happen before any deletion, so a deleted column or a
+            // missing diameter is reported as this row's error without deleting any old rebar.
+            var barType=FindBarType(row.Uniaxial.Best.BarDiameterMm) ?? throw new InvalidOperationException($"RebarBarType Ø{row.Uniaxial.Best.BarDiameterMm:0.#} mm not found.");
+            var settings=new BelmeZaColumnSettingsMapperV26().Map(row.Uniaxial.Best, barType, template);
             // Only jobs stored under the "Kolonna" tool are deleted here; jobs from other tools on
             // the same host are left alone.
             var existingJob=RebarJobStore.Load(host); if(existingJob?.Tool=="Kolonna"){using var td=new Transaction(_doc,"Delete previous PelraRel Kolonna Rebar"); td.Start(); result.DeletedOld+=RebarReedit.DeleteOld(_doc,new[]{existingJob}); td.Commit();}
