@@ -107,6 +107,22 @@ namespace PelraRel.Tests.ArchitectureRooms
         }
 
         [Fact]
+        public void RoomPlacement_PutsOneRoomInACircuitThatStillReadsEmptyAfterward()
+        {
+            var doc = new Document("rooms");
+            Level level = Level.Create(doc, 0);
+            var phase = doc.AddElement(new Phase { Name = "Новая конструкция" });
+            var type = doc.AddElement(new WallType { Name = "Девор 200", Width = 0.2 * M });
+            // an L-shaped ring: the room goes to its corners' average, outside the L, so the circuit still reads empty
+            var pts = new[] { new XYZ(0, 0, 0), new XYZ(10 * M, 0, 0), new XYZ(10 * M, M, 0), new XYZ(M, M, 0), new XYZ(M, 10 * M, 0), new XYZ(0, 10 * M, 0) };
+            for (int i = 0; i < 6; i++) Wall.Create(doc, Line.CreateBound(pts[i], pts[(i + 1) % 6]), type.Id, level.Id, 3 * M, 0, false, false);
+
+            var run = System.Threading.Tasks.Task.Run(() => RoomCreationService.CreateRoomsInEmptyCircuits(doc, level, phase));
+            Assert.True(run.Wait(System.TimeSpan.FromSeconds(10)), "room placement did not end");
+            Assert.Single(run.Result);
+        }
+
+        [Fact]
         public void Apartments_GroupRoomsJoinedByADoorAndCountLivingAndSummerArea()
         {
             var doc = new Document("apartments");

@@ -30,41 +30,23 @@ namespace PelraRel._09_Arxitektura.XonalarniJoylash.Services
 
             var created = new List<Room>();
 
-            // After each new room the topology is fetched again, so the circuit list reflects the
-            // room just placed; the loop ends when no circuit is left without a room.
-            while (true)
+            // The topology is read once and a room is placed in each circuit it lists without one,
+            // so a circuit that still reports no room after its room is placed is not picked again.
+            PlanTopology topology = doc.get_PlanTopology(level, phase);
+            if (topology == null)
             {
-                PlanTopology topology = doc.get_PlanTopology(level, phase);
-                if (topology == null)
+                return created;
+            }
+
+            foreach (PlanCircuit circuit in topology.Circuits)
+            {
+                // Room'ланмаган ҳар бир контурда битта Room яратилади.
+                if (circuit == null || circuit.IsRoomLocated)
                 {
-                    break;
+                    continue;
                 }
 
-                PlanCircuit? firstEmpty = null;
-
-                foreach (PlanCircuit circuit in topology.Circuits)
-                {
-                    if (circuit == null)
-                    {
-                        continue;
-                    }
-
-                    // Топология ҳар итерацияда қайта ўқилади ва Room'ланмаган биринчи контур олинади.
-                    if (!circuit.IsRoomLocated)
-                    {
-                        firstEmpty = circuit;
-                        break;
-                    }
-                }
-
-                if (firstEmpty == null)
-                {
-                    break;
-                }
-
-                // If Revit places a room but the circuit still reports no room, the same circuit
-                // is picked again and the loop does not advance.
-                Room room = doc.Create.NewRoom(null, firstEmpty);
+                Room room = doc.Create.NewRoom(null, circuit);
                 if (room == null)
                 {
                     throw new InvalidOperationException("Revit ёпиқ контурда Room ярата олмади. Room Bounding ва контурларни текширинг.");
