@@ -51,6 +51,7 @@ namespace PelraRel.Tests.Mep
             int[] written = null;
             Tx(doc, () => written = EomRevit.WriteBack(doc, panels.SelectMany(p => p.Circuits), new List<string>()));
             Assert.Equal(3, written[0]);
+            Assert.All(panels.SelectMany(p => p.Circuits), c => Assert.Equal(c.In, doc.GetElement((ElementId)c.Tag).get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM).AsDouble(), 6));
         }
 
         [Fact]

@@ -213,7 +213,7 @@ public static class EomRevit
 
     /// <summary>
     /// Запись результатов расчёта обратно в модель.
-    /// → в модель: In (А) — расчётный ток в параметр RBS_ELEC_PANEL_WIRE_DIA_PARAM (А);
+    /// → в модель: In (А) — номинал автомата в параметр RBS_ELEC_CIRCUIT_RATING_PARAM (А);
     /// → в модель: кабель из таблицы «Кабель» (марка/сечение) — в параметр марки кабеля
     ///   (ADSK_Марка кабеля и т.п.), иначе в пару «марка+сечение» (TSL_/ADSK_ Марка проводника
     ///   и Количество жил и сечение проводника); прочерки таблицы НЕ пишутся. Записываем только
@@ -232,11 +232,11 @@ public static class EomRevit
             {
                 try
                 {
-                    var p = e.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_WIRE_DIA_PARAM);
+                    var p = e.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM);
                     if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Double)
                     {
-                        // The current is in amperes and is converted to internal units before Set;
-                        // only successful writes are counted.
+                        // The breaker rating is in amperes and is converted to internal units
+                        // before Set; only successful writes are counted.
                         double a = UnitUtils.ConvertToInternalUnits(c.In, UnitTypeId.Amperes);
                         if (p.Set(a)) nIn++;
                     }
