@@ -94,6 +94,32 @@ namespace PelraRel.Tests.RebarColumnsBeams
         }
 
         [Fact]
+        public void Column_TurnedInPlan_GetsItsCornerBarsInsideItsOwnFaces()
+        {
+            Document doc = FrameModel.Doc();
+            FamilyInstance col = FrameModel.Column(doc);
+            // the same 400×400 column turned 30°: its solid turns with it, its world box grows to about 546 mm
+            Transform turn = Transform.CreateRotation(XYZ.BasisZ, System.Math.PI / 6);
+            List<XYZ> c = new[] { new XYZ(-200, -200, 0), new XYZ(200, -200, 0), new XYZ(200, 200, 0), new XYZ(-200, 200, 0) }.Select(p => turn.OfPoint(p * Mm)).ToList();
+            col.Location = new LocationPoint(XYZ.Zero, System.Math.PI / 6);
+            Solid solid = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop>
+                { CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(c[i], c[(i + 1) % 4])).ToList()) }, XYZ.BasisZ, 3000 * Mm);
+            solid.Faces.Append(new PlanarFace(XYZ.Zero, XYZ.BasisX, XYZ.BasisY));   // its base: a column's solid has faces
+            col.Geometry = new GeometryElement(new List<GeometryObject> { solid });
+            col.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(c.Min(p => p.X), c.Min(p => p.Y), 0), Max = new XYZ(c.Max(p => p.X), c.Max(p => p.Y), 3000 * Mm) };
+            var options = new ColumnAgentOptions { AuDiameterMm = 20, AsDiameterMm = 16, AsCountX = 3, AsCountY = 3, TieDiameterMm = 8, TieSpacingMm = 200 };
+
+            ColumnRebarCommand.RunForAgent(doc, new List<FamilyInstance> { col }, options, out _);
+
+            // the four Ø20 corners sit 30 + 8 + 10 inside both of the column's own faces
+            List<Rebar> corners = doc.Elements.OfType<Rebar>().Where(b => FrameModel.TypeName(doc, b) == "Ø20 A500").ToList();
+            Assert.Equal(4, corners.Count);
+            XYZ u = turn.OfVector(XYZ.BasisX), v = turn.OfVector(XYZ.BasisY);
+            Assert.All(corners, b => Assert.Equal(200 - 48, System.Math.Abs(FrameModel.Start(b).DotProduct(u)) / Mm, 3));
+            Assert.All(corners, b => Assert.Equal(200 - 48, System.Math.Abs(FrameModel.Start(b).DotProduct(v)) / Mm, 3));
+        }
+
+        [Fact]
         public void Beam_GetsTopAndBottomBarsInsideTheStirrups_AndARerunReplacesThem()
         {
             Document doc = FrameModel.Doc();

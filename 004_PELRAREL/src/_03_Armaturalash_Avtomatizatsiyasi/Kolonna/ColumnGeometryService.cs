@@ -69,9 +69,9 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
 
             // Dumaloq kesim: eni va chuqurligi габаритнинг кичик томонига тенг олинади
             bool isRound = CheckSectionSupported(basisX, basisY);
-            // Width and depth project the world-aligned box onto the rotated axes, so a rotated
-            // column reads larger than its true section: a 400 by 400 mm square turned 45° gives
-            // about 566 mm.
+            // Width and depth project the column's own solid onto its rotated axes, so a rotated
+            // column reads its true section: a 400 by 400 mm square turned 45° still gives 400 mm.
+            // The world-aligned box is projected only when the column has no solid.
             double width = GetColumnWidth(basisX, basisY);
             double depth = GetColumnDepth(basisX, basisY);
             if (isRound)
@@ -287,8 +287,8 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
         private double GetColumnWidth(XYZ basisX, XYZ basisY)
         {
             // Колоннанинг X ўқи бўйича габаритини трансформациялаб олиш.
-            // BoundingBox координаталари умумий глобал фазода бўлгани учун
-            // уни колоннанинг ички ўқига проекция қиламиз.
+            // Колонна солидининг нуқталари (солид бўлмаса, глобал BoundingBox бурчаклари)
+            // колоннанинг ички ўқига проекция қилинади.
             BoundingBoxXYZ bb = _column.get_BoundingBox(null);
             XYZ min = bb.Min;
             XYZ max = bb.Max;
@@ -305,9 +305,9 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
             double projMin = double.MaxValue;
             double projMax = double.MinValue;
 
-            foreach (var p in corners)
+            foreach (var p in SectionPoints(corners))
             {
-                // The extent along basisX is the spread of the corner projections. For a 2×1 ft
+                // The extent along basisX is the spread of the point projections. For a 2×1 ft
                 // box and a 90° rotation this gives 1 ft.
                 double proj = p.DotProduct(basisX);
                 projMin = Math.Min(projMin, proj);
@@ -338,7 +338,7 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
             double projMin = double.MaxValue;
             double projMax = double.MinValue;
 
-            foreach (var p in corners)
+            foreach (var p in SectionPoints(corners))
             {
                 double proj = p.DotProduct(basisY);
                 projMin = Math.Min(projMin, proj);
@@ -346,6 +346,17 @@ namespace PelraRel._03_Armaturalash_Avtomatizatsiyasi.Kolonna
             }
 
             return projMax - projMin;
+        }
+
+        /// <summary>
+        /// The edge points of the column's solids, which turn with the column; the box corners when
+        /// it has no solid.
+        /// </summary>
+        private IEnumerable<XYZ> SectionPoints(XYZ[] corners)
+        {
+            var points = Solids(_column.get_Geometry(new Options()), 0)
+                .SelectMany(s => s.Edges.Cast<Edge>()).SelectMany(e => e.Tessellate()).ToList();
+            return points.Count > 0 ? points : corners;
         }
 
         private double GetBottomZ(BoundingBoxXYZ boundingBox, XYZ basisZ)
