@@ -47,25 +47,25 @@ namespace PelraRel.Steel.Calc
         }
 
         /// <summary>
-        /// Сопротивления проката Ryn и Ry (МПа) по марке стали и толщине t. Диапазоны
+        /// Сопротивления проката Ry и Run (МПа) по марке стали и толщине t. Диапазоны
         /// толщин — полуинтервалы (tMin, tMax]; если толщина вне таблицы, берётся
         /// последняя строка и InRange = false.
         /// </summary>
-        public static (double Ryn, double Ry, bool InRange) SteelStrength(string grade, double t)
+        public static (double Ry, double Run, bool InRange) SteelStrength(string grade, double t)
         {
             // Lookup is case-insensitive; an unknown grade throws instead of returning a default.
             var g = Canon(grade);
             if (!Steel.TryGetValue(g, out var rows))
                 throw new ArgumentException("Noma'lum po'lat: " + grade);
-            // row = (tMin, tMax, Ryn, Ry); полуинтервал (tMin, tMax]
+            // row = (tMin, tMax, Ry, Run); полуинтервал (tMin, tMax]
             foreach (var row in rows)
                 if (t > row.Tmin - 1e-9 && t <= row.Tmax + 1e-9)
-                    return (row.Ryn, row.Ry, true);
+                    return (row.Ry, row.Run, true);
             // For a thickness above or below every range, the last (thickest) row is returned with
-            // InRange false, so callers must check the flag. For example, C245 at t = 35 gives Ryn
-            // 230, Ry 370 and false.
+            // InRange false, so callers must check the flag. For example, C245 at t = 35 gives Ry
+            // 230, Run 370 and false.
             var last = rows[rows.Length - 1];
-            return (last.Ryn, last.Ry, false);
+            return (last.Ry, last.Run, false);
         }
 
         /// <summary>Сопротивление стали фундаментных болтов Rba для диаметра d, МПа.</summary>
@@ -198,8 +198,8 @@ namespace PelraRel.Steel.Calc
             ["Э42"] = "E42", ["Э46"] = "E46", ["Э50"] = "E50",
         };
 
-        // Ryn / Ry, МПа, по диапазонам толщин (tMin, tMax].
-        private static readonly Dictionary<string, (double Tmin, double Tmax, double Ryn, double Ry)[]> Steel =
+        // Ry / Run, МПа, по диапазонам толщин (tMin, tMax].
+        private static readonly Dictionary<string, (double Tmin, double Tmax, double Ry, double Run)[]> Steel =
             new(StringComparer.OrdinalIgnoreCase)
             {
                 ["C245"] = new[] { (2.0, 20.0, 240.0, 370.0), (20.0, 30.0, 230.0, 370.0) },
