@@ -51,10 +51,10 @@ public sealed class BelmeZaColumnFormTemplateProvider : IBelmeZaColumnTemplatePr
     }
 
     /// <summary>
-    /// Like the V25 mapper's copy, this copy leaves out AsYBarTypeId and RoundBarCount, so the
-    /// selected bar type and counts decide the longitudinal bars.
+    /// This copy, which the V25 mapper also uses, leaves out AsYBarTypeId and RoundBarCount, so
+    /// the selected bar type and counts decide the longitudinal bars.
     /// </summary>
-    private static ColumnRebarSettings Clone(ColumnRebarSettings s)
+    internal static ColumnRebarSettings Clone(ColumnRebarSettings s)
     {
         if (s is null) return null!;
 
